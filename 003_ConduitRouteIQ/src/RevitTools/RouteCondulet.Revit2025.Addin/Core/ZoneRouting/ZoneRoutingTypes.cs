@@ -1,0 +1,17 @@
+namespace ConduitRouteIQ.Core.ZoneRouting;
+
+public enum RoomRejectReason { Unplaced, NotEnclosed, InvalidHeight, DegenerateBoundary }
+
+public enum RouteMethod { FivePoint, Zones }
+
+public enum RouteSeverity { Info, Warning, Error }
+
+public enum RouteStatus { Valid, ValidWithWarnings, NoRoute }
+
+public enum ZoneInvalidReason { InvalidElevation, DegenerateFootprint }
+
+public enum ZoneKind { Drawn, Room, Space }
+
+public enum ZoneSource { DrawnZones, RoomsSpaces }
+
+public enum ZoneWaypointMode { Required, Preferred }

@@ -1,0 +1,3 @@
+namespace ConduitRouteIQ.Commands;
+
+public enum Cmd18SortMode { ByDistance, ByRoomThenMark, ByParameter }

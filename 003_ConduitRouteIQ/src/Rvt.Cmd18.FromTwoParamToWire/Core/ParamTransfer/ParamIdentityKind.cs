@@ -1,0 +1,5 @@
+namespace ConduitRouteIQ.Core.ParamTransfer;
+
+public enum ParamIdentityKind { None, Shared, BuiltIn, Project }
+
+public enum SourceResolution { Skip, UseValue, Conflict }
