@@ -79,10 +79,10 @@ namespace Velrato.Shared.UI
                 PlacementResult pr = WindowPlacement.Resolve(
                     new PixelRect(r.X, r.Y, r.W, r.H), r.Maximized,
                     WorkingAreas(), min.Width > 0 ? min.Width : 1, min.Height > 0 ? min.Height : 1);
-                if (pr.Action == PlacementAction.NoWindow) return false;
+                if (pr.Action == PlacementAction.Ignore) return false;
                 form.StartPosition = FormStartPosition.Manual;
                 form.Bounds = new Rectangle(pr.Rect.X, pr.Rect.Y, pr.Rect.W, pr.Rect.H);
-                if (pr.Action == PlacementAction.RestoreMaximized)
+                if (pr.Action == PlacementAction.ApplyMaximized)
                     form.WindowState = FormWindowState.Maximized;
                 return true;
             }
