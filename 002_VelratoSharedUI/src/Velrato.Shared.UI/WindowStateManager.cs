@@ -105,7 +105,7 @@ namespace Velrato.Shared.UI
                 {
                     Key = key, X = r.X, Y = r.Y, W = r.Width, H = r.Height,
                     Maximized = form.WindowState == FormWindowState.Maximized,
-                    Dpi = form.DeviceDpi, SavedUtc = DateTime.UtcNow.ToString("o"),
+                    Dpi = (int?)typeof(Control).GetProperty("DeviceDpi")?.GetValue(form) ?? 96, SavedUtc = DateTime.UtcNow.ToString("o"), // Mono has no Control.DeviceDpi
                 });
             }
             catch

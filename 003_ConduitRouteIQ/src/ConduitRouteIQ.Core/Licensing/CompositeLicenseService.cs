@@ -103,7 +103,7 @@ namespace ConduitRouteIQ.Core.Licensing
                         string innerMsg;
                         bool innerOk = _inner.Activate(licenseKey, out innerMsg);
                         if (innerOk) { message = innerMsg; return true; }
-                        message = (outcome == ActivationOutcome.Offline) ? reason : innerMsg;
+                        message = (outcome == ActivationOutcome.NotAnQuareNexKey) ? innerMsg : reason;
                         return false;
                 }
             }

@@ -178,7 +178,7 @@ namespace ConduitRouteIQ.Core.RunLookup
             if (Param == null) Param = ParamIdentity.None();
         }
 
-        /// <summary>The semantic slot, or <see cref="SemanticField.Other"/> when SemanticKey is unset/unknown.</summary>
+        /// <summary>The semantic slot, or <see cref="SemanticField.None"/> when SemanticKey is unset/unknown.</summary>
         public SemanticField Semantic { get { return SemanticFields.FromKey(SemanticKey); } }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace ConduitRouteIQ.Core.RunLookup
             if (!string.IsNullOrEmpty(Label)) return Label;
             if (!string.IsNullOrEmpty(CustomLabel)) return CustomLabel;
             if (Param != null && !string.IsNullOrEmpty(Param.DisplayName)) return Param.DisplayName;
-            if (Semantic == SemanticField.Other) return "(column)";
+            if (Semantic == SemanticField.None) return "(column)";
             return SemanticFields.LabelOf(Semantic);
         }
     }

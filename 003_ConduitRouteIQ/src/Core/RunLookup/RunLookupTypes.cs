@@ -55,7 +55,7 @@ namespace ConduitRouteIQ.Core.RunLookup
         public ParamIdentity Identity { get; set; }
         public bool IsSemantic
         {
-            get { return Semantic != SemanticField.Other; }
+            get { return Semantic != SemanticField.None; }
         }
     }
 

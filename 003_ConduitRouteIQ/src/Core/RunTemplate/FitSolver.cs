@@ -407,7 +407,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             foreach (var f in plan.Fittings)
             {
                 if (f.Source == null) continue;
-                if (f.Source.Kind != FittingKind.Bend) continue;
+                if (f.Source.Kind != FittingKind.Elbow) continue;
                 double recorded = f.Source.BendAngleDeg;
                 if (recorded <= 0) continue;
                 if (Math.Abs(f.BendAngleDeg - recorded) > 0.25)

@@ -150,16 +150,16 @@ public sealed class RunRebuildPlan
             double rec = seg.Source != null ? seg.Source.LengthFeet : 0;
             recTotal += rec;
             double diffIn = (seg.LengthFeet - rec) * 12.0;
-            b.AppendLine(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            b.AppendLine(FormattableString.Invariant(
                 $"{seg.Index + 1,3} | {Xyz(seg.Start),30} | {Xyz(seg.End),30} | {rec,11:0.####} | {seg.LengthFeet,10:0.####} | {diffIn,7:0.####}"));
         }
-        b.AppendLine(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+        b.AppendLine(FormattableString.Invariant(
             $"TOTAL{new string(' ', 62)}| recorded {recTotal:0.####}  planned {TotalLengthFeet:0.####}  diff(in) {(TotalLengthFeet - recTotal) * 12.0:0.####}"));
         return b.ToString();
     }
 
     private static string Xyz(Vec3 v) =>
-        string.Create(System.Globalization.CultureInfo.InvariantCulture, $"({v.X:0.###}, {v.Y:0.###}, {v.Z:0.###})");
+        FormattableString.Invariant($"({v.X:0.###}, {v.Y:0.###}, {v.Z:0.###})");
 }
 
 /// <summary>

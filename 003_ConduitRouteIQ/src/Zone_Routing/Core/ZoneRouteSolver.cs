@@ -63,7 +63,7 @@ namespace ConduitRouteIQ.Core.ZoneRouting
                 foreach (var reason in z.Validate(1e-9))
                 {
                     zoneInputError = true;
-                    if (reason == ZoneInvalidReason.BadElevation)
+                    if (reason == ZoneInvalidReason.InvalidElevation)
                         diags.Add(new ZoneRouteDiagnostic(RouteSeverity.Error, i, CodeInvalidElevation,
                             $"Zone '{Safe(z.Name)}' has an invalid elevation (top must be above bottom)."));
                     else
@@ -131,7 +131,7 @@ namespace ConduitRouteIQ.Core.ZoneRouting
 
             bool anyError = hardError || diags.Exists(d => d.Severity == RouteSeverity.Error);
             bool anyWarn = diags.Exists(d => d.Severity == RouteSeverity.Warning);
-            result.Status = anyError ? RouteStatus.NoRoute : anyWarn ? RouteStatus.Invalid : RouteStatus.Valid;
+            result.Status = anyError ? RouteStatus.NoRoute : anyWarn ? RouteStatus.ValidWithWarnings : RouteStatus.Valid;
             return result;
         }
 

@@ -6,14 +6,6 @@ using ConduitRouteIQ.Core.ZoneRouting;
 namespace ConduitRouteIQ.Core.RunTemplate
 {
     /// <summary>
-    /// What kind of conduit bank to create.
-    /// </summary>
-    public enum BankArrangement
-    {
-        Rectangular,
-    }
-
-    /// <summary>
     /// One conduit's own size/identity inside a bank. Rows/Cols index the conduit's cell; Diameter==0
     /// and empty strings mean “use the bank-level default / the spine's diameter and type”.
     /// </summary>
@@ -44,7 +36,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
         /// stays on the design elevation. False: rows are centered vertically on the spine.
         /// </summary>
         public bool MaintainElevations = true;
-        public BankArrangement Arrangement = BankArrangement.Rectangular;
+        public BankArrangement Arrangement = BankArrangement.Horizontal;
         public bool ReverseOrder;
         public bool Mirror;
         /// <summary>Bank placement: start point (feet) and a horizontal rotation about it.
@@ -172,7 +164,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
                     double colOffset = (col - (result.Cols - 1) / 2.0) * layout.ColSpacingFeet;
                     double rowOffset = layout.MaintainElevations ? row * layout.RowSpacingFeet : (row - (result.Rows - 1) / 2.0) * layout.RowSpacingFeet;
                     double lateralDist, verticalDist;
-                    if (layout.Arrangement == BankArrangement.Rectangular)
+                    if (layout.Arrangement == BankArrangement.Horizontal)
                     {
                         lateralDist = colOffset;
                         verticalDist = rowOffset;
@@ -271,7 +263,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
 
             if (diameter <= 0.0)
                 plan.Diagnostics.Add(RunDiagnostic.Warning(CodeDiameter, "Run " + conduit.RunInstanceId + " has no diameter; set a default or per-conduit size.", -1));
-            plan.Feasibility = plan.ErrorCount > 0 ? RunFeasibility.Unsupported : (plan.WarningCount > 0 ? RunFeasibility.Warnings : RunFeasibility.Ok);
+            plan.Feasibility = plan.ErrorCount > 0 ? RunFeasibility.Unsupported : (plan.WarningCount > 0 ? RunFeasibility.OkWithWarnings : RunFeasibility.Ok);
             if (plan.ErrorCount > 0) conduit.Valid = false;
             conduit.Plan = plan;
             conduit.Diagnostics.AddRange(plan.Diagnostics);
@@ -381,7 +373,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             if (!result.Ok)
                 result.Feasibility = RunFeasibility.Unsupported;
             else
-                result.Feasibility = result.WarningCount > 0 ? RunFeasibility.Warnings : RunFeasibility.Ok;
+                result.Feasibility = result.WarningCount > 0 ? RunFeasibility.OkWithWarnings : RunFeasibility.Ok;
         }
 
         private static long Cell(int row, int col) { return ((long)row << 20) ^ (uint)col; }

@@ -171,12 +171,12 @@ namespace ConduitRouteIQ.Core.RunTemplate
                     {
                         // Untagged near-coincident coupling: both legs meet at the
                         // midpoint of the recorded ends.
-                        Vec3 corner = (plannedEnd[a] + plannedStart[a + 1]) * 0.5;
-                        be[a] = corner;
-                        bs[a + 1] = corner;
+                        Vec3 mid = (plannedEnd[a] + plannedStart[a + 1]) * 0.5;
+                        be[a] = mid;
+                        bs[a + 1] = mid;
                         jr.DirectConnect = true;
-                        jr.TargetA = corner;
-                        jr.TargetB = corner;
+                        jr.TargetA = mid;
+                        jr.TargetB = mid;
                     }
                     else
                     {

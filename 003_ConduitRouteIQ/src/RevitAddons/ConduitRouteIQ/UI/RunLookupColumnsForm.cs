@@ -45,7 +45,7 @@ namespace ConduitRouteIQ.UI
 
             foreach (var d in _source.Columns)
             {
-                if (d != null && d.Semantic == SemanticField.Custom && !string.IsNullOrEmpty(d.Key))
+                if (d != null && d.Semantic == SemanticField.None && !string.IsNullOrEmpty(d.Key))
                     _checked.Add(d.Key);
             }
 

@@ -1,5 +1,3 @@
 namespace ConduitRouteIQ.Core.ParamTransfer;
 
-public enum DestMatchStatus { NoCandidate, Matched, Ambiguous }
-
 public enum MatchStrength { None, Contains = 2, Exact = 3 }

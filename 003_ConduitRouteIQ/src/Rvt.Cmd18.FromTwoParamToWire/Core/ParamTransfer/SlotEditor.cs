@@ -10,4 +10,3 @@ public enum SemanticField
 }
 
 // ---------- slot model ----------
-public enum SlotStatus { Empty, Ok, Missing }

@@ -203,7 +203,7 @@ namespace ConduitRouteIQ.Services
                 }
                 catch (Exception ex)
                 {
-                    Core.IO.RunLogger.Error("BatchRebuilder failed — rolling back batch", ex);
+                    RunLogger.Error("BatchRebuilder failed — rolling back batch", ex);
                     try { if (tg.GetStatus() == TransactionStatus.Started) tg.RollBack(); } catch { }
                     result.Committed = false;
                     result.Runs.Add(new BatchRunResult { Name = "(batch)", Message = "Batch failed and rolled back: " + ex.Message });
@@ -259,14 +259,14 @@ namespace ConduitRouteIQ.Services
 
             if (residualIds.Count > 0)
             {
-                Core.IO.RunLogger.Error("[Batch] RESIDUAL AUDIT FAILED: " + residualIds.Count
+                RunLogger.Error("[Batch] RESIDUAL AUDIT FAILED: " + residualIds.Count
                     + " of " + mustBeGoneIds.Count
                     + " element(s) that should have been removed survived: "
                     + string.Join(",", residualIds));
             }
             else
             {
-                Core.IO.RunLogger.Info("[Batch] residual audit OK: all " + mustBeGoneIds.Count
+                RunLogger.Info("[Batch] residual audit OK: all " + mustBeGoneIds.Count
                     + " element(s) that should be gone were removed.");
             }
         }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using ConduitRouteIQ.Core.IO;
 using ConduitRouteIQ.Core.RunTemplate;
 using ConduitRouteIQ.Utilities;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
-using ConduitRouteIQ.Core.IO;
 using ConduitRouteIQ.Core.ParamTransfer;
 
 namespace ConduitRouteIQ.Services

@@ -10,8 +10,6 @@ public enum BatchCommitPolicy { ApproveSummary, AllOrNothing, ContinueOnFailure 
 
 public enum BatchFinalAction { RollBackAll, Commit }
 
-public enum BatchResultTone { Success, Review, Failure }
-
 public enum BatchTransformMode { PerRun, WholeBatch }
 
 public enum BendOperation { RollingOffset, Kick90 }
@@ -137,4 +135,5 @@ public enum UnsupportedReason
     LinkedModel,
     NotEditable,
     InvalidConnector,
+    StarConnection,
 }

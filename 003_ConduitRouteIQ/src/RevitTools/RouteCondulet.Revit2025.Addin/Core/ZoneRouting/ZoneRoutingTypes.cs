@@ -1,14 +1,10 @@
 namespace ConduitRouteIQ.Core.ZoneRouting;
 
-public enum RoomRejectReason { Unplaced, NotEnclosed, InvalidHeight, DegenerateBoundary }
-
 public enum RouteMethod { FivePoint, Zones }
 
 public enum RouteSeverity { Info, Warning, Error }
 
 public enum RouteStatus { Valid, ValidWithWarnings, NoRoute }
-
-public enum ZoneInvalidReason { InvalidElevation, DegenerateFootprint }
 
 public enum ZoneKind { Drawn, Room, Space }
 

@@ -83,7 +83,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
                 RotationDeg = RotationDeg,
                 Reverse = Reverse,
                 Mirror = Mirror,
-                Anchor = AnchorIndex == 1 ? InsertionAnchor.FittingJoint : InsertionAnchor.StructureStart
+                Anchor = AnchorIndex == 1 ? InsertionAnchor.OriginalEnd : InsertionAnchor.OriginalStart
             };
             // Promote the captured world point only when an insertion was captured.
             if (HasInsertion) options.InsertionWorld = Insertion;

@@ -1,0 +1,6 @@
+namespace ResolverProbe
+{
+    public sealed class Marker
+    {
+    }
+}
