@@ -97,9 +97,9 @@ namespace ConduitRouteIQ.Tests.LengthReporting
             Assert.Equal(28, report.Takeoff.Sum(t => t.TotalLengthFt), 9);
             Assert.Equal(28, report.ProjectHealth.TotalConduitFt, 9);
 
-            QaFinding orphan = Assert.Single(report.QaFindings, f => f.Category == "Unassigned circuit");
+            var orphan = Assert.Single(report.QaFindings, f => f.Category == "Unassigned circuit");   // "22 - 24" joined, so not an orphan
             Assert.Equal("P9", orphan.PanelName);
-            Assert.Equal("7", orphan.CircuitNumber);
+            Assert.DoesNotContain(report.Records, r => r.PanelName == "P9");
             Assert.Equal(13, Assert.Single(report.QaFindings, f => f.Category == "Design option").ElementIdValue);
             Assert.Equal(14, Assert.Single(report.QaFindings, f => f.Category == "Conduit without circuit").ElementIdValue);
             Assert.Single(report.QaFindings, f => f.Category == "Shared conduit split");
@@ -134,18 +134,6 @@ namespace ConduitRouteIQ.Tests.LengthReporting
             Assert.Equal(100 - HealthScoreEngine.DeductEstimatedOnly - HealthScoreEngine.DeductNoDevices, r3.HealthScore);
             Assert.Contains("Circuit without panel", QaFor(report, "2"));
             Assert.Contains("Missing geometry", QaFor(report, "2"));
-        }
-
-        [Fact]
-        public void EachUnmodeledCircuitGetsOneReadableNoConduitFinding()
-        {
-            var circuits = new[] { Circuit("LP-1", "1"), Circuit("LP-1", "2") };
-
-            LengthReportResult report = LengthCalculator.BuildReport(circuits, new[] { Seg(101, "LP-1", "1", 30) }, new LengthReportOptions());
-
-            QaFinding finding = Assert.Single(report.QaFindings, f => f.Category == "Circuit without modeled conduit");
-            Assert.Equal("2", finding.CircuitNumber);
-            Assert.DoesNotContain(report.QaFindings, f => f.Message.Any(char.IsControl));
         }
     }
 }

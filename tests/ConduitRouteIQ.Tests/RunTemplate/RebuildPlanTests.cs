@@ -8,7 +8,7 @@ namespace ConduitRouteIQ.Tests.RunTemplate
     public class RebuildPlanTests
     {
         [Fact]
-        public void PlanMovesAndRotatesTheRecordedRun_KeepsLengths_PlansTheElbow()
+        public void PlanMovesAndRotatesTheRecordedRun_KeepsLengths_PlansTheElbow_BlocksABendSharperThan90()
         {
             var t = RecordedRun.L(10, 5);
             var at = new Vec3(50, 50, 3);
@@ -27,18 +27,11 @@ namespace ConduitRouteIQ.Tests.RunTemplate
             Assert.Equal(90.0, elbow.BendAngleDeg);
             Assert.Equal(0, elbow.AfterSegmentIndex);
             Assert.Same(t.Fittings[0], elbow.Source);
-        }
 
-        [Fact]
-        public void BendSharperThanAStandardElbowBlocksThePlan()
-        {
-            // Leg B doubles back at 135°: no standard elbow makes that turn.
-            var t = RecordedRun.Chain("hairpin", new Vec3(10, 0, 0), new Vec3(-4, 4, 0));
-
-            var plan = RunRebuildPlanner.Plan(t, new RunRebuildOptions());
-
-            Assert.Equal(RunFeasibility.Unsupported, plan.Feasibility);
-            Assert.Contains(plan.Diagnostics, d => d.Code == RunRebuildPlanner.CodeBendTooSharp && d.Severity == RunDiagnosticSeverity.Error);
+            // A leg doubling back at 135°: no standard elbow makes that turn, so the plan is blocked.
+            var hairpin = RunRebuildPlanner.Plan(RecordedRun.Chain("hairpin", new Vec3(10, 0, 0), new Vec3(-4, 4, 0)), new RunRebuildOptions());
+            Assert.Equal(RunFeasibility.Unsupported, hairpin.Feasibility);
+            Assert.Contains(hairpin.Diagnostics, d => d.Code == RunRebuildPlanner.CodeBendTooSharp && d.Severity == RunDiagnosticSeverity.Error);
         }
     }
 }

@@ -321,6 +321,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
                         {
                             conduitByKey.TryGetValue(exactMatch, out physical);
                             key = exactMatch;
+                            matched.Add(exactMatch);
                             result.JoinNormalizedMatches++;
                         }
                     }
