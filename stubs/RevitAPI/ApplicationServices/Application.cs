@@ -25,6 +25,5 @@ namespace Autodesk.Revit.ApplicationServices
     {
         internal ControlledApplication(Application application) { Application = application; }
         internal Application Application { get; }
-        public string VersionNumber => Application.VersionNumber;
     }
 }

@@ -83,7 +83,6 @@ namespace Autodesk.Revit.DB
         public IList<Element> ToElements() => Matches().ToList();
         public ICollection<ElementId> ToElementIds() => Matches().Select(e => e.Id).ToList();
         public Element FirstElement() => Matches().FirstOrDefault();
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => Matches().Count();
 
         public IEnumerator<Element> GetEnumerator() => Matches().GetEnumerator();

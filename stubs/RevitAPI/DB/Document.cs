@@ -33,16 +33,18 @@ namespace Autodesk.Revit.DB
         public string Title => _title;
         public string PathName => _pathName;
         public bool IsReadOnly => _isReadOnly;
-        public bool IsModifiable => OpenScopes.Any(s => s.Owner is Transaction);
+        internal bool IsModifiable => OpenScopes.Any(s => s.Owner is Transaction);
         public bool IsValidObject => true;
         public View ActiveView => GetElement(_activeViewId) as View;
 
         public Element GetElement(ElementId id) => id == null ? null : Find(id);
 
-        public Element GetElement(string uniqueId) =>
-            uniqueId == null ? null : _elements.Values.FirstOrDefault(e => e._uniqueId == uniqueId);
+        public Element GetElement(Reference reference) => reference == null ? null : Find(reference.ElementId);
 
         public Units GetUnits() => _units;
+
+        /// <summary>Brings derived data up to date; the stand-in derives nothing, but like Revit it needs an open transaction.</summary>
+        public void Regenerate() => EnsureModifiable();
 
         public ICollection<ElementId> Delete(ElementId id) => Delete(new[] { id });
 

@@ -163,12 +163,14 @@ namespace Autodesk.Revit.DB
         {
             base.ReadModel(data);
             _familyId = ModelClasses.Id(Document.Take<long?>(data, "familyId"));
+            _isActive = Document.Take<bool?>(data, "isActive") ?? true;
         }
 
         internal override void WriteModel(JObject data)
         {
             base.WriteModel(data);
             if (_familyId != ElementId.InvalidElementId) data["familyId"] = _familyId.Value;
+            if (!_isActive) data["isActive"] = false;
         }
     }
 
@@ -176,6 +178,12 @@ namespace Autodesk.Revit.DB
     {
         internal override void ReadModel(JObject data) { _elevation = Document.Take<double?>(data, "elevation") ?? 0.0; }
         internal override void WriteModel(JObject data) { data["elevation"] = _elevation; }
+    }
+
+    public partial class View
+    {
+        internal override void ReadModel(JObject data) { _isTemplate = Document.Take<bool?>(data, "isTemplate") ?? false; }
+        internal override void WriteModel(JObject data) { if (_isTemplate) data["isTemplate"] = true; }
     }
 
     /// <summary>Stand-in only: helpers for the model file.</summary>
@@ -230,7 +238,8 @@ namespace Autodesk.Revit.DB
                     case StorageType.ElementId: value = new ElementId((long)raw); break;
                 }
             }
-            return new Parameter(owner, name, storage, bip, (bool?)p["readOnly"] ?? false, guid, value);
+            var definitionId = p["definitionId"] != null ? new ElementId((long)p["definitionId"]) : null;
+            return new Parameter(owner, name, storage, bip, (bool?)p["readOnly"] ?? false, guid, value, definitionId);
         }
 
         internal static JObject WriteParameter(Parameter p)
@@ -241,6 +250,8 @@ namespace Autodesk.Revit.DB
             if (p.BuiltIn != BuiltInParameter.INVALID) o["bip"] = EnumToken(p.BuiltIn);
             if (p.IsShared) o["guid"] = p.GUID.ToString();
             if (p.IsReadOnly) o["readOnly"] = true;
+            var definitionId = ((InternalDefinition)p.Definition).Id;
+            if (p.BuiltIn == BuiltInParameter.INVALID && definitionId != ElementId.InvalidElementId) o["definitionId"] = definitionId.Value;
             return o;
         }
     }

@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         public ElementId Id => _id;
         public string UniqueId => _uniqueId;
         public Document Document => _document;
-        public bool IsValidObject => _document != null && ReferenceEquals(_document.Find(_id), this);
+        internal bool IsValidObject => _document != null && ReferenceEquals(_document.Find(_id), this);
 
         public virtual string Name
         {
@@ -111,8 +111,17 @@ namespace Autodesk.Revit.DB
     public partial class FamilySymbol : ElementType
     {
         internal ElementId _familyId = ElementId.InvalidElementId;
+        internal bool _isActive = true;
         internal FamilySymbol() { }
         public Family Family => _document?.GetElement(_familyId) as Family;
+        public bool IsActive => _isActive;
+
+        public void Activate()
+        {
+            if (_isActive) return;
+            _document?.EnsureModifiable();
+            _isActive = true;
+        }
         public override string FamilyName => Family?.Name ?? _familyName;
     }
 
@@ -138,7 +147,9 @@ namespace Autodesk.Revit.DB
 
     public partial class View : Element
     {
+        internal bool _isTemplate;
         internal View() { }
+        public bool IsTemplate => _isTemplate;
     }
 
     /// <summary>A set of elements (e.g. the elements an external command reports as the cause of a failure).</summary>
@@ -147,14 +158,12 @@ namespace Autodesk.Revit.DB
         private readonly List<Element> _items = new List<Element>();
         public ElementSet() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Element element)
         {
             if (element == null || _items.Contains(element)) return false;
             _items.Add(element);
             return true;
         }
-        public bool Contains(Element element) => _items.Contains(element);
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

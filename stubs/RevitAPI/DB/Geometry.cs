@@ -21,25 +21,16 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
 
-        public XYZ Add(XYZ o) => new XYZ(X + o.X, Y + o.Y, Z + o.Z);
-        public XYZ Subtract(XYZ o) => new XYZ(X - o.X, Y - o.Y, Z - o.Z);
-        public XYZ Multiply(double f) => new XYZ(X * f, Y * f, Z * f);
-        public XYZ Divide(double f) => new XYZ(X / f, Y / f, Z / f);
-        public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
-        public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public double DistanceTo(XYZ o) => Subtract(o).GetLength();
+        public double DistanceTo(XYZ o) => (this - o).GetLength();
 
         /// <summary>The unit vector; a zero vector stays zero.</summary>
         public XYZ Normalize()
         {
             double len = GetLength();
-            return len < Tolerance ? new XYZ(0, 0, 0) : Divide(len);
+            return len < Tolerance ? new XYZ(0, 0, 0) : this / len;
         }
-
-        public bool IsZeroLength() => GetLength() < Tolerance;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1.0) < Tolerance;
 
         /// <summary>The angle to another vector, 0..pi.</summary>
         public double AngleTo(XYZ o)
@@ -54,12 +45,12 @@ namespace Autodesk.Revit.DB
         public bool IsAlmostEqualTo(XYZ o, double tolerance) =>
             Math.Abs(X - o.X) <= tolerance && Math.Abs(Y - o.Y) <= tolerance && Math.Abs(Z - o.Z) <= tolerance;
 
-        public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
-        public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
-        public static XYZ operator -(XYZ a) => a.Negate();
-        public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
-        public static XYZ operator *(double f, XYZ a) => a.Multiply(f);
-        public static XYZ operator /(XYZ a, double f) => a.Divide(f);
+        public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
+        public static XYZ operator *(XYZ a, double f) => new XYZ(a.X * f, a.Y * f, a.Z * f);
+        public static XYZ operator *(double f, XYZ a) => a * f;
+        public static XYZ operator /(XYZ a, double f) => new XYZ(a.X / f, a.Y / f, a.Z / f);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", X, Y, Z);
     }
@@ -67,32 +58,9 @@ namespace Autodesk.Revit.DB
     /// <summary>A rigid placement: origin plus three basis vectors.</summary>
     public partial class Transform : IModelState
     {
-        public Transform(Transform source)
-        {
-            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
-        }
-
         private Transform() { }
 
         public static Transform Identity => new Transform { Origin = XYZ.Zero, BasisX = XYZ.BasisX, BasisY = XYZ.BasisY, BasisZ = XYZ.BasisZ };
-
-        public static Transform CreateTranslation(XYZ offset)
-        {
-            var t = Identity; t.Origin = offset; return t;
-        }
-
-        /// <summary>Rotation by <paramref name="angle"/> radians about <paramref name="axis"/> through the origin.</summary>
-        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
-
-        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
-        {
-            XYZ k = axis.Normalize();
-            double c = Math.Cos(angle), s = Math.Sin(angle);
-            Func<XYZ, XYZ> rot = v => v * c + k.CrossProduct(v) * s + k * (k.DotProduct(v) * (1 - c));
-            var t = new Transform { BasisX = rot(XYZ.BasisX), BasisY = rot(XYZ.BasisY), BasisZ = rot(XYZ.BasisZ) };
-            t.Origin = point - rot(point);
-            return t;
-        }
 
         public XYZ Origin { get; set; }
         public XYZ BasisX { get; set; }
@@ -105,41 +73,15 @@ namespace Autodesk.Revit.DB
 
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
-
-        /// <summary>This transform applied after <paramref name="right"/> (this * right).</summary>
-        public Transform Multiply(Transform right) => new Transform
-        {
-            Origin = OfPoint(right.Origin),
-            BasisX = OfVector(right.BasisX),
-            BasisY = OfVector(right.BasisY),
-            BasisZ = OfVector(right.BasisZ),
-        };
-
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
-
-        /// <summary>The inverse of a rigid transform (orthonormal basis).</summary>
-        public Transform Inverse
-        {
-            get
-            {
-                // rows of the rotation become columns
-                var bx = new XYZ(BasisX.X, BasisY.X, BasisZ.X);
-                var by = new XYZ(BasisX.Y, BasisY.Y, BasisZ.Y);
-                var bz = new XYZ(BasisX.Z, BasisY.Z, BasisZ.Z);
-                var inv = new Transform { BasisX = bx, BasisY = by, BasisZ = bz, Origin = XYZ.Zero };
-                inv.Origin = inv.OfVector(Origin).Negate();
-                return inv;
-            }
-        }
     }
 
     public partial class BoundingBoxXYZ : IModelState
     {
-        public BoundingBoxXYZ() { Min = XYZ.Zero; Max = XYZ.Zero; Transform = Transform.Identity; Enabled = true; }
+        public BoundingBoxXYZ() { Min = XYZ.Zero; Max = XYZ.Zero; Transform = Transform.Identity; }
         public XYZ Min { get; set; }
         public XYZ Max { get; set; }
+        /// <summary>Places Min/Max in the model (identity for element boxes).</summary>
         public Transform Transform { get; set; }
-        public bool Enabled { get; set; }
     }
 
     public abstract partial class GeometryObject
@@ -149,11 +91,9 @@ namespace Autodesk.Revit.DB
     public abstract partial class Curve : GeometryObject
     {
         public abstract double Length { get; }
-        public bool IsBound => true;
         public abstract XYZ GetEndPoint(int index);
         /// <summary>A point along the curve; normalized: 0..1 from start to end, else a raw parameter.</summary>
         public abstract XYZ Evaluate(double parameter, bool normalized);
-        public abstract Curve CreateTransformed(Transform transform);
     }
 
     /// <summary>A bound straight segment.</summary>
@@ -172,8 +112,6 @@ namespace Autodesk.Revit.DB
         }
 
         public override double Length => _start.DistanceTo(_end);
-        public XYZ Direction => (_end - _start).Normalize();
-        public XYZ Origin => _start;
         public override XYZ GetEndPoint(int index)
         {
             if (index == 0) return _start;
@@ -186,9 +124,6 @@ namespace Autodesk.Revit.DB
             double t = normalized ? parameter : parameter / Length;
             return _start + (_end - _start) * t;
         }
-
-        public override Curve CreateTransformed(Transform transform) =>
-            new Line(transform.OfPoint(_start), transform.OfPoint(_end));
     }
 
     public abstract partial class Location : IModelState
@@ -206,8 +141,8 @@ namespace Autodesk.Revit.DB
             get => _point;
             set { Owner?.Document?.EnsureModifiable(); _point = value; }
         }
-        /// <summary>Rotation about Z in radians.</summary>
-        public double Rotation { get; internal set; }
+        /// <summary>Rotation about Z in radians (kept for the model file).</summary>
+        internal double Rotation;
     }
 
     public partial class LocationCurve : Location

@@ -48,8 +48,15 @@ namespace Autodesk.Revit.DB
     /// <summary>The definition of a parameter that lives in the document (built-in or project parameter).</summary>
     public partial class InternalDefinition : Definition
     {
-        internal InternalDefinition(string name, BuiltInParameter builtIn) : base(name) { BuiltInParameter = builtIn; }
+        internal InternalDefinition(string name, BuiltInParameter builtIn, ElementId id) : base(name)
+        {
+            BuiltInParameter = builtIn;
+            Id = builtIn != BuiltInParameter.INVALID ? new ElementId(builtIn) : id ?? ElementId.InvalidElementId;
+        }
+
         public BuiltInParameter BuiltInParameter { get; }
+        /// <summary>The built-in parameter's number, else the id of the parameter's definition element.</summary>
+        public ElementId Id { get; }
     }
 
     /// <summary>One value on one element. Values of type Double are in Revit's internal units (feet, radians).</summary>
@@ -59,10 +66,10 @@ namespace Autodesk.Revit.DB
         private object _value;   // string, int, double, ElementId, or null (no value)
 
         internal Parameter(Element element, string name, StorageType storageType, BuiltInParameter builtIn,
-            bool isReadOnly, Guid? guid, object value)
+            bool isReadOnly, Guid? guid, object value, ElementId definitionId = null)
         {
             _element = element;
-            Definition = new InternalDefinition(name, builtIn);
+            Definition = new InternalDefinition(name, builtIn, definitionId);
             StorageType = storageType;
             IsReadOnly = isReadOnly;
             if (guid.HasValue) { IsShared = true; GUID = guid.Value; }
@@ -127,7 +134,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> _items;
         internal ParameterSet(IEnumerable<Parameter> items) { _items = new List<Parameter>(items); }
-        public int Size => _items.Count;
         public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -32,9 +32,6 @@ namespace Autodesk.Revit.DB
             Owner = owner;
         }
 
-        internal bool HasStarted => Status == TransactionStatus.Started;
-        internal bool HasEnded => Status == TransactionStatus.Committed || Status == TransactionStatus.RolledBack;
-
         internal TransactionStatus Begin()
         {
             if (Status == TransactionStatus.Started) throw new InvalidOperationException(Owner.GetType().Name + " has already been started.");
@@ -73,10 +70,7 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document) { _scope = new TransactionScope(document, this); }
         public Transaction(Document document, string name) : this(document) { _name = name; }
 
-        public string GetName() => _name;
         public TransactionStatus GetStatus() => _scope.Status;
-        public bool HasStarted() => _scope.HasStarted;
-        public bool HasEnded() => _scope.HasEnded;
 
         public TransactionStatus Start()
         {
@@ -102,8 +96,6 @@ namespace Autodesk.Revit.DB
         public SubTransaction(Document document) { _scope = new TransactionScope(document, this); }
 
         public TransactionStatus GetStatus() => _scope.Status;
-        public bool HasStarted() => _scope.HasStarted;
-        public bool HasEnded() => _scope.HasEnded;
 
         public TransactionStatus Start()
         {
@@ -125,10 +117,7 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document document) { _scope = new TransactionScope(document, this); }
         public TransactionGroup(Document document, string name) : this(document) { _name = name; }
 
-        public string GetName() => _name;
         public TransactionStatus GetStatus() => _scope.Status;
-        public bool HasStarted() => _scope.HasStarted;
-        public bool HasEnded() => _scope.HasEnded;
 
         public TransactionStatus Start()
         {

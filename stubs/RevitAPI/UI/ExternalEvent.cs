@@ -34,8 +34,6 @@ namespace Autodesk.Revit.UI
         public static ExternalEvent Create(IExternalEventHandler handler) =>
             new ExternalEvent(handler ?? throw new ArgumentNullException(nameof(handler)));
 
-        public bool IsPending { get { lock (Queue) return Queue.Contains(this); } }
-
         public ExternalEventRequest Raise()
         {
             lock (Queue)

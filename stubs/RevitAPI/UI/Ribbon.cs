@@ -115,9 +115,7 @@ namespace Autodesk.Revit.UI
     /// <summary>An item on a panel.</summary>
     public partial class RibbonItem
     {
-        internal RibbonItem(RibbonItemData data) { Name = data.Name; ToolTip = data.ToolTip; }
+        internal RibbonItem(RibbonItemData data) { Name = data.Name; }
         public string Name { get; }
-        public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 }

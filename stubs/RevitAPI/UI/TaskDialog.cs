@@ -40,6 +40,7 @@ namespace Autodesk.Revit.UI
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
         public string FooterText { get; set; }
+        public string ExpandedContent { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
 
@@ -77,7 +78,7 @@ namespace Autodesk.Revit.UI
         {
             var sb = new StringBuilder();
             sb.Append("[TaskDialog] ").Append(Title);
-            foreach (var part in new[] { MainInstruction, MainContent, FooterText })
+            foreach (var part in new[] { MainInstruction, MainContent, ExpandedContent, FooterText })
                 if (!string.IsNullOrEmpty(part)) sb.AppendLine().Append(part);
             return sb.ToString();
         }
