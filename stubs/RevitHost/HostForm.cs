@@ -34,7 +34,7 @@ namespace RevitHost
         private readonly ToolTip _tips = new ToolTip { AutoPopDelay = 20000, InitialDelay = 400 };
         private readonly ToolStripStatusLabel _status = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         private readonly Timer _wake = new Timer { Interval = 200 };
-        private bool _refreshing, _draining;
+        private bool _refreshing, _busy, _pressPending;
         private Result? _lastResult;
 
         public int ExitCode { get; private set; }
@@ -49,10 +49,11 @@ namespace RevitHost
             StartPosition = FormStartPosition.CenterScreen;
 
             var tools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
-            tools.Items.Add(new ToolStripButton("Save", null, (s, e) => Save(doc.PathName)));
+            var modelFile = Path.GetFullPath(options.ModelPath);
+            tools.Items.Add(new ToolStripButton("Save", null, (s, e) => Save(modelFile)));
             tools.Items.Add(new ToolStripButton("Save As…", null, (s, e) => SaveAs()));
             tools.Items.Add(new ToolStripSeparator());
-            tools.Items.Add(new ToolStripLabel("Model: " + doc.PathName));
+            tools.Items.Add(new ToolStripLabel("Model: " + modelFile));
             var statusStrip = new StatusStrip();
             statusStrip.Items.Add(_status);
             _list.Columns.Add("Id", 70);
@@ -91,7 +92,7 @@ namespace RevitHost
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            if (_options.Press != null) BeginInvoke(new Action(PressFromCommandLine));
+            _pressPending = _options.Press != null;   // pressed at the first idle moment
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
@@ -201,7 +202,10 @@ namespace RevitHost
                 match.Value();
                 ExitCode = _lastResult == Result.Failed ? 1 : 0;
             }
-            if (_options.SavePath != null) Close();
+            if (_options.SavePath == null) return;
+            // scripted run: let the events the command raised run (and save) before closing
+            for (int pass = 0; pass < 10 && ExternalEvent.PendingCount > 0 && !IsDisposed; pass++) OnIdle(this, EventArgs.Empty);
+            Close();
         }
 
         // ---- running commands and events ---------------------------------------------------
@@ -218,7 +222,13 @@ namespace RevitHost
                 return;
             }
             var elements = new ElementSet();
-            var result = ExternalCommandRunner.Run(command, new ExternalCommandData(_uiapp), elements, out var message, out var error);
+            Result result;
+            string message;
+            Exception error;
+            var wasBusy = _busy;
+            _busy = true;   // as in Revit, no external event runs while a command does
+            try { result = ExternalCommandRunner.Run(command, new ExternalCommandData(_uiapp), elements, out message, out error); }
+            finally { _busy = wasBusy; }
             _lastResult = result;
             Console.WriteLine("[Command] " + label + ": " + result + (string.IsNullOrEmpty(message) ? "" : ": " + message));
             if (error != null)
@@ -237,8 +247,15 @@ namespace RevitHost
 
         private void OnIdle(object sender, EventArgs e)
         {
-            if (_draining || ExternalEvent.PendingCount == 0) return;
-            _draining = true;
+            if (_busy) return;
+            if (_pressPending)
+            {
+                _pressPending = false;
+                PressFromCommandLine();
+                return;
+            }
+            if (ExternalEvent.PendingCount == 0) return;
+            _busy = true;
             try
             {
                 var ran = ExternalEvent.RaisePending(_uiapp);
@@ -251,7 +268,7 @@ namespace RevitHost
             }
             finally
             {
-                _draining = false;
+                _busy = false;
             }
             AfterModelWork();
         }
@@ -319,7 +336,7 @@ namespace RevitHost
 
         private void SaveAs()
         {
-            using (var dialog = new SaveFileDialog { Filter = "Model (*.json)|*.json", FileName = Path.GetFileName(_doc.PathName) })
+            using (var dialog = new SaveFileDialog { Filter = "Model (*.json)|*.json", FileName = Path.GetFileName(_options.ModelPath) })
                 if (dialog.ShowDialog(this) == DialogResult.OK) Save(dialog.FileName);
         }
 
@@ -396,6 +413,5 @@ namespace RevitHost
             group.Controls.Add(flow);
             return group;
         }
-
     }
 }

@@ -40,6 +40,12 @@ namespace RevitHost
             }
 
             AppDomain.CurrentDomain.AssemblyResolve += ResolveFromLoaded;
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.ThreadException += (s, e) =>
+            {
+                Console.WriteLine("[Host] unhandled: " + e.Exception);
+                MessageBox.Show(e.Exception.GetType().Name + ": " + e.Exception.Message, "RevitHost", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            };
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 

@@ -4,8 +4,9 @@ using System.Collections.Generic;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// The categories the add-in (or the model file) names. The numbers are Revit's own, so ids
-    /// compared as numbers (e.g. <c>Category.Id.Value == -2008149</c>) agree with real models.
+    /// The categories the add-in (or the model file) names, with Revit's numbers, so ids compared as
+    /// numbers (e.g. <c>Category.Id.Value == -2008149</c>) agree with real models. Numbers marked
+    /// "not checked" are a best guess that no source here could confirm.
     /// </summary>
     public enum BuiltInCategory
     {

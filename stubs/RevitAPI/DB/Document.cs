@@ -107,11 +107,14 @@ namespace Autodesk.Revit.DB
         {
             if (_elements.ContainsKey(element._id.Value)) throw new InvalidOperationException("Duplicate element id " + element._id + ".");
             element._document = this;
-            if (element._uniqueId == null) element._uniqueId = "5f0e0c1a-57a1-4d1e-9a3b-0000000000ff-" + element._id.Value.ToString("x8");
+            if (element._uniqueId == null) element._uniqueId = MadeUpUniqueId(element._id);
             if (element._location != null) element._location.Owner = element;
             _elements[element._id.Value] = element;
             if (element._id.Value >= _nextId) _nextId = element._id.Value + 1;
         }
+
+        /// <summary>The unique id of an element the model file gave none (Revit's form: a GUID, a dash, the id in hex).</summary>
+        internal static string MadeUpUniqueId(ElementId id) => "5f0e0c1a-57a1-4d1e-9a3b-0000000000ff-" + id.Value.ToString("x8");
 
         internal void RaiseChanged() => _application.RaiseDocumentChanged(this);
 

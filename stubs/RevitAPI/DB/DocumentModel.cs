@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Autodesk.Revit.ApplicationServices;
@@ -24,11 +25,24 @@ namespace Autodesk.Revit.DB
         public static Document Parse(string json, Application application = null) =>
             FromModel(JObject.Parse(json), application, null);
 
-        /// <summary>Stand-in only: writes the model file (JSON, indented).</summary>
-        public void Save(string path) => File.WriteAllText(path, ToModel().ToString(Formatting.Indented));
+        /// <summary>Stand-in only: writes the model file.</summary>
+        public void Save(string path) => File.WriteAllText(path, ToJson());
 
-        /// <summary>Stand-in only: the model as JSON text.</summary>
-        public string ToJson() => ToModel().ToString(Formatting.Indented);
+        /// <summary>Stand-in only: the model as JSON text (the document's fields indented, one element a line).</summary>
+        public string ToJson()
+        {
+            var root = ToModel();
+            var elements = (JArray)root["elements"];
+            root.Remove("elements");
+            var sb = new StringBuilder("{");
+            foreach (var p in root.Properties())
+                sb.Append("\n  ").Append(JsonConvert.ToString(p.Name)).Append(": ").Append(p.Value.ToString(Formatting.None)).Append(',');
+            sb.Append("\n  \"elements\": [");
+            for (int i = 0; i < elements.Count; i++)
+                sb.Append(i == 0 ? "\n    " : ",\n    ").Append(elements[i].ToString(Formatting.None));
+            sb.Append("\n  ]\n}\n");
+            return sb.ToString();
+        }
 
         /// <summary>Reads a model object (also used for a link's nested model).</summary>
         internal static Document FromModel(JObject root, Application application, string path)
@@ -129,7 +143,7 @@ namespace Autodesk.Revit.DB
             var o = new JObject { ["id"] = _id.Value, ["class"] = ModelClass ?? GetType().Name };
             if (_category != BuiltInCategory.INVALID) o["category"] = ModelClasses.EnumToken(_category);
             o["name"] = _name;
-            if (_uniqueId != null) o["uniqueId"] = _uniqueId;
+            if (_uniqueId != null && _uniqueId != Document.MadeUpUniqueId(_id)) o["uniqueId"] = _uniqueId;
             if (_typeId != ElementId.InvalidElementId) o["typeId"] = _typeId.Value;
             if (_levelId != ElementId.InvalidElementId) o["levelId"] = _levelId.Value;
             if (_location is LocationPoint lp)
@@ -145,7 +159,10 @@ namespace Autodesk.Revit.DB
                 o["bbox"] = new JArray(ModelClasses.Token(_boxMin + shift), ModelClasses.Token(_boxMax + shift));
             }
             WriteModel(o);
-            if (_parameters.Count > 0) o["parameters"] = new JArray(_parameters.Select(ModelClasses.WriteParameter));
+            // Comments and Mark that every placed element gets are left out while empty
+            var written = _parameters.Where(p => p.RawValue != null ||
+                (p.BuiltIn != BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS && p.BuiltIn != BuiltInParameter.ALL_MODEL_MARK)).ToList();
+            if (written.Count > 0) o["parameters"] = new JArray(written.Select(ModelClasses.WriteParameter));
             foreach (var p in ModelExtra.Properties()) if (o[p.Name] == null) o[p.Name] = p.Value.DeepClone();
             return o;
         }

@@ -78,8 +78,10 @@ namespace Autodesk.Revit.DB
             else if (value is IDictionary map)
             {
                 if (!_seenCollections.Add(map)) return;
-                var entries = map.Cast<DictionaryEntry>().ToArray();
-                _maps.Add(new KeyValuePair<IDictionary, DictionaryEntry[]>(map, entries));
+                var entries = new List<DictionaryEntry>();
+                var walk = map.GetEnumerator();   // IDictionaryEnumerator: entries, whatever the generic type
+                while (walk.MoveNext()) entries.Add(walk.Entry);
+                _maps.Add(new KeyValuePair<IDictionary, DictionaryEntry[]>(map, entries.ToArray()));
                 foreach (var entry in entries) CaptureValue(entry.Value);
             }
         }

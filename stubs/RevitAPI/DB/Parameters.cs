@@ -7,8 +7,10 @@ using System.Globalization;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// The built-in parameters the add-in names. Numbers are Revit's own where marked "checked"
-    /// (the add-in itself also casts raw numbers such as -1140104; a model file may give any number).
+    /// The built-in parameters the add-in names, with Revit's numbers. "checked": the number is given by
+    /// the add-in's own code or its brief; "not checked": a best guess that no source here could confirm;
+    /// unmarked: Revit's number as known. The add-in also casts raw numbers (e.g. -1140104), and a model
+    /// file may give any number.
     /// </summary>
     public enum BuiltInParameter
     {
