@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ConduitRouteIQ.App;
+using ConduitRouteIQ.Commands;
+using ConduitRouteIQ.Core.Licensing;
+using ConduitRouteIQ.UI;
+using Xunit;
+
+namespace ConduitRouteIQ.Tests.App
+{
+    [Collection("Host")]
+    public class LicenseGateTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-gate-" + Guid.NewGuid().ToString("N"));
+        private DateTime _now = new DateTime(2026, 6, 1, 9, 0, 0, DateTimeKind.Utc);
+        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
+        private TaskDialogResult _answer = TaskDialogResult.Yes;
+
+        public LicenseGateTests()
+        {
+            LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => _now, null), null);
+            LicenseGate.Eula = new EulaAcceptanceStore(null, _dir, EulaAcceptanceStore.CurrentEulaVersion);
+            TaskDialog.Handler = d => { _dialogs.Add(d); return _answer; };
+        }
+
+        public void Dispose()
+        {
+            TaskDialog.Handler = null;
+            LicenseGate.Service = null;
+            LicenseGate.Eula = null;
+            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void GateLetsCommandsThroughDuringTheTrialAndRefusesOnceItHasExpired()
+        {
+            LicenseGate.Eula.RecordAcceptance();
+
+            Assert.True(LicenseGate.Ensure(FeatureKeys.Routing, "Route Conduit"));
+            Assert.Empty(_dialogs);
+
+            _now = _now.AddDays(31);
+            Assert.False(LicenseGate.Ensure(FeatureKeys.Routing, "Route Conduit"));
+            TaskDialog told = Assert.Single(_dialogs);
+            Assert.Equal("Route Conduit", told.Title);
+            Assert.Contains("30-day trial ended", told.MainInstruction);
+        }
+
+        [Fact]
+        public void EulaIsAskedUntilAcceptedAndDecliningRefusesTheCommand()
+        {
+            _answer = TaskDialogResult.No;
+            Assert.False(LicenseGate.Ensure(FeatureKeys.Routing, "Kick 90"));
+            Assert.Contains("license agreement", Assert.Single(_dialogs).MainInstruction);
+            Assert.False(LicenseGate.Eula.IsAccepted());
+
+            _answer = TaskDialogResult.Yes;
+            Assert.True(LicenseGate.Ensure(FeatureKeys.Routing, "Kick 90"));
+            Assert.True(LicenseGate.Eula.IsAccepted());
+            Assert.True(LicenseGate.Ensure(FeatureKeys.Routing, "Kick 90"));
+            Assert.Equal(2, _dialogs.Count);
+        }
+
+        [Fact]
+        public void LicenseAndAboutCommandsShowTheHeldServicesTrial()
+        {
+            LicenseGate.Service = new CompositeLicenseService(
+                new TrialLicenseService(null, Path.Combine(_dir, "now"), () => DateTime.UtcNow, null), null);
+            var seen = new Dictionary<Type, string>();
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form f in System.Windows.Forms.Application.OpenForms)
+                        if ((f is LicenseForm || f is AboutForm) && !seen.ContainsKey(f.GetType()))
+                        {
+                            seen[f.GetType()] = TextOf(f);
+                            f.Close();
+                            return;
+                        }
+                };
+                timer.Start();
+                var data = new ExternalCommandData(new UIApplication(new Autodesk.Revit.ApplicationServices.Application()));
+                string message = null;
+                Assert.Equal(Result.Succeeded, new ShowLicenseCommand().Execute(data, ref message, new ElementSet()));
+                Assert.Equal(Result.Succeeded, new AboutCommand().Execute(data, ref message, new ElementSet()));
+            }
+
+            Assert.Contains("Trial — 30 days remaining", seen[typeof(LicenseForm)]);
+            Assert.Contains("Version ", seen[typeof(AboutForm)]);
+            Assert.Contains("License: Trial (30 days remaining)", seen[typeof(AboutForm)]);
+        }
+
+        private static string TextOf(Control root)
+        {
+            var sb = new StringBuilder();
+            foreach (Control c in root.Controls)
+            {
+                sb.AppendLine(c.Text);
+                sb.Append(TextOf(c));
+            }
+            return sb.ToString();
+        }
+    }
+}
