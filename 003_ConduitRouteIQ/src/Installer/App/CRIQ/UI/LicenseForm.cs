@@ -76,7 +76,7 @@ namespace ConduitRouteIQ.UI
             // ---- Current status panel (read-only) ----
             var status = new TableLayoutPanel
             {
-                Dock = DockStyle.Fill,
+                Dock = DockStyle.Top,
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 ColumnCount = 2,
