@@ -110,7 +110,7 @@ namespace ConduitRouteIQ.Commands
             foreach (RowCapture rc in capture.Rows)
             {
                 SourceResolutionResult res = ValueResolver.Resolve(rc.Value1, rc.Value2);
-                if (res.Kind == SourceResolution.Blank)
+                if (res.Kind == SourceResolution.Skip)
                 {
                     result.SkippedBlank++;
                     continue;

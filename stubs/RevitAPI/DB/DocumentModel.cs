@@ -136,6 +136,7 @@ namespace Autodesk.Revit.DB
             var parameters = data["parameters"] as JArray;
             data.Remove("parameters");
             if (parameters != null) foreach (JObject p in parameters) _parameters.Add(ModelClasses.ReadParameter(this, p));
+            ReadEntities(data); ReadConnectors(data);
         }
 
         internal JObject ToModel()
@@ -159,6 +160,7 @@ namespace Autodesk.Revit.DB
                 o["bbox"] = new JArray(ModelClasses.Token(_boxMin + shift), ModelClasses.Token(_boxMax + shift));
             }
             WriteModel(o);
+            WriteEntities(o); WriteConnectors(o);
             // Comments and Mark that every placed element gets are left out while empty
             var written = _parameters.Where(p => p.RawValue != null ||
                 (p.BuiltIn != BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS && p.BuiltIn != BuiltInParameter.ALL_MODEL_MARK)).ToList();

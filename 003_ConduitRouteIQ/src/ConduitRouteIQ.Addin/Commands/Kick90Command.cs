@@ -26,13 +26,13 @@ namespace ConduitRouteIQ.Commands
     {
         private const string Title = "Kick 90";
         private const double JoinTolFeet = 0.001;       // joint endpoints / fitting connection
-        private const double SizeTolFeet = 0.0013020833333333333; // 1/64 inch diameter compare
+        internal const double SizeTolFeet = 0.0013020833333333333; // 1/64 inch diameter compare
         private const double AngleVerifyTolDeg = 1.0;   // placed deflection vs expected
 
         public Result Execute(ExternalCommandData commandData, ref string message,
             ElementSet elements)
         {
-            return BendToolRunner.Run(commandData, ref message, RunTemplate.BendOperation.Kick90);
+            return BendToolRunner.Run(commandData, ref message, BendOperation.Kick90);
         }
 
         /// <summary>
@@ -154,7 +154,8 @@ namespace ConduitRouteIQ.Commands
                             if (TryPlaceAndVerify(doc, c1, c2,
                                 anchorFarA, anchorFarB,
                                 ToXyz(cand.Elbow1), ToXyz(cand.Elbow2),
-                                levelId, diameter, a, cand.KickConduit,
+                                levelId, diameter,
+                                cand.KickConduit == 1 ? a : 90.0, cand.KickConduit == 1 ? 90.0 : a, "Create kick 90",
                                 out verr, out conn, out e1, out e2))
                             {
                                 chosen = cand; chosenAngle = a;
@@ -245,13 +246,14 @@ namespace ConduitRouteIQ.Commands
         /// <param name="e2">Second elbow corner.</param>
         /// <param name="levelId">Level the connecting conduit is drawn on.</param>
         /// <param name="diameterFeet">Diameter to match on the connecting conduit.</param>
-        /// <param name="angleDeg">Kick angle (deflection at the kicked conduit's corner).</param>
-        /// <param name="kickConduit">1 or 2 — which conduit's corner gets <paramref name="angleDeg"/> (the other gets 90°).</param>
+        /// <param name="firstAngle">Expected deflection at the first corner (<paramref name="e1"/>).</param>
+        /// <param name="secondAngle">Expected deflection at the second corner (<paramref name="e2"/>).</param>
+        /// <param name="transactionName">Name of the placement transaction.</param>
         /// <returns>True when Revit accepted all geometry, fittings and connections.</returns>
-        private static bool TryPlaceAndVerify(Document doc,
+        internal static bool TryPlaceAndVerify(Document doc,
             Autodesk.Revit.DB.Electrical.Conduit c1, Autodesk.Revit.DB.Electrical.Conduit c2,
             XYZ farA, XYZ farB, XYZ e1, XYZ e2,
-            ElementId levelId, double diameterFeet, double angleDeg, int kickConduit,
+            ElementId levelId, double diameterFeet, double firstAngle, double secondAngle, string transactionName,
             out string why, out Conduit placedConnecting,
             out FamilyInstance placedElbow1, out FamilyInstance placedElbow2)
         {
@@ -259,7 +261,7 @@ namespace ConduitRouteIQ.Commands
             placedConnecting = null;
             placedElbow1 = null;
             placedElbow2 = null;
-            using (var tr = new Transaction(doc, "Create kick 90"))
+            using (var tr = new Transaction(doc, transactionName))
             {
                 tr.Start();
 
@@ -304,10 +306,8 @@ namespace ConduitRouteIQ.Commands
                     return false;
                 }
 
-                // The kicked conduit's corner must read the kick angle, the other 90°.
+                // Each corner must read its expected deflection (Kick 90: the kicked conduit's corner the kick angle, the other 90°).
                 double d1 = ElbowDeflectionDeg(f1), d2 = ElbowDeflectionDeg(f2);
-                double firstAngle = kickConduit == 1 ? angleDeg : 90.0;
-                double secondAngle = kickConduit == 1 ? 90.0 : angleDeg;
                 if (double.IsNaN(d1) || double.IsNaN(d2)
                     || Math.Abs(d1 - firstAngle) > AngleVerifyTolDeg
                     || Math.Abs(d2 - secondAngle) > AngleVerifyTolDeg)
@@ -345,7 +345,7 @@ namespace ConduitRouteIQ.Commands
         /// <param name="far2">The opposite (fixed) end of <paramref name="c2"/>.</param>
         /// <param name="why">Why there were no usable free ends, when none exist.</param>
         /// <returns>True when both conduits have at least one available end to build the elbows at.</returns>
-        private static bool ResolveFreeEndPair(
+        internal static bool ResolveFreeEndPair(
             Conduit c1, Conduit c2,
             out Connector free1, out Connector far1,
             out Connector free2, out Connector far2,
@@ -539,7 +539,7 @@ namespace ConduitRouteIQ.Commands
             public bool AllowReference(Reference reference, XYZ position) { return false; }
         }
 
-        private static bool IsStraight(Autodesk.Revit.DB.Electrical.Conduit c, out string why)
+        internal static bool IsStraight(Autodesk.Revit.DB.Electrical.Conduit c, out string why)
         {
             why = null;
             var lc = c.Location as LocationCurve;
@@ -582,7 +582,7 @@ namespace ConduitRouteIQ.Commands
         }
 
         /// <summary>Read the conduit's diameter parameter, or 0 when unavailable.</summary>
-        private static double GetDiameterFeet(Autodesk.Revit.DB.Electrical.Conduit c)
+        internal static double GetDiameterFeet(Autodesk.Revit.DB.Electrical.Conduit c)
         {
             try
             {
@@ -608,27 +608,27 @@ namespace ConduitRouteIQ.Commands
             }
         }
 
-        private static string SafeName(Element e)
+        internal static string SafeName(Element e)
         {
             try { return e != null ? e.Name : "(unknown)"; }
             catch { return "(unknown)"; }
         }
 
-        private static string FeetText(double feet)
+        internal static string FeetText(double feet)
         {
             double inches = feet * 12.0;
             return feet.ToString("0.###") + " ft (" + inches.ToString("0.#") + " in)";
         }
 
-        private static string InchText(double feet)
+        internal static string InchText(double feet)
         {
             return (feet * 12.0).ToString("0.###") + " in";
         }
 
         /// <summary>XYZ to the shared zone math struct.</summary>
-        private static Vec3 ToVec3(XYZ p) { return new Vec3(p.X, p.Y, p.Z); }
+        internal static Vec3 ToVec3(XYZ p) { return new Vec3(p.X, p.Y, p.Z); }
 
         /// <summary>Zone math struct back to a Revit XYZ.</summary>
-        private static XYZ ToXyz(Vec3 v) { return new XYZ(v.X, v.Y, v.Z); }
+        internal static XYZ ToXyz(Vec3 v) { return new XYZ(v.X, v.Y, v.Z); }
     }
 }

@@ -58,7 +58,7 @@ namespace ConduitRouteIQ.Services
                 {
                     System.Guid g = p.GUID; // shared parameters expose the shared-param GUID here
                     if (g != System.Guid.Empty)
-                        return ParamIdentity.ForShared(name, g, type, readOnly);
+                        return ParamIdentity.ForShared(name, g, type, readOnly, 0);
                 }
                 catch { /* fall through to other kinds */ }
             }
@@ -72,14 +72,14 @@ namespace ConduitRouteIQ.Services
                 try { bip = ip.BuiltInParameter; } catch { bip = (Autodesk.Revit.DB.BuiltInParameter)(-1); }
 
                 if ((long)bip != -1)
-                    return ParamIdentity.ForBuiltIn(name, (int)bip, type, readOnly);
+                    return ParamIdentity.ForBuiltIn(name, (int)bip, type, readOnly, 0);
 
                 // A user-created project parameter (not shared, not built-in) — keyed by
                 // the definition ElementId so a rename is resilient.
                 try
                 {
                     if (ip.Id != null && ip.Id != Autodesk.Revit.DB.ElementId.InvalidElementId)
-                        return ParamIdentity.ForProject(name, ip.Id.Value, type, readOnly);
+                        return ParamIdentity.ForProject(name, ip.Id.Value, type, readOnly, 0);
                 }
                 catch { /* leave null */ }
             }

@@ -283,7 +283,7 @@ namespace ConduitRouteIQ.UI
             {
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 FlowDirection = FlowDirection.LeftToRight, WrapContents = false,
-                Dock = DockStyle.Fill, Margin = new Padding(0)
+                Dock = DockStyle.Top, Margin = new Padding(0)
             };
             _rbOpRolling = new RadioButton
             {
@@ -313,7 +313,7 @@ namespace ConduitRouteIQ.UI
             var grid = new TableLayoutPanel
             {
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3
+                Dock = DockStyle.Top, ColumnCount = 2, RowCount = 3
             };
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));

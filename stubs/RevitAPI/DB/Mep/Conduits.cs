@@ -1,0 +1,135 @@
+// Stand-in for Autodesk Revit's API (RevitAPI.dll): conduits, conduit types and elbow fittings,
+// written from the add-in's calls; not Autodesk code.
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Autodesk.Revit.DB.Electrical;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A straight MEP element along its location line, with an end connector at each end.</summary>
+    public abstract partial class MEPCurve : Element
+    {
+        internal MEPCurve() { }
+        public ConnectorManager ConnectorManager => new ConnectorManager(this);
+        public Level ReferenceLevel => _document?.GetElement(_levelId) as Level;
+    }
+
+    public abstract partial class MEPCurveType : ElementType
+    {
+        internal MEPCurveType() { }
+    }
+
+    public partial class Document
+    {
+        public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
+    }
+}
+
+namespace Autodesk.Revit.DB.Electrical
+{
+    /// <summary>A conduit type; its Bend and Union fittings are type parameters holding a FamilySymbol id.</summary>
+    public partial class ConduitType : MEPCurveType
+    {
+        internal ConduitType() { }
+    }
+
+    public partial class Conduit : MEPCurve
+    {
+        internal ElementId _runId = ElementId.InvalidElementId;
+        internal Conduit() { }
+
+        /// <summary>The conduit run (OST_ConduitRun element) from the model file; new conduits have none.</summary>
+        public ElementId RunId => _runId;
+
+        /// <summary>A conduit of the type from start to end on the level, with no size until one is set.</summary>
+        public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId)
+        {
+            if (document == null) throw new ArgumentNullException(nameof(document));
+            var type = document.GetElement(conduitTypeId) as ConduitType
+                ?? throw new ArgumentException("The id is not a conduit type.", nameof(conduitTypeId));
+            if (!(document.GetElement(levelId) is Level)) throw new ArgumentException("The id is not a level.", nameof(levelId));
+            var conduit = new Conduit
+            {
+                _name = type.Name,
+                _category = BuiltInCategory.OST_Conduit,
+                _typeId = conduitTypeId,
+                _levelId = levelId,
+                _location = new LocationCurve(Line.CreateBound(startPoint, endPoint)),
+            };
+            document.AddNew(conduit);
+            conduit._location.Owner = conduit;
+            conduit._parameters.Add(new Parameter(conduit, "Diameter(Trade Size)", StorageType.Double,
+                BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM, false, null, null));
+            for (int end = 0; end < 2; end++)
+                conduit._connectors.Add(new Connector(conduit, end) { _curveEnd = end, _domain = "DomainCableTrayConduit" });
+            return conduit;
+        }
+
+        internal override void ReadModel(JObject data)
+        {
+            _runId = ModelClasses.Id(Document.Take<long?>(data, "runId"));
+        }
+
+        internal override void WriteModel(JObject data)
+        {
+            if (_runId != ElementId.InvalidElementId) data["runId"] = _runId.Value;
+        }
+    }
+}
+
+namespace Autodesk.Revit.Creation
+{
+    using Autodesk.Revit.DB;
+
+    /// <summary>Creation calls of a document (Document.Create).</summary>
+    public partial class Document
+    {
+        private readonly Autodesk.Revit.DB.Document _doc;
+        internal Document(Autodesk.Revit.DB.Document doc) { _doc = doc; }
+
+        /// <summary>
+        /// An elbow from the first conduit's type Bend fitting, joining two free conduit ends that meet at
+        /// one point. Its connectors face the two conduits and are connected to them; its "Angle" is the
+        /// deflection. Throws, as Revit does, when the elbow cannot be made.
+        /// </summary>
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
+        {
+            if (connector1 == null || connector2 == null) throw new ArgumentNullException(connector1 == null ? nameof(connector1) : nameof(connector2));
+            _doc.EnsureModifiable();
+            if (!(connector1.Owner is MEPCurve a) || !(connector2.Owner is MEPCurve b) || ReferenceEquals(a, b))
+                throw new InvalidOperationException("An elbow joins the ends of two different conduits.");
+            if (connector1.IsConnected || connector2.IsConnected)
+                throw new InvalidOperationException("A connector is already connected.");
+            if (connector1.Origin.DistanceTo(connector2.Origin) > 0.001)
+                throw new InvalidOperationException("The two connectors do not meet; failed to insert elbow.");
+            XYZ d1 = connector1.CoordinateSystem.BasisZ, d2 = connector2.CoordinateSystem.BasisZ;
+            // the deflection: 0 when the second conduit goes straight on, 180° when it doubles back
+            double deflection = Math.PI - d1.AngleTo(d2);
+            if (deflection < Math.PI / 360 || deflection > Math.PI - Math.PI / 360)
+                throw new InvalidOperationException("The conduits are parallel; failed to insert elbow.");
+            var bendId = a.GetTypeId() == null ? null : (_doc.GetElement(a.GetTypeId())?.get_Parameter((BuiltInParameter)(-1114110))?.AsElementId());
+            var symbol = bendId == null ? null : _doc.GetElement(bendId) as FamilySymbol;
+            if (symbol == null) throw new InvalidOperationException("The conduit type has no Bend fitting; failed to insert elbow.");
+
+            var fitting = new FamilyInstance
+            {
+                _name = symbol.Name,
+                _category = BuiltInCategory.OST_ConduitFitting,
+                _typeId = symbol.Id,
+                _levelId = a.LevelId,
+                _location = new LocationPoint(connector1.Origin, 0),
+            };
+            _doc.AddNew(fitting);
+            fitting._location.Owner = fitting;
+            fitting._parameters.Add(new Parameter(fitting, "Angle", StorageType.Double, BuiltInParameter.INVALID, false, null, deflection));
+            var f1 = new Connector(fitting, 1) { _origin = connector1.Origin, _direction = -d1, _domain = "DomainCableTrayConduit" };
+            var f2 = new Connector(fitting, 2) { _origin = connector2.Origin, _direction = -d2, _domain = "DomainCableTrayConduit" };
+            fitting._connectors.Add(f1);
+            fitting._connectors.Add(f2);
+            f1.ConnectTo(connector1);
+            f2.ConnectTo(connector2);
+            return fitting;
+        }
+    }
+}

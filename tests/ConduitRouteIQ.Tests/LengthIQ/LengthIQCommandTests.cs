@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ConduitRouteIQ.Commands;
+using ConduitRouteIQ.UI;
+using Xunit;
+
+namespace ConduitRouteIQ.Tests.LengthIQ
+{
+    /// <summary>LengthIQ through its own Execute on a model with two panels, two circuits and their conduit.</summary>
+    [Collection("Host")]
+    public class LengthIQCommandTests : IDisposable
+    {
+        private static readonly XNamespace Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-lengthiq-" + Guid.NewGuid().ToString("N"));
+        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
+
+        public LengthIQCommandTests()
+        {
+            Directory.CreateDirectory(_dir);
+            TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Yes; };
+        }
+
+        public void Dispose()
+        {
+            TaskDialog.Handler = null;
+            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void WorkbookGivesEachCircuitsPanelNumberAndLengthsAndTheConduitTakeoff()
+        {
+            var path = Path.Combine(_dir, "report.xlsx");
+            var listed = new List<string>();
+            var result = Run(form =>
+            {
+                Combo(form, "Scope").SelectedIndex = 0;
+                var circuits = (CheckedListBox)form.Controls.Find("Circuits", true)[0];
+                listed.AddRange(circuits.Items.Cast<object>().Select(o => o.ToString()));
+                form.Controls.Find("OutputPath", true)[0].Text = path;
+            });
+
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Equal(new[] { "LP-A : 1", "LP-B : 2" }, listed);
+            Assert.Contains("2 circuit(s) exported", _dialogs.Last().MainInstruction);
+
+            var summary = ReadSheet(path, "Circuit Summary");
+            Assert.Equal("Panel", summary[0][0]);
+            var a = summary.Single(r => r[0] == "LP-A");
+            var b = summary.Single(r => r[0] == "LP-B");
+            Assert.Equal("1", a[1]);
+            Assert.Equal("2", b[1]);
+            // modeled: the conduit carrying the circuit; electrical: Revit's panel-to-farthest-device wire length;
+            // estimated: straight panel-to-device distance + 15 % + 10 ft
+            Assert.Equal(10.0, Number(a[4]), 2);
+            Assert.Equal(20.0, Number(b[4]), 2);
+            Assert.Equal(10 + 2.5, Number(a[5]), 2);
+            Assert.Equal(20 + 2.5, Number(b[5]), 2);
+            Assert.InRange(Number(a[6]) - (Math.Sqrt(10 * 10 + 2.5 * 2.5) * 1.15 + 10), -0.05, 0.05);
+            Assert.InRange(Number(b[6]) - (Math.Sqrt(20 * 20 + 2.5 * 2.5) * 1.15 + 10), -0.05, 0.05);
+            Assert.Equal(10.0, Number(a[7]), 2);
+
+            var takeoff = ReadSheet(path, "Material Takeoff");
+            var emt = takeoff.Single(r => r[0] == "EMT");
+            Assert.Equal(2, (int)Number(emt[2]));
+            Assert.Equal(30.0, Number(emt[3]), 2);
+        }
+
+        [Fact]
+        public void CurrentSelectionWithNothingSelectedEndsWithoutAFile()
+        {
+            var path = Path.Combine(_dir, "never.xlsx");
+            var result = Run(form =>
+            {
+                Combo(form, "Scope").SelectedIndex = 2;
+                form.Controls.Find("OutputPath", true)[0].Text = path;
+            });
+
+            Assert.Equal(Result.Cancelled, result);
+            Assert.Contains("nothing is selected", Assert.Single(_dialogs).MainInstruction);
+            Assert.False(File.Exists(path));
+        }
+
+        /// <summary>Runs the command; when its dialog opens, <paramref name="answer"/> sets it and Export is pressed.</summary>
+        private static Result Run(Action<LengthIQForm> answer)
+        {
+            var doc = Document.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models", "lengthiq-model.json"));
+            var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var form = System.Windows.Forms.Application.OpenForms.OfType<LengthIQForm>().FirstOrDefault();
+                    if (form == null || !form.Visible) return;
+                    timer.Stop();
+                    answer(form);
+                    ((Button)form.Controls.Find("Export", true)[0]).PerformClick();
+                };
+                timer.Start();
+                string message = null;
+                return new LengthIQCommand().Execute(new ExternalCommandData(app), ref message, new ElementSet());
+            }
+        }
+
+        private static ComboBox Combo(Form form, string name) => (ComboBox)form.Controls.Find(name, true)[0];
+
+        private static double Number(string cell) => double.Parse(cell, CultureInfo.InvariantCulture);
+
+        /// <summary>The sheet's rows as cell texts by column (the .xlsx read back as a zip of XML parts).</summary>
+        private static List<string[]> ReadSheet(string path, string sheetName)
+        {
+            using (var zip = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read))
+            {
+                var workbook = Load(zip, "xl/workbook.xml");
+                var sheets = workbook.Descendants(Main + "sheet").Select(s => (string)s.Attribute("name")).ToList();
+                var sheet = Load(zip, "xl/worksheets/sheet" + (sheets.IndexOf(sheetName) + 1) + ".xml");
+                var rows = new List<string[]>();
+                foreach (var row in sheet.Descendants(Main + "row"))
+                {
+                    var cells = new string[20];
+                    foreach (var c in row.Elements(Main + "c"))
+                    {
+                        var letters = new string(((string)c.Attribute("r")).TakeWhile(char.IsLetter).ToArray());
+                        cells[letters[0] - 'A'] = (string)c.Attribute("t") == "inlineStr"
+                            ? string.Concat(c.Descendants(Main + "t").Select(t => t.Value))
+                            : (string)c.Element(Main + "v");
+                    }
+                    rows.Add(cells);
+                }
+                return rows;
+            }
+        }
+
+        private static XDocument Load(ZipArchive zip, string name)
+        {
+            using (var s = zip.GetEntry(name).Open()) return XDocument.Load(s);
+        }
+    }
+}
