@@ -1,9 +1,11 @@
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ConduitRouteIQ.Core.CircuitRouting;
 using ConduitRouteIQ.Core.ZoneRouting;
+using ConduitRouteIQ.Services;
 
 namespace ConduitRouteIQ.Commands
 {
@@ -36,7 +38,7 @@ namespace ConduitRouteIQ.Commands
         private static int _lastRouteMethodIndex;
         private static int _lastZoneSourceIndex;
         private static List<RoutingZone> _zoneRouteOrderedZones;
-        private static readonly List<RouteRecord> _pendingZoneRouteRecords;
+        private static readonly List<RouteRecord> _pendingZoneRouteRecords = new List<RouteRecord>();
         private const string NoMatchingDevicesHint = "No matching devices found for the selected panel using the current Device Category and Parameter Mode. Try changing Device Category or Parameter Mode.";
         private static string _lastSelectedPanelName;
         private static double _activeTradeSizeFeet;
@@ -45,6 +47,6 @@ namespace ConduitRouteIQ.Commands
         private static bool _lastAutoDetectCircuit;
         private static List<ProjectRuleSet> _lastCircuitRuleSets;
         private static bool _settingsLoaded;
-        private static readonly BuiltInCategory[] SupportedDeviceCategoriesByIndex;
+        private static readonly BuiltInCategory[] SupportedDeviceCategoriesByIndex = SupportedEndpointCategoryCatalog.All.Select(c => c.Category).ToArray();
     }
 }

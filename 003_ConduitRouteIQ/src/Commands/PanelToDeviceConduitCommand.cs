@@ -6,7 +6,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using ConduitRouteIQ.Actions;
 using ConduitRouteIQ.Shared;
 using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
@@ -371,8 +370,8 @@ namespace ConduitRouteIQ.Commands
         private static ParameterMappingService CreateMapper(PanelToDeviceRoutingForm form)
         {
             var mode = (form != null && form.UseNativeParams)
-                ? ParameterMapMode.Native
-                : ParameterMapMode.Parameter;
+                ? ParameterMapMode.NativeRevit
+                : ParameterMapMode.CompanyShared;
 
             return new ParameterMappingService(mode);
         }

@@ -261,7 +261,7 @@ namespace ConduitRouteIQ.Services
             if (groups == null) return hostData;
             foreach (var g in groups)
             {
-                if (g.RunId.HasValue)
+                if (g.RunId.HasValue && !g.Key.StartsWith("elem:", StringComparison.Ordinal)) // a selected element is not its whole run
                 {
                     Element runElem = null;
                     try { runElem = doc.GetElement(new ElementId(g.RunId.Value)); }
@@ -305,7 +305,7 @@ namespace ConduitRouteIQ.Services
         {
             try
             {
-                var rid = ((CableTrayConduitBase)c).RunId;
+                var rid = c.RunId;
                 if (rid == null || rid == ElementId.InvalidElementId) return null;
                 long v = rid.Value;
                 return v > 0 ? (long?)v : null;

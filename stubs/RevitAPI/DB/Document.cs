@@ -98,7 +98,7 @@ namespace Autodesk.Revit.DB
             EnsureModifiable();
             element._id = new ElementId(_nextId++);
             Register(element);
-            element.AddStandardParameters();
+            element.AddStandardParameters(); AddBoundParameters(element);
             return element;
         }
 

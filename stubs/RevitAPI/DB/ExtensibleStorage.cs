@@ -133,12 +133,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 namespace Autodesk.Revit.DB
 {
     /// <summary>An element that only carries extensible-storage entities.</summary>
-    public partial class DataStorage : Element
+    namespace ExtensibleStorage { public partial class DataStorage : Element
     {
         internal DataStorage() { }
 
         public static DataStorage Create(Document document) => document.AddNew(new DataStorage());
-    }
+    } }
 
     public partial class Element
     {

@@ -83,7 +83,7 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus Start(string name) { _name = name; return Start(); }
-        public TransactionStatus Commit() => _scope.End(true);
+        public TransactionStatus Commit() => CommitWithFailureHandling();
         public TransactionStatus RollBack() => _scope.End(false);
         public void Dispose() => _scope.Dispose();
     }

@@ -508,7 +508,7 @@ namespace ConduitRouteIQ.Commands
                                     {
                                         panelSub.Start();
 
-                                        PanelRunOutcome outcome = RunConduitForPanel(
+                                        PanelRunOutcome outcome = RunPanelExecution(
                                             workItem,
                                             form,
                                             hostDoc,
@@ -524,7 +524,7 @@ namespace ConduitRouteIQ.Commands
                                             junctionRunCountByPanel,
                                             allJunctionDetails);
 
-                                        if (outcome == PanelRunOutcome.Success)
+                                        if (outcome == PanelRunOutcome.Succeeded)
                                         {
                                             panelSub.Commit();
                                             succeededCount++;

@@ -289,7 +289,7 @@ namespace ConduitRouteIQ.Services
                 SourceRevitVersion = _revitVersion,
                 // Preserve the true provenance: a run we pulled from a linked model is disambiguated in
                 // the UI as a Revit Link even though it's still an "Autodesk Revit" source.
-                SourceKind = _linkSourceTemplate != null ? RunSourceKind.RevitLink : RunSourceKind.ActiveModel
+                SourceKind = _linkSourceTemplate != null ? RunSourceKind.Link : RunSourceKind.Host
             };
             if (_linkSourceTemplate != null)
                 input.LinkSource = CloneLink(_linkSourceTemplate, run.SourceElementIds);

@@ -116,7 +116,7 @@ namespace ConduitRouteIQ.Services
                 couplings.Add(new BuildJoint(
                     pf.AfterSegmentIndex,
                     isElbow: pf.Kind == FittingKind.Elbow,
-                    directConnect: IsPhysicalCoupling(pf)));
+                    hasSourceCoupling: IsPhysicalCoupling(pf)));
             }
 
             var planBuildStarts = new List<Vec3>(plan.Segments.Count);

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
             if (!_linkRead)
             {
                 _linkRead = true;
-                if (ModelExtra["linkDocument"] is JObject model) _linkDocument = Document.FromModel(model, _document?.Application, null);
+                if (ModelExtra["linkDocument"] is JObject model) { _linkDocument = Document.FromModel(model, _document?.Application, null); _linkDocument._isLinked = true; }
             }
             return _linkDocument;
         }

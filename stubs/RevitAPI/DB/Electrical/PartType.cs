@@ -5,6 +5,8 @@ namespace Autodesk.Revit.DB
     public enum PartType
     {
         Undefined = 0,
+        Elbow = 6,                   // number not checked against Revit
+        Union = 13,                  // the add-in's own number (FittingAudit: PART_TYPE = 13)
         PanelBoard = 15,
         SwitchBoard = 17,
         OtherPanel = 18,

@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
@@ -10,168 +13,132 @@ namespace ConduitRouteIQ.Commands;
 
 public partial class PanelToDeviceConduitCommand : IExternalCommand
 {
-    private sealed partial class ea
+    // Fills the dialog from the device cache: category detection, circuit list, diagnostics and match count.
+    private static void RefreshForProfile(PanelToDeviceRoutingForm form, Document sourceDoc, ParameterMappingService mapping,
+        bool rebuildCache, bool updateCircuitList, Stopwatch? refreshTimer)
     {
-        internal void RefreshForProfile(Document sourceDoc, bool rebuildCache, bool updateCircuitList, Stopwatch? refreshTimer)
+        var panelNamesForRefresh = form.SelectedPanelNames;
+
+        if (form.AutoDetectCircuitEnabled)
         {
-            var panelNamesForRefresh = ads.form.SelectedPanelNames;
-
-            if (ads.form.AutoDetectCircuitEnabled)
-            {
-                if (rebuildCache)
-                {
-                    var detection = panelNamesForRefresh.Count == 0
-                        ? new DeviceCategoryResult { Outcome = DeviceCategoryOutcome.NotDetected }
-                        : ResolvePanelDeviceCategoryFromConnectedDevices(sourceDoc, mapping, panelNamesForRefresh);
-                    ads.form.SetDeviceCategoryDetection(ToDeviceCategoryView(detection, autoDetectEnabled: true));
-                }
-
-                // Without a resolved category: empty the circuit list and stop before the
-                // device cache work.
-                if (!ads.form.CanCreateRoutes)
-                {
-                    if (updateCircuitList) ads.form.SetCircuits(Array.Empty<string>());
-                    ads.form.SetDiagnostics(new RoutingRefreshDiagnostics
-                    {
-                        PanelsFound = ads.ado.lastScopePanelCount,
-                        CategoriesScanned = SupportedDeviceCategoriesByIndex.Length,
-                        CacheStatus = "Skipped (no resolved category)",
-                        RefreshDuration = refreshTimer?.Elapsed
-                    });
-                    ads.form.SetMatchCount(0, "Automatic detection could not resolve a Device Category — uncheck automatic detection to choose one.");
-                    return;
-                }
-            }
-            else
-            {
-                ads.form.SetDeviceCategoryDetection(ToDeviceCategoryView(new DeviceCategoryResult(), autoDetectEnabled: false));
-            }
-            var analysisDeviceCategory = ResolveEffectiveCategory(ads.form);
-            bool deviceCacheHit = false;
-            bool newDeviceCache = rebuildCache;
             if (rebuildCache)
             {
-                ads.ado.acu(sourceDoc, analysisDeviceCategory, mapping, ads.form.UseNativeParams, ads.form.UseCompanySharedParams, "refresh", ads.form.SetLiveStatus);
-            }
-            else if (!ads.ado.act(sourceDoc, analysisDeviceCategory, ads.form.UseNativeParams, ads.form.UseCompanySharedParams))
-            {
-                ads.ado.acu(sourceDoc, analysisDeviceCategory, mapping, ads.form.UseNativeParams, ads.form.UseCompanySharedParams, "validity stamp mismatch", ads.form.SetLiveStatus);
-                deviceCacheHit = true;
-                newDeviceCache = true;
+                var detection = panelNamesForRefresh.Count == 0
+                    ? new DeviceCategoryResult { Outcome = DeviceCategoryOutcome.NotDetected }
+                    : ResolvePanelDeviceCategoryFromConnectedDevices(sourceDoc, mapping, panelNamesForRefresh);
+                form.SetDeviceCategoryDetection(ToDeviceCategoryView(detection, autoEnabled: true));
             }
 
-            ads.form.SetLiveStatus("Matching devices…");
-
-            // Everything below works only from the cache.
-            var panelNames = panelNamesForRefresh;
-            var allMatching = new List<FamilyInstance>();
-            foreach (var panelName in panelNames)
+            // Without a resolved category: empty the circuit list and stop before the
+            // device cache work.
+            if (!form.CanCreateRoutes)
             {
-                var forPanel = ads.ado.acv(panelName);
-                if (forPanel != null && forPanel.Count > 0)
-                    allMatching.AddRange(forPanel);
+                if (updateCircuitList) form.SetCircuits(Array.Empty<string>());
+                form.SetDiagnostics(new RoutingRefreshDiagnostics
+                {
+                    PanelsFound = _lastScopePanelCount,
+                    CategoriesScanned = SupportedDeviceCategoriesByIndex.Length,
+                    CacheStatus = "Skipped (no resolved category)",
+                    RefreshDuration = refreshTimer?.Elapsed
+                });
+                form.SetMatchCount(0, "Automatic detection could not resolve a Device Category — uncheck automatic detection to choose one.");
+                return;
             }
-
-            if (!rebuildCache)
-            {
-                int hits = deviceCacheHit ? 0 : panelNames.Count;
-                int misses = deviceCacheHit ? panelNames.Count : 0;
-                RunLogger.Info($"Device cache: {hits} panel hit(s), {misses} panel miss(es).");
-            }
-
-            var matchCountBeforeCircuitFilter = allMatching.Count;
-
-            if (updateCircuitList)
-            {
-                var circuitValues = allMatching
-                    .Select(fi => ads.ado.circuitByDeviceCache.TryGetValue(fi.Id, out var v) ? v : null)
-                    .Where(s => !string.IsNullOrWhiteSpace(s))
-                    .Distinct(StringComparer.CurrentCultureIgnoreCase)
-                    .ToList();
-                ads.form.SetCircuits(circuitValues!);
-            }
-
-            ads.form.SetLiveStatus("Applying filters…");
-
-            var chosenCircuitTokens = ads.form.SelectedCircuits;
-            if (chosenCircuitTokens.Count > 0)
-            {
-                var fullBoatMode = ads.form.FullBoat;
-                allMatching = allMatching
-                    .Where(fi =>
-                    {
-                        ads.ado.circuitByDeviceCache.TryGetValue(fi.Id, out var circuitValue);
-                        return chosenCircuitTokens.Any(tok =>
-                            TokenMatchesForMode(tok, circuitValue ?? "", fullBoatMode));
-                    })
-                    .ToList();
-            }
-
-            var skippedAssignedElsewhere = Math.Max(0, ads.ado.deviceCacheDeviceCount - matchCountBeforeCircuitFilter - ads.ado.deviceCacheNoPanelValue);
-            var skippedByCircuitFilter = chosenCircuitTokens.Count > 0
-                ? Math.Max(0, matchCountBeforeCircuitFilter - allMatching.Count)
-                : 0;
-            var skippedNoPanelValue = Math.Max(0, ads.ado.deviceCacheDeviceCount - allMatching.Count);
-            var skippedReasonCounts = new List<KeyValuePair<string, int>>();
-            if (ads.ado.deviceCacheNoPanelValue > 0) skippedReasonCounts.Add(new KeyValuePair<string, int>("No panel/supply value", ads.ado.deviceCacheNoPanelValue));
-            if (skippedAssignedElsewhere > 0) skippedReasonCounts.Add(new KeyValuePair<string, int>("Assigned to non-selected panels", skippedAssignedElsewhere));
-            if (skippedByCircuitFilter > 0) skippedReasonCounts.Add(new KeyValuePair<string, int>("Filtered by circuit selection", skippedByCircuitFilter));
-
-            ads.form.SetDiagnostics(new RoutingRefreshDiagnostics
-            {
-                ParameterName = ads.ado.deviceCacheParamNames,
-                PanelsFound = ads.ado.lastScopePanelCount,
-                CategoriesScanned = 1,
-                VisibleDevicesScanned = ads.ado.deviceCacheDeviceCount,
-                CategoriesWithParameter = ads.ado.deviceCacheDevicesWithParam > 0 ? 1 : 0,
-                DevicesWithParameter = ads.ado.deviceCacheDevicesWithParam,
-                MatchingDevices = allMatching.Count,
-                CacheStatus = newDeviceCache ? ads.ado.deviceCacheStatus : "Hit (valid)",
-                CacheBuildTime = ads.ado.deviceCacheBuildTime,
-                RefreshDuration = refreshTimer?.Elapsed,
-                NativeParameterDeviceCount = ads.ado.deviceCacheNativeParamCount,
-                SharedParameterDeviceCount = ads.ado.deviceCacheSharedParamCount,
-                SkippedDevices = skippedNoPanelValue,
-                CategoryMatchCounts = new List<KeyValuePair<string, int>> { new(CategoryDisplayName(analysisDeviceCategory), allMatching.Count) },
-                SkippedReasonCounts = skippedReasonCounts
-            });
-            ads.form.SetMatchCount(allMatching.Count, panelNames.Count > 0 && matchCountBeforeCircuitFilter == 0 ? NoMatchingDevicesHint : null);
         }
-
-        // Refresh: re-scan panels and rebuild the device cache now.
-        internal void OnRefreshClicked(object sender, EventArgs e)
+        else
         {
-            if (refreshing) return;
-            refreshing = true;
-            try
-            {
-                var refreshTimer = Stopwatch.StartNew();
-                mapping = CreateMapper(ads.form);
-                var sourceDocForRefresh = ads.adp();
-                ads.form.SetLiveStatus("Scanning panels…");
-                var panelElements = ads.ado.acx(sourceDocForRefresh, mapping, ads.form);
-                ads.ado.lastScopePanelCount = panelElements.Count;
-                var panelDictRefresh = BuildPanelNameMap(panelElements, mapping);
-                ads.form.SetPanelNames(panelDictRefresh.Keys);
-                RefreshForProfile(sourceDocForRefresh, rebuildCache: true, updateCircuitList: true, refreshTimer);
-            }
-            finally
-            {
-                refreshing = false;
-            }
+            form.SetDeviceCategoryDetection(ToDeviceCategoryView(new DeviceCategoryResult(), autoEnabled: false));
+        }
+        var analysisDeviceCategory = ResolveEffectiveCategory(form);
+        bool deviceCacheHit = false;
+        bool newDeviceCache = rebuildCache;
+        if (rebuildCache)
+        {
+            BuildDeviceCache(sourceDoc, analysisDeviceCategory, mapping, form.UseNativeParams, form.UseCompanySharedParams, "refresh", form.SetLiveStatus);
+        }
+        else if (!IsDeviceCacheValid(sourceDoc, analysisDeviceCategory, form.UseNativeParams, form.UseCompanySharedParams))
+        {
+            BuildDeviceCache(sourceDoc, analysisDeviceCategory, mapping, form.UseNativeParams, form.UseCompanySharedParams, "validity stamp mismatch", form.SetLiveStatus);
+            deviceCacheHit = true;
+            newDeviceCache = true;
         }
 
-        // "Update Counts": re-filter against the cache without rebuilding the circuit list.
-        internal void OnUpdateCountsClicked(object sender, EventArgs e)
+        form.SetLiveStatus("Matching devices…");
+
+        // Everything below works only from the cache.
+        var panelNames = panelNamesForRefresh;
+        var allMatching = new List<FamilyInstance>();
+        foreach (var panelName in panelNames)
         {
-            if (refreshing) return;
-            RefreshForProfile(ads.adp(), rebuildCache: false, updateCircuitList: false, Stopwatch.StartNew());
+            var forPanel = GetCachedDevices(panelName);
+            if (forPanel != null && forPanel.Count > 0)
+                allMatching.AddRange(forPanel);
         }
 
-        internal bool IsSelectedConduitType(ConduitType t)
+        if (!rebuildCache)
         {
-            return string.Equals(t.Name, selectedConduitTypeName, StringComparison.CurrentCultureIgnoreCase);
+            int hits = deviceCacheHit ? 0 : panelNames.Count;
+            int misses = deviceCacheHit ? panelNames.Count : 0;
+            RunLogger.Info($"Device cache: {hits} panel hit(s), {misses} panel miss(es).");
         }
+
+        var matchCountBeforeCircuitFilter = allMatching.Count;
+
+        if (updateCircuitList)
+        {
+            var circuitValues = allMatching
+                .Select(fi => _circuitByDeviceCache.TryGetValue(fi.Id, out var v) ? v : null)
+                .Where(s => !string.IsNullOrWhiteSpace(s))
+                .Distinct(StringComparer.CurrentCultureIgnoreCase)
+                .ToList();
+            form.SetCircuits(circuitValues!);
+        }
+
+        form.SetLiveStatus("Applying filters…");
+
+        var chosenCircuitTokens = form.SelectedCircuits;
+        if (chosenCircuitTokens.Count > 0)
+        {
+            var fullBoatMode = form.FullBoat;
+            allMatching = allMatching
+                .Where(fi =>
+                {
+                    _circuitByDeviceCache.TryGetValue(fi.Id, out var circuitValue);
+                    return chosenCircuitTokens.Any(tok =>
+                        TokenMatchesForMode(tok, circuitValue ?? "", fullBoatMode));
+                })
+                .ToList();
+        }
+
+        var skippedAssignedElsewhere = Math.Max(0, _deviceCacheDeviceCount - matchCountBeforeCircuitFilter - _deviceCacheNoPanelValue);
+        var skippedByCircuitFilter = chosenCircuitTokens.Count > 0
+            ? Math.Max(0, matchCountBeforeCircuitFilter - allMatching.Count)
+            : 0;
+        var skippedNoPanelValue = Math.Max(0, _deviceCacheDeviceCount - allMatching.Count);
+        var skippedReasonCounts = new List<KeyValuePair<string, int>>();
+        if (_deviceCacheNoPanelValue > 0) skippedReasonCounts.Add(new KeyValuePair<string, int>("No panel/supply value", _deviceCacheNoPanelValue));
+        if (skippedAssignedElsewhere > 0) skippedReasonCounts.Add(new KeyValuePair<string, int>("Assigned to non-selected panels", skippedAssignedElsewhere));
+        if (skippedByCircuitFilter > 0) skippedReasonCounts.Add(new KeyValuePair<string, int>("Filtered by circuit selection", skippedByCircuitFilter));
+
+        form.SetDiagnostics(new RoutingRefreshDiagnostics
+        {
+            ParameterName = _deviceCacheParamNames,
+            PanelsFound = _lastScopePanelCount,
+            CategoriesScanned = 1,
+            VisibleDevicesScanned = _deviceCacheDeviceCount,
+            CategoriesWithParameter = _deviceCacheDevicesWithParam > 0 ? 1 : 0,
+            DevicesWithParameter = _deviceCacheDevicesWithParam,
+            MatchingDevices = allMatching.Count,
+            CacheStatus = newDeviceCache ? _deviceCacheStatus : "Hit (valid)",
+            CacheBuildTime = _deviceCacheBuildTime,
+            RefreshDuration = refreshTimer?.Elapsed,
+            NativeParameterDeviceCount = _deviceCacheNativeParamCount,
+            SharedParameterDeviceCount = _deviceCacheSharedParamCount,
+            SkippedDevices = skippedNoPanelValue,
+            CategoryMatchCounts = new List<KeyValuePair<string, int>> { new(CategoryDisplayName(analysisDeviceCategory), allMatching.Count) },
+            SkippedReasonCounts = skippedReasonCounts
+        });
+        form.SetMatchCount(allMatching.Count, panelNames.Count > 0 && matchCountBeforeCircuitFilter == 0 ? NoMatchingDevicesHint : null);
     }
 
     private enum PanelRunOutcome

@@ -87,7 +87,7 @@ namespace ConduitRouteIQ.Services
                         if (req.Conflict != null && req.Conflict.HasConflict)
                         {
                             // Pre-check vs the host model.
-                            if (conflictBehavior == ConflictBehavior.Skip)
+                            if (conflictBehavior == ConflictBehavior.SkipExisting)
                             {
                                 if (SkipOrFail(req, rr, result, ref anyFailed, "duplicates existing conduit"))
                                     continue;
@@ -172,14 +172,14 @@ namespace ConduitRouteIQ.Services
                     // Caller approval is asked only when no member failed under
                     // the All policy.
                     bool partialApproved = false;
-                    if (result.Succeeded > 0 && !anyFailed && commitPolicy == BatchCommitPolicy.All)
+                    if (result.Succeeded > 0 && !anyFailed && commitPolicy == BatchCommitPolicy.ApproveSummary)
                     {
                         partialApproved = approveSummary == null || approveSummary(result);
                     }
 
                     var decision = BatchCommitDecision.Decide(result.Succeeded, result.Failed,
                         commitPolicy, partialApproved);
-                    if (decision == BatchCommitDecision.Action.Rollback)
+                    if (decision == BatchFinalAction.RollBackAll)
                     {
                         tg.RollBack();
                         result.Committed = false;

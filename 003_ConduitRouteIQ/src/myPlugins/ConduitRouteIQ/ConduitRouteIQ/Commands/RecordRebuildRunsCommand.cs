@@ -503,7 +503,7 @@ namespace ConduitRouteIQ.Commands
 
                 // Gather candidate conduits.
                 var conduits = new List<Conduit>();
-                if (s.Scope == RunScope.SelectedConduits && s.SourceKind == RunSourceKind.HostModel)
+                if (s.Scope == RunScope.Selected && s.SourceKind == RunSourceKind.Host)
                 {
                     try
                     {
@@ -516,7 +516,7 @@ namespace ConduitRouteIQ.Commands
                 else if (s.Scope == RunScope.ActiveView)
                 {
                     // Host → view-filtered. Linked → conduits narrowed to link ∩ view crop/section box ∩ view range.
-                    if (s.SourceKind == RunSourceKind.HostModel)
+                    if (s.SourceKind == RunSourceKind.Host)
                     {
                         conduits = ConduitScopeCollector.HostConduitsInView(host, host.ActiveView);
                     }

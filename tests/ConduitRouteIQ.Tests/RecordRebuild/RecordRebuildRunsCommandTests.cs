@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.UI;
+using ConduitRouteIQ.App;
+using ConduitRouteIQ.Commands;
+using ConduitRouteIQ.Core.Licensing;
+using ConduitRouteIQ.Core.RunTemplate;
+using ConduitRouteIQ.Services;
+using ConduitRouteIQ.UI;
+using Xunit;
+
+namespace ConduitRouteIQ.Tests.RecordRebuild
+{
+    /// <summary>Record / Rebuild Runs through its own Execute on a stand-in document, the workspace answered as a user would.</summary>
+    [Collection("Host")]
+    public class RecordRebuildRunsCommandTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-rebuild-" + Guid.NewGuid().ToString("N"));
+        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
+
+        public RecordRebuildRunsCommandTests()
+        {
+            var now = DateTime.UtcNow;
+            LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => now, null), null);
+            LicenseGate.Eula = new EulaAcceptanceStore(null, _dir, EulaAcceptanceStore.CurrentEulaVersion);
+            LicenseGate.Eula.RecordAcceptance();
+            TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Close; };
+        }
+
+        public void Dispose()
+        {
+            TaskDialog.Handler = null;
+            LicenseGate.Service = null;
+            LicenseGate.Eula = null;
+            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void ScanningTheProjectListsBothRunsWithTheirSegmentsAndElbows()
+        {
+            var doc = Load();
+            List<RunBatchItem> rows = null;
+            var result = Run(doc,
+                Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                Workspace(f => { rows = Session(f).Items.ToList(); Click(f, "btnClose"); }));
+
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Equal(2, rows.Count);
+            var emt = rows.Single(r => r.TypeName == "EMT");
+            Assert.Equal(2, emt.Template.Segments.Count);
+            Assert.Single(emt.Template.Fittings);
+            Assert.Equal(0.0625, emt.DiameterFeet, 6);
+            Assert.Equal(17.0, emt.TotalLengthFeet, 6);   // 9 ft + 8 ft of conduit
+            Assert.Equal(new long[] { 600, 601 }, emt.SourceElementIds.OrderBy(v => v).ToArray());
+            Assert.Equal(2, rows.Single(r => r.TypeName == "No Bend").Template.Segments.Count);
+        }
+
+        [Fact]
+        public void RebuildingAtAnOffsetMakesTheSameRunMovedStampedAndConnectedAndRollsBackTheRunThatCannotBuild()
+        {
+            var doc = Load();
+            long highest = doc.AllElementIdsForTest().Max();
+            string resultText = null;
+            var result = Run(doc,
+                Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                Workspace(f =>
+                {
+                    Ctl<ComboBox>(f, "cmbPlacement").SelectedIndex = (int)PlacementMode.OffsetFromOriginal;
+                    Ctl<TextBox>(f, "txtOffsetX").Text = "100";
+                    Ctl<ComboBox>(f, "cmbPolicy").SelectedIndex = (int)BatchCommitPolicy.ContinueOnFailure;
+                    Click(f, "btnRebuild");
+                }),
+                Step<PreflightDialog>(f => Click(f, "btnOk")),                 // the "No Bend" type blocks: rebuild anyway
+                Step<RebuildResultDialog>(f => { resultText = Ctl<TextBox>(f, "txtDetail").Text; Click(f, "btnClose"); }),
+                Workspace(f => Click(f, "btnClose")));
+
+            Assert.Equal(Result.Succeeded, result);
+            var added = new FilteredElementCollector(doc).WhereElementIsNotElementType().Where(e => e.Id.Value > highest).ToList();
+            var conduits = added.OfType<Conduit>().OrderBy(c => ((LocationCurve)c.Location).Curve.GetEndPoint(0).Y).ToList();
+            var fittings = added.OfType<FamilyInstance>().Where(e => e.Category?.Id.Value == (long)BuiltInCategory.OST_ConduitFitting).ToList();
+
+            // only the EMT run: the same path moved 100 ft in X (the conduits run to the corner, where the
+            // stand-in's elbow joins them without trimming), joined by one elbow
+            Assert.Equal(2, conduits.Count);
+            Assert.All(conduits, c => Assert.Equal(100L, c.GetTypeId().Value));
+            AssertLine(conduits[0], new XYZ(100, 0, 10), new XYZ(110, 0, 10));
+            AssertLine(conduits[1], new XYZ(110, 0, 10), new XYZ(110, 9, 10));
+            Assert.Single(fittings);
+            var elbowOwners = fittings[0].MEPModel.ConnectorManager.Connectors.SelectMany(c => c.AllRefs).Select(c => c.Owner.Id).ToList();
+            Assert.Equal(conduits.Select(c => c.Id).OrderBy(i => i.Value), elbowOwners.OrderBy(i => i.Value));
+            // every new element carries the run stamp of one run instance
+            var stamps = conduits.Cast<Element>().Concat(fittings).Select(RunInstanceStore.Read).ToList();
+            Assert.All(stamps, s => Assert.NotNull(s));
+            Assert.Single(stamps.Select(s => s.RunInstanceId).Distinct());
+            // the "No Bend" run left nothing behind and is named as failed
+            Assert.DoesNotContain(added.OfType<Conduit>(), c => c.GetTypeId().Value == 102);
+            Assert.Contains("Failed / rolled-back runs (1)", resultText);
+            Assert.Contains("no Bend fitting", resultText.Substring(resultText.IndexOf("Failed / rolled-back", StringComparison.Ordinal)));
+        }
+
+        // ---- helpers ------------------------------------------------------------------
+
+        private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "rebuild-model.json"));
+
+        private static void AssertLine(Conduit c, XYZ start, XYZ end)
+        {
+            var line = ((LocationCurve)c.Location).Curve;
+            Assert.True(line.GetEndPoint(0).IsAlmostEqualTo(start, 1e-6), "start " + line.GetEndPoint(0));
+            Assert.True(line.GetEndPoint(1).IsAlmostEqualTo(end, 1e-6), "end " + line.GetEndPoint(1));
+        }
+
+        private static Func<Form, bool> Workspace(Action<MultiRunWorkspaceForm> user) => Step(user);
+
+        /// <summary>One user step: acts on the first open form of the type.</summary>
+        private static Func<Form, bool> Step<T>(Action<T> user) where T : Form =>
+            f => { if (!(f is T t) || !t.Visible) return false; user(t); return true; };
+
+        /// <summary>Runs Execute; each step answers the next window the command opens, in order.</summary>
+        private static Result Run(Document doc, params Func<Form, bool>[] steps)
+        {
+            var uiapp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            int next = 0;
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    if (next >= steps.Length) return;
+                    foreach (Form f in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
+                        if (steps[next](f)) { next++; break; }
+                };
+                timer.Start();
+                string message = "";
+                var result = command().Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
+                Assert.Equal(steps.Length, next);
+                return result;
+            }
+            IExternalCommand command() => new RecordRebuildRunsCommand();
+        }
+
+        private static RunWorkspaceSession Session(MultiRunWorkspaceForm f) =>
+            (RunWorkspaceSession)typeof(MultiRunWorkspaceForm).GetField("_session", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(f);
+
+        private static T Ctl<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+        private static void Click(Form form, string name) => Ctl<Button>(form, name).PerformClick();
+    }
+
+    internal static class DocumentTestExtensions
+    {
+        public static IEnumerable<long> AllElementIdsForTest(this Document doc) =>
+            new FilteredElementCollector(doc).WhereElementIsNotElementType().Select(e => e.Id.Value)
+                .Concat(new FilteredElementCollector(doc).WhereElementIsElementType().Select(e => e.Id.Value));
+    }
+}
