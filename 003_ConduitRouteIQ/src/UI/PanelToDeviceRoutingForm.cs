@@ -356,9 +356,16 @@ namespace ConduitRouteIQ.UI
             updateCounts.Click += (s, e) => CircuitsSelectionChanged?.Invoke(this, EventArgs.Empty);
             addGroup.Click += (s, e) => AddGroupToken();
 
+            _panels.Name = "panels";
+            _circuits.Name = "circuits";
+            _groupToken.Name = "groupToken";
+            _conduitType.Name = "conduitType";
+            _tradeSize.Name = "tradeSize";
+            _parallelCount.Name = "parallelCount";
             _conduitType.Width = _tradeSize.Width = 200;
             _category.Width = 230;
-            _sort.Width = _links.Width = 230;
+            _sort.Width = 230;
+            _links.Width = 200;
             _routeMethod.Width = _zoneSource.Width = 200;
             _parallelSide.Width = 100;
 

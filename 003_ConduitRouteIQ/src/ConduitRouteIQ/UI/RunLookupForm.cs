@@ -372,6 +372,7 @@ namespace ConduitRouteIQ.UI
 
             _builtSignature = sig;
             CaptureColumnWidths();
+            _grid.Rows.Clear(); // rows first: Mono's Columns.Clear fails leaving the current cell of a row it has dropped
             _grid.Columns.Clear();
 
             var chk = new DataGridViewCheckBoxColumn

@@ -56,7 +56,7 @@ namespace ConduitRouteIQ.UI
             KeyPreview = true;
 
             // ── Source and scope ──
-            var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36, Padding = new Padding(4) };
+            var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
             _source = new ComboBox { Name = "cmbSource", DropDownStyle = ComboBoxStyle.DropDownList, Width = 220 };
             _source.Items.Add("Host model");
             foreach (var l in _links) _source.Items.Add(l);

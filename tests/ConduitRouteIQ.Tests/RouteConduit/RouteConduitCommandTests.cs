@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.UI;
+using ConduitRouteIQ.App;
+using ConduitRouteIQ.Commands;
+using ConduitRouteIQ.Core.Licensing;
+using ConduitRouteIQ.Services;
+using ConduitRouteIQ.UI;
+using Xunit;
+
+namespace ConduitRouteIQ.Tests.RouteConduit
+{
+    /// <summary>The Route Conduit command on a stand-in document, its dialog answered as a user would.</summary>
+    [Collection("Host")]
+    public class RouteConduitCommandTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-route-" + Guid.NewGuid().ToString("N"));
+        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
+
+        public RouteConduitCommandTests()
+        {
+            var now = DateTime.UtcNow;
+            LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => now, null), null);
+            LicenseGate.Eula = new EulaAcceptanceStore(null, _dir, EulaAcceptanceStore.CurrentEulaVersion);
+            LicenseGate.Eula.RecordAcceptance();
+            TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Close; };
+        }
+
+        public void Dispose()
+        {
+            TaskDialog.Handler = null;
+            LicenseGate.Service = null;
+            LicenseGate.Eula = null;
+            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void RoutingOnePanelsCircuitInStraight90JoinsPanelToEachDeviceWithElbowsAndParameters()
+        {
+            var doc = Load();
+
+            var result = Run(doc, form =>
+            {
+                Check(List(form, "panels"), "LP-1");
+                Press(form, "Refresh");
+                Assert.Equal(new[] { "1", "3" }, List(form, "circuits").Items.Cast<string>().ToArray());
+                Check(List(form, "circuits"), "1");
+                Radio(form, "Straight-90").Checked = true;
+                ((ComboBox)Find(form, "tradeSize")).SelectedItem = "3/4\"";
+                Press(form, "Route");
+            });
+
+            Assert.True(result == Result.Succeeded, string.Join("\n", _dialogs.Select(d => d.MainInstruction)));
+            var conduits = New<Conduit>(doc);
+            var elbows = New<FamilyInstance>(doc).Where(f => f.Category.Id.Value == (long)BuiltInCategory.OST_ConduitFitting).ToList();
+            // panel → R-1 and R-1 → R-2, each rise / plan run / drop
+            Assert.Equal(6, conduits.Count);
+            Assert.Equal(4, elbows.Count);
+            var ends = conduits.SelectMany(c => new[] { End(c, 0), End(c, 1) }).ToList();
+            Assert.Contains(ends, p => p.IsAlmostEqualTo(new XYZ(0, 0, 4)));       // the panel
+            Assert.Contains(ends, p => p.IsAlmostEqualTo(new XYZ(10, 10, 1.5)));   // R-1
+            Assert.Contains(ends, p => p.IsAlmostEqualTo(new XYZ(20, 10, 1.5)));   // R-2
+            Assert.DoesNotContain(ends, p => p.IsAlmostEqualTo(new XYZ(10, 20, 1.5))); // circuit 3 not chosen
+            foreach (var c in conduits)
+            {
+                Assert.Equal(10L, c.LevelId.Value);
+                Assert.Equal(0.0625, c.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsDouble(), 6);
+                Assert.Equal("Panel: LP-1  Ckts: 1", c.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+                Assert.Equal("LP-1", c.LookupParameter("Component From").AsString());
+                Assert.Equal("1", c.LookupParameter("Circuit").AsString());
+                Assert.Contains(c.LookupParameter("_seco_Component_To").AsString(), new[] { "R-1", "R-2" });
+            }
+            foreach (var e in elbows)
+            {
+                var joined = e.MEPModel.ConnectorManager.Connectors.Cast<Connector>()
+                    .SelectMany(k => k.AllRefs.Cast<Connector>()).Select(k => k.Owner.Id).ToList();
+                Assert.Equal(2, joined.Count);
+                Assert.All(joined, id => Assert.Contains(conduits, c => c.Id == id));
+                Assert.Equal("LP-1", e.LookupParameter("Component From").AsString());
+            }
+            Assert.Contains("Created conduit runs: 2", Assert.Single(_dialogs).MainInstruction);
+        }
+
+        [Fact]
+        public void AcceptingWithNoPanelChosenIsRefusedWithTheCommandsMessage()
+        {
+            var doc = Load();
+            string before = doc.ToJson();
+
+            var result = Run(doc, form => Press(form, "Route"));
+
+            Assert.Equal(Result.Cancelled, result);
+            Assert.Equal("Please select at least one panel.", Assert.Single(_dialogs).MainInstruction);
+            Assert.Equal(before, doc.ToJson());
+        }
+
+        // ---- helpers ---------------------------------------------------------------------------------
+
+        private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "route-model.json"));
+
+        private static List<T> New<T>(Document doc) where T : Element =>
+            new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>().Where(e => e.Id.Value > 403).ToList();
+
+        private static XYZ End(Conduit c, int i) => ((LocationCurve)c.Location).Curve.GetEndPoint(i);
+
+        private static Result Run(Document doc, Action<PanelToDeviceRoutingForm> user)
+        {
+            var uiapp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+            bool acted = false;
+            using (var timer = new Timer { Interval = 50 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var form = System.Windows.Forms.Application.OpenForms.OfType<PanelToDeviceRoutingForm>().FirstOrDefault();
+                    if (form == null || acted) return;
+                    acted = true;
+                    user(form);
+                };
+                timer.Start();
+                var result = ExternalCommandRunner.Run(new PanelToDeviceConduitCommand(), new ExternalCommandData(uiapp), new ElementSet(), out _, out var error);
+                Assert.Null(error);
+                return result;
+            }
+        }
+
+        private static void Check(CheckedListBox list, string item) => list.SetItemChecked(list.Items.IndexOf(item), true);
+
+        private static CheckedListBox List(Form form, string name) => (CheckedListBox)Find(form, name);
+
+        private static Control Find(Form form, string name) => All(form).Single(c => c.Name == name);
+
+        private static RadioButton Radio(Form form, string text) => All(form).OfType<RadioButton>().Single(r => r.Text == text);
+
+        private static void Press(Form form, string text) =>
+            All(form).OfType<Button>().Single(b => b.Text == text).PerformClick();
+
+        private static IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    }
+}
