@@ -87,7 +87,7 @@ namespace Autodesk.Revit.DB
             if (shape == null) throw new ArgumentNullException(nameof(shape));
             _document?.EnsureModifiable();
             var solids = shape.OfType<Solid>().ToList();
-            if (solids.Count != shape.Count) throw new ArgumentException("The stand-in's DirectShape takes only solids.", nameof(shape));
+            if (solids.Count + TakeCurves(shape) != shape.Count) throw new ArgumentException("The stand-in's DirectShape takes only solids and curves.", nameof(shape));
             _shape = solids;
             UpdateBox();
         }

@@ -110,10 +110,11 @@ namespace ConduitRouteIQ.Tests.RouteConduit
 
         private static Result Run(Document doc, Action<PanelToDeviceRoutingForm> user)
         {
-            var uiapp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
             bool acted = false;
+            using (var revit = new Form())   // Revit's main window, owner of the progress window
             using (var timer = new Timer { Interval = 50 })
             {
+                var uiapp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc), MainWindowHandle = revit.Handle };
                 timer.Tick += (s, e) =>
                 {
                     var form = System.Windows.Forms.Application.OpenForms.OfType<PanelToDeviceRoutingForm>().FirstOrDefault();

@@ -85,7 +85,7 @@ namespace ConduitRouteIQ.Tests.RunInspector
         }
 
         [Fact]
-        public void SettingsBendLimitFlagsTheRunAndIsKeptForTheProject()
+        public void SettingsBendLimitAndAnExtraColumnChangeTheTableAndAreKeptForTheProject()
         {
             var form = Open(602);
             Answer<RunInspectorSettingsForm>(() => Click(form, "Settings…"), dlg =>
@@ -101,9 +101,21 @@ namespace ConduitRouteIQ.Tests.RunInspector
             Assert.Equal(90, run.Limit.ExcessDeg.Value, 1);
             Assert.Contains("exceeds by 90", Cell(form, 0, "Bend Limit Review"));
 
-            // a new window for the same project starts from the saved limit
+            Answer<RunLookupColumnsForm>(() => Click(form, "Columns…"), dlg =>
+            {
+                var list = Controls<CheckedListBox>(dlg).Single();
+                list.SetItemChecked(list.Items.Cast<object>().ToList().FindIndex(i => i.ToString().Contains("Diameter")), true);
+                Click(dlg, "OK");
+            });
+            Assert.Equal(1, ExternalEvent.RaisePending(_app));
+            Assert.Single(Rows(form));
+            Assert.Equal("0.0625", Cell(form, 0, "Diameter(Trade Size)"));
+
+            // a new window for the same project starts from the saved limit and columns
             form.Close();
-            Assert.True(Assert.Single(Rows(Open(602))).Limit.Over);
+            form = Open(602);
+            Assert.True(Assert.Single(Rows(form)).Limit.Over);
+            Assert.Equal("0.0625", Cell(form, 0, "Diameter(Trade Size)"));
         }
 
         [Fact]
