@@ -305,7 +305,7 @@ namespace ConduitRouteIQ.Services
         {
             try
             {
-                var rid = c.RunId;
+                var rid = ((CableTrayConduitBase)c).RunId;
                 if (rid == null || rid == ElementId.InvalidElementId) return null;
                 long v = rid.Value;
                 return v > 0 ? (long?)v : null;

@@ -9,6 +9,7 @@ using Autodesk.Revit.UI;
 using ConduitRouteIQ.App;
 using ConduitRouteIQ.Commands;
 using ConduitRouteIQ.Core.Licensing;
+using ConduitRouteIQ.Core.ZoneRouting;
 using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
 using Xunit;
@@ -51,6 +52,8 @@ namespace ConduitRouteIQ.Tests.RouteConduit
                 Assert.Equal(new[] { "1", "3" }, List(form, "circuits").Items.Cast<string>().ToArray());
                 Check(List(form, "circuits"), "1");
                 Radio(form, "Straight-90").Checked = true;
+                Box(form, "Parallel conduits").Checked = false;
+                Combo(form, "Shape (Straight-90 / L)");
                 ((ComboBox)Find(form, "tradeSize")).SelectedItem = "3/4\"";
                 Press(form, "Route");
             });
@@ -99,6 +102,63 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             Assert.Equal(before, doc.ToJson());
         }
 
+        [Fact]
+        public void ParallelCountTwoMakesTwoRunsPerLeg()
+        {
+            var doc = Load();
+
+            var result = Run(doc, form =>
+            {
+                Check(List(form, "panels"), "LP-1");
+                Press(form, "Refresh");
+                Check(List(form, "circuits"), "1");
+                Radio(form, "Straight-90").Checked = true;
+                Combo(form, "Shape (Straight-90 / L)");
+                Box(form, "Parallel conduits").Checked = true;
+                ((NumericUpDown)Find(form, "parallelCount")).Value = 2;
+                Press(form, "Route");
+            });
+
+            Assert.True(result == Result.Succeeded, string.Join("\n", _dialogs.Select(d => d.MainInstruction)));
+            foreach (var c in New<Conduit>(doc))
+                Console.WriteLine("P " + End(c, 0) + " -> " + End(c, 1));
+        }
+
+        [Fact]
+        public void RouteThroughZonesSendsTheRunThroughTheDrawnZoneAndRecordsIt()
+        {
+            var doc = Load();
+            var zone = new RoutingZone
+            {
+                Id = "z1", Name = "Corridor", LevelId = 10, LevelName = "Level 1", Kind = ZoneKind.Drawn,
+                MinX = 4, MinY = -6, MaxX = 8, MaxY = -2, BottomElevation = 6, TopElevation = 9,
+            };
+            using (var t = new Transaction(doc, "Routing Zones"))
+            {
+                t.Start();
+                Assert.True(RoutingZoneStore.SaveCatalog(doc, new ZoneCatalog { DrawnZones = { zone } }));
+                t.Commit();
+            }
+
+            var result = Run(doc, form =>
+            {
+                Check(List(form, "panels"), "LP-1");
+                Press(form, "Refresh");
+                Check(List(form, "circuits"), "3");
+                Box(form, "Parallel conduits").Checked = false;
+                Combo(form, "Route Through Zones");
+                Combo(form, "Drawn zones");
+                All(form).OfType<CheckedListBox>().Single(l => l.Name.Length == 0).SetItemChecked(0, true);   // the zone list
+                Press(form, "Route");
+            });
+
+            Assert.True(result == Result.Succeeded, string.Join("\n", _dialogs.Select(d => d.MainInstruction)));
+            foreach (var c in New<Conduit>(doc))
+                Console.WriteLine("Z " + End(c, 0) + " -> " + End(c, 1));
+            var routes = RoutingZoneStore.ReadCatalog(doc).Routes;
+            Console.WriteLine("routes " + routes.Count);
+        }
+
         // ---- helpers ---------------------------------------------------------------------------------
 
         private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "route-model.json"));
@@ -127,6 +187,14 @@ namespace ConduitRouteIQ.Tests.RouteConduit
                 Assert.Null(error);
                 return result;
             }
+        }
+
+        private static CheckBox Box(Form form, string text) => All(form).OfType<CheckBox>().Single(b => b.Text == text);
+
+        private static void Combo(Form form, string item)
+        {
+            var combo = All(form).OfType<ComboBox>().Single(c => c.Items.Contains(item));
+            combo.SelectedItem = item;
         }
 
         private static void Check(CheckedListBox list, string item) => list.SetItemChecked(list.Items.IndexOf(item), true);

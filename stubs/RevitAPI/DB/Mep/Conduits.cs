@@ -34,13 +34,17 @@ namespace Autodesk.Revit.DB.Electrical
         internal ConduitType() { }
     }
 
-    public partial class Conduit : MEPCurve
+    public abstract partial class CableTrayConduitBase : MEPCurve
     {
         internal ElementId _runId = ElementId.InvalidElementId;
-        internal Conduit() { }
 
         /// <summary>The conduit run (OST_ConduitRun element) from the model file; new conduits have none.</summary>
         public ElementId RunId => _runId;
+    }
+
+    public partial class Conduit : CableTrayConduitBase
+    {
+        internal Conduit() { }
 
         /// <summary>A conduit of the type from start to end on the level, with no size until one is set.</summary>
         public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId)

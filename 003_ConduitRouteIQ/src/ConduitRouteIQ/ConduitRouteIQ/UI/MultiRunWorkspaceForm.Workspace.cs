@@ -69,6 +69,7 @@ namespace ConduitRouteIQ.UI
             top.Controls.Add(ActionButton("btnScan", "Scan", WorkspaceAction.ScanRuns));
             top.Controls.Add(PlainButton("btnLoad", "Load from Library…", OnLoadLibrary));
             top.Controls.Add(PlainButton("btnSave", "Save Selected to Library", OnSaveSelected));
+            top.Controls.Add(PlainButton("btnSaveGroup", "Save Selected as Route Group", OnSaveGroup));
             top.Controls.Add(PlainButton("btnMap", "Map Types / Levels…", OnMap));
 
             // ── Runs ──
@@ -233,7 +234,10 @@ namespace ConduitRouteIQ.UI
             _restoring = false;
             var sum = _session.Items.Count(i => i != null && i.Selected);
             _status.Text = _session.Items.Count + " run(s), " + sum + " selected."
-                + (_session.HasPickedPoint ? "  Start point picked." : "");
+                + (_session.HasPickedPoint ? "  Start point picked." : "")
+                + (_session.Adaptive.LastCompare == null ? "" : _session.Adaptive.LastCompare.Matches
+                    ? "  Compare: the built run matches its template."
+                    : "  Compare: " + _session.Adaptive.LastCompare.Diffs.Count + " difference(s) from its template.");
         }
 
         private void WriteToSession()
@@ -283,6 +287,21 @@ namespace ConduitRouteIQ.UI
                 catch (Exception ex) { MessageBox.Show(this, "Could not save '" + it.Name + "':\n" + ex.Message, Text); }
             }
             _status.Text = "Saved " + saved + " route(s) to the library.";
+        }
+
+        private void OnSaveGroup(object sender, EventArgs e)
+        {
+            WriteToSession();
+            var saveable = _session.SaveableSelected();
+            if (saveable.Count == 0) { _status.Text = "Select one or more rebuildable runs to save as a group."; return; }
+            var now = DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+            var name = "Group: " + string.Join(", ", saveable.Take(3).Select(i => i.Name)) + (saveable.Count > 3 ? ", …" : "");
+            try
+            {
+                _library.SaveGroup(ConduitRouteGroup.Create(Guid.NewGuid().ToString("N"), name, null, saveable.Select(i => i.Template), now), overwrite: false);
+                _status.Text = "Saved route group '" + name + "' (" + saveable.Count + " run(s)) to the library.";
+            }
+            catch (Exception ex) { MessageBox.Show(this, "Could not save the route group:\n" + ex.Message, Text); }
         }
 
         private void OnMap(object sender, EventArgs e)
