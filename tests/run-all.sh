@@ -9,6 +9,8 @@ dotnet build ConduitRouteIQ.sln -nologo -v q || exit 1
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 log="$(mktemp)"
+# Tests keep the per-user files (%AppData% = $XDG_CONFIG_HOME under Mono) out of the user's own.
+export XDG_CONFIG_HOME="$(mktemp -d)"
 
 xvfb-run -a mono "$runner" tests/ConduitRouteIQ.Tests/bin/Debug/net48/ConduitRouteIQ.Tests.dll -noshadow -parallel none | tee "$log"
 net48_rc=${PIPESTATUS[0]}

@@ -270,7 +270,7 @@ namespace ConduitRouteIQ.UI
                 if (dlg.ChosenRoutes.Count > 0) names.AddRange(_session.AddLibraryRoutes(dlg.ChosenRoutes).AddedNames);
                 foreach (var g in dlg.ChosenGroups) names.AddRange(_session.AddLibraryGroup(g).AddedNames);
                 _session.RecomputeAll();
-                FillRuns();
+                RestoreFromSession();   // a group switches the commit policy to all-or-nothing
                 _status.Text = "Loaded " + names.Count + " route(s) from the library.";
             }
         }
