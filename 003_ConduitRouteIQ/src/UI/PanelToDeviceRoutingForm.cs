@@ -158,7 +158,9 @@ namespace ConduitRouteIQ.UI
         public void SetPanelNames(IEnumerable<string> panelNames)
         {
             var checkedNames = new HashSet<string>(SelectedPanelNames, StringComparer.CurrentCultureIgnoreCase);
-            Refill(_panels, (panelNames ?? Enumerable.Empty<string>()).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase), checkedNames);
+            var names = (panelNames ?? Enumerable.Empty<string>()).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase).ToList();
+            if (names.SequenceEqual(_panels.Items.Cast<string>())) return;   // refilling under a click undoes that click's check (Mono)
+            Refill(_panels, names, checkedNames);
         }
 
         public void SetLinks(IEnumerable<string> linkTitles)

@@ -25,9 +25,13 @@ namespace ConduitRouteIQ.Tests.Bends
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-bends-" + Guid.NewGuid().ToString("N"));
         private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
+        private readonly string _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         public BendCommandTests()
         {
+            Directory.CreateDirectory(_dir);
+            // the bend settings and the run log live under the user's application data: keep them in the test's folder
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
             var now = DateTime.UtcNow;
             LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => now, null), null);
             LicenseGate.Eula = new EulaAcceptanceStore(null, _dir, EulaAcceptanceStore.CurrentEulaVersion);
@@ -38,6 +42,8 @@ namespace ConduitRouteIQ.Tests.Bends
         public void Dispose()
         {
             TaskDialog.Handler = null;
+            Autodesk.Revit.UI.Selection.Selection.PickElementsHandler = null;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
             LicenseGate.Service = null;
             LicenseGate.Eula = null;
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
@@ -107,6 +113,34 @@ namespace ConduitRouteIQ.Tests.Bends
             Assert.Equal(Result.Succeeded, result);
             var (connecting, _) = Added(doc);
             Assert.Equal("Feeder A", connecting.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+        }
+
+        [Fact]
+        public void RepeatPairsBuildsThePreselectedPairAndEachPickedPair()
+        {
+            var doc = Load();
+            var picks = new Queue<long>(new[] { 622L, 623L });   // the second pair, one conduit a pick; then Esc
+            Autodesk.Revit.UI.Selection.Selection.PickElementsHandler =
+                r => picks.Count > 0 ? new List<ElementId> { new ElementId(picks.Dequeue()) } : null;
+            var result = Run(new RollingOffsetCommand(), doc, 620, 621, form =>
+            {
+                AnyAngle(form, 45);
+                Ctl<CheckBox>(form, "_chkRepeat").Checked = true;
+            });
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Contains("Created: 2 pairs", _dialogs.Last().MainInstruction + _dialogs.Last().MainContent);
+
+            var added = new FilteredElementCollector(doc).WhereElementIsNotElementType().Where(e => e.Id.Value > 631).ToList();
+            Assert.Equal(2, added.OfType<Conduit>().Count());
+            var elbows = added.OfType<FamilyInstance>().ToList();
+            Assert.Equal(4, elbows.Count);
+            Assert.All(elbows, e => Assert.Equal(45.0, AngleDeg(e), 3));
+            // the preselected pair is built first, then the picked one
+            var conduits = added.OfType<Conduit>().OrderBy(c => c.Id.Value).ToList();
+            List<FamilyInstance> ElbowsOf(Conduit c) => elbows.Where(e => e.MEPModel.ConnectorManager.Connectors
+                .SelectMany(k => k.AllRefs).Any(r => r.Owner.Id == c.Id)).ToList();
+            AssertJoined(doc, 620, 621, conduits[0], ElbowsOf(conduits[0]));
+            AssertJoined(doc, 622, 623, conduits[1], ElbowsOf(conduits[1]));
         }
 
         // ---- helpers ------------------------------------------------------------------

@@ -103,6 +103,78 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             Assert.Contains("no Bend fitting", resultText.Substring(resultText.IndexOf("Failed / rolled-back", StringComparison.Ordinal)));
         }
 
+        [Fact]
+        public void FittingARunBetweenTwoPickedPointsBuildsItStretchedFromTheStartToTheEnd()
+        {
+            var doc = Load();
+            long highest = doc.AllElementIdsForTest().Max();
+            var points = new Queue<XYZ>(new[] { new XYZ(0, -20, 10), new XYZ(16, -5, 10) });
+            Autodesk.Revit.UI.Selection.Selection.PickPointHandler = (d, prompt) => points.Dequeue();
+            try
+            {
+                var result = Run(doc,
+                    Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                    Workspace(f =>
+                    {
+                        Ctl<ListView>(f, "lvRuns").Items.Cast<ListViewItem>().First(i => ((RunBatchItem)i.Tag).TypeName == "EMT").Selected = true;
+                        Click(f, "btnFitStart");
+                    }),
+                    Workspace(f => Click(f, "btnFitEnd")),
+                    Workspace(f => Click(f, "btnBuildFit")),
+                    Step<RebuildResultDialog>(f => Click(f, "btnClose")),
+                    Workspace(f => Click(f, "btnClose")));
+
+                Assert.Equal(Result.Succeeded, result);
+            }
+            finally { Autodesk.Revit.UI.Selection.Selection.PickPointHandler = null; }
+            var conduits = new FilteredElementCollector(doc).WhereElementIsNotElementType().OfType<Conduit>().Where(c => c.Id.Value > highest)
+                .Select(c => ((LocationCurve)c.Location).Curve).OrderBy(l => l.GetEndPoint(0).Y).ToList();
+            // the run's 10 ft x 9 ft L stretched to 16 ft x 15 ft between the two points
+            Assert.Equal(2, conduits.Count);
+            Assert.True(conduits[0].GetEndPoint(0).IsAlmostEqualTo(new XYZ(0, -20, 10), 1e-6), "start " + conduits[0].GetEndPoint(0));
+            Assert.True(conduits[0].GetEndPoint(1).IsAlmostEqualTo(new XYZ(16, -20, 10), 1e-6), "corner " + conduits[0].GetEndPoint(1));
+            Assert.True(conduits[1].GetEndPoint(1).IsAlmostEqualTo(new XYZ(16, -5, 10), 1e-6), "end " + conduits[1].GetEndPoint(1));
+        }
+
+        [Fact]
+        public void ARunSavedToTheLibraryLoadsBackInTheNextSession()
+        {
+            var oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);   // the library lives under AppData
+            try
+            {
+                List<RunBatchItem> scanned = null, loaded = null;
+                Run(Load(),
+                    Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                    Workspace(f =>
+                    {
+                        scanned = Session(f).Items.ToList();
+                        foreach (ListViewItem row in Ctl<ListView>(f, "lvRuns").Items) row.Checked = ((RunBatchItem)row.Tag).TypeName == "EMT";
+                        Click(f, "btnSave");
+                        Click(f, "btnClose");
+                    }));
+                Run(Load(),
+                    Workspace(f => f.BeginInvoke((Action)(() => Click(f, "btnLoad")))),
+                    f =>
+                    {
+                        if (f.Text != "Load Saved Routes" || !f.Visible) return false;
+                        var grid = All<DataGridView>(f).Single();
+                        Assert.Single(grid.Rows.Cast<DataGridViewRow>());
+                        grid.Rows[0].Cells["pick"].Value = true;
+                        All<Button>(f).Single(b => b.Text == "Load Selected").PerformClick();
+                        return true;
+                    },
+                    Workspace(f => { loaded = Session(f).Items.ToList(); Click(f, "btnClose"); }));
+
+                var saved = scanned.Single(r => r.TypeName == "EMT").Template;
+                var back = Assert.Single(loaded).Template;
+                Assert.Equal(saved.TemplateId, back.TemplateId);
+                Assert.Equal(saved.Segments.Select(g => g.EndDelta - g.StartDelta), back.Segments.Select(g => g.EndDelta - g.StartDelta));
+                Assert.Equal(saved.Fittings.Count, back.Fittings.Count);
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig); }
+        }
+
         // ---- helpers ------------------------------------------------------------------
 
         private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "rebuild-model.json"));
@@ -146,6 +218,9 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             (RunWorkspaceSession)typeof(MultiRunWorkspaceForm).GetField("_session", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(f);
 
         private static T Ctl<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+        private static IEnumerable<T> All<T>(Control parent) where T : Control =>
+            parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c)));
 
         private static void Click(Form form, string name) => Ctl<Button>(form, name).PerformClick();
     }

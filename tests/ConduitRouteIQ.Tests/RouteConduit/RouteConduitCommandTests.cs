@@ -131,7 +131,7 @@ namespace ConduitRouteIQ.Tests.RouteConduit
         }
 
         [Fact]
-        public void RouteThroughZonesSendsTheRunThroughTheDrawnZoneAndRecordsIt()
+        public void RouteThroughZonesSendsTheRunThroughTheDrawnZoneRecordsItAndColoursByCircuit()
         {
             var doc = Load();
             var zone = new RoutingZone
@@ -152,6 +152,7 @@ namespace ConduitRouteIQ.Tests.RouteConduit
                 Press(form, "Refresh");
                 Check(List(form, "circuits"), "3");
                 Box(form, "Parallel conduits").Checked = false;
+                Box(form, "Colour by circuit").Checked = true;
                 Combo(form, "Route Through Zones");
                 Combo(form, "Drawn zones");
                 All(form).OfType<CheckedListBox>().Single(l => l.Name.Length == 0).SetItemChecked(0, true);   // the zone list
@@ -159,6 +160,11 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             });
 
             Assert.True(result == Result.Succeeded, string.Join("\n", _dialogs.Select(d => d.MainInstruction)));
+            Assert.All(New<Conduit>(doc), c =>   // circuit 3: second phase, red
+            {
+                var colour = doc.ActiveView.GetElementOverrides(c.Id).ProjectionLineColor;
+                Assert.Equal(new byte[] { 255, 0, 0 }, new[] { colour.Red, colour.Green, colour.Blue });
+            });
             var ends = New<Conduit>(doc).SelectMany(c => new[] { End(c, 0), End(c, 1) }).ToList();
             Assert.Contains(ends, p => p.IsAlmostEqualTo(new XYZ(0, 0, 4)));       // the panel
             Assert.Contains(ends, p => p.IsAlmostEqualTo(new XYZ(10, 20, 1.5)));   // the circuit 3 device

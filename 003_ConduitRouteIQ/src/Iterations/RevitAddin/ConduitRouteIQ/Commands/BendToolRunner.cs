@@ -113,7 +113,7 @@ namespace ConduitRouteIQ.Commands
                 var fittingParams = ConduitParameterCatalog.DiscoverForCategory(
                     doc, BuiltInCategory.OST_ConduitFitting);
                 var tradeSizeParams = ConduitParameterCatalog.DiscoverForCategory(
-                    doc, BuiltInCategory.OST_ConduitStandards);
+                    doc, BuiltInCategory.OST_ConduitRun);
 
                 using (var form = new ParamMappingForm(current,
                     conduitParams, conduitParams, fittingParams, tradeSizeParams))
