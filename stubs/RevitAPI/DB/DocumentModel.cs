@@ -62,6 +62,7 @@ namespace Autodesk.Revit.DB
             foreach (JObject record in elements) ReadElement(doc, record);
             if (activeView.HasValue) doc._activeViewId = new ElementId(activeView.Value);
             doc.ModelExtra = root;
+            foreach (var e in doc._elements.Values) doc.AddBoundParameters(e);
             return doc;
         }
 
