@@ -15,6 +15,7 @@ using ConduitRouteIQ.Core.RunTemplate;
 using ConduitRouteIQ.Core.ZoneRouting;
 using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
+using ConduitRouteIQ.Tests.App;
 using Xunit;
 
 namespace ConduitRouteIQ.Tests.Bends
@@ -23,19 +24,11 @@ namespace ConduitRouteIQ.Tests.Bends
     [Collection("Host")]
     public class BendCommandTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-bends-" + Guid.NewGuid().ToString("N"));
+        private readonly TrialLicence _licence = new TrialLicence();   // bend settings and run log go to its folder
         private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
-        private readonly string _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         public BendCommandTests()
         {
-            Directory.CreateDirectory(_dir);
-            // the bend settings and the run log live under the user's application data: keep them in the test's folder
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
-            var now = DateTime.UtcNow;
-            LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => now, null), null);
-            LicenseGate.Eula = new EulaAcceptanceStore(null, _dir, EulaAcceptanceStore.CurrentEulaVersion);
-            LicenseGate.Eula.RecordAcceptance();
             TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Close; };
         }
 
@@ -43,10 +36,7 @@ namespace ConduitRouteIQ.Tests.Bends
         {
             TaskDialog.Handler = null;
             Autodesk.Revit.UI.Selection.Selection.PickElementsHandler = null;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
-            LicenseGate.Service = null;
-            LicenseGate.Eula = null;
-            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+            _licence.Dispose();
         }
 
         [Fact]

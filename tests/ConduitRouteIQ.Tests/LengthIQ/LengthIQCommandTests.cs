@@ -18,7 +18,6 @@ namespace ConduitRouteIQ.Tests.LengthIQ
     [Collection("Host")]
     public class LengthIQCommandTests : IDisposable
     {
-        private static readonly XNamespace Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-lengthiq-" + Guid.NewGuid().ToString("N"));
         private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
 
@@ -51,7 +50,7 @@ namespace ConduitRouteIQ.Tests.LengthIQ
             Assert.Equal(new[] { "LP-A : 1", "LP-B : 2" }, listed);
             Assert.Contains("2 circuit(s) exported", _dialogs.Last().MainInstruction);
 
-            var summary = ReadSheet(path, "Circuit Summary");
+            var summary = Workbook.ReadSheet(path, "Circuit Summary");
             Assert.Equal("Panel", summary[0][0]);
             var a = summary.Single(r => r[0] == "LP-A");
             var b = summary.Single(r => r[0] == "LP-B");
@@ -67,7 +66,7 @@ namespace ConduitRouteIQ.Tests.LengthIQ
             Assert.InRange(Number(b[6]) - (Math.Sqrt(20 * 20 + 2.5 * 2.5) * 1.15 + 10), -0.05, 0.05);
             Assert.Equal(10.0, Number(a[7]), 2);
 
-            var takeoff = ReadSheet(path, "Material Takeoff");
+            var takeoff = Workbook.ReadSheet(path, "Material Takeoff");
             var emt = takeoff.Single(r => r[0] == "EMT");
             Assert.Equal(2, (int)Number(emt[2]));
             Assert.Equal(30.0, Number(emt[3]), 2);
@@ -112,35 +111,5 @@ namespace ConduitRouteIQ.Tests.LengthIQ
         private static ComboBox Combo(Form form, string name) => (ComboBox)form.Controls.Find(name, true)[0];
 
         private static double Number(string cell) => double.Parse(cell, CultureInfo.InvariantCulture);
-
-        /// <summary>The sheet's rows as cell texts by column (the .xlsx read back as a zip of XML parts).</summary>
-        private static List<string[]> ReadSheet(string path, string sheetName)
-        {
-            using (var zip = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read))
-            {
-                var workbook = Load(zip, "xl/workbook.xml");
-                var sheets = workbook.Descendants(Main + "sheet").Select(s => (string)s.Attribute("name")).ToList();
-                var sheet = Load(zip, "xl/worksheets/sheet" + (sheets.IndexOf(sheetName) + 1) + ".xml");
-                var rows = new List<string[]>();
-                foreach (var row in sheet.Descendants(Main + "row"))
-                {
-                    var cells = new string[20];
-                    foreach (var c in row.Elements(Main + "c"))
-                    {
-                        var letters = new string(((string)c.Attribute("r")).TakeWhile(char.IsLetter).ToArray());
-                        cells[letters[0] - 'A'] = (string)c.Attribute("t") == "inlineStr"
-                            ? string.Concat(c.Descendants(Main + "t").Select(t => t.Value))
-                            : (string)c.Element(Main + "v");
-                    }
-                    rows.Add(cells);
-                }
-                return rows;
-            }
-        }
-
-        private static XDocument Load(ZipArchive zip, string name)
-        {
-            using (var s = zip.GetEntry(name).Open()) return XDocument.Load(s);
-        }
     }
 }

@@ -12,6 +12,7 @@ using ConduitRouteIQ.Core.Licensing;
 using ConduitRouteIQ.Core.RunTemplate;
 using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
+using ConduitRouteIQ.Tests.App;
 using Xunit;
 
 namespace ConduitRouteIQ.Tests.RecordRebuild
@@ -20,24 +21,19 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
     [Collection("Host")]
     public class RecordRebuildRunsCommandTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-rebuild-" + Guid.NewGuid().ToString("N"));
+        private readonly TrialLicence _licence = new TrialLicence();
+        private string _dir => _licence.Folder;
         private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
 
         public RecordRebuildRunsCommandTests()
         {
-            var now = DateTime.UtcNow;
-            LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => now, null), null);
-            LicenseGate.Eula = new EulaAcceptanceStore(null, _dir, EulaAcceptanceStore.CurrentEulaVersion);
-            LicenseGate.Eula.RecordAcceptance();
             TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Close; };
         }
 
         public void Dispose()
         {
             TaskDialog.Handler = null;
-            LicenseGate.Service = null;
-            LicenseGate.Eula = null;
-            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+            _licence.Dispose();
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using ConduitRouteIQ.Core.Licensing;
 using ConduitRouteIQ.Core.ZoneRouting;
 using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
+using ConduitRouteIQ.Tests.App;
 using Xunit;
 
 namespace ConduitRouteIQ.Tests.RouteConduit
@@ -20,24 +21,19 @@ namespace ConduitRouteIQ.Tests.RouteConduit
     [Collection("Host")]
     public class RouteConduitCommandTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-route-" + Guid.NewGuid().ToString("N"));
+        private readonly TrialLicence _licence = new TrialLicence();
+        private string _dir => _licence.Folder;
         private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
 
         public RouteConduitCommandTests()
         {
-            var now = DateTime.UtcNow;
-            LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => now, null), null);
-            LicenseGate.Eula = new EulaAcceptanceStore(null, _dir, EulaAcceptanceStore.CurrentEulaVersion);
-            LicenseGate.Eula.RecordAcceptance();
             TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Close; };
         }
 
         public void Dispose()
         {
             TaskDialog.Handler = null;
-            LicenseGate.Service = null;
-            LicenseGate.Eula = null;
-            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+            _licence.Dispose();
         }
 
         [Fact]

@@ -25,7 +25,6 @@ namespace ConduitRouteIQ.Tests.RunInspector
     [Collection("Host")]
     public class RunInspectorCommandTests : IDisposable
     {
-        private static readonly XNamespace Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         // run 650: 9 + 7.5 + 8 + 9 ft of conduit and three elbows of radius 1 ft (π/2 ft each)
         private const double Run650 = 33.5 + 3 * Math.PI / 2;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-runinspector-" + Guid.NewGuid().ToString("N"));
@@ -135,7 +134,7 @@ namespace ConduitRouteIQ.Tests.RunInspector
             Assert.Equal("3", row[Array.IndexOf(header, "Bend Count")]);
             Assert.Equal(270, double.Parse(row[Array.IndexOf(header, "Total Bend Angle (deg)")], CultureInfo.InvariantCulture), 1);
 
-            var sheet = ReadSheet(xlsx);
+            var sheet = Workbook.ReadSheet(xlsx);
             Assert.Equal(header, sheet[0].Take(header.Length));
             Assert.Equal(row, sheet[1].Take(header.Length).Select(c => c ?? ""));
         }
@@ -221,29 +220,6 @@ namespace ConduitRouteIQ.Tests.RunInspector
             {
                 if (c is T t) yield return t;
                 foreach (var d in Controls<T>(c)) yield return d;
-            }
-        }
-
-        /// <summary>The first sheet's rows as cell texts by column (the .xlsx read back as a zip of XML parts).</summary>
-        private static List<string[]> ReadSheet(string path)
-        {
-            using (var zip = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read))
-            using (var s = zip.GetEntry("xl/worksheets/sheet1.xml").Open())
-            {
-                var rows = new List<string[]>();
-                foreach (var row in XDocument.Load(s).Descendants(Main + "row"))
-                {
-                    var cells = new string[26];
-                    foreach (var c in row.Elements(Main + "c"))
-                    {
-                        var letters = new string(((string)c.Attribute("r")).TakeWhile(char.IsLetter).ToArray());
-                        cells[letters[0] - 'A'] = (string)c.Attribute("t") == "inlineStr"
-                            ? string.Concat(c.Descendants(Main + "t").Select(t => t.Value))
-                            : (string)c.Element(Main + "v");
-                    }
-                    rows.Add(cells);
-                }
-                return rows;
             }
         }
     }
