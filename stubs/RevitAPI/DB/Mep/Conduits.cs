@@ -99,14 +99,7 @@ namespace Autodesk.Revit.Creation
         /// </summary>
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
         {
-            if (connector1 == null || connector2 == null) throw new ArgumentNullException(connector1 == null ? nameof(connector1) : nameof(connector2));
-            _doc.EnsureModifiable();
-            if (!(connector1.Owner is MEPCurve a) || !(connector2.Owner is MEPCurve b) || ReferenceEquals(a, b))
-                throw new InvalidOperationException("An elbow joins the ends of two different conduits.");
-            if (connector1.IsConnected || connector2.IsConnected)
-                throw new InvalidOperationException("A connector is already connected.");
-            if (connector1.Origin.DistanceTo(connector2.Origin) > 0.001)
-                throw new InvalidOperationException("The two connectors do not meet; failed to insert elbow.");
+            MEPCurve a = CheckEnds(connector1, connector2, "elbow");
             XYZ d1 = connector1.CoordinateSystem.BasisZ, d2 = connector2.CoordinateSystem.BasisZ;
             // the deflection: 0 when the second conduit goes straight on, 180° when it doubles back
             double deflection = Math.PI - d1.AngleTo(d2);
@@ -116,6 +109,28 @@ namespace Autodesk.Revit.Creation
             var symbol = bendId == null ? null : _doc.GetElement(bendId) as FamilySymbol;
             if (symbol == null) throw new InvalidOperationException("The conduit type has no Bend fitting; failed to insert elbow.");
 
+            var fitting = Place(symbol, a, connector1, connector2);
+            fitting._parameters.Add(new Parameter(fitting, "Angle", StorageType.Double, BuiltInParameter.INVALID, false, null, deflection));
+            return fitting;
+        }
+
+        /// <summary>What every conduit fitting needs: two free ends of two different conduits that meet.</summary>
+        private MEPCurve CheckEnds(Connector connector1, Connector connector2, string fitting)
+        {
+            if (connector1 == null || connector2 == null) throw new ArgumentNullException(connector1 == null ? nameof(connector1) : nameof(connector2));
+            _doc.EnsureModifiable();
+            if (!(connector1.Owner is MEPCurve a) || !(connector2.Owner is MEPCurve b) || ReferenceEquals(a, b))
+                throw new InvalidOperationException("A fitting joins the ends of two different conduits.");
+            if (connector1.IsConnected || connector2.IsConnected)
+                throw new InvalidOperationException("A connector is already connected.");
+            if (connector1.Origin.DistanceTo(connector2.Origin) > 0.001)
+                throw new InvalidOperationException("The two connectors do not meet; failed to insert " + fitting + ".");
+            return a;
+        }
+
+        /// <summary>A fitting of the symbol at the ends' meeting point, its connectors facing and joined to both.</summary>
+        private FamilyInstance Place(FamilySymbol symbol, MEPCurve a, Connector connector1, Connector connector2)
+        {
             var fitting = new FamilyInstance
             {
                 _name = symbol.Name,
@@ -126,9 +141,8 @@ namespace Autodesk.Revit.Creation
             };
             _doc.AddNew(fitting);
             fitting._location.Owner = fitting;
-            fitting._parameters.Add(new Parameter(fitting, "Angle", StorageType.Double, BuiltInParameter.INVALID, false, null, deflection));
-            var f1 = new Connector(fitting, 1) { _origin = connector1.Origin, _direction = -d1, _domain = "DomainCableTrayConduit" };
-            var f2 = new Connector(fitting, 2) { _origin = connector2.Origin, _direction = -d2, _domain = "DomainCableTrayConduit" };
+            var f1 = new Connector(fitting, 1) { _origin = connector1.Origin, _direction = -connector1.CoordinateSystem.BasisZ, _domain = "DomainCableTrayConduit" };
+            var f2 = new Connector(fitting, 2) { _origin = connector2.Origin, _direction = -connector2.CoordinateSystem.BasisZ, _domain = "DomainCableTrayConduit" };
             fitting._connectors.Add(f1);
             fitting._connectors.Add(f2);
             f1.ConnectTo(connector1);

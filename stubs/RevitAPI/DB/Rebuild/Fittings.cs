@@ -117,39 +117,14 @@ namespace Autodesk.Revit.Creation
         /// </summary>
         public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)
         {
-            if (connector1 == null || connector2 == null) throw new ArgumentNullException(connector1 == null ? nameof(connector1) : nameof(connector2));
-            _doc.EnsureModifiable();
-            if (!(connector1.Owner is MEPCurve a) || !(connector2.Owner is MEPCurve b) || ReferenceEquals(a, b))
-                throw new InvalidOperationException("A union joins the ends of two different conduits.");
-            if (connector1.IsConnected || connector2.IsConnected)
-                throw new InvalidOperationException("A connector is already connected.");
-            if (connector1.Origin.DistanceTo(connector2.Origin) > 0.001)
-                throw new InvalidOperationException("The two connectors do not meet; failed to insert union.");
-            XYZ d1 = connector1.CoordinateSystem.BasisZ, d2 = connector2.CoordinateSystem.BasisZ;
-            if (d1.AngleTo(d2) < Math.PI - Math.PI / 360)
+            MEPCurve a = CheckEnds(connector1, connector2, "union");
+            if (connector1.CoordinateSystem.BasisZ.AngleTo(connector2.CoordinateSystem.BasisZ) < Math.PI - Math.PI / 360)
                 throw new InvalidOperationException("The conduits are not in line; failed to insert union.");
             var unionId = _doc.GetElement(a.GetTypeId())?.get_Parameter(BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM)?.AsElementId();
             var symbol = unionId == null ? null : _doc.GetElement(unionId) as FamilySymbol;
             if (symbol == null) throw new InvalidOperationException("The conduit type has no Union fitting; failed to insert union.");
             if (!symbol.IsActive) throw new InvalidOperationException("The union's family type is not active.");
-
-            var fitting = new FamilyInstance
-            {
-                _name = symbol.Name,
-                _category = BuiltInCategory.OST_ConduitFitting,
-                _typeId = symbol.Id,
-                _levelId = a.LevelId,
-                _location = new LocationPoint(connector1.Origin, 0),
-            };
-            _doc.AddNew(fitting);
-            fitting._location.Owner = fitting;
-            var f1 = new Connector(fitting, 1) { _origin = connector1.Origin, _direction = -d1, _domain = "DomainCableTrayConduit" };
-            var f2 = new Connector(fitting, 2) { _origin = connector2.Origin, _direction = -d2, _domain = "DomainCableTrayConduit" };
-            fitting._connectors.Add(f1);
-            fitting._connectors.Add(f2);
-            f1.ConnectTo(connector1);
-            f2.ConnectTo(connector2);
-            return fitting;
+            return Place(symbol, a, connector1, connector2);
         }
     }
 }
