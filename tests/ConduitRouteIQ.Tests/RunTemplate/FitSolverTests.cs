@@ -50,6 +50,17 @@ namespace ConduitRouteIQ.Tests.RunTemplate
             AssertUnresolved(FitSolver.Solve(t, across), FitSolver.CodeUnresolved, new Vec3(4, 0, 0));
         }
 
+        [Fact]
+        public void AFitWhoseRebuiltRunCannotBeBuiltSaysWhy()
+        {
+            // A recorded 135° turn: the fit itself resolves, but no elbow makes that bend.
+            var hairpin = RecordedRun.Chain("hairpin", new Vec3(10, 0, 0), new Vec3(-4, 4, 0));
+            var fit = FitSolver.Solve(hairpin, new FitRequest { Start = new FitEndpoint(Start), End = new FitEndpoint(Start + new Vec3(8, 4, 0)) });
+
+            Assert.False(fit.Ok);
+            Assert.Contains(fit.Diagnostics, d => d.Code == "REBUILD_BEND_TOO_SHARP" && d.Severity == RunDiagnosticSeverity.Error);
+        }
+
         private static void AssertUnresolved(FitResult fit, string code, Vec3 gap)
         {
             Assert.False(fit.Ok);

@@ -115,6 +115,8 @@ namespace ConduitRouteIQ.Core.RunTemplate
             VerifyBendsPreserved(template, rebuilt, result);
 
             result.Plans.Add(rebuilt);
+            foreach (var d in rebuilt.Diagnostics)
+                if (d.Severity == RunDiagnosticSeverity.Error) result.Diagnostics.Add(d);
             result.Ok = rebuilt.CanBuild && result.ErrorCount == 0;
             result.Feasibility = result.WarningCount > 0 ? RunFeasibility.OkWithWarnings : RunFeasibility.Ok;
             if (!rebuilt.CanBuild) { result.Ok = false; result.Feasibility = RunFeasibility.Unsupported; }

@@ -257,6 +257,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
                     FamilyName = srcFit != null ? srcFit.FamilyName : null,
                     TypeName = srcFit != null ? srcFit.TypeName : null,
                     ElementId = srcFit != null ? srcFit.ElementId : 0L,
+                    IsSourceUnion = srcFit != null && srcFit.IsSourceUnion,
                 });
             }
 
