@@ -68,6 +68,13 @@ namespace ConduitRouteIQ.Core.RunTemplate
                 if (f.Kind == FittingKind.Elbow)
                 {
                     bends++;
+                    // a bend is marked where the two conduits' centrelines meet, not where the straight conduit stops
+                    if (to != null && RunGeometry.LineIntersect(anchor + from.StartDelta, from.EndDelta - from.StartDelta,
+                                                                anchor + to.StartDelta, to.EndDelta - to.StartDelta, out var corner))
+                    {
+                        dist += corner.DistanceTo(at);
+                        at = corner;
+                    }
                     bool riseDrop = to != null
                         && (from.Orientation == SegmentOrientation.Vertical) != (to.Orientation == SegmentOrientation.Vertical);
                     Add(report, options, riseDrop ? FieldPointKind.RiseDrop : FieldPointKind.Bend, at, dist,
