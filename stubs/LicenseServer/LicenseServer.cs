@@ -29,7 +29,7 @@ namespace ConduitRouteIQ.Stubs
             _listener.Prefixes.Add(Url);
         }
 
-        public string Url { get; private set; }
+        public string Url { get; }
 
         public void Start()
         {
@@ -38,14 +38,9 @@ namespace ConduitRouteIQ.Stubs
             _thread.Start();
         }
 
-        public void Stop()
-        {
-            if (_listener.IsListening) _listener.Stop();
-        }
-
         public void Dispose()
         {
-            Stop();
+            if (_listener.IsListening) _listener.Stop();
             _listener.Close();
         }
 

@@ -32,7 +32,6 @@ namespace RevitHost
             MultiSelect = true, HideSelection = false, GridLines = true,
         };
         private readonly ToolTip _tips = new ToolTip { AutoPopDelay = 20000, InitialDelay = 400 };
-        private readonly ToolStripStatusLabel _status = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         private readonly Timer _wake = new Timer { Interval = 200 };
         private bool _refreshing, _busy, _pressPending;
         private Result? _lastResult;
@@ -51,11 +50,7 @@ namespace RevitHost
             var tools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
             var modelFile = Path.GetFullPath(options.ModelPath);
             tools.Items.Add(new ToolStripButton("Save", null, (s, e) => Save(modelFile)));
-            tools.Items.Add(new ToolStripButton("Save As…", null, (s, e) => SaveAs()));
-            tools.Items.Add(new ToolStripSeparator());
             tools.Items.Add(new ToolStripLabel("Model: " + modelFile));
-            var statusStrip = new StatusStrip();
-            statusStrip.Items.Add(_status);
             _list.Columns.Add("Id", 70);
             _list.Columns.Add("Category", 170);
             _list.Columns.Add("Class", 140);
@@ -64,7 +59,6 @@ namespace RevitHost
             Controls.Add(_list);
             Controls.Add(_tabs);
             Controls.Add(tools);
-            Controls.Add(statusStrip);
 
             _uidoc = new UIDocument(doc);
             _uiapp = new UIApplication(revit) { ActiveUIDocument = _uidoc, MainWindowHandle = Handle };
@@ -145,8 +139,8 @@ namespace RevitHost
                     var buttons = new List<Button>();
                     foreach (var data in panel.ItemData)
                     {
-                        var button = NewRibbonButton(((data as ButtonData)?.Text ?? data.Name), (data as ButtonData)?.LargeImage,
-                            Join(data.ToolTip, data.LongDescription));
+                        var button = NewRibbonButton((data as ButtonData)?.Text ?? data.Name, (data as ButtonData)?.LargeImage);
+                        _tips.SetToolTip(button, string.IsNullOrEmpty(data.LongDescription) ? data.ToolTip : data.ToolTip + "\n\n" + data.LongDescription);
                         if (data is PushButtonData push)
                         {
                             Action run = () => RunCommand(push.Name, () => LoadType(ResolveAssembly(push.AssemblyName), push.ClassName));
@@ -166,7 +160,7 @@ namespace RevitHost
                 var buttons = new List<Button>();
                 foreach (var entry in commands)
                 {
-                    var button = NewRibbonButton(entry.Label, null, entry.Description ?? entry.FullClassName);
+                    var button = NewRibbonButton(entry.Label, null);
                     Action run = () => RunCommand(entry.Label, () => LoadType(entry.AssemblyPath, entry.FullClassName));
                     button.Click += (s, e) => run();
                     AddPressable(run, entry.Name, entry.Text, entry.FullClassName);
@@ -305,21 +299,10 @@ namespace RevitHost
             {
                 _refreshing = false;
             }
-            UpdateStatus();
         }
 
-        private void SelectionFromList()
-        {
+        private void SelectionFromList() =>
             _uidoc.Selection.SetElementIds(_list.SelectedItems.Cast<ListViewItem>().Select(i => (ElementId)i.Tag).ToList());
-            UpdateStatus();
-        }
-
-        private void UpdateStatus()
-        {
-            var view = _doc.ActiveView;
-            _status.Text = _list.Items.Count + " elements, " + _uidoc.Selection.GetElementIds().Count + " selected" +
-                (view != null ? "   ·   active view: " + view.Name : "");
-        }
 
         private void Save(string path)
         {
@@ -332,12 +315,6 @@ namespace RevitHost
             {
                 ShowMessage("Save failed", Describe(ex));
             }
-        }
-
-        private void SaveAs()
-        {
-            using (var dialog = new SaveFileDialog { Filter = "Model (*.json)|*.json", FileName = Path.GetFileName(_options.ModelPath) })
-                if (dialog.ShowDialog(this) == DialogResult.OK) Save(dialog.FileName);
         }
 
         // ---- dialogs ------------------------------------------------------------------------
@@ -376,9 +353,6 @@ namespace RevitHost
         private static string Describe(Exception ex) =>
             ex.GetType().Name + ": " + ex.Message + (ex.InnerException != null ? "\n" + Describe(ex.InnerException) : "");
 
-        private static string Join(string a, string b) =>
-            string.IsNullOrEmpty(b) ? a ?? "" : string.IsNullOrEmpty(a) ? b : a + "\n\n" + b;
-
         // ---- ribbon widgets ---------------------------------------------------------------
 
         /// <summary>A ribbon tab; returns the row its panels go in.</summary>
@@ -391,9 +365,9 @@ namespace RevitHost
             return flow;
         }
 
-        private Button NewRibbonButton(string text, Image image, string tip)
+        private static Button NewRibbonButton(string text, Image image)
         {
-            var button = new Button
+            return new Button
             {
                 Text = text ?? "",
                 Size = new Size(92, 72),
@@ -401,8 +375,6 @@ namespace RevitHost
                 Image = image,
                 TextImageRelation = image != null ? TextImageRelation.ImageAboveText : TextImageRelation.Overlay,
             };
-            if (!string.IsNullOrEmpty(tip)) _tips.SetToolTip(button, tip);
-            return button;
         }
 
         private static Control NewGroup(string title, List<Button> buttons)

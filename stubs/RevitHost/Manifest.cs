@@ -11,12 +11,10 @@ namespace RevitHost
     internal sealed class AddInEntry
     {
         public string Type;           // "Application" or "Command"
-        public string Name;           // <Name>, else <Text>
+        public string Name;           // <Name>
         public string Text;           // <Text> (commands)
-        public string Description;    // <Description>, <LongDescription> or <Tooltip>
         public string AssemblyPath;   // <Assembly>, resolved against the manifest's folder
         public string FullClassName;  // <FullClassName>
-        public string VendorId;       // <VendorId>
 
         public string Label => !string.IsNullOrEmpty(Text) ? Text : !string.IsNullOrEmpty(Name) ? Name : FullClassName;
     }
@@ -43,10 +41,8 @@ namespace RevitHost
                     Type = type,
                     Name = Child("Name"),
                     Text = Child("Text"),
-                    Description = Child("Description") ?? Child("LongDescription") ?? Child("Tooltip"),
                     AssemblyPath = Path.IsPathRooted(assembly) ? assembly : Path.GetFullPath(Path.Combine(folder, assembly)),
                     FullClassName = Child("FullClassName") ?? throw new InvalidDataException("An <AddIn> in " + path + " has no <FullClassName>."),
-                    VendorId = Child("VendorId"),
                 });
             }
             return entries;

@@ -105,7 +105,8 @@ namespace Velrato.Shared.UI
                 {
                     Key = key, X = r.X, Y = r.Y, W = r.Width, H = r.Height,
                     Maximized = form.WindowState == FormWindowState.Maximized,
-                    Dpi = (int?)typeof(Control).GetProperty("DeviceDpi")?.GetValue(form) ?? 96, SavedUtc = DateTime.UtcNow.ToString("o"), // Mono has no Control.DeviceDpi
+                    // Mono has no Control.DeviceDpi
+                    Dpi = (int?)typeof(Control).GetProperty("DeviceDpi")?.GetValue(form) ?? 96, SavedUtc = DateTime.UtcNow.ToString("o"),
                 });
             }
             catch

@@ -19,11 +19,4 @@ namespace Autodesk.Revit.ApplicationServices
         internal void RaiseDocumentChanged(Document document) =>
             DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(document));
     }
-
-    /// <summary>The session as seen by an application's start-up (no documents yet).</summary>
-    public partial class ControlledApplication
-    {
-        internal ControlledApplication(Application application) { Application = application; }
-        internal Application Application { get; }
-    }
 }

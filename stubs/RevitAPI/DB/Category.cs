@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
         OST_Conduit = -2008132,
         OST_ConduitFitting = -2008128,
         OST_ConduitRun = -2008149,
-        OST_ConduitStandards = -2008171,        // number not checked against Revit
         OST_ElectricalEquipment = -2001040,
         OST_ElectricalFixtures = -2001060,
         OST_ElectricalCircuit = -2008037,
@@ -41,7 +40,6 @@ namespace Autodesk.Revit.DB
             { BuiltInCategory.OST_Conduit, "Conduits" },
             { BuiltInCategory.OST_ConduitFitting, "Conduit Fittings" },
             { BuiltInCategory.OST_ConduitRun, "Conduit Runs" },
-            { BuiltInCategory.OST_ConduitStandards, "Conduit Standards" },
             { BuiltInCategory.OST_ElectricalEquipment, "Electrical Equipment" },
             { BuiltInCategory.OST_ElectricalFixtures, "Electrical Fixtures" },
             { BuiltInCategory.OST_ElectricalCircuit, "Electrical Circuits" },

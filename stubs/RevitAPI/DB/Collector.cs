@@ -39,14 +39,21 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// Elements that the view shows. The stand-in takes every placed element (not types, not views);
-        /// it does not yet clip by level, crop box or visibility.
+        /// Elements that the view shows: placed elements (not types, not views) that are not hidden in it
+        /// and, while its crop box is active, whose box meets the crop box in plan. Levels are not clipped.
         /// </summary>
         public FilteredElementCollector(Document document, ElementId viewId) : this(document)
         {
-            if (!(document.GetElement(viewId) is View)) throw new ArgumentException("viewId is not a view of the document.", nameof(viewId));
-            _scope = e => !(e is ElementType) && !(e is View);
+            var view = document.GetElement(viewId) as View ?? throw new ArgumentException("viewId is not a view of the document.", nameof(viewId));
+            var crop = view.CropBoxActive ? view.CropBox : null;
+            _scope = e => IsPlaced(e) && !e.IsHidden(view) && (crop == null || InPlan(e.get_BoundingBox(view), crop));
         }
+
+        /// <summary>What a view can show: not a type, not a view.</summary>
+        internal static bool IsPlaced(Element e) => !(e is ElementType) && !(e is View);
+
+        private static bool InPlan(BoundingBoxXYZ box, BoundingBoxXYZ crop) =>
+            box == null || (box.Max.X >= crop.Min.X && box.Min.X <= crop.Max.X && box.Max.Y >= crop.Min.Y && box.Min.Y <= crop.Max.Y);
 
         public FilteredElementCollector OfClass(Type type)
         {
@@ -82,7 +89,6 @@ namespace Autodesk.Revit.DB
 
         public IList<Element> ToElements() => Matches().ToList();
         public ICollection<ElementId> ToElementIds() => Matches().Select(e => e.Id).ToList();
-        public Element FirstElement() => Matches().FirstOrDefault();
         public int GetElementCount() => Matches().Count();
 
         public IEnumerator<Element> GetEnumerator() => Matches().GetEnumerator();

@@ -34,7 +34,8 @@ namespace Autodesk.Revit.DB
         public string PathName => _pathName;
         public bool IsReadOnly => _isReadOnly;
         internal bool IsModifiable => OpenScopes.Any(s => s.Owner is Transaction);
-        public bool IsValidObject => true;
+        /// <summary>False once the document is closed.</summary>
+        public bool IsValidObject => !IsClosed;
         public View ActiveView => GetElement(_activeViewId) as View;
 
         public Element GetElement(ElementId id) => id == null ? null : Find(id);
@@ -125,7 +126,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>The document's display units. The stand-in keeps no settings yet.</summary>
+    /// <summary>The document's display units (their formats: RunInspector/Units.cs).</summary>
     public partial class Units
     {
         internal Units() { }

@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id => _id;
         public string UniqueId => _uniqueId;
         public Document Document => _document;
-        internal bool IsValidObject => _document != null && ReferenceEquals(_document.Find(_id), this);
 
         public virtual string Name
         {
@@ -125,13 +124,7 @@ namespace Autodesk.Revit.DB
         public override string FamilyName => Family?.Name ?? _familyName;
     }
 
-    /// <summary>An element placed by a transform (family instances, links).</summary>
-    public abstract partial class Instance : Element
-    {
-        internal Instance() { }
-    }
-
-    public partial class FamilyInstance : Instance
+    public partial class FamilyInstance : Element
     {
         internal FamilyInstance() { }
         public FamilySymbol Symbol => _document?.GetElement(_typeId) as FamilySymbol;

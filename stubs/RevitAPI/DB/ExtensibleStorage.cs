@@ -13,7 +13,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         Public = 1,
         Vendor = 2,
-        Application = 3,
     }
 
     /// <summary>A registered layout of named, typed fields. Schemas live in the session, as in Revit.</summary>
@@ -128,18 +127,18 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             return e;
         }
     }
-}
 
-namespace Autodesk.Revit.DB
-{
     /// <summary>An element that only carries extensible-storage entities.</summary>
-    namespace ExtensibleStorage { public partial class DataStorage : Element
+    public partial class DataStorage : Element
     {
         internal DataStorage() { }
 
         public static DataStorage Create(Document document) => document.AddNew(new DataStorage());
-    } }
+    }
+}
 
+namespace Autodesk.Revit.DB
+{
     public partial class Element
     {
         /// <summary>Entities by schema GUID; each a private copy, so a roll-back restores them.</summary>

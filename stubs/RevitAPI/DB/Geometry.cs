@@ -136,11 +136,7 @@ namespace Autodesk.Revit.DB
     {
         private XYZ _point;
         internal LocationPoint(XYZ point, double rotation) { _point = point; Rotation = rotation; }
-        public XYZ Point
-        {
-            get => _point;
-            set { Owner?.Document?.EnsureModifiable(); _point = value; }
-        }
+        public XYZ Point => _point;
         /// <summary>Rotation about Z in radians (kept for the model file).</summary>
         internal double Rotation;
     }

@@ -10,9 +10,6 @@ namespace Autodesk.Revit.DB
         Started = 1,
         RolledBack = 2,
         Committed = 3,
-        Pending = 4,
-        Error = 5,
-        Proceed = 6,
     }
 
     /// <summary>
@@ -95,8 +92,6 @@ namespace Autodesk.Revit.DB
 
         public SubTransaction(Document document) { _scope = new TransactionScope(document, this); }
 
-        public TransactionStatus GetStatus() => _scope.Status;
-
         public TransactionStatus Start()
         {
             if (!_scope.Doc.IsModifiable) throw new InvalidOperationException("A sub-transaction can only start inside an open transaction.");
@@ -126,7 +121,6 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus Start(string name) { _name = name; return Start(); }
-        public TransactionStatus Commit() => _scope.End(true);
         /// <summary>Keeps the group's transactions, merged into one.</summary>
         public TransactionStatus Assimilate() => _scope.End(true);
         public TransactionStatus RollBack() => _scope.End(false);

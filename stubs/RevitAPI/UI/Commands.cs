@@ -24,18 +24,13 @@ namespace Autodesk.Revit.UI
         Result OnShutdown(UIControlledApplication application);
     }
 
-    /// <summary>What a command is given: the session and the active view.</summary>
+    /// <summary>What a command is given: the session.</summary>
     public partial class ExternalCommandData
     {
         /// <summary>Stand-in only: the host (or a test) makes it.</summary>
-        public ExternalCommandData(UIApplication application)
-        {
-            Application = application;
-            View = application?.ActiveUIDocument?.Document?.ActiveView;
-        }
+        public ExternalCommandData(UIApplication application) { Application = application; }
 
-        public UIApplication Application { get; set; }
-        public View View { get; set; }
+        public UIApplication Application { get; }
     }
 
     /// <summary>

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.UI
         Accepted = 0,
         Pending = 1,
         Denied = 2,
-        TimedOut = 3,
     }
 
     /// <summary>Work a modeless window asks Revit to do when Revit is ready.</summary>

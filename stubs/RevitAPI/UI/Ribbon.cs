@@ -17,11 +17,9 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in only: the host makes it.</summary>
         public UIControlledApplication(Application application, IntPtr mainWindowHandle)
         {
-            ControlledApplication = new ControlledApplication(application);
             MainWindowHandle = mainWindowHandle;
         }
 
-        public ControlledApplication ControlledApplication { get; }
         public IntPtr MainWindowHandle { get; }
 
         /// <summary>Stand-in only: the custom tabs in the order made.</summary>
@@ -71,7 +69,7 @@ namespace Autodesk.Revit.UI
             if (itemData == null) throw new ArgumentNullException(nameof(itemData));
             if (_items.Any(i => i.Name == itemData.Name)) throw new ArgumentException("The panel '" + Name + "' already has an item named '" + itemData.Name + "'.", nameof(itemData));
             _items.Add(itemData);
-            return new RibbonItem(itemData);
+            return new RibbonItem();
         }
     }
 
@@ -87,7 +85,7 @@ namespace Autodesk.Revit.UI
     public abstract partial class ButtonData : RibbonItemData
     {
         internal ButtonData(string name, string text) : base(name) { Text = text; }
-        public string Text { get; set; }
+        public string Text { get; }
         /// <summary>16 px image (WPF ImageSource in real Revit).</summary>
         public Image Image { get; set; }
         /// <summary>32 px image (WPF ImageSource in real Revit).</summary>
@@ -103,8 +101,8 @@ namespace Autodesk.Revit.UI
             ClassName = className;
         }
 
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
+        public string AssemblyName { get; }
+        public string ClassName { get; }
     }
 
     public partial class SplitButtonData : ButtonData
@@ -115,7 +113,6 @@ namespace Autodesk.Revit.UI
     /// <summary>An item on a panel.</summary>
     public partial class RibbonItem
     {
-        internal RibbonItem(RibbonItemData data) { Name = data.Name; }
-        public string Name { get; }
+        internal RibbonItem() { }
     }
 }

@@ -24,12 +24,11 @@ namespace Autodesk.Revit.UI.Selection
     /// </summary>
     public sealed class PickRequest
     {
-        internal PickRequest(Document document, string prompt, bool multiple, IList<Element> candidates)
+        internal PickRequest(string prompt, bool multiple, IList<Element> candidates)
         {
-            Document = document; Prompt = prompt; Multiple = multiple; Candidates = candidates;
+            Prompt = prompt; Multiple = multiple; Candidates = candidates;
         }
 
-        public Document Document { get; }
         public string Prompt { get; }
         public bool Multiple { get; }
         public IList<Element> Candidates { get; }
@@ -80,9 +79,9 @@ namespace Autodesk.Revit.UI.Selection
             var handler = PickElementsHandler ?? throw new InvalidOperationException("No one answers PickObject(s): set Selection.PickElementsHandler.");
             var doc = _owner.Document;
             var candidates = doc.AllElements
-                .Where(e => !(e is ElementType) && !(e is View) && (filter == null || filter.AllowElement(e)))
+                .Where(e => FilteredElementCollector.IsPlaced(e) && (filter == null || filter.AllowElement(e)))
                 .ToList();
-            var answer = handler(new PickRequest(doc, prompt, multiple, candidates));
+            var answer = handler(new PickRequest(prompt, multiple, candidates));
             if (answer == null) throw new Autodesk.Revit.Exceptions.OperationCanceledException();
             // the user can only pick what the filter allows
             var picked = answer.Select(id => candidates.FirstOrDefault(c => c.Id == id)).Where(e => e != null)

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
+using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -18,19 +18,17 @@ namespace ConduitRouteIQ.Tests.App
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-gate-" + Guid.NewGuid().ToString("N"));
         private DateTime _now = new DateTime(2026, 6, 1, 9, 0, 0, DateTimeKind.Utc);
-        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
-        private TaskDialogResult _answer = TaskDialogResult.Yes;
+        private readonly TaskDialogs _dialogs = new TaskDialogs(TaskDialogResult.Yes);
 
         public LicenseGateTests()
         {
             LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => _now, null), null);
             LicenseGate.Eula = new EulaAcceptanceStore(null, _dir, EulaAcceptanceStore.CurrentEulaVersion);
-            TaskDialog.Handler = d => { _dialogs.Add(d); return _answer; };
         }
 
         public void Dispose()
         {
-            TaskDialog.Handler = null;
+            _dialogs.Dispose();
             LicenseGate.Service = null;
             LicenseGate.Eula = null;
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
@@ -54,12 +52,12 @@ namespace ConduitRouteIQ.Tests.App
         [Fact]
         public void EulaIsAskedUntilAcceptedAndDecliningRefusesTheCommand()
         {
-            _answer = TaskDialogResult.No;
+            _dialogs.Answer = TaskDialogResult.No;
             Assert.False(LicenseGate.Ensure(FeatureKeys.Routing, "Kick 90"));
             Assert.Contains("license agreement", Assert.Single(_dialogs).MainInstruction);
             Assert.False(LicenseGate.Eula.IsAccepted());
 
-            _answer = TaskDialogResult.Yes;
+            _dialogs.Answer = TaskDialogResult.Yes;
             Assert.True(LicenseGate.Ensure(FeatureKeys.Routing, "Kick 90"));
             Assert.True(LicenseGate.Eula.IsAccepted());
             Assert.True(LicenseGate.Ensure(FeatureKeys.Routing, "Kick 90"));
@@ -79,7 +77,7 @@ namespace ConduitRouteIQ.Tests.App
                     foreach (Form f in System.Windows.Forms.Application.OpenForms)
                         if ((f is LicenseForm || f is AboutForm) && !seen.ContainsKey(f.GetType()))
                         {
-                            seen[f.GetType()] = TextOf(f);
+                            seen[f.GetType()] = string.Join("\n", f.All<Control>().Select(c => c.Text));
                             f.Close();
                             return;
                         }
@@ -94,17 +92,6 @@ namespace ConduitRouteIQ.Tests.App
             Assert.Contains("Trial — 30 days remaining", seen[typeof(LicenseForm)]);
             Assert.Contains("Version ", seen[typeof(AboutForm)]);
             Assert.Contains("License: Trial (30 days remaining)", seen[typeof(AboutForm)]);
-        }
-
-        private static string TextOf(Control root)
-        {
-            var sb = new StringBuilder();
-            foreach (Control c in root.Controls)
-            {
-                sb.AppendLine(c.Text);
-                sb.Append(TextOf(c));
-            }
-            return sb.ToString();
         }
     }
 }

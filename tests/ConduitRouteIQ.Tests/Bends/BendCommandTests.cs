@@ -7,11 +7,8 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using ConduitRouteIQ.App;
 using ConduitRouteIQ.Commands;
-using ConduitRouteIQ.Core.Licensing;
 using ConduitRouteIQ.Core.ParamTransfer;
-using ConduitRouteIQ.Core.RunTemplate;
 using ConduitRouteIQ.Core.ZoneRouting;
 using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
@@ -25,16 +22,11 @@ namespace ConduitRouteIQ.Tests.Bends
     public class BendCommandTests : IDisposable
     {
         private readonly TrialLicence _licence = new TrialLicence();   // bend settings and run log go to its folder
-        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
-
-        public BendCommandTests()
-        {
-            TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Close; };
-        }
+        private readonly TaskDialogs _dialogs = new TaskDialogs();
 
         public void Dispose()
         {
-            TaskDialog.Handler = null;
+            _dialogs.Dispose();
             Autodesk.Revit.UI.Selection.Selection.PickElementsHandler = null;
             _licence.Dispose();
         }

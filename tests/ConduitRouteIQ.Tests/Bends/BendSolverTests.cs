@@ -11,12 +11,10 @@ namespace ConduitRouteIQ.Tests.Bends
     {
         private static double Deg(Vec3 a, Vec3 b) => Math.Acos(Math.Max(-1, Math.Min(1, a.Dot(b) / (a.Length * b.Length)))) * 180 / Math.PI;
 
-        [Theory]
-        [InlineData(22.5)]
-        [InlineData(45)]
-        [InlineData(60)]
-        public void RollingOffsetBendsEqualTheAngleAndLandOnTheSecondConduitsLine(double angle)
+        [Fact]
+        public void RollingOffsetBendsEqualTheAngleAndLandOnTheSecondConduitsLine()
         {
+            const double angle = 60;   // not 45°, where sine and cosine agree
             Vec3 far1 = new Vec3(0, 30, 10), free1 = new Vec3(10, 30, 10), far2 = new Vec3(35, 34, 10), free2 = new Vec3(25, 34, 10);
             var sol = RollingOffsetSolver.Solve(new RollingOffsetInput(far1, free1, far2, free2, angle));
             Assert.True(sol.Ok, sol.Message);

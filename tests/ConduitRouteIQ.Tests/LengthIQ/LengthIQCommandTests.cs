@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ConduitRouteIQ.Commands;
@@ -19,17 +17,16 @@ namespace ConduitRouteIQ.Tests.LengthIQ
     public class LengthIQCommandTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-lengthiq-" + Guid.NewGuid().ToString("N"));
-        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
+        private readonly TaskDialogs _dialogs = new TaskDialogs(TaskDialogResult.Yes);
 
         public LengthIQCommandTests()
         {
             Directory.CreateDirectory(_dir);
-            TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Yes; };
         }
 
         public void Dispose()
         {
-            TaskDialog.Handler = null;
+            _dialogs.Dispose();
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
         }
 

@@ -6,9 +6,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using ConduitRouteIQ.App;
 using ConduitRouteIQ.Commands;
-using ConduitRouteIQ.Core.Licensing;
 using ConduitRouteIQ.Core.RunTemplate;
 using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
@@ -21,18 +19,12 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
     [Collection("Host")]
     public class RecordRebuildRunsCommandTests : IDisposable
     {
-        private readonly TrialLicence _licence = new TrialLicence();
-        private string _dir => _licence.Folder;
-        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
-
-        public RecordRebuildRunsCommandTests()
-        {
-            TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Close; };
-        }
+        private readonly TrialLicence _licence = new TrialLicence();   // the route library lives under its AppData
+        private readonly TaskDialogs _dialogs = new TaskDialogs();
 
         public void Dispose()
         {
-            TaskDialog.Handler = null;
+            _dialogs.Dispose();
             _licence.Dispose();
         }
 
@@ -60,7 +52,7 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
         public void RebuildingAtAnOffsetMakesTheSameRunMovedStampedAndConnectedAndRollsBackTheRunThatCannotBuild()
         {
             var doc = Load();
-            long highest = doc.AllElementIdsForTest().Max();
+            long highest = Highest(doc);
             string resultText = null;
             var result = Run(doc,
                 Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
@@ -103,7 +95,7 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
         public void FittingARunBetweenTwoPickedPointsBuildsItStretchedFromTheStartToTheEnd()
         {
             var doc = Load();
-            long highest = doc.AllElementIdsForTest().Max();
+            long highest = Highest(doc);
             var points = new Queue<XYZ>(new[] { new XYZ(0, -20, 10), new XYZ(16, -5, 10) });
             Autodesk.Revit.UI.Selection.Selection.PickPointHandler = (d, prompt) => points.Dequeue();
             try
@@ -135,45 +127,44 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
         [Fact]
         public void ARunSavedToTheLibraryLoadsBackInTheNextSession()
         {
-            var oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);   // the library lives under AppData
-            try
-            {
-                List<RunBatchItem> scanned = null, loaded = null;
-                Run(Load(),
-                    Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
-                    Workspace(f =>
-                    {
-                        scanned = Session(f).Items.ToList();
-                        foreach (ListViewItem row in Ctl<ListView>(f, "lvRuns").Items) row.Checked = ((RunBatchItem)row.Tag).TypeName == "EMT";
-                        Click(f, "btnSave");
-                        Click(f, "btnClose");
-                    }));
-                Run(Load(),
-                    Workspace(f => f.BeginInvoke((Action)(() => Click(f, "btnLoad")))),
-                    f =>
-                    {
-                        if (f.Text != "Load Saved Routes" || !f.Visible) return false;
-                        var grid = All<DataGridView>(f).Single();
-                        Assert.Single(grid.Rows.Cast<DataGridViewRow>());
-                        grid.Rows[0].Cells["pick"].Value = true;
-                        All<Button>(f).Single(b => b.Text == "Load Selected").PerformClick();
-                        return true;
-                    },
-                    Workspace(f => { loaded = Session(f).Items.ToList(); Click(f, "btnClose"); }));
+            List<RunBatchItem> scanned = null, loaded = null;
+            Run(Load(),
+                Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                Workspace(f =>
+                {
+                    scanned = Session(f).Items.ToList();
+                    foreach (ListViewItem row in Ctl<ListView>(f, "lvRuns").Items) row.Checked = ((RunBatchItem)row.Tag).TypeName == "EMT";
+                    Click(f, "btnSave");
+                    Click(f, "btnClose");
+                }));
+            Run(Load(),
+                Workspace(f => f.BeginInvoke((Action)(() => Click(f, "btnLoad")))),
+                f =>
+                {
+                    if (f.Text != "Load Saved Routes" || !f.Visible) return false;
+                    var grid = f.All<DataGridView>().Single();
+                    Assert.Single(grid.Rows.Cast<DataGridViewRow>());
+                    grid.Rows[0].Cells["pick"].Value = true;
+                    f.Press("Load Selected");
+                    return true;
+                },
+                Workspace(f => { loaded = Session(f).Items.ToList(); Click(f, "btnClose"); }));
 
-                var saved = scanned.Single(r => r.TypeName == "EMT").Template;
-                var back = Assert.Single(loaded).Template;
-                Assert.Equal(saved.TemplateId, back.TemplateId);
-                Assert.Equal(saved.Segments.Select(g => g.EndDelta - g.StartDelta), back.Segments.Select(g => g.EndDelta - g.StartDelta));
-                Assert.Equal(saved.Fittings.Count, back.Fittings.Count);
-            }
-            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig); }
+            var saved = scanned.Single(r => r.TypeName == "EMT").Template;
+            var back = Assert.Single(loaded).Template;
+            Assert.Equal(saved.TemplateId, back.TemplateId);
+            Assert.Equal(saved.Segments.Select(g => g.EndDelta - g.StartDelta), back.Segments.Select(g => g.EndDelta - g.StartDelta));
+            Assert.Equal(saved.Fittings.Count, back.Fittings.Count);
         }
 
         // ---- helpers ------------------------------------------------------------------
 
         private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "rebuild-model.json"));
+
+        /// <summary>The highest element id in the model: every element a command adds is above it.</summary>
+        private static long Highest(Document doc) =>
+            new FilteredElementCollector(doc).WhereElementIsNotElementType().Select(e => e.Id.Value)
+                .Concat(new FilteredElementCollector(doc).WhereElementIsElementType().Select(e => e.Id.Value)).Max();
 
         private static void AssertLine(Conduit c, XYZ start, XYZ end)
         {
@@ -203,11 +194,10 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
                 };
                 timer.Start();
                 string message = "";
-                var result = command().Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
+                var result = new RecordRebuildRunsCommand().Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
                 Assert.Equal(steps.Length, next);
                 return result;
             }
-            IExternalCommand command() => new RecordRebuildRunsCommand();
         }
 
         private static RunWorkspaceSession Session(MultiRunWorkspaceForm f) =>
@@ -215,16 +205,6 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
 
         private static T Ctl<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
 
-        private static IEnumerable<T> All<T>(Control parent) where T : Control =>
-            parent.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(All<T>(c)));
-
         private static void Click(Form form, string name) => Ctl<Button>(form, name).PerformClick();
-    }
-
-    internal static class DocumentTestExtensions
-    {
-        public static IEnumerable<long> AllElementIdsForTest(this Document doc) =>
-            new FilteredElementCollector(doc).WhereElementIsNotElementType().Select(e => e.Id.Value)
-                .Concat(new FilteredElementCollector(doc).WhereElementIsElementType().Select(e => e.Id.Value));
     }
 }

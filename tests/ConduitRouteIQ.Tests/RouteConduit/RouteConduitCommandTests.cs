@@ -6,9 +6,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using ConduitRouteIQ.App;
 using ConduitRouteIQ.Commands;
-using ConduitRouteIQ.Core.Licensing;
 using ConduitRouteIQ.Core.ZoneRouting;
 using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
@@ -22,17 +20,11 @@ namespace ConduitRouteIQ.Tests.RouteConduit
     public class RouteConduitCommandTests : IDisposable
     {
         private readonly TrialLicence _licence = new TrialLicence();
-        private string _dir => _licence.Folder;
-        private readonly List<TaskDialog> _dialogs = new List<TaskDialog>();
-
-        public RouteConduitCommandTests()
-        {
-            TaskDialog.Handler = d => { _dialogs.Add(d); return TaskDialogResult.Close; };
-        }
+        private readonly TaskDialogs _dialogs = new TaskDialogs();
 
         public void Dispose()
         {
-            TaskDialog.Handler = null;
+            _dialogs.Dispose();
             _licence.Dispose();
         }
 
@@ -44,14 +36,14 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             var result = Run(doc, form =>
             {
                 Check(List(form, "panels"), "LP-1");
-                Press(form, "Refresh");
+                form.Press("Refresh");
                 Assert.Equal(new[] { "1", "3" }, List(form, "circuits").Items.Cast<string>().ToArray());
                 Check(List(form, "circuits"), "1");
                 Radio(form, "Straight-90").Checked = true;
                 Box(form, "Parallel conduits").Checked = false;
                 Combo(form, "Shape (Straight-90 / L)");
                 ((ComboBox)Find(form, "tradeSize")).SelectedItem = "3/4\"";
-                Press(form, "Route");
+                form.Press("Route");
             });
 
             Assert.True(result == Result.Succeeded, string.Join("\n", _dialogs.Select(d => d.MainInstruction)));
@@ -91,7 +83,7 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             var doc = Load();
             string before = doc.ToJson();
 
-            var result = Run(doc, form => Press(form, "Route"));
+            var result = Run(doc, form => form.Press("Route"));
 
             Assert.Equal(Result.Cancelled, result);
             Assert.Equal("Please select at least one panel.", Assert.Single(_dialogs).MainInstruction);
@@ -106,13 +98,13 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             var result = Run(doc, form =>
             {
                 Check(List(form, "panels"), "LP-1");
-                Press(form, "Refresh");
+                form.Press("Refresh");
                 Check(List(form, "circuits"), "1");
                 Radio(form, "Straight-90").Checked = true;
                 Combo(form, "Shape (Straight-90 / L)");
                 Box(form, "Parallel conduits").Checked = true;
                 ((NumericUpDown)Find(form, "parallelCount")).Value = 2;
-                Press(form, "Route");
+                form.Press("Route");
             });
 
             Assert.True(result == Result.Succeeded, string.Join("\n", _dialogs.Select(d => d.MainInstruction)));
@@ -145,14 +137,14 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             var result = Run(doc, form =>
             {
                 Check(List(form, "panels"), "LP-1");
-                Press(form, "Refresh");
+                form.Press("Refresh");
                 Check(List(form, "circuits"), "3");
                 Box(form, "Parallel conduits").Checked = false;
                 Box(form, "Colour by circuit").Checked = true;
                 Combo(form, "Route Through Zones");
                 Combo(form, "Drawn zones");
-                All(form).OfType<CheckedListBox>().Single(l => l.Name.Length == 0).SetItemChecked(0, true);   // the zone list
-                Press(form, "Route");
+                form.All<CheckedListBox>().Single(l => l.Name.Length == 0).SetItemChecked(0, true);   // the zone list
+                form.Press("Route");
             });
 
             Assert.True(result == Result.Succeeded, string.Join("\n", _dialogs.Select(d => d.MainInstruction)));
@@ -200,11 +192,11 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             }
         }
 
-        private static CheckBox Box(Form form, string text) => All(form).OfType<CheckBox>().Single(b => b.Text == text);
+        private static CheckBox Box(Form form, string text) => form.All<CheckBox>().Single(b => b.Text == text);
 
         private static void Combo(Form form, string item)
         {
-            var combo = All(form).OfType<ComboBox>().Single(c => c.Items.Contains(item));
+            var combo = form.All<ComboBox>().Single(c => c.Items.Contains(item));
             combo.SelectedItem = item;
         }
 
@@ -212,14 +204,8 @@ namespace ConduitRouteIQ.Tests.RouteConduit
 
         private static CheckedListBox List(Form form, string name) => (CheckedListBox)Find(form, name);
 
-        private static Control Find(Form form, string name) => All(form).Single(c => c.Name == name);
+        private static Control Find(Form form, string name) => form.All<Control>().Single(c => c.Name == name);
 
-        private static RadioButton Radio(Form form, string text) => All(form).OfType<RadioButton>().Single(r => r.Text == text);
-
-        private static void Press(Form form, string text) =>
-            All(form).OfType<Button>().Single(b => b.Text == text).PerformClick();
-
-        private static IEnumerable<Control> All(Control root) =>
-            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        private static RadioButton Radio(Form form, string text) => form.All<RadioButton>().Single(r => r.Text == text);
     }
 }

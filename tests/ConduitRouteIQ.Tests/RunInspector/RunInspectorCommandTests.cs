@@ -2,16 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using ConduitRouteIQ.Commands;
 using ConduitRouteIQ.Core.RunLookup;
 using ConduitRouteIQ.UI;
+using ConduitRouteIQ.Tests.App;
 using Xunit;
 using Form = System.Windows.Forms.Form;
 
@@ -27,16 +26,12 @@ namespace ConduitRouteIQ.Tests.RunInspector
     {
         // run 650: 9 + 7.5 + 8 + 9 ft of conduit and three elbows of radius 1 ft (π/2 ft each)
         private const double Run650 = 33.5 + 3 * Math.PI / 2;
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "criq-runinspector-" + Guid.NewGuid().ToString("N"));
-        private readonly string _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly TrialLicence _licence = new TrialLicence();   // the window's stores live under its AppData
         private readonly Document _doc;
         private readonly UIApplication _app;
 
         public RunInspectorCommandTests()
         {
-            Directory.CreateDirectory(_dir);
-            // the window's stores live under the user's application data: keep them in the test's folder
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
             _doc = Document.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models", "runinspector-model.json"));
             _app = new UIApplication(_doc.Application) { ActiveUIDocument = new UIDocument(_doc) };
         }
@@ -45,8 +40,7 @@ namespace ConduitRouteIQ.Tests.RunInspector
         {
             foreach (var f in System.Windows.Forms.Application.OpenForms.OfType<RunLookupForm>().ToList()) f.Close();
             Selection.PickElementsHandler = null;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
-            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+            _licence.Dispose();
         }
 
         [Fact]
@@ -89,7 +83,7 @@ namespace ConduitRouteIQ.Tests.RunInspector
             var form = Open(602);
             Answer<RunInspectorSettingsForm>(() => Click(form, "Settings…"), dlg =>
             {
-                Controls<TextBox>(dlg).Single().Text = "180";
+                dlg.All<TextBox>().Single().Text = "180";
                 Click(dlg, "OK");
             });
             Assert.Equal(1, ExternalEvent.RaisePending(_app));
@@ -102,7 +96,7 @@ namespace ConduitRouteIQ.Tests.RunInspector
 
             Answer<RunLookupColumnsForm>(() => Click(form, "Columns…"), dlg =>
             {
-                var list = Controls<CheckedListBox>(dlg).Single();
+                var list = dlg.All<CheckedListBox>().Single();
                 list.SetItemChecked(list.Items.Cast<object>().ToList().FindIndex(i => i.ToString().Contains("Diameter")), true);
                 Click(dlg, "OK");
             });
@@ -122,7 +116,7 @@ namespace ConduitRouteIQ.Tests.RunInspector
         {
             var form = Open(600);
             Scope(form, LookupScope.EntireRuns);
-            string csv = Path.Combine(_dir, "runs.csv"), xlsx = Path.Combine(_dir, "runs.xlsx");
+            string csv = Path.Combine(_licence.Folder, "runs.csv"), xlsx = Path.Combine(_licence.Folder, "runs.xlsx");
             Answer<Form>(() => Click(form, "Export CSV"), dlg => Save(dlg, csv));
             Answer<Form>(() => Click(form, "Export Excel"), dlg => Save(dlg, xlsx));
 
@@ -162,24 +156,24 @@ namespace ConduitRouteIQ.Tests.RunInspector
         /// <summary>Picks the scope in the window's combo and lets the host run the re-collect it posts.</summary>
         private void Scope(RunLookupForm form, LookupScope scope)
         {
-            var combo = Controls<ComboBox>(form).Single();
+            var combo = form.All<ComboBox>().Single();
             if (combo.SelectedIndex == (int)scope) return;
             combo.SelectedIndex = (int)scope;
             Assert.Equal(1, ExternalEvent.RaisePending(_app));
         }
 
         private static List<LookupRow> Rows(RunLookupForm form) =>
-            Controls<DataGridView>(form).Single().Rows.Cast<DataGridViewRow>().Select(r => (LookupRow)r.Tag).ToList();
+            form.All<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Select(r => (LookupRow)r.Tag).ToList();
 
         private static string Cell(RunLookupForm form, int row, string header)
         {
-            var grid = Controls<DataGridView>(form).Single();
+            var grid = form.All<DataGridView>().Single();
             var col = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == header);
             return Convert.ToString(grid.Rows[row].Cells[col.Index].FormattedValue);
         }
 
         private static void Click(Control root, string text) =>
-            Controls<Button>(root).First(b => b.Text.Replace("&", "") == text && b.Visible).PerformClick();
+            root.All<Button>().First(b => b.Text.Replace("&", "") == text && b.Visible).PerformClick();
 
         /// <summary>Does <paramref name="open"/>; when a modal dialog of type T opens, answers it.</summary>
         private static void Answer<T>(Action open, Action<T> answer) where T : Form
@@ -205,7 +199,7 @@ namespace ConduitRouteIQ.Tests.RunInspector
         /// <summary>The save dialog: types the full path as the file name and presses Save.</summary>
         private static void Save(Form dialog, string path)
         {
-            var name = Controls<ComboBox>(dialog).First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.Visible);
+            var name = dialog.All<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.Visible);
             name.Text = path;
             Click(dialog, "Save");
         }
@@ -213,14 +207,5 @@ namespace ConduitRouteIQ.Tests.RunInspector
         /// <summary>A CSV line's fields (no field of these rows holds a comma): quotes taken off.</summary>
         private static string[] Fields(string line) =>
             line.Split(',').Select(f => f.StartsWith("\"") ? f.Substring(1, f.Length - 2).Replace("\"\"", "\"") : f).ToArray();
-
-        private static IEnumerable<T> Controls<T>(Control root) where T : Control
-        {
-            foreach (Control c in root.Controls)
-            {
-                if (c is T t) yield return t;
-                foreach (var d in Controls<T>(c)) yield return d;
-            }
-        }
     }
 }

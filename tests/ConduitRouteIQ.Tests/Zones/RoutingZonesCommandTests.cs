@@ -29,10 +29,10 @@ namespace ConduitRouteIQ.Tests.Zones
 
             var result = Run(doc, new[] { 300L, 301L }, form =>
             {
-                Press(form, "New from Selection");
+                form.Press("New from Selection");
                 Field(form, "Name").Text = "Riser";
-                Press(form, "Apply Changes");
-                Press(form, "Show Graphics (all)");
+                form.Press("Apply Changes");
+                form.Press("Show Graphics (all)");
             });
             Assert.Equal(Result.Succeeded, result);
 
@@ -55,7 +55,7 @@ namespace ConduitRouteIQ.Tests.Zones
             Assert.Equal(Result.Succeeded, Run(reopened, new long[0], form =>
             {
                 listed = Field(form, "Name").Text;
-                Press(form, "Hide Graphics (all)");
+                form.Press("Hide Graphics (all)");
             }));
             Assert.Equal("Riser", listed);
             Assert.Empty(new FilteredElementCollector(reopened).OfClass(typeof(DirectShape)));
@@ -72,8 +72,8 @@ namespace ConduitRouteIQ.Tests.Zones
             var result = Run(doc, new long[0], form =>
             {
                 Field(form, "Top Z (ft)").Text = "-5";
-                Press(form, "Apply Changes");
-                Press(form, "Close");
+                form.Press("Apply Changes");
+                form.Press("Close");
             });
 
             Assert.Equal(Result.Cancelled, result);
@@ -92,12 +92,12 @@ namespace ConduitRouteIQ.Tests.Zones
 
             // "No" keeps the zone
             _answer = DialogResult.No;
-            Assert.Equal(Result.Cancelled, Run(doc, new long[0], form => { Press(form, "Delete"); Press(form, "Close"); }));
+            Assert.Equal(Result.Cancelled, Run(doc, new long[0], form => { form.Press("Delete"); form.Press("Close"); }));
             Assert.Contains("referenced by 1 existing route(s)", Assert.Single(_messages));
             Assert.Single(RoutingZoneStore.ReadCatalog(doc).DrawnZones);
 
             _answer = DialogResult.Yes;
-            Assert.Equal(Result.Succeeded, Run(doc, new long[0], form => { Press(form, "Delete"); Press(form, "Close"); }));
+            Assert.Equal(Result.Succeeded, Run(doc, new long[0], form => { form.Press("Delete"); form.Press("Close"); }));
             var catalog = RoutingZoneStore.ReadCatalog(doc);
             Assert.Empty(catalog.DrawnZones);
             Assert.Equal(new[] { "run-a" }, catalog.RoutesReferencing("A"));
@@ -159,18 +159,12 @@ namespace ConduitRouteIQ.Tests.Zones
             }
         }
 
-        private static void Press(Form form, string text) =>
-            All(form).OfType<Button>().Single(b => b.Text == text).PerformClick();
-
         /// <summary>The editor box beside the label with this text.</summary>
         private static Control Field(Form form, string label)
         {
-            var caption = All(form).OfType<Label>().First(l => l.Text == label);
+            var caption = form.All<Label>().First(l => l.Text == label);
             var grid = (TableLayoutPanel)caption.Parent;
             return grid.GetControlFromPosition(1, grid.GetPositionFromControl(caption).Row);
         }
-
-        private static IEnumerable<Control> All(Control root) =>
-            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
     }
 }

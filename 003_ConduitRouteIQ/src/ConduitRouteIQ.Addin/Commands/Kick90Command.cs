@@ -26,7 +26,7 @@ namespace ConduitRouteIQ.Commands
     {
         private const string Title = "Kick 90";
         private const double JoinTolFeet = 0.001;       // joint endpoints / fitting connection
-        internal const double SizeTolFeet = 0.0013020833333333333; // 1/64 inch diameter compare
+        private const double SizeTolFeet = 0.0013020833333333333; // 1/64 inch diameter compare
         private const double AngleVerifyTolDeg = 1.0;   // placed deflection vs expected
 
         public Result Execute(ExternalCommandData commandData, ref string message,
@@ -70,46 +70,12 @@ namespace ConduitRouteIQ.Commands
             string transferSummary = null;
             try
             {
-                string why;
-                if (!IsStraight(c1, out why) || !IsStraight(c2, out why))
-                {
-                    report.Show(Title, "Kick 90 needs two straight conduits.\n\n" + why);
-                    return Result.Cancelled;
-                }
-
-                // Both conduits must be the same size — otherwise the shifted endpoints and
-                // fittings can't line up.
-                double d1 = GetDiameterFeet(c1), d2 = GetDiameterFeet(c2);
-                if (d1 > 0 && d2 > 0 && Math.Abs(d1 - d2) > SizeTolFeet)
-                {
-                    report.Show(Title, "The two conduits are different sizes (" + InchText(d1)
-                        + " and " + InchText(d2) + "). Kick 90 joins two conduits of the "
-                        + "same size — select matching conduits.");
-                    return Result.Cancelled;
-                }
-
+                double diameter;
                 Connector free1, far1, free2, far2;
-                if (!ResolveFreeEndPair(c1, c2, out free1, out far1, out free2, out far2, out why))
-                {
-                    report.Show(Title, why);
+                if (!CheckPair(doc, c1, c2, Title, report, out diameter, out free1, out far1, out free2, out far2))
                     return Result.Cancelled;
-                }
-
-                // The elbows come from the first conduit's type Bend fitting.
-                var typeEl1 = doc.GetElement(c1.GetTypeId()) as ConduitType;
-                if (typeEl1 == null) { report.Show(Title, "Could not resolve the conduit type of the first conduit."); return Result.Cancelled; }
-                var type1 = ConduitTypeFittingReader.Read(typeEl1);
-                if (type1 == null || !type1.BendAssigned)
-                {
-                    report.Show(Title,
-                        "The conduit type \"" + SafeName(typeEl1)
-                        + "\" has no Bend fitting assigned, so the kick 90 elbows cannot be created.\n\n"
-                        + "Assign a conduit elbow family to the type's Bend setting, then run Kick 90 again.");
-                    return Result.Cancelled;
-                }
 
                 ElementId levelId = c1.ReferenceLevel != null ? c1.ReferenceLevel.Id : c1.LevelId;
-                double diameter = d1 > 0 ? d1 : d2;
                 Vec3 farA = ToVec3(far1.Origin), free1P = ToVec3(free1.Origin);
                 Vec3 farB = ToVec3(far2.Origin), free2P = ToVec3(free2.Origin);
                 XYZ anchorFarA = far1.Origin, anchorFarB = far2.Origin;
@@ -232,6 +198,56 @@ namespace ConduitRouteIQ.Commands
         }
 
         /// <summary>
+        /// Checks shared with Rolling Offset: both conduits straight and the same size, a free end on
+        /// each, and a Bend fitting on the first conduit's type. Reports why under
+        /// <paramref name="title"/> and returns false when the pair cannot be joined.
+        /// </summary>
+        internal static bool CheckPair(Document doc, Conduit c1, Conduit c2, string title, BendToolReport report,
+            out double diameter, out Connector free1, out Connector far1, out Connector free2, out Connector far2)
+        {
+            diameter = 0;
+            free1 = far1 = free2 = far2 = null;
+            string why;
+            if (!IsStraight(c1, out why) || !IsStraight(c2, out why))
+            {
+                report.Show(title, title + " needs two straight conduits.\n\n" + why);
+                return false;
+            }
+
+            // Both conduits must be the same size — otherwise the shifted endpoints and
+            // fittings can't line up.
+            double d1 = GetDiameterFeet(c1), d2 = GetDiameterFeet(c2);
+            diameter = d1 > 0 ? d1 : d2;
+            if (d1 > 0 && d2 > 0 && Math.Abs(d1 - d2) > SizeTolFeet)
+            {
+                report.Show(title, "The two conduits are different sizes (" + InchText(d1)
+                    + " and " + InchText(d2) + "). " + title + " joins two conduits of the "
+                    + "same size — select matching conduits.");
+                return false;
+            }
+
+            if (!ResolveFreeEndPair(c1, c2, out free1, out far1, out free2, out far2, out why))
+            {
+                report.Show(title, why);
+                return false;
+            }
+
+            // The elbows come from the first conduit's type Bend fitting.
+            var typeEl1 = doc.GetElement(c1.GetTypeId()) as ConduitType;
+            if (typeEl1 == null) { report.Show(title, "Could not resolve the conduit type of the first conduit."); return false; }
+            var type1 = ConduitTypeFittingReader.Read(typeEl1);
+            if (type1 == null || !type1.BendAssigned)
+            {
+                report.Show(title,
+                    "The conduit type \"" + SafeName(typeEl1)
+                    + "\" has no Bend fitting assigned, so the " + title.ToLowerInvariant() + " elbows cannot be created.\n\n"
+                    + "Assign a conduit elbow family to the type's Bend setting, then run " + title + " again.");
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Move the two free ends into place, draw the connecting conduit, then create and
         /// verify the two elbow fittings. Everything here is wrapped in ONE Transaction that
         /// is committed only when Revit actually connected both elbows; anything that fails
@@ -345,7 +361,7 @@ namespace ConduitRouteIQ.Commands
         /// <param name="far2">The opposite (fixed) end of <paramref name="c2"/>.</param>
         /// <param name="why">Why there were no usable free ends, when none exist.</param>
         /// <returns>True when both conduits have at least one available end to build the elbows at.</returns>
-        internal static bool ResolveFreeEndPair(
+        private static bool ResolveFreeEndPair(
             Conduit c1, Conduit c2,
             out Connector free1, out Connector far1,
             out Connector free2, out Connector far2,
@@ -539,7 +555,7 @@ namespace ConduitRouteIQ.Commands
             public bool AllowReference(Reference reference, XYZ position) { return false; }
         }
 
-        internal static bool IsStraight(Autodesk.Revit.DB.Electrical.Conduit c, out string why)
+        private static bool IsStraight(Autodesk.Revit.DB.Electrical.Conduit c, out string why)
         {
             why = null;
             var lc = c.Location as LocationCurve;
@@ -582,7 +598,7 @@ namespace ConduitRouteIQ.Commands
         }
 
         /// <summary>Read the conduit's diameter parameter, or 0 when unavailable.</summary>
-        internal static double GetDiameterFeet(Autodesk.Revit.DB.Electrical.Conduit c)
+        private static double GetDiameterFeet(Autodesk.Revit.DB.Electrical.Conduit c)
         {
             try
             {
@@ -608,7 +624,7 @@ namespace ConduitRouteIQ.Commands
             }
         }
 
-        internal static string SafeName(Element e)
+        private static string SafeName(Element e)
         {
             try { return e != null ? e.Name : "(unknown)"; }
             catch { return "(unknown)"; }
@@ -620,7 +636,7 @@ namespace ConduitRouteIQ.Commands
             return feet.ToString("0.###") + " ft (" + inches.ToString("0.#") + " in)";
         }
 
-        internal static string InchText(double feet)
+        private static string InchText(double feet)
         {
             return (feet * 12.0).ToString("0.###") + " in";
         }

@@ -40,41 +40,10 @@ namespace ConduitRouteIQ.Commands
             string transferSummary = null;
             try
             {
-                string why;
-                if (!Kick90Command.IsStraight(c1, out why) || !Kick90Command.IsStraight(c2, out why))
-                {
-                    report.Show(Title, "Rolling Offset needs two straight conduits.\n\n" + why);
-                    return Result.Cancelled;
-                }
-
-                double d1 = Kick90Command.GetDiameterFeet(c1), d2 = Kick90Command.GetDiameterFeet(c2);
-                if (d1 > 0 && d2 > 0 && Math.Abs(d1 - d2) > Kick90Command.SizeTolFeet)
-                {
-                    report.Show(Title, "The two conduits are different sizes (" + Kick90Command.InchText(d1)
-                        + " and " + Kick90Command.InchText(d2) + "). Rolling Offset joins two conduits of the "
-                        + "same size — select matching conduits.");
-                    return Result.Cancelled;
-                }
-
+                double diameter;
                 Connector free1, far1, free2, far2;
-                if (!Kick90Command.ResolveFreeEndPair(c1, c2, out free1, out far1, out free2, out far2, out why))
-                {
-                    report.Show(Title, why);
+                if (!Kick90Command.CheckPair(doc, c1, c2, Title, report, out diameter, out free1, out far1, out free2, out far2))
                     return Result.Cancelled;
-                }
-
-                // The elbows come from the first conduit's type Bend fitting.
-                var typeEl1 = doc.GetElement(c1.GetTypeId()) as ConduitType;
-                if (typeEl1 == null) { report.Show(Title, "Could not resolve the conduit type of the first conduit."); return Result.Cancelled; }
-                var type1 = ConduitTypeFittingReader.Read(typeEl1);
-                if (type1 == null || !type1.BendAssigned)
-                {
-                    report.Show(Title,
-                        "The conduit type \"" + Kick90Command.SafeName(typeEl1)
-                        + "\" has no Bend fitting assigned, so the rolling offset elbows cannot be created.\n\n"
-                        + "Assign a conduit elbow family to the type's Bend setting, then run Rolling Offset again.");
-                    return Result.Cancelled;
-                }
 
                 var sol = RollingOffsetSolver.Solve(new RollingOffsetInput(
                     Kick90Command.ToVec3(far1.Origin), Kick90Command.ToVec3(free1.Origin),
@@ -87,7 +56,6 @@ namespace ConduitRouteIQ.Commands
                 }
 
                 ElementId levelId = c1.ReferenceLevel != null ? c1.ReferenceLevel.Id : c1.LevelId;
-                double diameter = d1 > 0 ? d1 : d2;
 
                 using (var txg = new TransactionGroup(doc, Title))
                 {

@@ -138,18 +138,15 @@ namespace ConduitRouteIQ.Commands
         }
 
         /// <summary>The document devices are read from: the chosen link, else the host.</summary>
-        private static Document ResolveSourceDocument(Document hostDoc, PanelToDeviceRoutingForm form, out Transform sourceXform)
+        private static Document ResolveSourceDocument(Document hostDoc, PanelToDeviceRoutingForm form)
         {
-            sourceXform = Transform.Identity;
             if (!form.UseLinkedModel) return hostDoc;
             var linked = new FilteredElementCollector(hostDoc)
                 .OfClass(typeof(RevitLinkInstance))
                 .Cast<RevitLinkInstance>()
                 .FirstOrDefault(li => li.GetLinkDocument() != null &&
                     string.Equals(li.GetLinkDocument().Title, form.SelectedLinkName, StringComparison.OrdinalIgnoreCase));
-            if (linked == null) return hostDoc;
-            sourceXform = linked.GetTotalTransform() ?? Transform.Identity;
-            return linked.GetLinkDocument();
+            return linked != null ? linked.GetLinkDocument() : hostDoc;
         }
 
         /// <summary>The scope changed (panels, category, mode, link): drop the cache stamps.</summary>
@@ -168,7 +165,7 @@ namespace ConduitRouteIQ.Commands
         {
             var refreshTimer = Stopwatch.StartNew();
             mapping = CreateMapper(form);
-            var sourceDocForRefresh = ResolveSourceDocument(hostDoc, form, out _);
+            var sourceDocForRefresh = ResolveSourceDocument(hostDoc, form);
             form.SetLiveStatus("Scanning panels…");
             var panelElements = CollectPanels(sourceDocForRefresh, mapping, form);
             _lastScopePanelCount = panelElements.Count;
@@ -180,7 +177,7 @@ namespace ConduitRouteIQ.Commands
         // "Update Counts": re-filter against the cache without rebuilding the circuit list.
         private static void RefreshPad(UIDocument uidoc, Document hostDoc, PanelToDeviceRoutingForm form)
         {
-            var sourceDoc = ResolveSourceDocument(hostDoc, form, out _);
+            var sourceDoc = ResolveSourceDocument(hostDoc, form);
             RefreshForProfile(form, sourceDoc, CreateMapper(form), rebuildCache: false, updateCircuitList: false, Stopwatch.StartNew());
         }
 

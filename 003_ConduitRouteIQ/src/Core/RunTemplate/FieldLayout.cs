@@ -17,7 +17,6 @@ namespace ConduitRouteIQ.Core.RunTemplate
     {
         public FieldPointKind Kind { get; set; }
         public Vec3 Host { get; set; }
-        public double DistanceFeet { get; set; }
         public string Label { get; set; }
     }
 
@@ -100,13 +99,12 @@ namespace ConduitRouteIQ.Core.RunTemplate
             {
                 Kind = kind,
                 Host = host,
-                DistanceFeet = distanceFeet,
                 Label = prefix + what + " @ " + FeetInches(distanceFeet, options.FractionDenominator),
             });
         }
 
         /// <summary>Feet-inches to the nearest 1/denominator inch, e.g. 12'-3 1/2".</summary>
-        public static string FeetInches(double feet, int denominator)
+        private static string FeetInches(double feet, int denominator)
         {
             if (denominator < 1) denominator = 1;
             long ticks = (long)Math.Round(Math.Abs(feet) * 12.0 * denominator);

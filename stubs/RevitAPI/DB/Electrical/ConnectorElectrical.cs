@@ -9,8 +9,6 @@ namespace Autodesk.Revit.DB
     public enum Domain
     {
         DomainUndefined = 0,
-        DomainHvac = 1,
-        DomainPiping = 2,
         DomainElectrical = 3,
         DomainCableTrayConduit = 4,
     }

@@ -35,8 +35,8 @@ namespace Autodesk.Revit.DB.Electrical
 {
     public enum ElectricalSystemType
     {
-        UndefinedSystemType, Data, PowerCircuit, Telephone, Security, FireAlarm, NurseCall, Controls, Communication,
-        PowerBalanced, PowerUnBalanced
+        UndefinedSystemType = 0,
+        PowerCircuit = 2,
     }
 
     /// <summary>An electrical circuit: its panel (base equipment), number and devices.</summary>

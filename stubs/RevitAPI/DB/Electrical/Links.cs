@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>A placed linked model: its document (null when unloaded) and where it sits.</summary>
-    public partial class RevitLinkInstance : Instance
+    public partial class RevitLinkInstance : Element
     {
         [NotRolledBack] private Document _linkDocument;
         [NotRolledBack] private bool _linkRead;

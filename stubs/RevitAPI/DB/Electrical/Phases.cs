@@ -19,9 +19,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Phase> _items;
         internal PhaseArray(IEnumerable<Phase> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Phase get_Item(int index) => _items[index];
         public IEnumerator<Phase> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

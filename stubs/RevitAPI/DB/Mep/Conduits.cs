@@ -15,11 +15,6 @@ namespace Autodesk.Revit.DB
         public Level ReferenceLevel => _document?.GetElement(_levelId) as Level;
     }
 
-    public abstract partial class MEPCurveType : ElementType
-    {
-        internal MEPCurveType() { }
-    }
-
     public partial class Document
     {
         public Autodesk.Revit.Creation.Document Create => new Autodesk.Revit.Creation.Document(this);
@@ -29,7 +24,7 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Electrical
 {
     /// <summary>A conduit type; its Bend and Union fittings are type parameters holding a FamilySymbol id.</summary>
-    public partial class ConduitType : MEPCurveType
+    public partial class ConduitType : ElementType
     {
         internal ConduitType() { }
     }
@@ -46,7 +41,10 @@ namespace Autodesk.Revit.DB.Electrical
     {
         internal Conduit() { }
 
-        /// <summary>A conduit of the type from start to end on the level, with no size until one is set.</summary>
+        /// <summary>
+        /// A conduit of the type from start to end on the level, with no size until one is set. As in Revit,
+        /// a conduit on the same line as another one posts a warning (identical instances).
+        /// </summary>
         public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId)
         {
             if (document == null) throw new ArgumentNullException(nameof(document));
@@ -62,11 +60,16 @@ namespace Autodesk.Revit.DB.Electrical
                 _location = new LocationCurve(Line.CreateBound(startPoint, endPoint)),
             };
             document.AddNew(conduit);
-            conduit._location.Owner = conduit;
             conduit._parameters.Add(new Parameter(conduit, "Diameter(Trade Size)", StorageType.Double,
                 BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM, false, null, null));
             for (int end = 0; end < 2; end++)
                 conduit._connectors.Add(new Connector(conduit, end) { _curveEnd = end, _domain = "DomainCableTrayConduit" });
+            var twin = document.AllElements.OfType<Conduit>().FirstOrDefault(c => c != conduit && c.Location is LocationCurve lc && lc.Curve != null &&
+                ((lc.Curve.GetEndPoint(0).IsAlmostEqualTo(startPoint, 1e-6) && lc.Curve.GetEndPoint(1).IsAlmostEqualTo(endPoint, 1e-6)) ||
+                 (lc.Curve.GetEndPoint(0).IsAlmostEqualTo(endPoint, 1e-6) && lc.Curve.GetEndPoint(1).IsAlmostEqualTo(startPoint, 1e-6))));
+            if (twin != null)
+                document.PostFailure(FailureSeverity.Warning,
+                    "There are identical instances in the same place. This will result in double counting in schedules.", conduit.Id, twin.Id);
             return conduit;
         }
 
@@ -140,7 +143,6 @@ namespace Autodesk.Revit.Creation
                 _location = new LocationPoint(connector1.Origin, 0),
             };
             _doc.AddNew(fitting);
-            fitting._location.Owner = fitting;
             var f1 = new Connector(fitting, 1) { _origin = connector1.Origin, _direction = -connector1.CoordinateSystem.BasisZ, _domain = "DomainCableTrayConduit" };
             var f2 = new Connector(fitting, 2) { _origin = connector2.Origin, _direction = -connector2.CoordinateSystem.BasisZ, _domain = "DomainCableTrayConduit" };
             fitting._connectors.Add(f1);

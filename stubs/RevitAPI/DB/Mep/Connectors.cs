@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
 {
     public enum ConnectorType
     {
-        Invalid = 0,
         End = 1,
     }
 
@@ -33,7 +32,6 @@ namespace Autodesk.Revit.DB
 
         internal Connector(Element owner, int id) { _owner = owner; _id = id; }
 
-        public int Id => _id;
         public Element Owner => _owner;
         public ConnectorType ConnectorType => ConnectorType.End;
 
@@ -123,8 +121,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Connector> _items;
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator<Connector> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -133,7 +129,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Element _owner;
         internal ConnectorManager(Element owner) { _owner = owner; }
-        public Element Owner => _owner;
         public ConnectorSet Connectors => new ConnectorSet(_owner._connectors);
     }
 

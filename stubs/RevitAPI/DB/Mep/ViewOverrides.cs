@@ -25,7 +25,6 @@ namespace Autodesk.Revit.DB
         internal OverrideGraphicSettings Copy() => (OverrideGraphicSettings)MemberwiseClone();
 
         public Color ProjectionLineColor => _projectionLineColor;
-        public int ProjectionLineWeight => _projectionLineWeight;
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { _projectionLineColor = color; return this; }
         public OverrideGraphicSettings SetProjectionLineWeight(int weight) { _projectionLineWeight = weight; return this; }

@@ -6,10 +6,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ConnectorProfileType
     {
-        Invalid = -1,
         Round = 0,
-        Rectangular = 1,
-        Oval = 2,
     }
 
     public partial class Connector

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
 {
     public enum FailureSeverity
     {
-        None = 0,
         Warning = 1,
         Error = 2,
         DocumentCorruption = 3,
@@ -17,8 +16,6 @@ namespace Autodesk.Revit.DB
     public enum FailureProcessingResult
     {
         Continue = 0,
-        ProceedWithCommit = 1,
-        WaitForUserInput = 2,
         ProceedWithRollBack = 3,
     }
 

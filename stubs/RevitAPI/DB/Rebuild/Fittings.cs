@@ -10,9 +10,6 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDetailLevel
     {
-        Undefined = 0,
-        Coarse = 1,
-        Medium = 2,
         Fine = 3,
     }
 
@@ -87,8 +84,6 @@ namespace Autodesk.Revit.DB
     {
         internal TextNote() { }
 
-        public string Text => ModelExtra["text"]?.ToString() ?? "";
-
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId)
         {
             if (document == null) throw new ArgumentNullException(nameof(document));
@@ -99,7 +94,6 @@ namespace Autodesk.Revit.DB
             note.ModelExtra["text"] = text;
             note.ModelExtra["ownerViewId"] = viewId.Value;
             document.AddNew(note);
-            note._location.Owner = note;
             return note;
         }
     }

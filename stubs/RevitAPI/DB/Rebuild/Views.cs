@@ -11,10 +11,8 @@ namespace Autodesk.Revit.DB
 {
     public enum PlanViewPlane
     {
-        TopClipPlane = 0,
         CutPlane = 1,
         BottomClipPlane = 2,
-        UnderlayBottom = 3,
         ViewDepthPlane = 4,
     }
 
@@ -67,7 +65,7 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>
         /// Elements of a linked model that a host view shows: the link's document, seen through the
-        /// host view. Like the view collector, it takes every placed element (no clipping); an
+        /// host view. It takes every placed element of the link (no crop-box clipping); an
         /// unloaded link or one hidden in the view gives none.
         /// </summary>
         public FilteredElementCollector(Document document, ElementId viewId, ElementId linkId)
@@ -76,7 +74,7 @@ namespace Autodesk.Revit.DB
         {
             var view = document.GetElement(viewId) as View ?? throw new ArgumentException("viewId is not a view of the document.", nameof(viewId));
             bool hidden = document.GetElement(linkId).IsHidden(view);
-            _scope = e => !hidden && !(e is ElementType) && !(e is View);
+            _scope = e => !hidden && IsPlaced(e);
         }
     }
 }

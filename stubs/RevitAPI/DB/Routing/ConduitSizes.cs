@@ -1,7 +1,7 @@
 // Stand-in for Autodesk Revit's API (RevitAPI.dll): the document's conduit size lists (Electrical Settings),
 // written from the add-in's calls (Route Conduit); not Autodesk code.
 // Model file: the document key "conduitSizeSettings": per standard name, a list of
-// { "nominal", "inner", "outer", "used" } in feet ("used": shown in size lists).
+// { "nominal", "inner", "outer", "used" } in feet ("used": shown in size lists); the stand-in reads "nominal" and "used".
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,8 +22,7 @@ namespace Autodesk.Revit.DB.Electrical
             if (document?.ModelExtra["conduitSizeSettings"] is JObject lists)
                 foreach (var p in lists.Properties())
                     settings._lists.Add(new KeyValuePair<string, ConduitSizes>(p.Name, new ConduitSizes(
-                        ((JArray)p.Value).Select(s => new ConduitSize(
-                            (double?)s["nominal"] ?? 0.0, (double?)s["inner"] ?? 0.0, (double?)s["outer"] ?? 0.0, (bool?)s["used"] ?? true)))));
+                        ((JArray)p.Value).Select(s => new ConduitSize((double?)s["nominal"] ?? 0.0, (bool?)s["used"] ?? true)))));
             return settings;
         }
 
@@ -43,17 +42,13 @@ namespace Autodesk.Revit.DB.Electrical
     /// <summary>One conduit size (feet).</summary>
     public partial class ConduitSize
     {
-        internal ConduitSize(double nominal, double inner, double outer, bool used)
+        internal ConduitSize(double nominal, bool used)
         {
             NominalDiameter = nominal;
-            InnerDiameter = inner;
-            OuterDiameter = outer;
             UsedInSizeLists = used;
         }
 
         public double NominalDiameter { get; }
-        public double InnerDiameter { get; }
-        public double OuterDiameter { get; }
         public bool UsedInSizeLists { get; }
     }
 }

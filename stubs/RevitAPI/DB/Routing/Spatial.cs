@@ -84,7 +84,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
+    public enum SpatialElementBoundaryLocation
+    {
+        Finish = 0,
+    }
 
     public partial class SpatialElementBoundaryOptions
     {

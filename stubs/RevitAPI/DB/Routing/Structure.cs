@@ -2,5 +2,8 @@
 // names in a using (Route Conduit) without calling a member of it yet; not Autodesk code.
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural }
+    public enum StructuralType
+    {
+        NonStructural = 0,
+    }
 }
