@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ConduitRouteIQ.App;
 using ConduitRouteIQ.Commands;
 using ConduitRouteIQ.Core.Licensing;
+using ConduitRouteIQ.Core.Licensing.QuareNex;
 using ConduitRouteIQ.UI;
 using Xunit;
 
@@ -47,6 +50,36 @@ namespace ConduitRouteIQ.Tests.App
             TaskDialog told = Assert.Single(_dialogs);
             Assert.Equal("Route Conduit", told.Title);
             Assert.Contains("30-day trial ended", told.MainInstruction);
+        }
+
+        [Fact]
+        public void AuthorizationSignedWithAKeyFromTheSettingsDoesNotPassTheGate()
+        {
+            LicenseGate.Eula.RecordAcceptance();
+            using (var rsa = new RSACryptoServiceProvider(2048))
+            {
+                string publicKey = rsa.ToXmlString(false);
+                Directory.CreateDirectory(_dir);
+                File.WriteAllText(Path.Combine(_dir, QuareNexLicenseClient.SettingsFileName),
+                    "{\"serverUrl\":\"http://localhost:1\",\"serverPublicKeyXml\":\"" + publicKey + "\"}");
+                Environment.SetEnvironmentVariable("CRIQ_LICENSE_SERVER_PUBLIC_KEY", publicKey);
+                var client = new QuareNexLicenseClient(null, _dir, null, () => _now, null);
+                Environment.SetEnvironmentVariable("CRIQ_LICENSE_SERVER_PUBLIC_KEY", null);
+                byte[] payload = Encoding.UTF8.GetBytes(LicenseJson.Serialize(new OfflineAuthorizationPayload
+                {
+                    Product = QuareNexLicenseClient.Product, Licensee = "Self", MachineId = client.MachineId,
+                    IssuedUtc = _now, Status = AuthorizationStatus.Active,
+                }));
+                string token = OfflineAuthorization.Compose(payload, rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+                new QuareNexAuthorizationStore(null, _dir).Save(new AuthorizationRecord { Token = token, LicenseKey = "AX-SELF" });
+                // The token is well formed: a client handed that key would accept it.
+                Assert.True(new QuareNexLicenseClient(null, _dir, null, () => _now, publicKey).GetState().IsUsable);
+
+                _now = _now.AddDays(31);
+                LicenseGate.Service = new CompositeLicenseService(new TrialLicenseService(null, _dir, () => _now, null), client);
+                Assert.False(LicenseGate.Ensure(FeatureKeys.Routing, "Kick 90"));
+            }
+            Assert.Contains("No server public key is configured.", Assert.Single(_dialogs).MainInstruction);
         }
 
         [Fact]

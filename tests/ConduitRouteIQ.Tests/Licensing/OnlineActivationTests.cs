@@ -27,7 +27,7 @@ namespace ConduitRouteIQ.Tests.Licensing
                 Func<DateTime> clock = () => new DateTime(2026, 6, 1, 0, 0, 0, DateTimeKind.Utc);
                 var service = new CompositeLicenseService(
                     new TrialLicenseService(null, _dir, clock, null),
-                    new QuareNexLicenseClient(null, _dir, new HttpActivationTransport(), clock));
+                    new QuareNexLicenseClient(null, _dir, new HttpActivationTransport(), clock, null));
                 Assert.True(service.IsOnlineEngaged);
 
                 string message;

@@ -16,17 +16,23 @@ namespace ConduitRouteIQ.Core.Licensing.QuareNex
     /// verified against the server's public key and cached in <c>authorization.json</c>, so the
     /// product keeps working offline until the authorization expires.
     ///
-    /// The server address, its RSA public key (XML) and the purchase page are settings, read from
-    /// <c>licensing.json</c> in the store directory (<c>%AppData%\ConduitRouteIQ</c>):
-    /// <c>{"serverUrl": "...", "serverPublicKeyXml": "...", "purchaseUrl": "..."}</c>; a value the
-    /// file does not give is taken from the environment variable <c>CRIQ_LICENSE_SERVER_URL</c>,
-    /// <c>CRIQ_LICENSE_SERVER_PUBLIC_KEY</c> or <c>CRIQ_LICENSE_PURCHASE_URL</c>. Without a server
-    /// address the client is not configured and online licensing stays off.
+    /// The server's RSA public key is part of the product (<see cref="ServerPublicKeyXml"/>), never a
+    /// setting: no file or environment variable supplies it. The server address and the purchase page
+    /// are settings, read from <c>licensing.json</c> in the store directory
+    /// (<c>%AppData%\ConduitRouteIQ</c>): <c>{"serverUrl": "...", "purchaseUrl": "..."}</c>; a value the
+    /// file does not give is taken from the environment variable <c>CRIQ_LICENSE_SERVER_URL</c> or
+    /// <c>CRIQ_LICENSE_PURCHASE_URL</c>. Without a server address the client is not configured and
+    /// online licensing stays off.
     /// </summary>
     public sealed class QuareNexLicenseClient
     {
         public const string Product = "ConduitRouteIQ";
         public const string SettingsFileName = "licensing.json";
+
+        /// <summary>The QuareNex server's RSA public key (XML). No real key is known to this build, so it is
+        /// empty and a cached authorization is never usable (<see cref="OfflineAuthorization.TryVerify"/>
+        /// fails closed without a key).</summary>
+        private const string ServerPublicKeyXml = "";
         private const int TimeoutMs = 15000;
 
         private readonly ILicenseLog _log;
@@ -39,10 +45,11 @@ namespace ConduitRouteIQ.Core.Licensing.QuareNex
         private readonly string _purchaseUrl;
         private readonly string _machineId;
 
-        public QuareNexLicenseClient(ILicenseLog log) : this(log, null, null, null) { }
+        public QuareNexLicenseClient(ILicenseLog log) : this(log, null, null, null, null) { }
 
-        /// <summary>Test seam: alternate store directory (also where licensing.json is read) / transport / clock.</summary>
-        public QuareNexLicenseClient(ILicenseLog log, string storeDirectory, IActivationTransport transport, Func<DateTime> utcNow)
+        /// <summary>Test seam: alternate store directory (also where licensing.json is read) / transport / clock /
+        /// server public key (null = the product's).</summary>
+        public QuareNexLicenseClient(ILicenseLog log, string storeDirectory, IActivationTransport transport, Func<DateTime> utcNow, string publicKeyXml)
         {
             _log = log ?? NullLicenseLog.Instance;
             _transport = transport ?? new HttpActivationTransport();
@@ -60,7 +67,7 @@ namespace ConduitRouteIQ.Core.Licensing.QuareNex
 
             LicensingSettings settings = LoadSettings();
             _serverUrl = Setting(settings.ServerUrl, "CRIQ_LICENSE_SERVER_URL");
-            _publicKeyXml = Setting(settings.ServerPublicKeyXml, "CRIQ_LICENSE_SERVER_PUBLIC_KEY");
+            _publicKeyXml = string.IsNullOrEmpty(publicKeyXml) ? ServerPublicKeyXml : publicKeyXml;
             _purchaseUrl = Setting(settings.PurchaseUrl, "CRIQ_LICENSE_PURCHASE_URL");
             _machineId = ComputeMachineId();
         }
@@ -352,7 +359,6 @@ namespace ConduitRouteIQ.Core.Licensing.QuareNex
         private sealed class LicensingSettings
         {
             [DataMember(Name = "serverUrl", EmitDefaultValue = false)] public string ServerUrl { get; set; }
-            [DataMember(Name = "serverPublicKeyXml", EmitDefaultValue = false)] public string ServerPublicKeyXml { get; set; }
             [DataMember(Name = "purchaseUrl", EmitDefaultValue = false)] public string PurchaseUrl { get; set; }
         }
     }

@@ -59,7 +59,7 @@ namespace ConduitRouteIQ.UI
             MaximizeBox = false;
             ShowIcon = false;
             ShowInTaskbar = false;
-            ClientSize = new Size(560, 360);
+            ClientSize = new Size(560, OnlineEngaged ? 420 : 360); // online: a status row and a second row of buttons more
             MinimumSize = new Size(480, 330);
 
             var root = new TableLayoutPanel
