@@ -7,12 +7,13 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ConduitRouteIQ.Commands;
+using ConduitRouteIQ.Services;
 using ConduitRouteIQ.UI;
 using Xunit;
 
 namespace ConduitRouteIQ.Tests.LengthIQ
 {
-    /// <summary>LengthIQ through its own Execute on a model with two panels, two circuits and their conduit.</summary>
+    /// <summary>LengthIQ through its own Execute on a model with two panels, three circuits and conduit on two of them.</summary>
     [Collection("Host")]
     public class LengthIQCommandTests : IDisposable
     {
@@ -44,12 +45,12 @@ namespace ConduitRouteIQ.Tests.LengthIQ
             });
 
             Assert.Equal(Result.Succeeded, result);
-            Assert.Equal(new[] { "LP-A : 1", "LP-B : 2" }, listed);
-            Assert.Contains("2 circuit(s) exported", _dialogs.Last().MainInstruction);
+            Assert.Equal(new[] { "LP-A : 1", "LP-A : 3", "LP-B : 2" }, listed);
+            Assert.Contains("3 circuit(s) exported", _dialogs.Last().MainInstruction);
 
             var summary = Workbook.ReadSheet(path, "Circuit Summary");
             Assert.Equal("Panel", summary[0][0]);
-            var a = summary.Single(r => r[0] == "LP-A");
+            var a = summary.First(r => r[0] == "LP-A");
             var b = summary.Single(r => r[0] == "LP-B");
             Assert.Equal("1", a[1]);
             Assert.Equal("2", b[1]);
@@ -67,6 +68,27 @@ namespace ConduitRouteIQ.Tests.LengthIQ
             var emt = takeoff.Single(r => r[0] == "EMT");
             Assert.Equal(2, (int)Number(emt[2]));
             Assert.Equal(30.0, Number(emt[3]), 2);
+
+            // the circuit without conduit: one finding, its key written as panel and circuit
+            var unmodelled = Assert.Single(Workbook.ReadSheet(path, "QA Report"), r => r[0] == "Circuit without modeled conduit");
+            Assert.Contains("\"LP-A / 3\"", unmodelled[4]);
+        }
+
+        [Fact]
+        public void DialogCountsEachDeviceOnceAndOnlyThoseOfTickedPanels()
+        {
+            string status = null;
+            Run(form =>
+            {
+                Combo(form, "Scope").SelectedIndex = 0;
+                ((CheckedListBox)form.Controls.Find("Panels", true)[0]).SetItemChecked(1, false);   // LP-B
+                ((Button)form.Controls.Find("UpdateCounts", true)[0]).PerformClick();
+                status = form.Controls.Find("Status", true)[0].Text;
+                form.Controls.Find("OutputPath", true)[0].Text = Path.Combine(_dir, "lp-a.xlsx");
+            });
+
+            Assert.Contains("Devices: 2 ", status);                                                      // LP-A's, each once
+            Assert.Contains("Connected devices (unique):3", File.ReadAllText(RunLogger.LogFilePath));    // the session log: all, each once
         }
 
         [Fact]

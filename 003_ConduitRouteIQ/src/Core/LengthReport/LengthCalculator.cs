@@ -429,8 +429,8 @@ namespace ConduitRouteIQ.Core.LengthReporting
             }
 
             // Join-failure QA: every circuit that produced no modeled conduit is a
-            // join break. Emit one finding per failing circuit (capped) carrying the
-            // panel + circuit key and why it didn't match.
+            // join break. Its finding (capped) gets the panel + circuit key and why
+            // it didn't match.
             int joinQaEmitted = 0;
             foreach (CircuitLengthRecord rec in result.Records)
             {
@@ -446,13 +446,13 @@ namespace ConduitRouteIQ.Core.LengthReporting
                     continue;
                 joinQaEmitted++;
 
-                string failedKey = AttributionKey(rec.PanelName, rec.CircuitNumber);
-                result.QaFindings.Add(new QaFinding(QaNoModeledConduit,
-                    rec.PanelName, rec.CircuitNumber, 0,
+                string failedKey = rec.PanelName + " / " + rec.CircuitNumber;
+                result.QaFindings.Find(f => f.Category == QaNoModeledConduit
+                    && f.PanelName == rec.PanelName && f.CircuitNumber == rec.CircuitNumber).Message =
                     "Join failed. Circuit key \"" + failedKey + "\" (normalized \""
                     + NormalizeJoinKey(failedKey)
                     + "\") matched no conduit Panel/Circuit parameter pair, exact or normalized. "
-                    + "Reason: no conduit carries these parameter values."));
+                    + "Reason: no conduit carries these parameter values.";
             }
 
             // Sort device details: panel, circuit, device name.

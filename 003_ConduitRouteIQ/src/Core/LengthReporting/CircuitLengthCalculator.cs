@@ -827,6 +827,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
                 }
 
                 diagnostics.CircuitsWithPanel++;
+                diagnostics.DevicesFound += circuit.DeviceCount;   // past the merge above: a merged system's devices count with the circuit it joined
                 circuits.Add(circuit);
             }
             catch (Exception ex)
@@ -915,7 +916,6 @@ namespace ConduitRouteIQ.Core.LengthReporting
                         }
 
                         circuit.DeviceCount++;
-                        diagnostics.DevicesFound++;
 
                         if (scope != null && scope.Contains(memberId)) { inScope = true; }
 

@@ -255,7 +255,7 @@ namespace ConduitRouteIQ.Commands
 
             counts.PanelsFound = diagnostics.PanelsReportedToUI;
             counts.CircuitsFound = diagnostics.CircuitsReported;
-            counts.DevicesFound = diagnostics.DevicesFound;
+            counts.DevicesFound = report.DeviceDetails.Count;   // the ticked panels' and circuits' devices
             counts.ConduitFound = diagnostics.ConduitElementsFound;
             counts.ExportRows = diagnostics.ExportRowsPlanned;
             counts.QaIssues = diagnostics.QaIssuesTotal;
@@ -412,7 +412,7 @@ namespace ConduitRouteIQ.Commands
                 sb.AppendLine("    rejected — " + kvp.Key + ": " + kvp.Value);
             sb.AppendLine("  Conduit elements found:    " + d.ConduitElementsFound);
             sb.AppendLine("  Reported to UI:            Panels " + d.PanelsReportedToUI + "  Circuits " + d.CircuitsReported
-                + "  Devices " + d.DevicesFound + "  Conduit " + d.ConduitElementsFound + "  Export rows " + d.ExportRowsPlanned
+                + "  Devices " + d.UiDeviceRowsAvailable + "  Conduit " + d.ConduitElementsFound + "  Export rows " + d.ExportRowsPlanned
                 + "  QA issues " + d.QaIssuesTotal);
             if (counts != null && counts.InconsistencyWarning != null)
                 sb.AppendLine("  WARNING: " + counts.InconsistencyWarning);
