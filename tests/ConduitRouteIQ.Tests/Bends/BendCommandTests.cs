@@ -55,8 +55,8 @@ namespace ConduitRouteIQ.Tests.Bends
             var (connecting, elbows) = Added(doc);
             Assert.All(elbows, e => Assert.Equal(45.0, AngleDeg(e), 3));
             AssertJoined(doc, 620, 621, connecting, elbows);
-            // the connecting conduit spans the 4 ft offset at 45°
-            Assert.Equal(4 / Math.Sin(Math.PI / 4), ((LocationCurve)connecting.Location).Curve.Length, 6);
+            // the connecting conduit spans the 4 ft offset at 45°, less an elbow leg (1 ft radius) at each end
+            Assert.Equal(4 / Math.Sin(Math.PI / 4) - 2 * Math.Tan(Math.PI / 8), ((LocationCurve)connecting.Location).Curve.Length, 6);
         }
 
         [Fact]
@@ -71,20 +71,20 @@ namespace ConduitRouteIQ.Tests.Bends
         }
 
         [Fact]
-        public void AMappedParameterIsCopiedOntoTheNewConduit()
+        public void AMappedProjectParameterIsCopiedOntoTheNewConduitAndItsRun()
         {
             var doc = Load();
             using (var t = new Transaction(doc, "setup"))
             {
                 t.Start();
                 foreach (var id in new[] { 620L, 621L })
-                    doc.GetElement(new ElementId(id)).get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).Set("Feeder A");
+                    doc.GetElement(new ElementId(id)).LookupParameter("Circuit").Set("Feeder A");
                 t.Commit();
             }
-            var comments = ParamIdentity.ForBuiltIn("Comments", (int)BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, MirrorStorageType.String, false, 0);
+            var circuit = ParamResolver.ToIdentity(doc.GetElement(new ElementId(620)).LookupParameter("Circuit"));
             var cfg = ParamMappingConfig.CreateDefault();
             cfg.Enabled = true;
-            cfg.Rows.Add(new ParamMappingRow { CustomLabel = "Comments", Source = comments, DestConduit = comments });
+            cfg.Rows.Add(new ParamMappingRow { CustomLabel = "Circuit", Source = circuit, DestConduit = circuit, DestRun = circuit });
             Assert.True(ParamTransferStore.SaveConfigStandalone(doc, cfg));
 
             var result = Run(new RollingOffsetCommand(), doc, 620, 621, form =>
@@ -94,7 +94,8 @@ namespace ConduitRouteIQ.Tests.Bends
             });
             Assert.Equal(Result.Succeeded, result);
             var (connecting, _) = Added(doc);
-            Assert.Equal("Feeder A", connecting.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+            Assert.Equal("Feeder A", connecting.LookupParameter("Circuit").AsString());
+            Assert.Equal("Feeder A", doc.GetElement(connecting.RunId).LookupParameter("Circuit").AsString());
         }
 
         [Fact]
@@ -188,6 +189,8 @@ namespace ConduitRouteIQ.Tests.Bends
             Assert.Contains(first, joined);
             Assert.Contains(second, joined);
             Assert.All(connecting.ConnectorManager.Connectors, c => Assert.True(c.IsConnected));
+            // the joined pieces are one conduit run
+            Assert.Single(new[] { first, second, connecting.Id.Value }.Select(id => ((Conduit)doc.GetElement(new ElementId(id))).RunId).Distinct());
         }
     }
 }

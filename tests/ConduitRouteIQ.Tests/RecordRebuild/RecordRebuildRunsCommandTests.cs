@@ -72,12 +72,12 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             var conduits = added.OfType<Conduit>().OrderBy(c => ((LocationCurve)c.Location).Curve.GetEndPoint(0).Y).ToList();
             var fittings = added.OfType<FamilyInstance>().Where(e => e.Category?.Id.Value == (long)BuiltInCategory.OST_ConduitFitting).ToList();
 
-            // only the EMT run: the same path moved 100 ft in X (the conduits run to the corner, where the
-            // stand-in's elbow joins them without trimming), joined by one elbow
+            // only the EMT run: the same conduits moved 100 ft in X (each a 1 ft leg short of the corner, at the
+            // elbow's connectors), joined by one elbow
             Assert.Equal(2, conduits.Count);
             Assert.All(conduits, c => Assert.Equal(100L, c.GetTypeId().Value));
-            AssertLine(conduits[0], new XYZ(100, 0, 10), new XYZ(110, 0, 10));
-            AssertLine(conduits[1], new XYZ(110, 0, 10), new XYZ(110, 9, 10));
+            AssertLine(conduits[0], new XYZ(100, 0, 10), new XYZ(109, 0, 10));
+            AssertLine(conduits[1], new XYZ(110, 1, 10), new XYZ(110, 9, 10));
             Assert.Single(fittings);
             var elbowOwners = fittings[0].MEPModel.ConnectorManager.Connectors.SelectMany(c => c.AllRefs).Select(c => c.Owner.Id).ToList();
             Assert.Equal(conduits.Select(c => c.Id).OrderBy(i => i.Value), elbowOwners.OrderBy(i => i.Value));
@@ -120,7 +120,7 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             // the run's 10 ft x 9 ft L stretched to 16 ft x 15 ft between the two points
             Assert.Equal(2, conduits.Count);
             Assert.True(conduits[0].GetEndPoint(0).IsAlmostEqualTo(new XYZ(0, -20, 10), 1e-6), "start " + conduits[0].GetEndPoint(0));
-            Assert.True(conduits[0].GetEndPoint(1).IsAlmostEqualTo(new XYZ(16, -20, 10), 1e-6), "corner " + conduits[0].GetEndPoint(1));
+            Assert.True(conduits[0].GetEndPoint(1).IsAlmostEqualTo(new XYZ(15, -20, 10), 1e-6), "a leg short of the corner " + conduits[0].GetEndPoint(1));
             Assert.True(conduits[1].GetEndPoint(1).IsAlmostEqualTo(new XYZ(16, -5, 10), 1e-6), "end " + conduits[1].GetEndPoint(1));
         }
 

@@ -111,7 +111,7 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             var conduits = New<Conduit>(doc);
             Assert.Equal(12, conduits.Count);   // panel → → R-2, each rise / plan run / drop, twice
             var flat = conduits.Where(c => Math.Abs(End(c, 0).Z - End(c, 1).Z) < 1e-9).ToList();
-            var toR2 = flat.Where(c => Math.Abs(End(c, 1).X - 20) < 1e-9).Select(c => End(c, 0).Y).OrderBy(y => y).ToArray();
+            var toR2 = flat.Where(c => Math.Abs(End(c, 1).X - 19) < 1e-9).Select(c => End(c, 0).Y).OrderBy(y => y).ToArray();   // a 1 ft elbow leg short of R-2
             Assert.Equal(new[] { 9.75, 10.25 }, toR2);   // 0.5 ft apart, centred on the devices' line
             var fromPanel = flat.Where(c => End(c, 0).X < 1).ToList();
             Assert.Equal(2, fromPanel.Count);
@@ -156,7 +156,8 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             var ends = New<Conduit>(doc).SelectMany(c => new[] { End(c, 0), End(c, 1) }).ToList();
             Assert.Contains(ends, p => p.IsAlmostEqualTo(new XYZ(0, 0, 4)));       // the panel
             Assert.Contains(ends, p => p.IsAlmostEqualTo(new XYZ(10, 20, 1.5)));   // the circuit 3 device
-            Assert.Contains(ends, p => p.X >= 4 && p.X <= 8 && p.Y >= -6 && p.Y <= -2 && p.Z >= 6 && p.Z <= 9);   // a bend in the zone
+            Assert.Contains(New<FamilyInstance>(doc).Select(e => ((LocationPoint)e.Location).Point),
+                p => p.X >= 4 && p.X <= 8 && p.Y >= -6 && p.Y <= -2 && p.Z >= 6 && p.Z <= 9);   // a bend in the zone
             var record = Assert.Single(RoutingZoneStore.ReadCatalog(Document.Parse(doc.ToJson())).Routes);
             Assert.Equal(RouteMethod.Zones, record.Provenance.Method);
             Assert.Equal(new[] { "z1" }, record.Provenance.OrderedZoneIds);

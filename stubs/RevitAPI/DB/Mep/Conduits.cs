@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB.Electrical
     {
         internal ElementId _runId = ElementId.InvalidElementId;
 
-        /// <summary>The conduit run (OST_ConduitRun element) from the model file; new conduits have none.</summary>
+        /// <summary>The conduit run (OST_ConduitRun element): from the model file, or the run a new conduit makes and joins.</summary>
         public ElementId RunId => _runId;
     }
 
@@ -42,8 +42,8 @@ namespace Autodesk.Revit.DB.Electrical
         internal Conduit() { }
 
         /// <summary>
-        /// A conduit of the type from start to end on the level, with no size until one is set. As in Revit,
-        /// a conduit on the same line as another one posts a warning (identical instances).
+        /// A conduit of the type from start to end on the level, with no size until one is set, in a run of its
+        /// own. As in Revit, a conduit on the same line as another one posts a warning (identical instances).
         /// </summary>
         public static Conduit Create(Document document, ElementId conduitTypeId, XYZ startPoint, XYZ endPoint, ElementId levelId)
         {
@@ -64,6 +64,7 @@ namespace Autodesk.Revit.DB.Electrical
                 BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM, false, null, null));
             for (int end = 0; end < 2; end++)
                 conduit._connectors.Add(new Connector(conduit, end) { _curveEnd = end, _domain = "DomainCableTrayConduit" });
+            document.NewRun(conduit);
             var twin = document.AllElements.OfType<Conduit>().FirstOrDefault(c => c != conduit && c.Location is LocationCurve lc && lc.Curve != null &&
                 ((lc.Curve.GetEndPoint(0).IsAlmostEqualTo(startPoint, 1e-6) && lc.Curve.GetEndPoint(1).IsAlmostEqualTo(endPoint, 1e-6)) ||
                  (lc.Curve.GetEndPoint(0).IsAlmostEqualTo(endPoint, 1e-6) && lc.Curve.GetEndPoint(1).IsAlmostEqualTo(startPoint, 1e-6))));
@@ -97,8 +98,10 @@ namespace Autodesk.Revit.Creation
 
         /// <summary>
         /// An elbow from the first conduit's type Bend fitting, joining two free conduit ends that meet at
-        /// one point. Its connectors face the two conduits and are connected to them; its "Angle" is the
-        /// deflection. Throws, as Revit does, when the elbow cannot be made.
+        /// one point. As in Revit the elbow has a bend radius R (the family type's "Bend Radius"; 0 when it has
+        /// none) and both conduits are trimmed back from the corner by a leg of R·tan(θ/2) to end at its
+        /// connectors, which face the two conduits and are connected to them; its "Angle" is the deflection θ.
+        /// Throws, as Revit does, when the elbow cannot be made (also when a conduit is shorter than its leg).
         /// </summary>
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
         {
@@ -112,9 +115,24 @@ namespace Autodesk.Revit.Creation
             var symbol = bendId == null ? null : _doc.GetElement(bendId) as FamilySymbol;
             if (symbol == null) throw new InvalidOperationException("The conduit type has no Bend fitting; failed to insert elbow.");
 
-            var fitting = Place(symbol, a, connector1, connector2);
+            double leg = (symbol.LookupParameter("Bend Radius")?.AsDouble() ?? 0) * Math.Tan(deflection / 2);
+            foreach (var end in new[] { connector1, connector2 })
+                if (((LocationCurve)end.Owner.Location).Curve.Length <= leg + 0.001)
+                    throw new InvalidOperationException("A conduit is too short for the elbow; failed to insert elbow.");
+            XYZ corner = connector1.Origin;
+            Trim(connector1, leg);
+            Trim(connector2, leg);
+            var fitting = Place(symbol, a, connector1, connector2, corner);
             fitting._parameters.Add(new Parameter(fitting, "Angle", StorageType.Double, BuiltInParameter.INVALID, false, null, deflection));
             return fitting;
+        }
+
+        /// <summary>Moves a conduit's end back along the conduit by the leg.</summary>
+        private static void Trim(Connector end, double leg)
+        {
+            var location = (LocationCurve)end.Owner.Location;
+            XYZ far = location.Curve.GetEndPoint(1 - end._curveEnd), near = end.Origin - end.CoordinateSystem.BasisZ * leg;
+            location.Curve = end._curveEnd == 0 ? Line.CreateBound(near, far) : Line.CreateBound(far, near);
         }
 
         /// <summary>What every conduit fitting needs: two free ends of two different conduits that meet.</summary>
@@ -131,8 +149,8 @@ namespace Autodesk.Revit.Creation
             return a;
         }
 
-        /// <summary>A fitting of the symbol at the ends' meeting point, its connectors facing and joined to both.</summary>
-        private FamilyInstance Place(FamilySymbol symbol, MEPCurve a, Connector connector1, Connector connector2)
+        /// <summary>A fitting of the symbol at the corner (else the ends' meeting point), its connectors at both ends, facing and joined to them.</summary>
+        private FamilyInstance Place(FamilySymbol symbol, MEPCurve a, Connector connector1, Connector connector2, XYZ corner = null)
         {
             var fitting = new FamilyInstance
             {
@@ -140,7 +158,7 @@ namespace Autodesk.Revit.Creation
                 _category = BuiltInCategory.OST_ConduitFitting,
                 _typeId = symbol.Id,
                 _levelId = a.LevelId,
-                _location = new LocationPoint(connector1.Origin, 0),
+                _location = new LocationPoint(corner ?? connector1.Origin, 0),
             };
             _doc.AddNew(fitting);
             var f1 = new Connector(fitting, 1) { _origin = connector1.Origin, _direction = -connector1.CoordinateSystem.BasisZ, _domain = "DomainCableTrayConduit" };

@@ -73,6 +73,7 @@ namespace Autodesk.Revit.DB
                 throw new InvalidOperationException("A connector cannot be connected to its own element.");
             if (!_refs.Any(r => r.Matches(connector))) _refs.Add(new ConnectorRef(connector));
             if (!connector._refs.Any(r => r.Matches(this))) connector._refs.Add(new ConnectorRef(this));
+            _owner?.Document?.JoinRuns(_owner, connector._owner);
         }
 
         // ---- stand-in internals -------------------------------------------------------------

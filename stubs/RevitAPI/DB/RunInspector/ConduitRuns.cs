@@ -74,6 +74,55 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The model's ProjectInfo element; null when the model file has none.</summary>
         public ProjectInfo ProjectInformation => AllElements.OfType<ProjectInfo>().FirstOrDefault();
+
+        /// <summary>Stand-in only: the run an element is a member of, or null.</summary>
+        internal Electrical.ConduitRun RunOf(Element element) =>
+            AllElements.OfType<Electrical.ConduitRun>().FirstOrDefault(r => r._memberIds.Contains(element.Id));
+
+        /// <summary>Stand-in only: a new run of one element (a new conduit, which touches nothing yet), as in Revit.</summary>
+        internal Electrical.ConduitRun NewRun(Element member)
+        {
+            var run = AddNew(new Electrical.ConduitRun { _name = "Conduit Run", _category = BuiltInCategory.OST_ConduitRun, _typeId = member._typeId });
+            Move(member, run);
+            return run;
+        }
+
+        /// <summary>
+        /// Stand-in only: conduits and conduit fittings joined end to end are one run, as in Revit: an element
+        /// without a run joins the other's run, and two runs become the older one.
+        /// </summary>
+        internal void JoinRuns(Element a, Element b)
+        {
+            if (!InRun(a) || !InRun(b)) return;
+            var runs = new[] { RunOf(a), RunOf(b) }.Where(r => r != null).Distinct().OrderBy(r => r.Id.Value).ToList();
+            var keep = runs.FirstOrDefault() ?? NewRun(a is Electrical.CableTrayConduitBase ? a : b);
+            foreach (var e in new[] { a, b }) if (RunOf(e) == null) Move(e, keep);
+            foreach (var gone in runs.Skip(1))
+            {
+                foreach (var id in gone._memberIds.ToList()) Move(GetElement(id), keep);
+                Delete(gone.Id);
+            }
+        }
+
+        private static bool InRun(Element e) => e is Electrical.CableTrayConduitBase || (e is FamilyInstance && e._category == BuiltInCategory.OST_ConduitFitting);
+
+        private void Move(Element member, Electrical.ConduitRun run)
+        {
+            if (member == null) return;
+            RunOf(member)?._memberIds.Remove(member.Id);
+            run._memberIds.Add(member.Id);
+            if (member is Electrical.CableTrayConduitBase c) c._runId = run.Id;
+        }
+    }
+
+    public partial class FamilyInstance
+    {
+        /// <summary>A conduit fitting's run (model file "runId").</summary>
+        internal override void WriteModel(JObject data)
+        {
+            var run = _document?.RunOf(this);
+            if (run != null) data["runId"] = run.Id.Value;
+        }
     }
 }
 
