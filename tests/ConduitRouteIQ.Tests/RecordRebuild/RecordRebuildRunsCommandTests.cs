@@ -155,6 +155,7 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             Assert.Equal(saved.TemplateId, back.TemplateId);
             Assert.Equal(saved.Segments.Select(g => g.EndDelta - g.StartDelta), back.Segments.Select(g => g.EndDelta - g.StartDelta));
             Assert.Equal(saved.Fittings.Count, back.Fittings.Count);
+            Assert.Equal(RunReviewStatus.ExistingConflict, loaded[0].Status(ConflictBehavior.SkipExisting));   // it lies on conduits 600-601
         }
 
         // ---- helpers ------------------------------------------------------------------

@@ -404,6 +404,7 @@ namespace ConduitRouteIQ.Commands
                 session.HostTypeNames = hostTypeNames;
                 session.HostTypes = hostConduitTypes;
                 session.HostLevels = CollectHostLevels(doc);
+                session.HostIndex = HostConduitIndex.Build(doc);
                 bool keepOpen = true;
                 while (keepOpen)
                 {
