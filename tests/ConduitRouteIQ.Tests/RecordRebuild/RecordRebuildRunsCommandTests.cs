@@ -158,6 +158,30 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             Assert.Equal(RunReviewStatus.ExistingConflict, loaded[0].Status(ConflictBehavior.SkipExisting));   // it lies on conduits 600-601
         }
 
+        [Fact]
+        public void MappingAsOfferedMapsOnlyTheLevelTheModelLacksAndLeavesTheScannedRunOnItsLevel()
+        {
+            new RunTemplateLibrary(RunTemplateLibrary.DefaultRoot()).Save(RunTemplate.RecordedRun.L(), overwrite: false);   // recorded on "L1"
+            RunWorkspaceSession session = null;
+            Run(Load(),
+                Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                Workspace(f => f.BeginInvoke((Action)(() => Click(f, "btnLoad")))),
+                f =>
+                {
+                    if (f.Text != "Load Saved Routes" || !f.Visible) return false;
+                    f.All<DataGridView>().Single().Rows[0].Cells["pick"].Value = true;
+                    f.Press("Load Selected");
+                    return true;
+                },
+                Workspace(f => f.BeginInvoke((Action)(() => Click(f, "btnMap")))),
+                f => { if (f.Text != "Resolve type / level mappings" || !f.Visible) return false; f.Press("Apply"); return true; },
+                Workspace(f => { session = Session(f); Click(f, "btnClose"); }));
+
+            // only "L1" is offered and mapped; the scanned EMT run stays on Level 1, though the model's Basement lies below it
+            Assert.Equal(new[] { "L1" }, session.UserLevelMap.Keys);
+            Assert.Equal("Level 1", session.Items.Single(i => i.TypeName == "EMT" && i.SourceLabel != "Library").Plan.Segments[0].LevelName);
+        }
+
         // ---- helpers ------------------------------------------------------------------
 
         private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "rebuild-model.json"));

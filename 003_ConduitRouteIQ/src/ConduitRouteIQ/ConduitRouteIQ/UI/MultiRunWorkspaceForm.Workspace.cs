@@ -307,9 +307,10 @@ namespace ConduitRouteIQ.UI
         private void OnMap(object sender, EventArgs e)
         {
             WriteToSession();
-            var types = _session.Items.Where(i => i?.Template != null).Select(i => i.Template.ConduitTypeName).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
-            var levels = _session.Items.Where(i => i?.Template != null).Select(i => i.Template.LevelName).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
-            if (types.Count == 0 && levels.Count == 0) { _status.Text = "Scan or load runs first."; return; }
+            var mapped = _session.Items.Where(i => i?.Mapping != null).ToList();
+            var types = mapped.SelectMany(i => i.Mapping.UnmatchedTypeNames).Distinct().ToList();
+            var levels = mapped.SelectMany(i => i.Mapping.UnmatchedLevelNames).Distinct().ToList();
+            if (types.Count == 0 && levels.Count == 0) { _status.Text = mapped.Count == 0 ? "Scan or load runs first." : "Every recorded type and level is in the host model."; return; }
             using (var dlg = new MappingDialog(types, _session.HostTypes, levels, _session.HostLevels,
                 _session.UserTypeMap, _session.UserTypeIdMap, _session.UserLevelMap))
             {
