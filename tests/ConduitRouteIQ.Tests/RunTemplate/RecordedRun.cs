@@ -19,7 +19,11 @@ namespace ConduitRouteIQ.Tests.RunTemplate
 
         /// <summary>A chain of straight legs joined end to end, an elbow recorded at each joint
         /// (angle left for the builder to derive, as the recorder does when it has none).</summary>
-        public static ConduitRunTemplate Chain(string name, params Vec3[] legs)
+        public static ConduitRunTemplate Chain(string name, params Vec3[] legs) => Trimmed(name, 0, legs);
+
+        /// <summary>The chain as Revit draws it: each conduit stops <paramref name="elbowLeg"/> short of the
+        /// corner its elbow turns at.</summary>
+        public static ConduitRunTemplate Trimmed(string name, double elbowLeg, params Vec3[] legs)
         {
             var input = new RunRecordingInput
             {
@@ -34,7 +38,9 @@ namespace ConduitRouteIQ.Tests.RunTemplate
             var at = Anchor;
             for (int i = 0; i < legs.Length; i++)
             {
-                input.Segments.Add(new RecordedSegmentInput { StartWorld = at, EndWorld = at + legs[i], ElementId = 1000 + i });
+                var leg = legs[i].Normalized() * elbowLeg;
+                input.Segments.Add(new RecordedSegmentInput { StartWorld = i > 0 ? at + leg : at,
+                    EndWorld = at + legs[i] - (i + 1 < legs.Length ? leg : Vec3.Zero), ElementId = 1000 + i });
                 at += legs[i];
                 if (i > 0)
                     input.Fittings.Add(new RecordedFittingInput

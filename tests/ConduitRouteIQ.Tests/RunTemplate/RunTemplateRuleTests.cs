@@ -131,8 +131,9 @@ namespace ConduitRouteIQ.Tests.RunTemplate
         [Fact]
         public void FieldLayoutMarksStartBendsRiseAndEnd_LabelledInFeetInchesAlongTheRun()
         {
-            // 10'-3 1/2" east, 5' north, then a 2.707' rise: the run ends 17.9987' = 17'-11 31/32" along.
-            var t = RecordedRun.Chain("R1", new Vec3(10 + 3.5 / 12, 0, 0), new Vec3(0, 5, 0), new Vec3(0, 0, 2.707));
+            // 10'-3 1/2" east, 5' north, then a 2.707' rise, each conduit stopping 6" short of its elbows' corners:
+            // along the centre line, elbows included, the run ends 17.9987' = 17'-11 31/32" from its start.
+            var t = RecordedRun.Trimmed("R1", 0.5, new Vec3(10 + 3.5 / 12, 0, 0), new Vec3(0, 5, 0), new Vec3(0, 0, 2.707));
 
             var layout = FieldLayoutBuilder.Build(t, new FieldLayoutOptions { RouteName = "R1", FractionDenominator = 8 });
 

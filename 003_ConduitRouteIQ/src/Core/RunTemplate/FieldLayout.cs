@@ -57,13 +57,14 @@ namespace ConduitRouteIQ.Core.RunTemplate
             var fittings = new List<TemplateFitting>(template.Fittings ?? new List<TemplateFitting>());
             fittings.Sort((a, b) => a.FromSegmentIndex.CompareTo(b.FromSegmentIndex));
             int bends = 0, couplings = 0;
+            double legs = 0;   // both legs of every elbow passed, which the conduits' lengths leave out
             foreach (var f in fittings)
             {
                 var from = segs.Find(s => s.Index == f.FromSegmentIndex);
                 var to = segs.Find(s => s.Index == f.ToSegmentIndex);
                 if (from == null) continue;
                 var at = anchor + (f.FromSegmentEnd == 0 ? from.StartDelta : from.EndDelta);
-                double dist = distanceAtEnd[from.Index] - (f.FromSegmentEnd == 0 ? from.LengthFeet : 0);
+                double dist = distanceAtEnd[from.Index] - (f.FromSegmentEnd == 0 ? from.LengthFeet : 0) + legs;
                 if (f.Kind == FittingKind.Elbow)
                 {
                     bends++;
@@ -72,6 +73,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
                                                                 anchor + to.StartDelta, to.EndDelta - to.StartDelta, out var corner))
                     {
                         dist += corner.DistanceTo(at);
+                        legs += corner.DistanceTo(at) + corner.DistanceTo(anchor + (f.ToSegmentEnd == 0 ? to.StartDelta : to.EndDelta));
                         at = corner;
                     }
                     bool riseDrop = to != null
@@ -87,7 +89,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             }
 
             var last = segs[segs.Count - 1];
-            Add(report, options, FieldPointKind.End, anchor + last.EndDelta, run, "End");
+            Add(report, options, FieldPointKind.End, anchor + last.EndDelta, run + legs, "End");
             return report;
         }
 
