@@ -182,6 +182,33 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             Assert.Equal("Level 1", session.Items.Single(i => i.TypeName == "EMT" && i.SourceLabel != "Library").Plan.Segments[0].LevelName);
         }
 
+        [Fact]
+        public void ABankBuildsTheChosenRowsAndColumnsAtTheChosenSpacingInTheRunsOwnSize()
+        {
+            var doc = Load();
+            long highest = Highest(doc);
+            Run(doc,
+                Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                Workspace(f =>
+                {
+                    Ctl<ListView>(f, "lvRuns").Items.Cast<ListViewItem>().First(i => ((RunBatchItem)i.Tag).TypeName == "EMT").Selected = true;
+                    Ctl<NumericUpDown>(f, "nudBankRows").Value = 2;
+                    Ctl<NumericUpDown>(f, "nudBankColSpacing").Value = 6;
+                    Ctl<NumericUpDown>(f, "nudBankRowSpacing").Value = 5;
+                    Click(f, "btnBuildBank");
+                }),
+                Step<RebuildResultDialog>(f => Click(f, "btnClose")),
+                Workspace(f => Click(f, "btnClose")));
+
+            var conduits = new FilteredElementCollector(doc).WhereElementIsNotElementType().OfType<Conduit>().Where(c => c.Id.Value > highest).ToList();
+            Assert.Equal(8, conduits.Count);   // four runs of two conduits, each the EMT run's 3/4"
+            Assert.All(conduits, c => Assert.Equal(0.0625, c.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsDouble(), 6));
+            // the bank's first conduits start (Y,Z in inches) in two columns 6" apart about the run's start (0,0,120) and two rows 5" apart up
+            var starts = conduits.Select(c => ((LocationCurve)c.Location).Curve.GetEndPoint(0)).Where(p => p.X < 1)
+                .OrderBy(p => p.Y).ThenBy(p => p.Z).Select(p => Math.Round(p.Y * 12, 6) + "," + Math.Round(p.Z * 12, 6));
+            Assert.Equal(new[] { "-3,120", "-3,125", "3,120", "3,125" }, starts);
+        }
+
         // ---- helpers ------------------------------------------------------------------
 
         private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "rebuild-model.json"));

@@ -11,6 +11,7 @@ namespace ConduitRouteIQ.Tests.RunTemplate
         public void BankLaysOutParallelConduitsAtTheSpacing_TooTightSpacingIsRefused()
         {
             var spine = RecordedRun.L(10, 5);
+            spine.DiameterFeet = 1.0 / 12;   // a 1" run: with no bank size chosen, every conduit keeps the run's size
             const double spacing = 0.5;
 
             var bank = BankBuilder.Build(spine, new BankLayout { Rows = 1, Cols = 3, ColSpacingFeet = spacing });
@@ -18,6 +19,7 @@ namespace ConduitRouteIQ.Tests.RunTemplate
             Assert.True(bank.Ok);
             Assert.Equal(3, bank.Count);
             Assert.Equal(new[] { 1, 2, 3 }, bank.Conduits.Select(c => c.Sequence));
+            Assert.All(bank.Conduits, c => Assert.Equal(spine.DiameterFeet, c.Plan.Segments[0].DiameterFeet));
             for (int i = 0; i + 1 < bank.Count; i++)
             {
                 var a = bank.Conduits[i].Plan;

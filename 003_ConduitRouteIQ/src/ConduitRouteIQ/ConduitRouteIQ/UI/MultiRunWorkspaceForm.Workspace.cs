@@ -32,9 +32,10 @@ namespace ConduitRouteIQ.UI
         private readonly RunTemplateLibrary _library;
         private readonly RunWorkspaceSession _session;
         private readonly List<LinkChoice> _links;
-        private readonly ComboBox _source, _scope, _placement, _conflict, _policy;
+        private readonly ComboBox _source, _scope, _placement, _conflict, _policy, _fraction;
         private readonly TextBox _offX, _offY, _offZ, _rotation;
-        private readonly CheckBox _mirror, _reverse, _connectEnds;
+        private readonly CheckBox _mirror, _reverse, _connectEnds, _couplings;
+        private readonly NumericUpDown _bankRows, _bankCols, _bankColSpacing, _bankRowSpacing, _bankSize;
         private readonly ListView _runs;
         private readonly Label _status;
         private bool _restoring;
@@ -84,7 +85,7 @@ namespace ConduitRouteIQ.UI
             _runs.ItemChecked += (s, e) => { if (!_restoring && e.Item.Tag is RunBatchItem it) it.Selected = e.Item.Checked; };
 
             // ── Placement and rebuild options ──
-            var opts = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 66, Padding = new Padding(4) };
+            var opts = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 96, Padding = new Padding(4) };
             _placement = new ComboBox { Name = "cmbPlacement", DropDownStyle = ComboBoxStyle.DropDownList, Width = 150 };
             _placement.Items.AddRange(new object[] { "Original location", "Picked start point", "Offset from original" });
             _offX = new TextBox { Name = "txtOffsetX", Width = 60 };
@@ -109,6 +110,23 @@ namespace ConduitRouteIQ.UI
             opts.Controls.Add(_conflict);
             opts.Controls.Add(new Label { Text = "Commit:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
             opts.Controls.Add(_policy);
+            opts.SetFlowBreak(_policy, true);   // bank and field-marker options on a row of their own
+            _bankRows = new NumericUpDown { Name = "nudBankRows", Width = 45, Minimum = 1 };
+            _bankCols = new NumericUpDown { Name = "nudBankCols", Width = 45, Minimum = 1 };
+            _bankColSpacing = new NumericUpDown { Name = "nudBankColSpacing", Width = 60, DecimalPlaces = 2, Increment = 0.25M };
+            _bankRowSpacing = new NumericUpDown { Name = "nudBankRowSpacing", Width = 60, DecimalPlaces = 2, Increment = 0.25M };
+            _bankSize = new NumericUpDown { Name = "nudBankSize", Width = 60, DecimalPlaces = 2, Increment = 0.25M };
+            _fraction = new ComboBox { Name = "cmbFieldFraction", DropDownStyle = ComboBoxStyle.DropDownList, Width = 50 };
+            _fraction.Items.AddRange(new object[] { 1, 2, 4, 8, 16, 32 });
+            _couplings = new CheckBox { Name = "chkFieldCouplings", Text = "Mark couplings", AutoSize = true };
+            opts.Controls.Add(new Label { Text = "Bank rows/cols:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
+            opts.Controls.Add(_bankRows); opts.Controls.Add(_bankCols);
+            opts.Controls.Add(new Label { Text = "Spacing col/row (in):", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
+            opts.Controls.Add(_bankColSpacing); opts.Controls.Add(_bankRowSpacing);
+            opts.Controls.Add(new Label { Text = "Size (in, 0 = run's):", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
+            opts.Controls.Add(_bankSize);
+            opts.Controls.Add(new Label { Text = "Markers to 1/", AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
+            opts.Controls.Add(_fraction); opts.Controls.Add(_couplings);
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 68, Padding = new Padding(4) };
             buttons.Controls.Add(ActionButton("btnPickStart", "Pick Start Point", WorkspaceAction.PickStartPoint));
@@ -209,6 +227,10 @@ namespace ConduitRouteIQ.UI
             _mirror.Checked = s.Mirror; _reverse.Checked = s.Reverse; _connectEnds.Checked = s.ConnectEnds;
             _conflict.SelectedIndex = (int)s.ConflictBehavior;
             _policy.SelectedIndex = (int)s.CommitPolicy;
+            _bankRows.Value = s.Adaptive.Bank.Rows; _bankCols.Value = s.Adaptive.Bank.Cols;
+            _bankColSpacing.Value = (decimal)(s.Adaptive.Bank.ColSpacingFeet * 12); _bankRowSpacing.Value = (decimal)(s.Adaptive.Bank.RowSpacingFeet * 12);
+            _bankSize.Value = (decimal)(s.Adaptive.Bank.DefaultDiameterFeet * 12);
+            _fraction.SelectedItem = s.Adaptive.FieldFractionDenominator; _couplings.Checked = s.Adaptive.FieldIncludeCouplings;
             FillRuns();
         }
 
@@ -254,6 +276,10 @@ namespace ConduitRouteIQ.UI
             s.Mirror = _mirror.Checked; s.Reverse = _reverse.Checked; s.ConnectEnds = _connectEnds.Checked;
             s.ConflictBehavior = (ConflictBehavior)Math.Max(0, _conflict.SelectedIndex);
             s.CommitPolicy = (BatchCommitPolicy)Math.Max(0, _policy.SelectedIndex);
+            s.Adaptive.Bank.Rows = (int)_bankRows.Value; s.Adaptive.Bank.Cols = (int)_bankCols.Value;
+            s.Adaptive.Bank.ColSpacingFeet = (double)_bankColSpacing.Value / 12; s.Adaptive.Bank.RowSpacingFeet = (double)_bankRowSpacing.Value / 12;
+            s.Adaptive.Bank.DefaultDiameterFeet = (double)_bankSize.Value / 12;
+            s.Adaptive.FieldFractionDenominator = (int)_fraction.SelectedItem; s.Adaptive.FieldIncludeCouplings = _couplings.Checked;
             foreach (ListViewItem row in _runs.Items)
                 if (row.Tag is RunBatchItem it) it.Selected = row.Checked;
             var sel = SelectedItem();

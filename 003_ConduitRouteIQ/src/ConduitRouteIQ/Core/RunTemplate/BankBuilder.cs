@@ -45,7 +45,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
         public bool HasStartPoint;
         public double RotationDeg;
 
-        public double DefaultDiameterFeet = 0.75 / 12.0;
+        public double DefaultDiameterFeet;   // 0: the spine's own diameter
         public string DefaultTypeName;
         public double MinClearanceFeet = 1.0 / 48.0;
 
