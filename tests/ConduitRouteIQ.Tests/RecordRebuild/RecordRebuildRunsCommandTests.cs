@@ -155,6 +155,58 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             Assert.Equal(saved.TemplateId, back.TemplateId);
             Assert.Equal(saved.Segments.Select(g => g.EndDelta - g.StartDelta), back.Segments.Select(g => g.EndDelta - g.StartDelta));
             Assert.Equal(saved.Fittings.Count, back.Fittings.Count);
+            Assert.Equal(RunReviewStatus.ExistingConflict, loaded[0].Status(ConflictBehavior.SkipExisting));   // it lies on conduits 600-601
+        }
+
+        [Fact]
+        public void MappingAsOfferedMapsOnlyTheLevelTheModelLacksAndLeavesTheScannedRunOnItsLevel()
+        {
+            new RunTemplateLibrary(RunTemplateLibrary.DefaultRoot()).Save(RunTemplate.RecordedRun.L(), overwrite: false);   // recorded on "L1"
+            RunWorkspaceSession session = null;
+            Run(Load(),
+                Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                Workspace(f => f.BeginInvoke((Action)(() => Click(f, "btnLoad")))),
+                f =>
+                {
+                    if (f.Text != "Load Saved Routes" || !f.Visible) return false;
+                    f.All<DataGridView>().Single().Rows[0].Cells["pick"].Value = true;
+                    f.Press("Load Selected");
+                    return true;
+                },
+                Workspace(f => f.BeginInvoke((Action)(() => Click(f, "btnMap")))),
+                f => { if (f.Text != "Resolve type / level mappings" || !f.Visible) return false; f.Press("Apply"); return true; },
+                Workspace(f => { session = Session(f); Click(f, "btnClose"); }));
+
+            // only "L1" is offered and mapped; the scanned EMT run stays on Level 1, though the model's Basement lies below it
+            Assert.Equal(new[] { "L1" }, session.UserLevelMap.Keys);
+            Assert.Equal("Level 1", session.Items.Single(i => i.TypeName == "EMT" && i.SourceLabel != "Library").Plan.Segments[0].LevelName);
+        }
+
+        [Fact]
+        public void ABankBuildsTheChosenRowsAndColumnsAtTheChosenSpacingInTheRunsOwnSize()
+        {
+            var doc = Load();
+            long highest = Highest(doc);
+            Run(doc,
+                Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                Workspace(f =>
+                {
+                    Ctl<ListView>(f, "lvRuns").Items.Cast<ListViewItem>().First(i => ((RunBatchItem)i.Tag).TypeName == "EMT").Selected = true;
+                    Ctl<NumericUpDown>(f, "nudBankRows").Value = 2;
+                    Ctl<NumericUpDown>(f, "nudBankColSpacing").Value = 6;
+                    Ctl<NumericUpDown>(f, "nudBankRowSpacing").Value = 5;
+                    Click(f, "btnBuildBank");
+                }),
+                Step<RebuildResultDialog>(f => Click(f, "btnClose")),
+                Workspace(f => Click(f, "btnClose")));
+
+            var conduits = new FilteredElementCollector(doc).WhereElementIsNotElementType().OfType<Conduit>().Where(c => c.Id.Value > highest).ToList();
+            Assert.Equal(8, conduits.Count);   // four runs of two conduits, each the EMT run's 3/4"
+            Assert.All(conduits, c => Assert.Equal(0.0625, c.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsDouble(), 6));
+            // the bank's first conduits start (Y,Z in inches) in two columns 6" apart about the run's start (0,0,120) and two rows 5" apart up
+            var starts = conduits.Select(c => ((LocationCurve)c.Location).Curve.GetEndPoint(0)).Where(p => p.X < 1)
+                .OrderBy(p => p.Y).ThenBy(p => p.Z).Select(p => Math.Round(p.Y * 12, 6) + "," + Math.Round(p.Z * 12, 6));
+            Assert.Equal(new[] { "-3,120", "-3,125", "3,120", "3,125" }, starts);
         }
 
         // ---- helpers ------------------------------------------------------------------
