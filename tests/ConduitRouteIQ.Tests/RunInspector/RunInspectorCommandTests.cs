@@ -115,7 +115,10 @@ namespace ConduitRouteIQ.Tests.RunInspector
         public void CsvAndExcelExportsHoldTheTable()
         {
             var form = Open(600);
+            Scope(form, LookupScope.AllConnected);
             Scope(form, LookupScope.EntireRuns);
+            var grid = form.All<DataGridView>().Single();
+            grid.CurrentCell = grid.Rows[0].Cells[1];   // the user clicks the run's id after the re-collects: the run stays ticked
             string csv = Path.Combine(_licence.Folder, "runs.csv"), xlsx = Path.Combine(_licence.Folder, "runs.xlsx");
             Answer<Form>(() => Click(form, "Export CSV"), dlg => Save(dlg, csv));
             Answer<Form>(() => Click(form, "Export Excel"), dlg => Save(dlg, xlsx));

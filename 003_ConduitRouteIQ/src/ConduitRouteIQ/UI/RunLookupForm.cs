@@ -437,6 +437,7 @@ namespace ConduitRouteIQ.UI
                 foreach (LookupRow r in data.Rows)
                 {
                     int idx = _grid.Rows.Add();
+                    _grid.EndEdit(); // the first row's Add opens an edit of its check cell (EditOnEnter) that would write over the tick below
                     DataGridViewRow gr = _grid.Rows[idx];
                     gr.Tag = r;
                     gr.Cells[ColSel].Value = true;
