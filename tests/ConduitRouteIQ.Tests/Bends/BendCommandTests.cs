@@ -125,6 +125,20 @@ namespace ConduitRouteIQ.Tests.Bends
             AssertJoined(doc, 622, 623, conduits[1], ElbowsOf(conduits[1]));
         }
 
+        [Fact]
+        public void BendToolsReopensShowingTheSpecificAngleItLastBuilt()
+        {
+            var doc = Load();
+            Run(new RollingOffsetCommand(), doc, 620, 621, form =>
+            {
+                Ctl<RadioButton>(form, "_rbSpecific").Checked = true;
+                Ctl<ComboBox>(form, "_cboSpecific").SelectedItem = "22.5°";
+            });
+            string shown = null;
+            Run(new RollingOffsetCommand(), doc, 622, 623, form => shown = Ctl<Label>(form, "_lblResolved").Text);
+            Assert.StartsWith("Selected bend angle: 22.5°", shown);
+        }
+
         // ---- helpers ------------------------------------------------------------------
 
         private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "bends-model.json"));

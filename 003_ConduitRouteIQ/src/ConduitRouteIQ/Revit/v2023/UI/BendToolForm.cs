@@ -539,7 +539,7 @@ namespace ConduitRouteIQ.UI
         private AngleMode CurrentMode()
         {
             if (_rbIncrement.Checked) return AngleMode.Increment;
-            if (_rbSpecific.Checked && _rbSpecific.Visible) return AngleMode.Specific;
+            if (_rbSpecific.Checked && _op == BendOperation.RollingOffset) return AngleMode.Specific;
             return AngleMode.Any; // Any, or a Specific radio that is not offered (Kick)
         }
 
