@@ -272,7 +272,7 @@ namespace ConduitRouteIQ.UI
             if (view != null)
                 foreach (var row in view.Candidates)
                     _candidates.Items.Add(row.Panel + " / " + row.CircuitNumber + (row.SystemType != null ? " (" + row.SystemType + ")" : ""));
-            if (_candidates.Visible) _candidates.SelectedIndex = Math.Max(0, view.SelectedIndex);
+            if (_candidates.Items.Count > 1) _candidates.SelectedIndex = Math.Max(0, view.SelectedIndex);
             _loading = false;
 
             if (view == null || view.Status == CircuitDetectionStatus.None || string.IsNullOrWhiteSpace(view.PanelName))

@@ -32,9 +32,11 @@ namespace ConduitRouteIQ.Tests.RouteConduit
         public void RoutingOnePanelsCircuitInStraight90JoinsPanelToEachDeviceWithElbowsAndParameters()
         {
             var doc = Load();
+            string chooser = null;
 
             var result = Run(doc, form =>
             {
+                chooser = form.All<ComboBox>().Single(c => c.Items.Contains("LP-1 / 3 (PowerCircuit)")).Text;
                 Check(List(form, "panels"), "LP-1");
                 form.Press("Refresh");
                 Assert.Equal(new[] { "1", "3" }, List(form, "circuits").Items.Cast<string>().ToArray());
@@ -44,8 +46,9 @@ namespace ConduitRouteIQ.Tests.RouteConduit
                 Combo(form, "Shape (Straight-90 / L)");
                 ((ComboBox)Find(form, "tradeSize")).SelectedItem = "3/4\"";
                 form.Press("Route");
-            });
+            }, 300);
 
+            Assert.Equal("LP-1 / 1 (PowerCircuit)", chooser);   // the selected panel's circuits, the first one chosen
             Assert.True(result == Result.Succeeded, string.Join("\n", _dialogs.Select(d => d.MainInstruction)));
             var conduits = New<Conduit>(doc);
             var elbows = New<FamilyInstance>(doc).Where(f => f.Category.Id.Value == (long)BuiltInCategory.OST_ConduitFitting).ToList();
@@ -162,6 +165,23 @@ namespace ConduitRouteIQ.Tests.RouteConduit
             Assert.Equal(new[] { "z1" }, record.Provenance.OrderedZoneIds);
         }
 
+        [Fact]
+        public void APanelWhoseRoutingFailsIsRolledBackAndItsRunsAreLeftOutOfTheSummary()
+        {
+            // R-2 a thousandth of a foot from R-1: the run between them is too short to draw, so LP-1 fails after its first run
+            var doc = Document.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Models", "route-model.json"))
+                .Replace("[20, 10, 1.5]", "[10, 10.001, 1.5]"));
+            Run(doc, form =>
+            {
+                Check(List(form, "panels"), "LP-1");
+                Check(List(form, "panels"), "LP-2");
+                form.Press("Refresh");
+                Check(List(form, "circuits"), "1");
+                form.Press("Route");
+            });
+            Assert.Contains("Created conduit runs: 1", Assert.Single(_dialogs).MainInstruction);   // LP-2's run, the one left in the model
+        }
+
         // ---- helpers ---------------------------------------------------------------------------------
 
         private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "route-model.json"));
@@ -171,13 +191,14 @@ namespace ConduitRouteIQ.Tests.RouteConduit
 
         private static XYZ End(Conduit c, int i) => ((LocationCurve)c.Location).Curve.GetEndPoint(i);
 
-        private static Result Run(Document doc, Action<PanelToDeviceRoutingForm> user)
+        private static Result Run(Document doc, Action<PanelToDeviceRoutingForm> user, params long[] selected)
         {
             bool acted = false;
             using (var revit = new Form())   // Revit's main window, owner of the progress window
             using (var timer = new Timer { Interval = 50 })
             {
                 var uiapp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc), MainWindowHandle = revit.Handle };
+                uiapp.ActiveUIDocument.Selection.SetElementIds(selected.Select(v => new ElementId(v)).ToList());
                 timer.Tick += (s, e) =>
                 {
                     var form = System.Windows.Forms.Application.OpenForms.OfType<PanelToDeviceRoutingForm>().FirstOrDefault();

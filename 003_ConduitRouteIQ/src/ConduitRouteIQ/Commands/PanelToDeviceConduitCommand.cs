@@ -503,6 +503,7 @@ namespace ConduitRouteIQ.Commands
                                     var detailSnapshot = new HashSet<string>(allJunctionDetails, StringComparer.Ordinal);
                                     var runCountSnapshot = new Dictionary<string, int>(junctionRunCountByPanel, StringComparer.Ordinal);
                                     int zoneRouteRecordsBeforePanel = _pendingZoneRouteRecords.Count;
+                                    int createdRunsBeforePanel = createdRuns;
 
                                     using (var panelSub = new SubTransaction(hostDoc))
                                     {
@@ -534,6 +535,7 @@ namespace ConduitRouteIQ.Commands
                                         else
                                         {
                                             panelSub.RollBack();
+                                            createdRuns = createdRunsBeforePanel;
 
                                             allJunctionDetails.Clear();
                                             foreach (var d in detailSnapshot) allJunctionDetails.Add(d);
