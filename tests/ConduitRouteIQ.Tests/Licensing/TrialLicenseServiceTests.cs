@@ -56,7 +56,7 @@ namespace ConduitRouteIQ.Tests.Licensing
             }
         }
 
-        // Dates in the payload must be written as 2027-01-01T00:00:00.0000000Z (survey §4.7).
+        // Dates in the payload must be written as 2027-01-01T00:00:00.0000000Z: LicenseJson reads only yyyy-MM-dd'T'HH:mm:ss.fffffffK, and a key whose date it cannot read is refused as unreadable.
         private static string Key(RSA rsa, string payloadJson)
         {
             byte[] payload = Encoding.UTF8.GetBytes(payloadJson);
