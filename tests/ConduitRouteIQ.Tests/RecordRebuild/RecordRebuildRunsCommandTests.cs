@@ -209,6 +209,48 @@ namespace ConduitRouteIQ.Tests.RecordRebuild
             Assert.Equal(new[] { "-3,120", "-3,125", "3,120", "3,125" }, starts);
         }
 
+        [Fact]
+        public void ComparingABuiltRunShowsThatItMatchesItsTemplateAndThenTheLengthThatChanged()
+        {
+            var doc = Load();
+            long highest = Highest(doc);
+            Conduit Last() => new FilteredElementCollector(doc).WhereElementIsNotElementType().OfType<Conduit>().Where(c => c.Id.Value > highest)
+                .OrderBy(c => ((LocationCurve)c.Location).Curve.GetEndPoint(0).Y).Last();
+            Autodesk.Revit.UI.Selection.Selection.PickElementsHandler = request => new[] { Last().Id };
+            try
+            {
+                Run(doc,
+                    Workspace(f => { Ctl<ComboBox>(f, "cmbScope").SelectedIndex = (int)RunScope.Project; Click(f, "btnScan"); }),
+                    Workspace(f =>
+                    {
+                        foreach (ListViewItem row in Ctl<ListView>(f, "lvRuns").Items) row.Checked = ((RunBatchItem)row.Tag).TypeName == "EMT";
+                        Ctl<ComboBox>(f, "cmbPlacement").SelectedIndex = (int)PlacementMode.OffsetFromOriginal;
+                        Ctl<TextBox>(f, "txtOffsetX").Text = "100";
+                        Click(f, "btnRebuild");
+                    }),
+                    Step<RebuildResultDialog>(f => Click(f, "btnClose")),
+                    Workspace(f => Click(f, "btnCompare")),
+                    Workspace(f =>
+                    {
+                        using (var t = new Transaction(doc, "lengthen"))   // the run's last conduit made 1 ft longer
+                        {
+                            t.Start();
+                            var line = (LocationCurve)Last().Location;
+                            line.Curve = Line.CreateBound(line.Curve.GetEndPoint(0), line.Curve.GetEndPoint(1) + new XYZ(0, 1, 0));
+                            t.Commit();
+                        }
+                        Click(f, "btnCompare");
+                    }),
+                    Workspace(f => Click(f, "btnClose")));
+            }
+            finally { Autodesk.Revit.UI.Selection.Selection.PickElementsHandler = null; }
+
+            var compares = _dialogs.Where(d => d.Title == "Compare").Select(d => d.MainInstruction + d.MainContent).ToList();
+            Assert.Equal(2, compares.Count);
+            Assert.Contains("The built run matches its template.", compares[0]);
+            Assert.Contains("Segment 2 length changed", compares[1]);
+        }
+
         // ---- helpers ------------------------------------------------------------------
 
         private static Document Load() => Document.Load(Path.Combine(AppContext.BaseDirectory, "Models", "rebuild-model.json"));

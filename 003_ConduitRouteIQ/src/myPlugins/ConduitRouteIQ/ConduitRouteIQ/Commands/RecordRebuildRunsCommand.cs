@@ -209,8 +209,10 @@ namespace ConduitRouteIQ.Commands
                 var snapReverse = MakeSnapshot(template, stamp, ReverseChain(chain));
                 var cmp = RouteComparer.Compare(template, snapForward, null);
                 var cmpRev = RouteComparer.Compare(template, snapReverse, null);
-                s.Adaptive.LastCompare = cmpRev.Diffs.Count < cmp.Diffs.Count ? cmpRev : cmp;
+                var result = s.Adaptive.LastCompare = cmpRev.Diffs.Count < cmp.Diffs.Count ? cmpRev : cmp;
                 s.Adaptive.CompareRunInstanceId = stamp.RunInstanceId;
+                TaskDialog.Show("Compare", "Status: " + result.Status + "\n\n" + (result.Matches ? "The built run matches its template."
+                    : string.Join("\n", result.Diffs.Select(d => d.Message))));
             }
             catch (Exception ex) { RunLogger.Error("Compare failed", ex); TaskDialog.Show("Compare", "Comparison failed.\n\n" + ex.Message); }
         }
