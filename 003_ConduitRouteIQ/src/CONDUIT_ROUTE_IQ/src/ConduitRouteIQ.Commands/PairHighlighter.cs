@@ -74,17 +74,15 @@ internal sealed class PairHighlighter
             tx.Start();
             foreach (var kvp in _original)
             {
+                if (_doc!.GetElement(kvp.Key) is null) continue;
                 _view!.SetElementOverrides(kvp.Key, kvp.Value);
             }
             tx.Commit();
+            _original.Clear();
         }
         catch (Exception ex)
         {
             ConduitRouteIQ.Services.RunLogger.Warn($"PairHighlighter.RestoreAll failed: {ex.Message}");
-        }
-        finally
-        {
-            _original.Clear();
         }
     }
 
