@@ -242,11 +242,11 @@ namespace ConduitRouteIQ.Commands
 
                     XYZ[] route = OffsetRouteAsPlanPolyline(baseRoute, offset);
 
-                    if (CreateConduitRouteFromPoints(
+                    if (TryCreateRouteWithRollback(
                         doc, view, conduitType, baseLevel, route,
                         commentsForInstance, applyColor, color,
                         fromValue, circuitsValue, mapping, targetDevice,
-                        createdSegmentKeys))
+                        createdSegmentKeys, false))
                     {
                         anySuccess = true;
                     }
