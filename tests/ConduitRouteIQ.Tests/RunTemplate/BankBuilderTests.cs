@@ -39,5 +39,19 @@ namespace ConduitRouteIQ.Tests.RunTemplate
             Assert.False(tight.Ok);
             Assert.Contains(tight.Diagnostics, d => d.Code == BankBuilder.CodeInsufficientSpacing);
         }
+
+        [Fact]
+        public void StackedRowsRiseSideBySideOnAVerticalLeg()
+        {
+            var spine = RecordedRun.Chain("riser", new Vec3(10, 0, 0), new Vec3(0, 0, 6), new Vec3(10, 0, 0));
+
+            var bank = BankBuilder.Build(spine, new BankLayout { Rows = 2, Cols = 1, RowSpacingFeet = 0.5 });
+
+            Assert.True(bank.Ok);
+            // Along +X the upper row sits 6" above the lower; up the riser it turns 6" sooner, beside it.
+            RecordedRun.Near(new Vec3(0, 0, 0.5), bank.Conduits[1].Centerline[0] - bank.Conduits[0].Centerline[0]);
+            RecordedRun.Near(new Vec3(-0.5, 0, 0.5), bank.Conduits[1].Centerline[1] - bank.Conduits[0].Centerline[1]);
+            RecordedRun.Near(new Vec3(-0.5, 0, 0.5), bank.Conduits[1].Centerline[2] - bank.Conduits[0].Centerline[2]);
+        }
     }
 }

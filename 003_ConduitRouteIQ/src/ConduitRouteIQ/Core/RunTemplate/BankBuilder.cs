@@ -212,19 +212,23 @@ namespace ConduitRouteIQ.Core.RunTemplate
             conduit.RunNumber = spec != null ? spec.RunNumber : null;
 
             // Lateral is always horizontal; the vertical offset is added on top so the conduit's
-            // centerline = spine centerline + lateral offset + vertical offset.
+            // centerline = spine centerline + lateral offset + vertical offset. On a vertical edge the
+            // vertical offset is taken perpendicular to both the edge and its lateral.
             Vec3 verticalUp = new Vec3(0.0, 0.0, verticalDist);
+            Vec3[] up = new Vec3[n];
+            for (int i = 0; i < n; i++)
+                up[i] = VecMath.Cross(new Vec3(0, 0, 1), edgeDir[i]).IsAlmostZero(1e-7) ? VecMath.Cross(edgeDir[i], lat[i]).Normalized(1e-9) * verticalDist : verticalUp;
 
             Vec3[] offsetCorners = new Vec3[n + 1];
-            offsetCorners[0] = corners[0] + lat[0] * lateralDist + verticalUp;
-            offsetCorners[n] = corners[n] + lat[n - 1] * lateralDist + verticalUp;
+            offsetCorners[0] = corners[0] + lat[0] * lateralDist + up[0];
+            offsetCorners[n] = corners[n] + lat[n - 1] * lateralDist + up[n - 1];
             for (int k = 1; k < n; k++)
             {
                 Vec3 x;
-                if (!RunGeometry.LineIntersect(corners[k - 1] + lat[k - 1] * lateralDist, edgeDir[k - 1],
-                    corners[k] + lat[k] * lateralDist, edgeDir[k], out x))
-                    x = corners[k] + lat[k] * lateralDist;
-                offsetCorners[k] = x + verticalUp;
+                if (!RunGeometry.LineIntersect(corners[k - 1] + lat[k - 1] * lateralDist + up[k - 1], edgeDir[k - 1],
+                    corners[k] + lat[k] * lateralDist + up[k], edgeDir[k], out x))
+                    x = corners[k] + lat[k] * lateralDist + up[k];
+                offsetCorners[k] = x;
             }
             for (int i = 0; i <= n; i++) conduit.Centerline.Add(offsetCorners[i]);
 
@@ -346,14 +350,26 @@ namespace ConduitRouteIQ.Core.RunTemplate
             if (a.Centerline.Count != b.Centerline.Count || a.Centerline.Count == 0) return;
             double required = (a.DiameterFeet + b.DiameterFeet) / 2.0;
             double worst = double.MaxValue;
-            for (int i = 0; i < a.Centerline.Count; i++)
-                if (a.Centerline[i].DistanceTo(b.Centerline[i]) < worst) worst = a.Centerline[i].DistanceTo(b.Centerline[i]);
+            for (int i = 0; i + 1 < a.Centerline.Count; i++)
+            {
+                Vec3 a0 = a.Centerline[i], a1 = a.Centerline[i + 1], b0 = b.Centerline[i], b1 = b.Centerline[i + 1];
+                worst = Math.Min(worst, Math.Min(Math.Min(PointSegmentDistance(a0, b0, b1), PointSegmentDistance(a1, b0, b1)),
+                    Math.Min(PointSegmentDistance(b0, a0, a1), PointSegmentDistance(b1, a0, a1))));
+            }
             if (worst + 1e-9 < required)
             {
                 a.Valid = false; b.Valid = false;
                 result.Diagnostics.Add(RunDiagnostic.Error(CodeCollision,
                     "Runs " + a.RunInstanceId + " and " + b.RunInstanceId + " collide at a bend (closest approach " + Inches(worst) + " < required " + Inches(required) + ").", -1));
             }
+        }
+
+        private static double PointSegmentDistance(Vec3 p, Vec3 s, Vec3 e)
+        {
+            Vec3 d = e - s;
+            double len2 = d.Dot(d);
+            double t = len2 > 1e-18 ? Math.Max(0.0, Math.Min(1.0, (p - s).Dot(d) / len2)) : 0.0;
+            return p.DistanceTo(s + d * t);
         }
 
         private static bool Guard(ConduitRunTemplate spine, BankResult result)
