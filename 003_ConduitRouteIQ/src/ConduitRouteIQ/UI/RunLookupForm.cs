@@ -1215,6 +1215,8 @@ namespace ConduitRouteIQ.UI
             _ui.ColumnWidths = new Dictionary<string, int>();
             // Clearing the signature forces EnsureColumns to rebuild the columns.
             _builtSignature = null;
+            _grid.Rows.Clear();
+            _grid.Columns.Clear();
             BindData(_data);
         }
 
