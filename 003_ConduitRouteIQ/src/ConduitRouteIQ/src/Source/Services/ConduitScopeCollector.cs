@@ -234,6 +234,12 @@ public static class ConduitScopeCollector
             {
                 Aabb sb = BoxToHostAabb(v3.GetSectionBox());
                 if (!region.HasCrop) { region.HasCrop = true; region.Crop = sb; }
+                else
+                {
+                    region.Crop = new Aabb(
+                        new Vec3(Math.Max(region.Crop.Min.X, sb.Min.X), Math.Max(region.Crop.Min.Y, sb.Min.Y), Math.Max(region.Crop.Min.Z, sb.Min.Z)),
+                        new Vec3(Math.Min(region.Crop.Max.X, sb.Max.X), Math.Min(region.Crop.Max.Y, sb.Max.Y), Math.Min(region.Crop.Max.Z, sb.Max.Z)));
+                }
                 region.HasClipZ = true;
                 region.ClipZMin = Math.Min(sb.Min.Z, sb.Max.Z);
                 region.ClipZMax = Math.Max(sb.Min.Z, sb.Max.Z);
