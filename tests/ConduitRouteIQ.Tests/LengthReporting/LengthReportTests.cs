@@ -106,6 +106,16 @@ namespace ConduitRouteIQ.Tests.LengthReporting
         }
 
         [Fact]
+        public void AMultiPoleCircuitTakesTheConduitTaggedWithItsWholeNumber()
+        {
+            LengthReportResult report = LengthCalculator.BuildReport(
+                new[] { Circuit("LP-1", "1,3") }, new[] { Seg(20, "LP-1", "1,3", 12) }, new LengthReportOptions());
+
+            Assert.Equal(12, Assert.Single(report.Records).PhysicalLengthFt, 9);
+            Assert.DoesNotContain(report.QaFindings, f => f.Category == "Unassigned circuit");
+        }
+
+        [Fact]
         public void LengthLadderFiltersAndHealthDeductions()
         {
             CircuitInfo electrical = Located(Circuit("P3", "1"), 30, 40);

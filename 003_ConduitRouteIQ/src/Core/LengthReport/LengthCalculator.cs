@@ -221,6 +221,13 @@ namespace ConduitRouteIQ.Core.LengthReporting
                 new Dictionary<string, double>(StringComparer.CurrentCultureIgnoreCase);
             HashSet<string> sharedKeys =
                 new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+            HashSet<string> circuitKeys =
+                new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
+            foreach (CircuitInfo c in circuitList)
+            {
+                if (c != null)
+                    circuitKeys.Add(AttributionKey(c.PanelName, c.CircuitNumber));
+            }
 
             foreach (ConduitSegmentInfo seg in segList)
             {
@@ -246,7 +253,9 @@ namespace ConduitRouteIQ.Core.LengthReporting
                 // Attribution key is "panel" + SEPARATOR + circuit.
                 // Each circuit gets an even share of the conduit's length
                 // so a multi-circuit conduit isn't double counted.
-                string[] circuitParts = SplitCircuitList(circuit);
+                string[] circuitParts = circuitKeys.Contains(AttributionKey(seg.PanelName, circuit))
+                    ? new string[] { circuit.Trim() }
+                    : SplitCircuitList(circuit);
                 double share = seg.LengthFt / circuitParts.Length;
                 foreach (string singleCircuit in circuitParts)
                 {
