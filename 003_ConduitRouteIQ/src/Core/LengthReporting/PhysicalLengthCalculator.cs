@@ -16,6 +16,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
     public sealed class PhysicalLengthCalculator
     {
         private readonly ParameterMappingService _mapping;
+        private Transform _linkTransform;
 
         public PhysicalLengthCalculator(ParameterMappingService mapping)
         {
@@ -126,11 +127,16 @@ namespace ConduitRouteIQ.Core.LengthReporting
                 var linkVisited = new HashSet<long>();
                 try
                 {
+                    _linkTransform = link.GetTotalTransform();
                     CollectFromDocument(linkDoc, options, null, null, segments, linkVisited, qaSink, true, name);
                 }
                 catch (Exception ex)
                 {
                     RunLogger.Issue("LengthIQ: failed reading link \"" + name + "\".", ex);
+                }
+                finally
+                {
+                    _linkTransform = null;
                 }
             }
         }
@@ -200,6 +206,11 @@ namespace ConduitRouteIQ.Core.LengthReporting
                             XYZ b = crv.GetEndPoint(1);
                             if (a != null && b != null)
                             {
+                                if (fromLink && _linkTransform != null)
+                                {
+                                    a = _linkTransform.OfPoint(a);
+                                    b = _linkTransform.OfPoint(b);
+                                }
                                 info.HasEndpoints = true;
                                 info.StartX = a.X; info.StartY = a.Y; info.StartZ = a.Z;
                                 info.EndX = b.X; info.EndY = b.Y; info.EndZ = b.Z;
