@@ -180,7 +180,13 @@ namespace ConduitRouteIQ.Core.RunTemplate
             for (int i = 0; i < runs.Count; i++)
             {
                 var run = runs[i];
-                if (run == null || !run.IsRebuildable) continue;
+                if (run == null) continue;
+                if (!run.IsRebuildable)
+                {
+                    result.Diagnostics.Add(RunDiagnostic.Error(CodeLegacy,
+                        "Run " + (i + 1) + ": " + (run.LegacyReason ?? "Legacy/Incompatible route — re-record it to fit.")));
+                    continue;
+                }
                 var oi = Oriented.Build(run, req.Mirror, req.Reverse);
                 var offset = anyAnchor ? (run.AnchorWorld - referenceAnchor) : Vec3.Zero;
 
