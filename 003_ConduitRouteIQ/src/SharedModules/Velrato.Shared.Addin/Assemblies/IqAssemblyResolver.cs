@@ -37,6 +37,7 @@ namespace IQ.Platform.Bootstrap
         private readonly Dictionary<string, Assembly> _cache =
             new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
         private bool _disposed;
+        private int _refCount = 1;
 
         private IqAssemblyResolver(string directory, HashSet<string> whitelist, Action<string> diagnostics, AssemblyLoadContext context)
         {
@@ -138,6 +139,7 @@ namespace IQ.Platform.Bootstrap
                         {
                             foreach (string add in whitelist)
                                 existing._whitelist.Add(add);
+                            existing._refCount++;
                         }
 
                         existing.Trace("REUSE existing resolver @ " + normalized
@@ -340,6 +342,8 @@ namespace IQ.Platform.Bootstrap
                 lock (_gate)
                 {
                     if (_disposed)
+                        return;
+                    if (--_refCount > 0)
                         return;
                     _disposed = true;
 
