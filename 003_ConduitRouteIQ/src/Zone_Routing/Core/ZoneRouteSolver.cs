@@ -324,7 +324,7 @@ namespace ConduitRouteIQ.Core.ZoneRouting
         {
             var parts = new string[zones.Count];
             for (int i = 0; i < zones.Count; i++)
-                parts[i] = zones[i].Zone.Id + ":" + zones[i].Zone.GeometryFingerprint();
+                parts[i] = zones[i]?.Zone == null ? "" : zones[i].Zone.Id + ":" + zones[i].Zone.GeometryFingerprint();
             return string.Join(";", parts);
         }
 
