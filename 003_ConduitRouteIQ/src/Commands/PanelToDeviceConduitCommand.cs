@@ -1,837 +1,650 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
+using System.Text;
+using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using ConduitRouteIQ.Shared;
+using ConduitRouteIQ.Core.Assignment;
+using ConduitRouteIQ.Core.CircuitRouting;
 using ConduitRouteIQ.Services;
+using ConduitRouteIQ.Shared;
 using ConduitRouteIQ.UI;
-
-using Color = Autodesk.Revit.DB.Color;
 
 namespace ConduitRouteIQ.Commands
 {
     public partial class PanelToDeviceConduitCommand : IExternalCommand
     {
-        private static List<double> NormalizePairOffsetsForOutsideBend(
-            List<double> offsets,
-            XYZ[] baseRoute,
-            ParallelSideMode mode)
-        {
-            return offsets;
-        }
-
-        private static double GetFirstPlanTurnCross(XYZ[] pts)
-        {
-            if (pts == null || pts.Length < 3) return 0;
-
-            XYZ last = null;
-            for (int i = 0; i < pts.Length - 1; i++)
-            {
-                XYZ a = pts[i];
-                XYZ b = pts[i + 1];
-                if (a == null || b == null)
-                    continue;
-
-                XYZ d = new XYZ(b.X - a.X, b.Y - a.Y, 0);
-                if (d.GetLength() < 1e-9)
-                    continue;
-
-                XYZ u = d.Normalize();
-                if (last != null)
-                {
-                    double cross = last.X * u.Y - last.Y * u.X;
-                    if (Math.Abs(cross) > 1e-9)
-                        return cross;
-                }
-
-                last = u;
-            }
-
-            return 0;
-        }
-
-        private static XYZ[] BuildBundleMemberRoute(BundleDatum datum, double offsetFeet)
-        {
-            if (datum == null || datum.BaseRoute == null)
-                return null;
-
-            XYZ shift = datum.ShiftAxis * offsetFeet;
-            XYZ[] route = OffsetRoute(datum.BaseRoute, shift);
-
-            // SAME BEND LINE for the whole bundle: only ONE coordinate on the shared line.
-            // West/East run: X on line must match; Y is the free coordinate.
-            // North/South run: Y on line must match; X is the free coordinate.
-            if (datum.IsWestEast)
-            {
-                route[0] = new XYZ(datum.StartLineCoord, route[0].Y, route[0].Z);
-                route[1] = new XYZ(datum.StartLineCoord, route[1].Y, route[1].Z);
-            }
-            else
-            {
-                route[0] = new XYZ(route[0].X, datum.StartLineCoord, route[0].Z);
-                route[1] = new XYZ(route[1].X, datum.StartLineCoord, route[1].Z);
-            }
-
-            return route;
-        }
-
-        private static XYZ[] AlignParallelRouteToSharedDatum(XYZ[] pts, XYZ start, XYZ end)
-        {
-            if (pts == null || pts.Length < 4 || start == null || end == null)
-                return pts;
-
-            XYZ dir = end - start;
-            double ax = Math.Abs(dir.X);
-            double ay = Math.Abs(dir.Y);
-
-            XYZ[] aligned = pts.ToArray();
-
-            if (ax >= ay)
-            {
-                double sharedX = aligned[0].X;
-                aligned[0] = new XYZ(sharedX, aligned[0].Y, aligned[0].Z);
-                aligned[1] = new XYZ(sharedX, aligned[1].Y, aligned[1].Z);
-            }
-            else
-            {
-                double sharedY = aligned[0].Y;
-                aligned[0] = new XYZ(aligned[0].X, sharedY, aligned[0].Z);
-                aligned[1] = new XYZ(aligned[1].X, sharedY, aligned[1].Z);
-            }
-
-            return aligned;
-        }
-
-        internal static List<double> GetParallelOffsets(
-            int parallelCount,
-            double spacingFeet,
-            PanelToDeviceConduitCommand.ParallelSideMode mode)
-        {
-            List<double> result = new List<double>();
-
-            if (parallelCount <= 0)
-                return result;
-
-            if (parallelCount == 2)
-            {
-                if (mode == PanelToDeviceConduitCommand.ParallelSideMode.AllRight)
-                {
-                    result.Add(0);
-                    result.Add(spacingFeet);
-                }
-                else if (mode == PanelToDeviceConduitCommand.ParallelSideMode.AllLeft)
-                {
-                    result.Add(0);
-                    result.Add(-spacingFeet);
-                }
-                else
-                {
-                    result.Add(-0.5 * spacingFeet);
-                    result.Add(0.5 * spacingFeet);
-                }
-                return result;
-            }
-
-            if (spacingFeet <= 0)
-            {
-                result.Add(0);
-                return result;
-            }
-
-            if (mode == PanelToDeviceConduitCommand.ParallelSideMode.AllRight)
-            {
-                for (int i = 0; i < parallelCount; i++)
-                {
-                    result.Add(i * spacingFeet);
-                }
-                return result;
-            }
-
-            if (mode == PanelToDeviceConduitCommand.ParallelSideMode.AllLeft)
-            {
-                for (int i = 0; i < parallelCount; i++)
-                {
-                    result.Add(-i * spacingFeet);
-                }
-                return result;
-            }
-
-            double mid = (parallelCount - 1) * 0.5;
-            for (int i = 0; i < parallelCount; i++)
-            {
-                result.Add((i - mid) * spacingFeet);
-            }
-            return result;
-        }
-        private static XYZ GetHorizontalPerpendicular(XYZ paHost, XYZ pbHost)
-        {
-            if (paHost == null || pbHost == null)
-                return XYZ.BasisX;
-
-            XYZ dir = pbHost - paHost;
-            XYZ horiz = new XYZ(dir.X, dir.Y, 0);
-
-            if (horiz.GetLength() < 1e-9)
-                return XYZ.BasisX;
-
-            horiz = horiz.Normalize();
-            XYZ accross = new XYZ(-horiz.Y, horiz.X, 0);
-
-            if (accross.GetLength() < 1e-9)
-                return XYZ.BasisX;
-
-            return accross.Normalize();
-        }
-
-        private static bool CreateParallelConduitRunsStraight90(
-     Document doc,
-     View view,
-     ConduitType conduitType,
-     Level baseLevel,
-     XYZ paHost,
-     XYZ pbHost,
-     double upOffset,
-     int parallelCount,
-     double spacingFeet,
-     ParallelSideMode sideMode,
-     string commentsForInstance,
-     bool applyColor,
-     Color color,
-     string fromValue,
-     string circuitsValue,
-     ParameterMappingService mapping,
-     double routeSideShiftFeet,
-     double routeSideSign,
-     Element targetDevice,
-     XYZ persistentShiftAxis,
-     HashSet<string> createdSegmentKeys)
+        public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
             try
             {
-                if (doc == null || conduitType == null || baseLevel == null)
-                    return false;
+                if (!ConduitRouteIQ.App.LicenseGate.Ensure("routing.execute", "Route Conduit")) return Result.Cancelled;
 
-                if (paHost == null || pbHost == null)
-                    return false;
+                UIDocument uidoc = data.Application.ActiveUIDocument;
+                Document hostDoc = uidoc?.Document;
 
-                if (parallelCount <= 0)
-                    parallelCount = 1;
-
-                if (spacingFeet <= 0)
-                    spacingFeet = 1.0 / 12.0;
-
-                XYZ[] baseRoute = BuildStraight90Route(paHost, pbHost, upOffset);
-                baseRoute = ApplySideOffset(baseRoute, paHost, pbHost, routeSideShiftFeet, routeSideSign);
-
-                List<double> offsets = NormalizePairOffsetsForOutsideBend(
-                    GetParallelOffsets(parallelCount, spacingFeet, sideMode),
-                    baseRoute,
-                    sideMode);
-
-                bool anySuccess = false;
-
-                foreach (double offset in offsets)
+                if (hostDoc == null)
                 {
-                    var datum = BuildBundleDatum(baseRoute, paHost, pbHost);
-                    if (datum == null)
-                        continue;
-
-                    XYZ[] route = OffsetRouteAsPlanPolyline(baseRoute, offset);
-
-                    if (TryCreateRouteWithRollback(
-                        doc, view, conduitType, baseLevel, route,
-                        commentsForInstance, applyColor, color,
-                        fromValue, circuitsValue, mapping, targetDevice,
-                        createdSegmentKeys, false))
-                    {
-                        anySuccess = true;
-                    }
+                    message = "No active document.";
+                    return Result.Failed;
                 }
 
-                return anySuccess;
-            }
-            catch (Exception ex)
-            {
-                RunLogger.Issue("Parallel straight-90 runs failed: " + ex.Message, ex);
-                return false;
-            }
-        }
+                RunLogger.BeginSession("ConduitRouteIQ — Panel to Device Routing", "Doc: " + hostDoc.Title + " | Revit: " + data.Application.Application.VersionNumber);
 
-        private static bool CreateParallelConduitRuns5Point(
-            Document doc,
-            View view,
-            ConduitType conduitType,
-            Level baseLevel,
-            XYZ paHost,
-            XYZ pbHost,
-            double upOffset,
-            bool leftOption,
-            int parallelCount,
-            double spacingFeet,
-            ParallelSideMode sideMode,
-            string commentsForInstance,
-            bool applyColor,
-            Color color,
-            string fromValue,
-            string circuitsValue,
-            ParameterMappingService mapping,
-            double routeSideShiftFeet,
-            double routeSideSign,
-            Element targetDevice,
-            XYZ persistentShiftAxis,
-            HashSet<string> createdSegmentKeys)
-        {
-            try
-            {
-                if (doc == null || conduitType == null || baseLevel == null)
-                    return false;
-
-                if (paHost == null || pbHost == null)
-                    return false;
-
-                if (parallelCount <= 0)
-                    parallelCount = 1;
-
-                if (spacingFeet <= 0)
-                    spacingFeet = 1.0 / 12.0;
-
-                XYZ[] baseRoute = BuildBaseRectangleRoute(paHost, pbHost, upOffset, leftOption);
-                XYZ[] adaptiveRoute = BuildAdaptiveFourPointRoute(paHost, pbHost, upOffset, leftOption);
-
-                baseRoute = ApplySideOffset(baseRoute, paHost, pbHost, routeSideShiftFeet, routeSideSign);
-                adaptiveRoute = ApplySideOffset(adaptiveRoute, paHost, pbHost, routeSideShiftFeet, routeSideSign);
-                baseRoute = AlignParallelRouteToSharedDatum(baseRoute, paHost, pbHost);
-                adaptiveRoute = AlignParallelRouteToSharedDatum(adaptiveRoute, paHost, pbHost);
-
-                double minClearanceFeet = GetMinimumFivePointClearanceFeet();
-                bool useAdaptive = IsFivePointRouteTooTight(paHost, pbHost, baseRoute, minClearanceFeet, upOffset);
-
-                List<double> offsets = NormalizePairOffsetsForOutsideBend(
-                    GetParallelOffsets(parallelCount, spacingFeet, sideMode),
-                    useAdaptive ? adaptiveRoute : baseRoute,
-                    sideMode);
-
-                bool anySuccess = false;
-
-                foreach (double offset in offsets)
+                if (!_settingsLoaded)
                 {
-                    var datum = BuildBundleDatum(
-                        useAdaptive ? adaptiveRoute : baseRoute,
-                        paHost,
-                        pbHost);
-                    if (datum == null)
-                        continue;
+                    _settingsLoaded = true;
+                    var s = ConduitRouteIQ.Services.SettingsStore.LoadOrDefaults();
+                    _lastConduitTypeName = s.ConduitTypeName;
+                    _lastTradeSizeText = s.TradeSizeText;
+                    _lastUseStraight90 = s.UseStraight90;
+                    _lastRightOption = s.RightOption;
+                    _lastLeftOption = s.LeftOption;
+                    _lastRouteSideLeft = s.RouteSideLeft;
+                    _lastRouteSideRight = s.RouteSideRight;
+                    _lastRouteSideShiftFeet = s.RouteSideShiftFeet;
+                    _lastOffsetFeet = s.OffsetFeet;
+                    _lastRiseFeet = s.RiseFeet;
+                    _lastAutoOffsetDuplicateRuns = s.AutoOffsetDuplicateRuns;
+                    _lastDuplicateOffsetFeet = s.DuplicateOffsetFeet;
+                    _lastUseParallelConduits = s.UseParallelConduits;
+                    _lastParallelCount = s.ParallelCount;
+                    _lastParallelSpacingFeet = s.ParallelSpacingFeet;
+                    _lastParallelSideModeIndex = s.ParallelSideModeIndex;
+                    _lastColorByCircuit = s.ColorByCircuit;
+                    _lastUse277Palette = s.Use277Palette;
+                    _lastFullBoat = s.FullBoat;
+                    _lastUseNativeParams = s.UseNativeParams;
+                    _lastUseCompanySharedParams = s.UseCompanySharedParams;
+                    _lastUseLinkedModel = s.UseLinkedModel;
+                    _lastSelectedLinkName = s.SelectedLinkName;
+                    _lastSortModeIndex = s.SortModeIndex;
+                    _lastDeviceCategoryIndex = s.DeviceCategoryIndex;
+                    _lastAutoDetectCircuit = s.AutoDetectCircuitAndCategory;
+                    _lastCircuitRuleSets = s.CircuitCategoryRuleSets ?? new List<ProjectRuleSet>();
+                    _lastRouteMethodIndex = s.RouteMethodIndex;
+                    _lastZoneSourceIndex = s.ZoneSourceIndex;
+                }
 
-                    bool ok;
 
-                    if (useAdaptive)
+                // Reset per-command caches (Transient ScriptRunners can reuse the same static assembly).
+                _deviceCacheByPanelValue = new Dictionary<string, List<FamilyInstance>>(StringComparer.CurrentCultureIgnoreCase);
+                _circuitByDeviceCache = new Dictionary<ElementId, string>();
+                _deviceCacheDoc = null;
+                _deviceCacheCategory = BuiltInCategory.INVALID;
+                _deviceCacheNativeMode = false;
+                _deviceCacheSharedMode = false;
+                _deviceCacheDeviceCount = 0;
+                _deviceCacheDevicesWithParam = 0;
+                _deviceCacheNativeParamCount = 0;
+                _deviceCacheSharedParamCount = 0;
+                _deviceCacheNoPanelValue = 0;
+                _deviceCacheBuildTime = TimeSpan.Zero;
+                _deviceCacheParamNames = string.Empty;
+                _deviceCacheStatus = "Not built";
+                _lastScopePanelCount = 0;
+
+                _roomsCacheDoc = null;
+                _roomsCache = null;
+
+                var conduitTypes = new FilteredElementCollector(hostDoc)
+                    .OfClass(typeof(ConduitType))
+                    .Cast<ConduitType>()
+                    .OrderBy(t => t.Name, StringComparer.CurrentCultureIgnoreCase)
+                    .ToList();
+
+                if (conduitTypes.Count == 0)
+                {
+                    TaskDialog.Show("PanelToDeviceConduit",
+                        "No ConduitType elements found in this project.\nPlease load a conduit family/type first.");
+                    return Result.Cancelled;
+                }
+
+                var tradeSizePresets = new List<string>
+                {
+                    "1/2\"",
+                    "3/4\"",
+                    "1\"",
+                    "1 1/4\"",
+                    "1 1/2\"",
+                    "2\"",
+                    "2 1/2\"",
+                    "3\"",
+                    "3 1/2\"",
+                    "4\""
+                };
+
+                var tradeSizeLookup = BuildConduitTradeSizeCatalog(hostDoc, conduitTypes, tradeSizePresets, out var tradeSizeToFeetLookup);
+
+                var linkInstances = new FilteredElementCollector(hostDoc)
+                    .OfClass(typeof(RevitLinkInstance))
+                    .Cast<RevitLinkInstance>()
+                    .Where(li => li.GetLinkDocument() != null)
+                    .Select(li => (li.GetLinkDocument().Title, li))
+                    .GroupBy(x => x.Title, StringComparer.OrdinalIgnoreCase)
+                    .Select(g => g.First())
+                    .ToList();
+
+                var panelsAtStart = new FilteredElementCollector(hostDoc)
+                    .OfCategory(BuiltInCategory.OST_ElectricalEquipment)
+                    .WhereElementIsNotElementType()
+                    .ToElements();
+
+                var seedMapping = new ParameterMappingService(ParameterMapMode.CompanyShared);
+
+                using (var form = new PanelToDeviceRoutingForm(BuildPanelNameMap(panelsAtStart, seedMapping).Keys))
+                {
+                    var mapping = CreateMapper(form);
+
+                    form.SetLinks(linkInstances.Select(x => x.Title));
+                    form.SetConduitTypes(tradeSizeLookup.Keys
+                        .Where(s => !string.IsNullOrWhiteSpace(s))
+                        .OrderBy(s => s, StringComparer.CurrentCultureIgnoreCase)
+                        .ToList());
+                    form.SetTradeSizeLookup(tradeSizeLookup);
+
+                    if (!string.IsNullOrWhiteSpace(form.SelectedConduitTypeName) &&
+                        tradeSizeLookup.TryGetValue(form.SelectedConduitTypeName, out var sizes))
                     {
-                        XYZ[] adaptiveShifted = OffsetRouteAsPlanPolyline(adaptiveRoute, offset);
-                        ok = TryCreateRouteWithRollback(
-                            doc, view, conduitType, baseLevel, adaptiveShifted,
-                            commentsForInstance, applyColor, color, fromValue, circuitsValue,
-                            mapping, targetDevice, createdSegmentKeys, false);
+                        form.SetTradeSizes(sizes);
                     }
                     else
                     {
-                        XYZ[] baseShifted = OffsetRouteAsPlanPolyline(baseRoute, offset);
-                        ok = TryCreateRouteWithRollback(
-                            doc, view, conduitType, baseLevel, baseShifted,
-                            commentsForInstance, applyColor, color, fromValue, circuitsValue,
-                            mapping, targetDevice, createdSegmentKeys, false);
-
-                        if (!ok)
-                        {
-                            XYZ[] adaptiveShifted2 = OffsetRouteAsPlanPolyline(adaptiveRoute, offset);
-                            ok = TryCreateRouteWithRollback(
-                                doc, view, conduitType, baseLevel, adaptiveShifted2,
-                                commentsForInstance, applyColor, color, fromValue, circuitsValue,
-                                mapping, targetDevice, createdSegmentKeys, true);
-                        }
+                        form.SetTradeSizes(new string[] { });
                     }
 
-                    if (ok)
-                        anySuccess = true;
-                }
+                    form.ApplyDefaults(
+                        _lastSelectedPanelName,
+                        _lastConduitTypeName, _lastTradeSizeText, _lastUseStraight90,
+                        _lastRightOption, _lastLeftOption,
+                        _lastRouteSideLeft, _lastRouteSideRight,
+                        _lastRouteSideShiftFeet, _lastOffsetFeet,
+                        _lastRiseFeet, _lastAutoOffsetDuplicateRuns, _lastDuplicateOffsetFeet,
+                        _lastUseParallelConduits, _lastParallelCount,
+                        _lastParallelSpacingFeet, _lastParallelSideModeIndex,
+                        _lastColorByCircuit, _lastUse277Palette, _lastFullBoat,
+                        _lastUseNativeParams, _lastUseCompanySharedParams,
+                        _lastUseLinkedModel, _lastSelectedLinkName);
 
-                return anySuccess;
+                    form.ApplySortAndCategoryDefaults(_lastSortModeIndex, _lastDeviceCategoryIndex);
+
+                    try
+                    {
+                        SeedCircuitDetection(uidoc, hostDoc, form);
+                    }
+                    catch (Exception seedCircuitEx)
+                    {
+                        RunLogger.Warn("[Circuit] detection skipped: " + seedCircuitEx.Message);
+                    }
+
+                    try
+                    {
+                        SeedZoneSources(hostDoc, form);
+                    }
+                    catch (Exception seedZoneEx)
+                    {
+                        RunLogger.Warn("[Zones] seeding skipped: " + seedZoneEx.Message);
+                    }
+
+                    form.ApplyZoneDefaults(_lastRouteMethodIndex, _lastZoneSourceIndex);
+
+                    bool refreshing = false;
+
+                    form.RefreshRequested += (s, e) =>
+                    {
+                        if (refreshing) return;
+                        refreshing = true;
+
+                        List<CircuitGroup> prev = null;
+                        try { prev = form.SnapshotCircuits(); } catch { }
+                        InvalidateCachesForScopeChange(mapping, form);
+                        PopulateCircuitsForActivePanels(uidoc, hostDoc, form, mapping, prev);
+
+                        refreshing = false;
+                    };
+
+                    form.CircuitsSelectionChanged += (s, e) =>
+                    {
+                        if (refreshing) return;
+                        RefreshPad(uidoc, hostDoc, form);
+                    };
+
+                    if (form.ShowDialog() != DialogResult.OK)
+                        return Result.Cancelled;
+
+                    _lastSelectedPanelName = form.SelectedPanelName;
+                    _lastConduitTypeName = form.SelectedConduitTypeName;
+                    _lastTradeSizeText = form.SelectedTradeSizeText;
+                    _lastUseStraight90 = form.UseStraight90;
+                    _lastRightOption = form.RightOption;
+                    _lastLeftOption = form.LeftOption;
+                    _lastRouteSideLeft = form.RouteSideLeft;
+                    _lastRouteSideRight = form.RouteSideRight;
+                    _lastRouteSideShiftFeet = form.RouteSideShiftFeet;
+                    _lastOffsetFeet = form.OffsetFeet;
+                    _lastRiseFeet = form.RiseFeet;
+                    _lastAutoOffsetDuplicateRuns = form.AutoOffsetDuplicateRuns;
+                    _lastDuplicateOffsetFeet = form.DuplicateOffsetFeet;
+                    _lastUseParallelConduits = form.UseParallelConduits;
+                    _lastParallelCount = form.ParallelCount;
+                    _lastParallelSpacingFeet = form.ParallelSpacingFeet;
+                    _lastParallelSideModeIndex = form.ParallelSideModeIndex;
+                    _lastColorByCircuit = form.ColorByCircuit;
+                    _lastUse277Palette = form.Use277Palette;
+                    _lastFullBoat = form.FullBoat;
+                    _lastUseNativeParams = form.UseNativeParams;
+                    _lastUseCompanySharedParams = form.UseCompanySharedParams;
+                    _lastUseLinkedModel = form.UseLinkedModel;
+                    _lastSelectedLinkName = form.SelectedLinkName;
+                    _lastSortModeIndex = form.SortModeIndex;
+                    if (form.DeviceCategoryIndex >= 0)
+                        _lastDeviceCategoryIndex = form.DeviceCategoryIndex;
+                    _lastAutoDetectCircuit = form.AutoDetectCircuitEnabled;
+                    _lastRouteMethodIndex = form.RouteMethodIndex;
+                    _lastZoneSourceIndex = form.ZoneSourceIndex;
+
+                    ConduitRouteIQ.Services.SettingsStore.Save(new ConduitRouteIQ.Shared.RoutingSettings
+                    {
+                        ConduitTypeName = _lastConduitTypeName,
+                        TradeSizeText = _lastTradeSizeText,
+                        UseStraight90 = _lastUseStraight90,
+                        RightOption = _lastRightOption,
+                        LeftOption = _lastLeftOption,
+                        RouteSideLeft = _lastRouteSideLeft,
+                        RouteSideRight = _lastRouteSideRight,
+                        RouteSideShiftFeet = _lastRouteSideShiftFeet,
+                        OffsetFeet = _lastOffsetFeet,
+                        RiseFeet = _lastRiseFeet,
+                        AutoOffsetDuplicateRuns = _lastAutoOffsetDuplicateRuns,
+                        DuplicateOffsetFeet = _lastDuplicateOffsetFeet,
+                        UseParallelConduits = _lastUseParallelConduits,
+                        ParallelCount = _lastParallelCount,
+                        ParallelSpacingFeet = _lastParallelSpacingFeet,
+                        ParallelSideModeIndex = _lastParallelSideModeIndex,
+                        ColorByCircuit = _lastColorByCircuit,
+                        Use277Palette = _lastUse277Palette,
+                        FullBoat = _lastFullBoat,
+                        UseNativeParams = _lastUseNativeParams,
+                        UseCompanySharedParams = _lastUseCompanySharedParams,
+                        UseLinkedModel = _lastUseLinkedModel,
+                        SelectedLinkName = _lastSelectedLinkName,
+                        SortModeIndex = _lastSortModeIndex,
+                        DeviceCategoryIndex = _lastDeviceCategoryIndex,
+                        AutoDetectCircuitAndCategory = _lastAutoDetectCircuit,
+                        CircuitCategoryRuleSets = _lastCircuitRuleSets,
+                        RouteMethodIndex = _lastRouteMethodIndex,
+                        ZoneSourceIndex = _lastZoneSourceIndex
+                    });
+
+                    var selectedConduitTypeName = form.SelectedConduitTypeName;
+                    if (string.IsNullOrWhiteSpace(selectedConduitTypeName))
+                    {
+                        TaskDialog.Show("PanelToDeviceConduit", "Please select a conduit type.");
+                        return Result.Cancelled;
+                    }
+
+                    var selectedTradeSizeText = form.SelectedTradeSizeText;
+                    if (string.IsNullOrWhiteSpace(selectedTradeSizeText))
+                    {
+                        TaskDialog.Show("PanelToDeviceConduit", "Please select a trade size.");
+                        return Result.Cancelled;
+                    }
+
+                    var selectedConduitType = conduitTypes.FirstOrDefault(t =>
+                        string.Equals(t.Name, selectedConduitTypeName, StringComparison.CurrentCultureIgnoreCase));
+
+                    if (selectedConduitType == null)
+                    {
+                        TaskDialog.Show("PanelToDeviceConduit",
+                            "Could not resolve conduit type:\n" +
+                            "Type: " + selectedConduitTypeName);
+                        return Result.Cancelled;
+                    }
+
+                    string tradeSizeResolutionSource;
+
+                    if (tradeSizeToFeetLookup.TryGetValue(selectedConduitTypeName, out var feetLookup) &&
+                        feetLookup.TryGetValue(selectedTradeSizeText, out double resolvedFeet) &&
+                        resolvedFeet > 0.0)
+                    {
+                        _activeTradeSizeFeet = resolvedFeet;
+                        tradeSizeResolutionSource = "ConduitSizeSettings catalog";
+                    }
+                    else
+                    {
+                        _activeTradeSizeFeet = ParseTradeSizeToFeet(selectedTradeSizeText);
+                        tradeSizeResolutionSource = "fallback parser";
+                    }
+
+                    mapping = CreateMapper(form);
+
+                    RunLogger.Info(
+                        "Run settings: Type: " + selectedConduitTypeName + " | " +
+                        "Size: " + selectedTradeSizeText + " (" + _activeTradeSizeFeet.ToString("0.####") + " ft, " + tradeSizeResolutionSource + ") | " +
+                        "Mode: " + (form.UseStraight90 ? "Straight90" : "Rectangle") + " | " +
+                        "Parallel: " + (form.UseParallelConduits ? form.ParallelCount.ToString() : "off") + " | " +
+                        "FullBoat: " + form.FullBoat + " | " +
+                        "Link: " + (!form.UseLinkedModel ? "host" : (form.SelectedLinkName ?? "?")));
+
+                    ConduitRouteIQ.Core.ZoneRouting.ZoneCatalog zoneRouteCatalog = null;
+                    _zoneRouteOrderedZones = new List<ConduitRouteIQ.Core.ZoneRouting.RoutingZone>();
+                    _pendingZoneRouteRecords.Clear();
+                    if (form.RouteThroughZones)
+                    {
+                        zoneRouteCatalog = ConduitRouteIQ.Services.RoutingZoneStore.ReadCatalog(hostDoc);
+                        _zoneRouteOrderedZones = ResolveOrderedZones(hostDoc, form.ZoneSourceIndex, form.SelectedZoneIds,
+                            zoneRouteCatalog, out string zoneResolveWarning);
+                        if (_zoneRouteOrderedZones.Count == 0)
+                        {
+                            TaskDialog.Show("Route Through Zones",
+                                zoneResolveWarning ?? "Select at least one zone to route through.");
+                            return Result.Cancelled;
+                        }
+                        ConduitRouteIQ.Services.RunLogger.Info("Route Through Zones: " +
+                            _zoneRouteOrderedZones.Count + " zone(s), source=" +
+                            (form.ZoneSourceIndex == 1 ? "Rooms/Spaces" : "Drawn"));
+                    }
+
+                    Document doc;
+                    Transform sourceXform;
+
+                    if (form.UseLinkedModel)
+                    {
+                        var linked = linkInstances.FirstOrDefault(x =>
+                            string.Equals(x.Title, form.SelectedLinkName, StringComparison.OrdinalIgnoreCase)).li;
+
+                        doc = linked?.GetLinkDocument() ?? hostDoc;
+                        sourceXform = linked?.GetTotalTransform() ?? Transform.Identity;
+                    }
+                    else
+                    {
+                        doc = hostDoc;
+                        sourceXform = Transform.Identity;
+                    }
+
+                    // Accept one or more selected panels and process each panel independently.
+                    var panelsSelected = form.SelectedPanelNames
+                        .Where(x => !string.IsNullOrWhiteSpace(x))
+                        .Distinct(StringComparer.CurrentCultureIgnoreCase)
+                        .ToList();
+
+                    if (panelsSelected.Count == 0)
+                    {
+                        TaskDialog.Show("PanelToDeviceConduit", "Please select at least one panel.");
+                        return Result.Cancelled;
+                    }
+
+                    var view = hostDoc.ActiveView;
+
+                    if (view == null)
+                    {
+                        TaskDialog.Show("PanelToDeviceConduit", "Active view is null.");
+                        return Result.Failed;
+                    }
+
+                    var selectedCircuits = form.SelectedCircuits;
+
+                    var panelWorkItems = new List<PanelWorkItem>();
+                    int skippedPreparationCount = 0;
+                    string runCategoryName = ResolveEffectiveCategory(form).ToString();
+
+                    var panelsByName = BuildPanelNameMap(CollectPanels(doc, mapping, form), mapping);
+                    var nearbyLevels = new FilteredElementCollector(hostDoc)
+                        .OfClass(typeof(Level))
+                        .Cast<Level>()
+                        .ToList();
+
+                    foreach (var panelNameRaw in panelsSelected)
+                    {
+                        var ordered = CollectDevicesForRun(doc, sourceXform, form, mapping, panelNameRaw, selectedCircuits,
+                            panelsByName, out var panelPoint, out var panelElement, out int devRawCount, out int devFiltered);
+
+                        RunLogger.Info(
+                            "Panel '" + (panelNameRaw ?? "").Trim() + "': " +
+                            "category=" + runCategoryName + ", " +
+                            "devicesRaw=" + devRawCount + ", " +
+                            "devicesAfterCircuitFilter=" + devFiltered + ", " +
+                            "circuitsSelected=" + (selectedCircuits?.Count ?? 0));
+
+                        if (panelElement == null || panelPoint == null || ordered.Count == 0)
+                        {
+                            skippedPreparationCount++;
+                            RunLogger.Warn("Panel '" + (panelNameRaw ?? "").Trim() + "': skipped at preparation (panel not found or no matching devices).");
+                            continue;
+                        }
+
+                        var baseLevel = GetNearestLevel(nearbyLevels, panelPoint);
+                        if (baseLevel == null)
+                        {
+                            skippedPreparationCount++;
+                            RunLogger.Warn("Panel '" + (panelNameRaw ?? "").Trim() + "': skipped at preparation (no base level near panel).");
+                            continue;
+                        }
+
+                        var workItem = new PanelWorkItem
+                        {
+                            PanelName = (panelNameRaw ?? "").Trim(),
+                            PanelElement = panelElement,
+                            PanelPointHost = panelPoint,
+                            Ordered = ordered,
+                            BaseLevel = baseLevel,
+                            PersistentBundleShiftAxis = form.UseParallelConduits && ordered.Count > 0
+                                ? GetPersistentBundleShiftAxis(panelPoint, ordered[0].HostPt)
+                                : null,
+                            PlannedSegments = form.FullBoat
+                                ? (HasGroupedSelections(selectedCircuits) ? ordered.Count : EstimateFullBoatSegments(ordered.Select(x => x.Fi).ToList(), mapping))
+                                : ordered.Count
+                        };
+
+                        if (workItem.PlannedSegments <= 0)
+                        {
+                            skippedPreparationCount++;
+                            RunLogger.Warn("Panel '" + (panelNameRaw ?? "").Trim() + "': skipped at preparation (no planned segments).");
+                            continue;
+                        }
+
+                        panelWorkItems.Add(workItem);
+                    }
+
+                    if (panelWorkItems.Count == 0)
+                    {
+                        TaskDialog.Show("PanelToDeviceConduit", "No selected panels had matching devices to process.");
+                        return Result.Cancelled;
+                    }
+
+                    int plannedSegmentsTotal = Math.Max(1, panelWorkItems.Sum(x => Math.Max(1, x.PlannedSegments)));
+
+                    int createdRuns = 0;
+                    int succeededCount = 0;
+                    int skippedConduitCount = skippedPreparationCount;
+                    int failedCount = 0;
+
+                    bool cancelled = false;
+                    var allJunctionDetails = new HashSet<string>();
+                    var junctionRunCountByPanel = new Dictionary<string, int>(StringComparer.Ordinal);
+                    var revitWin = new RevitWindow(data.Application.MainWindowHandle);
+                    var swTotal = System.Diagnostics.Stopwatch.StartNew();
+                    using (var progress = new ProgressForm("Placing conduit runs…", plannedSegmentsTotal, revitWin))
+                    {
+                        progress.Show(revitWin);
+                        progress.BringToFront();
+
+                        progress.SetPlanned(plannedSegmentsTotal);
+                        progress.SetStatus(0, 0, plannedSegmentsTotal, "Preparing batch… " + "Panels: " + panelWorkItems.Count, true);
+
+                        // Combine the whole batch under a transaction group; each panel processes
+                        // in its own SubTransaction so a single failure does not cancel every
+                        // conduit run created so far.
+                        using (var group = new TransactionGroup(hostDoc, "PanelToDeviceConduit — Panel → Receptacles (Conduit)"))
+                        {
+                            group.Start();
+
+                            using (var t = new Transaction(hostDoc, "Create conduit runs"))
+                            {
+                                t.Start();
+
+                                for (int panelIndex = 0; panelIndex < panelWorkItems.Count; panelIndex++)
+                                {
+                                    if (progress.IsCanceled)
+                                    {
+                                        cancelled = true;
+                                        break;
+                                    }
+
+                                    var workItem = panelWorkItems[panelIndex];
+                                    var swPanel = System.Diagnostics.Stopwatch.StartNew();
+
+                                    // Snapshot cross-panel state so a panel that fails (or isn't
+                                    // applied) can be cleanly reverted without affecting others.
+                                    var detailSnapshot = new HashSet<string>(allJunctionDetails, StringComparer.Ordinal);
+                                    var runCountSnapshot = new Dictionary<string, int>(junctionRunCountByPanel, StringComparer.Ordinal);
+                                    int zoneRouteRecordsBeforePanel = _pendingZoneRouteRecords.Count;
+                                    int createdRunsBeforePanel = createdRuns;
+
+                                    using (var panelSub = new SubTransaction(hostDoc))
+                                    {
+                                        panelSub.Start();
+
+                                        PanelRunOutcome outcome = RunPanelExecution(
+                                            workItem,
+                                            form,
+                                            hostDoc,
+                                            view,
+                                            selectedConduitType,
+                                            mapping,
+                                            selectedCircuits,
+                                            progress,
+                                            panelIndex + 1,
+                                            panelWorkItems.Count,
+                                            ref createdRuns,
+                                            plannedSegmentsTotal,
+                                            junctionRunCountByPanel,
+                                            allJunctionDetails);
+
+                                        if (outcome == PanelRunOutcome.Succeeded)
+                                        {
+                                            panelSub.Commit();
+                                            succeededCount++;
+                                            RunLogger.Info("Panel " + (panelIndex + 1) + "/" + panelWorkItems.Count +
+                                                " '" + workItem.PanelName + "': Succeeded in " + swPanel.ElapsedMilliseconds + " ms");
+                                        }
+                                        else
+                                        {
+                                            panelSub.RollBack();
+                                            createdRuns = createdRunsBeforePanel;
+
+                                            allJunctionDetails.Clear();
+                                            foreach (var d in detailSnapshot) allJunctionDetails.Add(d);
+
+                                            junctionRunCountByPanel.Clear();
+                                            foreach (var kv in runCountSnapshot) junctionRunCountByPanel[kv.Key] = kv.Value;
+
+                                            if (_pendingZoneRouteRecords.Count > zoneRouteRecordsBeforePanel)
+                                                _pendingZoneRouteRecords.RemoveRange(zoneRouteRecordsBeforePanel,
+                                                    _pendingZoneRouteRecords.Count - zoneRouteRecordsBeforePanel);
+
+                                            if (outcome == PanelRunOutcome.Failed)
+                                                RunLogger.Issue("Panel '" + workItem.PanelName + "' failed after " + swPanel.ElapsedMilliseconds + " ms — its conduit was rolled back.", null);
+                                            else if (outcome == PanelRunOutcome.Skipped)
+                                                RunLogger.Warn("Panel '" + workItem.PanelName + "': Skipped after " + swPanel.ElapsedMilliseconds + " ms");
+                                            else
+                                                RunLogger.Info("Canceled at panel '" + workItem.PanelName + "' after " + swPanel.ElapsedMilliseconds + " ms.");
+
+                                            if (outcome == PanelRunOutcome.Canceled)
+                                            {
+                                                cancelled = true;
+                                                break;
+                                            }
+
+                                            if (outcome == PanelRunOutcome.Skipped) skippedConduitCount++;
+                                            else failedCount++;
+
+                                            progress.SetStatus(Math.Min(createdRuns, plannedSegmentsTotal), createdRuns, plannedSegmentsTotal,
+                                                "Panel " + (panelIndex + 1) + "/" + panelWorkItems.Count + " — " + workItem.PanelName +
+                                                " — " + (outcome == PanelRunOutcome.Skipped ? "Skipped" : "Failed") +
+                                                " | Success: " + succeededCount + "  Skipped: " + skippedConduitCount + "  Failed: " + failedCount, true);
+                                        }
+                                    }
+                                }
+
+                                // Zone-route provenance: save in the same Transaction as the geometry.
+                                if (form.RouteThroughZones && zoneRouteCatalog != null && _pendingZoneRouteRecords.Count > 0)
+                                {
+                                    try
+                                    {
+                                        foreach (var rec in _pendingZoneRouteRecords)
+                                            zoneRouteCatalog.Routes.Add(rec);
+                                        ConduitRouteIQ.Services.RoutingZoneStore.SaveCatalog(hostDoc, zoneRouteCatalog);
+                                    }
+                                    catch (Exception routeSaveEx)
+                                    {
+                                        ConduitRouteIQ.Services.RunLogger.Warn("Zone-route provenance not saved: " + routeSaveEx.Message);
+                                    }
+                                }
+
+                                t.Commit();
+                            }
+
+                            group.Assimilate();
+                        }
+
+                        progress.SetStatus(Math.Min(createdRuns, plannedSegmentsTotal), createdRuns, plannedSegmentsTotal,
+                            (cancelled ? "Canceled" : "Finished") + " | Success: " + succeededCount +
+                            "  Skipped: " + skippedConduitCount + "  Failed: " + failedCount +
+                            "  Runs: " + createdRuns, true);
+                        progress.Close();
+                    }
+
+                    RunLogger.Info(
+                        "Batch complete in " + swTotal.ElapsedMilliseconds + " ms. " +
+                        "PanelsSelected: " + panelsSelected.Count + " " +
+                        "PanelsProcessed: " + panelWorkItems.Count + " " +
+                        "Succeeded: " + succeededCount + " " +
+                        "Skipped: " + skippedConduitCount + " " +
+                        "Failed: " + failedCount + " " +
+                        "RunsCreated: " + createdRuns +
+                        (cancelled ? " (canceled)" : string.Empty));
+
+                    string issueText = string.Empty;
+                    if (RunLogger.SessionIssueCount > 0)
+                    {
+                        var issues = RunLogger.GetSessionIssues();
+                        var sb = new StringBuilder();
+                        sb.Append("\n\nIssues (").Append(issues.Count).Append("):");
+                        int show = Math.Min(issues.Count, 10);
+                        for (int i = 0; i < show; i++) sb.Append("\n  - ").Append(issues[i]);
+                        if (issues.Count > show) sb.Append("\n  … and ").Append(issues.Count - show).Append(" more.");
+                        issueText = sb.ToString();
+                    }
+
+                    TaskDialog.Show("PanelToDeviceConduit",
+                        "Panel batch complete.\n\n" +
+                        "Selected panels: " + panelsSelected.Count + "\n" +
+                        "Processed panels: " + panelWorkItems.Count + "\n" +
+                        "Succeeded: " + succeededCount + "\n" +
+                        "Skipped: " + skippedConduitCount + "\n" +
+                        "Failed: " + failedCount + "\n" +
+                        "Created conduit runs: " + createdRuns +
+                        (cancelled ? "\n\nCanceled before remaining panels were processed." : string.Empty) +
+                        issueText +
+                        (string.IsNullOrEmpty(RunLogger.LogFilePath) ? string.Empty : "\n\nLog: " + RunLogger.LogFilePath));
+
+                    return cancelled ? Result.Cancelled : Result.Succeeded;
+                } // end using (var form)
+
             }
             catch (Exception ex)
             {
-                RunLogger.Issue("Parallel 5-point runs failed: " + ex.Message, ex);
-                return false;
+                RunLogger.Error("Unhandled exception in Execute", ex);
+                TaskDialog.Show("PanelToDeviceConduit Error",
+                    ex.GetType().FullName + "\n\n" + ex.Message + "\n\n" + ex.StackTrace);
+                message = ex.Message;
+                return Result.Failed;
             }
         }
-
-        private static ParameterMappingService CreateMapper(PanelToDeviceRoutingForm form)
-        {
-            var mode = (form != null && form.UseNativeParams)
-                ? ParameterMapMode.NativeRevit
-                : ParameterMapMode.CompanyShared;
-
-            return new ParameterMappingService(mode);
-        }
-
-        private static bool TryCreateRouteWithRollback(
-            Document doc,
-            View view,
-            ConduitType conduitType,
-            Level baseLevel,
-            XYZ[] route,
-            string commentsForInstance,
-            bool applyColor,
-            Color color,
-            string fromValue,
-            string circuitsValue,
-            ParameterMappingService mapping,
-            Element targetDevice,
-            HashSet<string> createdSegmentKeys,
-            bool showErrorDialog)
-        {
-            if (doc == null)
-                return false;
-
-            HashSet<string> snapshot = createdSegmentKeys != null
-                ? new HashSet<string>(createdSegmentKeys, StringComparer.Ordinal)
-                : null;
-
-            using (var tx = new SubTransaction(doc))
-            {
-                tx.Start();
-
-                bool ok = CreateConduitRouteFromPoints(
-                    doc, view, conduitType, baseLevel, route,
-                    commentsForInstance, applyColor, color,
-                    fromValue, circuitsValue, mapping, targetDevice, createdSegmentKeys);
-
-                if (ok)
-                {
-                    tx.Commit();
-                    return true;
-                }
-
-                tx.RollBack();
-
-                // Roll back the shared-segment ledger as well. Without this, a failed route
-                // would leave its segments recorded as 'already created', and the immediate
-                // adaptive retry in the caller would skip those segments.
-                if (createdSegmentKeys != null && snapshot != null)
-                {
-                    createdSegmentKeys.Clear();
-                    foreach (string key in snapshot)
-                        createdSegmentKeys.Add(key);
-                }
-
-                return false;
-            }
-        }
-        private static List<XYZ[]> BuildPlannedGroupPolylines(
-            PanelToDeviceRoutingForm form,
-            XYZ panelPointHost,
-            IList<DevPt> orderedDevices,
-            List<List<int>> groupIndexLists,
-            int totalGroups,
-            XYZ persistentBundleShiftAxis,
-            int[] laneAssignment = null)
-        {
-            List<XYZ[]> planned = new List<XYZ[]>(groupIndexLists.Count);
-
-            double routeSideShiftFeet = form != null ? form.RouteSideShiftFeet : 0.0;
-            double routeSideSign = GetRouteSideSign(form);
-            bool useStraight90 = form != null && form.UseStraight90;
-            bool leftOption = form != null && form.LeftOption;
-            double upOffset = form != null ? form.OffsetFeet : 0.0;
-
-            for (int gi = 0; gi < groupIndexLists.Count; gi++)
-            {
-                List<int> group = groupIndexLists[gi];
-                if (group == null || group.Count == 0)
-                {
-                    planned.Add(null);
-                    continue;
-                }
-
-                int lane = laneAssignment != null ? laneAssignment[gi] : gi;
-
-                double memberOffsetFeet = GetGroupLaneOffsetFeet(
-                    lane,
-                    totalGroups,
-                    (form != null && form.UseParallelConduits) ? form.ParallelCount : 1,
-                    (form != null && form.UseParallelConduits) ? form.ParallelSpacingFeet : 8.0 / 12.0);
-
-                XYZ shiftVector = XYZ.Zero;
-                if (Math.Abs(memberOffsetFeet) > 1e-9)
-                {
-                    XYZ axis = persistentBundleShiftAxis ??
-                               GetPersistentBundleShiftAxis(panelPointHost, orderedDevices[group[0]].HostPt);
-                    shiftVector = axis * memberOffsetFeet;
-                }
-
-                List<XYZ> pts = new List<XYZ>();
-                XYZ branchStart = null;
-
-                foreach (int idx in group)
-                {
-                    XYZ localStart = (branchStart != null ? branchStart : panelPointHost) + shiftVector;
-                    XYZ localEnd = orderedDevices[idx].HostPt + shiftVector;
-
-                    XYZ[] segment = useStraight90
-                        ? BuildStraight90Route(localStart, localEnd, upOffset)
-                        : BuildBaseRectangleRoute(localStart, localEnd, upOffset, leftOption);
-
-                    segment = ApplySideOffset(segment, localStart, localEnd, routeSideShiftFeet, routeSideSign);
-
-                    if (segment == null || segment.Length < 2)
-                    {
-                        branchStart = orderedDevices[idx].HostPt;
-                        continue;
-                    }
-
-                    for (int k = (pts.Count > 0 ? 1 : 0); k < segment.Length; k++)
-                        pts.Add(segment[k]);
-
-                    branchStart = orderedDevices[idx].HostPt;
-                }
-
-                planned.Add(pts.Count >= 2 ? pts.ToArray() : null);
-            }
-
-            return planned;
-        }
-        private static bool CreateConduitRunSelectedMode(
-            PanelToDeviceRoutingForm form,
-            Document doc,
-            View view,
-            ConduitType conduitType,
-            Level baseLevel,
-            XYZ paHost,
-            XYZ pbHost,
-            string commentsForInstance,
-            bool applyColor,
-            Color color,
-            string fromValue,
-            string circuitsValue,
-            ParameterMappingService mapping,
-            Element targetDevice,
-            HashSet<string> createdSegmentKeys)
-        {
-            double routeSideShiftFeet = form != null ? form.RouteSideShiftFeet : 0.0;
-            double routeSideSign = GetRouteSideSign(form);
-            bool useStraight90 = form != null && form.UseStraight90;
-            bool leftOption = form != null && form.LeftOption;
-            double upOffset = form != null ? form.OffsetFeet : 0.0;
-
-            double panelElevationFt = paHost != null ? paHost.Z : 0.0;
-            double deviceElevationFt = pbHost != null ? pbHost.Z : 0.0;
-            double horizontalPlaneZ = Core.RoutingLogicCore.ComputeHorizontalPlaneZ(panelElevationFt, upOffset);
-            double deviceRiserHeight = Core.RoutingLogicCore.ComputeDeviceRiserHeight(horizontalPlaneZ, deviceElevationFt);
-
-            if (Math.Abs(deviceRiserHeight) > 1e-9)
-            {
-                double riseCap = (form != null) ? form.RiseFeet : 0.0;
-                RunLogger.Info(
-                    "Vertical transition (auto) — panel elev=" + panelElevationFt.ToString("0.###") +
-                    " ft, device elev=" + deviceElevationFt.ToString("0.###") +
-                    " ft, horizontal plane elev=" + horizontalPlaneZ.ToString("0.###") +
-                    " ft (panel + " + upOffset.ToString("0.###") + " ft offset), device riser=" +
-                    deviceRiserHeight.ToString("0.###") + " ft" +
-                    (deviceRiserHeight > 0 ? " (rises to device)" : " (drops to device)") +
-                    ", maximum vertical transition warning=" + riseCap.ToString("0.###") +
-                    " ft, shape=" + (useStraight90 ? "Straight-90" : (leftOption ? "Left-L" : "Right-L")) + ".");
-
-                if (form != null && Core.RoutingLogicCore.RiserExceedsCap(deviceRiserHeight, form.RiseFeet))
-                {
-                    RunLogger.Warn("Maximum vertical transition warning: device riser of " +
-                        Math.Abs(deviceRiserHeight).ToString("0.###") +
-                        " ft exceeds the maximum vertical transition of " +
-                        form.RiseFeet.ToString("0.###") +
-                        " ft (warning only — geometry still connects to the device).");
-                }
-            }
-
-            if (useStraight90)
-            {
-                XYZ[] baseRoute = BuildStraight90RouteAtPlane(paHost, pbHost, horizontalPlaneZ);
-                XYZ[] route = ApplySideOffset(baseRoute, paHost, pbHost, routeSideShiftFeet, routeSideSign);
-
-                return CreateConduitRouteFromPoints(
-                    doc, view, conduitType, baseLevel, route,
-                    commentsForInstance, applyColor, color,
-                    fromValue, circuitsValue, mapping, targetDevice,
-                    createdSegmentKeys);
-            }
-            else
-            {
-                XYZ[] baseRoute = BuildBaseRectangleRouteAtPlane(paHost, pbHost, horizontalPlaneZ, leftOption);
-                XYZ[] route = ApplySideOffset(baseRoute, paHost, pbHost, routeSideShiftFeet, routeSideSign);
-
-                return CreateConduitRouteFromPoints(
-                    doc, view, conduitType, baseLevel, route,
-                    commentsForInstance, applyColor, color,
-                    fromValue, circuitsValue, mapping, targetDevice,
-                    createdSegmentKeys);
-            }
-        }
-        private static bool CreateConduitRouteFromPoints(
-            Document doc,
-            View view,
-            ConduitType conduitType,
-            Level baseLevel,
-            XYZ[] pts,
-            string commentsForInstance,
-            bool applyColor,
-            Color color,
-            string fromValue,
-            string circuitsValue,
-            ParameterMappingService mapping,
-            Element targetDevice,
-            HashSet<string> createdSegmentKeys)
-        {
-            try
-            {
-                if (doc == null || conduitType == null || baseLevel == null || pts == null || pts.Length < 2)
-                    return false;
-
-                List<Tuple<Conduit, XYZ, XYZ>> segments = new List<Tuple<Conduit, XYZ, XYZ>>();
-
-                for (int i = 0; i < pts.Length - 1; i++)
-                {
-                    XYZ a = pts[i];
-                    XYZ b = pts[i + 1];
-
-                    if (a == null || b == null || a.IsAlmostEqualTo(b))
-                        continue;
-
-                    string segKey = BuildSegmentKey(a, b);
-                    if (createdSegmentKeys != null && createdSegmentKeys.Contains(segKey))
-                        continue;
-
-                    Conduit c = Conduit.Create(doc, conduitType.Id, a, b, baseLevel.Id);
-                    if (c == null)
-                        continue;
-
-                    ApplyTradeSizeToConduit(c);
-
-                    if (createdSegmentKeys != null)
-                        createdSegmentKeys.Add(segKey);
-
-                    segments.Add(Tuple.Create(c, a, b));
-
-                    SetStringParam(c, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, commentsForInstance);
-
-                    SetStringParam(c, mapping, ParameterSemantic.ComponentFrom, fromValue);
-
-                    if (!string.IsNullOrWhiteSpace(circuitsValue))
-                    {
-                        SetStringParam(c, mapping, ParameterSemantic.Circuit, circuitsValue);
-                    }
-
-                    string devVal = GetDeviceValue(targetDevice);
-                    SetConduitToParam(c, devVal);
-
-                    if (applyColor && view != null)
-                    {
-                        OverrideGraphicSettings o = new OverrideGraphicSettings();
-                        o.SetProjectionLineColor(color);
-                        o.SetCutLineColor(color);
-                        view.SetElementOverrides(c.Id, o);
-                    }
-                }
-
-                if (segments.Count == 0)
-                    return false;
-
-                double tol = 0.001;
-
-                for (int i = 0; i < segments.Count - 1; i++)
-                {
-                    Tuple<Conduit, XYZ, XYZ> s1 = segments[i];
-                    Tuple<Conduit, XYZ, XYZ> s2 = segments[i + 1];
-
-                    XYZ shared = s1.Item3;
-
-                    Connector cn1 = FindConnectorAt(s1.Item1, shared, tol);
-                    Connector cn2 = FindConnectorAt(s2.Item1, shared, tol);
-
-                    if (cn1 != null && cn2 != null)
-                    {
-                        FamilyInstance fi = doc.Create.NewElbowFitting(cn1, cn2);
-                        if (fi != null)
-                        {
-                            SetStringParam(fi, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, commentsForInstance);
-
-                            SetStringParam(fi, mapping, ParameterSemantic.ComponentFrom, fromValue);
-
-                            if (!string.IsNullOrWhiteSpace(circuitsValue))
-                            {
-                                SetStringParam(fi, mapping, ParameterSemantic.Circuit, circuitsValue);
-                            }
-
-                            if (applyColor && view != null)
-                            {
-                                OverrideGraphicSettings o = new OverrideGraphicSettings();
-                                o.SetProjectionLineColor(color);
-                                o.SetCutLineColor(color);
-                                view.SetElementOverrides(fi.Id, o);
-                            }
-                        }
-                    }
-                }
-                return true;
-            }
-            catch (Exception ex)
-            {
-                RunLogger.Issue("Conduit route creation failed: " + ex.Message, ex);
-                return false;
-            }
-        }
-        #region Utilities
-
-        private static XYZ Mid(XYZ a, XYZ b)
-        {
-            return (a + b) * 0.5;
-        }
-
-        private static XYZ ToHost(XYZ p, Transform t)
-        {
-            if (t != null && !t.IsIdentity)
-            {
-                return t.OfPoint(p);
-            }
-            return p;
-        }
-
-        // Signed 2D cross product of (q-p) x (r-p); sign indicates turn direction.
-        private static double PlanCross2(XYZ p, XYZ q, XYZ r)
-        {
-            return (q.X - p.X) * (r.Y - p.Y) - (q.Y - p.Y) * (r.X - p.X);
-        }
-
-        private static bool PlanCoincident(XYZ a, XYZ b, double tol)
-        {
-            double dx = a.X - b.X;
-            double dy = a.Y - b.Y;
-            return (dx * dx + dy * dy) <= tol * tol;
-        }
-
-        internal static bool PlanSegmentsCross(XYZ a1, XYZ a2, XYZ b1, XYZ b2, double tol = 1e-6)
-        {
-            if (a1 == null || a2 == null || b1 == null || b2 == null)
-                return false;
-
-            // Degenerate segments and shared endpoints don't count as a crossing.
-            if (PlanCoincident(a1, a2, tol) || PlanCoincident(b1, b2, tol))
-                return false;
-            if (PlanCoincident(a1, b1, tol) || PlanCoincident(a1, b2, tol) ||
-                PlanCoincident(a2, b1, tol) || PlanCoincident(a2, b2, tol))
-                return false;
-
-            double d1 = PlanCross2(b1, b2, a1);
-            double d2 = PlanCross2(b1, b2, a2);
-            double d3 = PlanCross2(a1, a2, b1);
-            double d4 = PlanCross2(a1, a2, b2);
-
-            bool properForward = (d1 > tol && d2 < -tol) || (d1 < -tol && d2 > tol);
-            bool properReverse = (d3 > tol && d4 < -tol) || (d3 < -tol && d4 > tol);
-
-            return properForward && properReverse;
-        }
-
-        // Returns every pair of routes whose plan segments properly intersect.
-        internal static List<KeyValuePair<int, int>> FindPlanCrossings(IList<XYZ[]> routePolylines)
-        {
-            List<KeyValuePair<int, int>> crossings = new List<KeyValuePair<int, int>>();
-
-            if (routePolylines == null || routePolylines.Count < 2)
-                return crossings;
-
-            for (int i = 0; i < routePolylines.Count - 1; i++)
-            {
-                XYZ[] rA = routePolylines[i];
-                if (rA == null || rA.Length < 2) continue;
-
-                for (int j = i + 1; j < routePolylines.Count; j++)
-                {
-                    XYZ[] rB = routePolylines[j];
-                    if (rB == null || rB.Length < 2) continue;
-
-                    bool found = false;
-                    for (int a = 0; a < rA.Length - 1 && !found; a++)
-                    {
-                        for (int b = 0; b < rB.Length - 1 && !found; b++)
-                        {
-                            if (PlanSegmentsCross(rA[a], rA[a + 1], rB[b], rB[b + 1]))
-                                found = true;
-                        }
-                    }
-
-                    if (found)
-                        crossings.Add(new KeyValuePair<int, int>(i, j));
-                }
-            }
-
-            return crossings;
-        }
-        internal static string BuildRunKey(XYZ a, XYZ b, double tol = 1e-2)
-        {
-            string Q(XYZ p)
-            {
-                long x = (long)Math.Round(p.X / tol);
-                long y = (long)Math.Round(p.Y / tol);
-                long z = (long)Math.Round(p.Z / tol);
-                return x + "," + y + "," + z;
-            }
-
-            string s1 = Q(a) + "|" + Q(b);
-            string s2 = Q(b) + "|" + Q(a);
-            // direction-agnostic
-            return string.CompareOrdinal(s1, s2) <= 0 ? s1 : s2;
-        }
-
-        private static void ApplyDuplicateRunOffset(
-            ref XYZ start,
-            ref XYZ end,
-            int duplicateIndex,
-            double offsetFeet)
-        {
-            if (duplicateIndex <= 0 || offsetFeet <= 0)
-                return;
-
-            XYZ dir = end - start;
-            XYZ horiz = new XYZ(dir.X, dir.Y, 0);
-
-            if (horiz.GetLength() < 1e-9)
-                return;
-
-            horiz = horiz.Normalize();
-            XYZ shift = new XYZ(-horiz.Y, horiz.X, 0);
-
-            double amount = duplicateIndex * offsetFeet;
-            start = start + (shift * amount);
-            end = end + (shift * amount);
-        }
-        internal static string BuildSegmentKey(XYZ a, XYZ b)
-        {
-            string Q(XYZ p)
-            {
-                long x = (long)Math.Round(p.X / 0.0001);
-                long y = (long)Math.Round(p.Y / 0.0001);
-                long z = (long)Math.Round(p.Z / 0.0001);
-                return x + "," + y + "," + z;
-            }
-
-            string s1 = Q(a);
-            string s2 = Q(b);
-
-            if (string.CompareOrdinal(s1, s2) <= 0)
-                return s1 + "|" + s2;
-            else
-                return s2 + "|" + s1;
-        }
-        #endregion
     }
 }

@@ -1,31 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using System.Text;
 
 namespace ConduitRouteIQ.Core.ParamTransfer
 {
-    // Parameter Mapping Config
     [DataContract]
-    public sealed class ParamMappingRow
+    public sealed class ParamMappingConfig
     {
+        public const int CurrentSchemaVersion = 1;
+
         [DataMember(Order = 0)]
-        public string SemanticKey { get; set; }     // a SemanticFields key or "Custom". Never null (defaulted below).
+        public int SchemaVersion { get; set; }
 
         [DataMember(Order = 1)]
-        public string CustomLabel { get; set; }     // grid label, meaningful only when SemanticKey == "Custom"
+        public bool Enabled { get; set; }
 
         [DataMember(Order = 2)]
-        public ParamIdentity Source { get; set; }
+        public bool OverwriteExisting { get; set; }
 
         [DataMember(Order = 3)]
-        public ParamIdentity DestConduit { get; set; }
+        public List<ParamMappingRow> Rows { get; set; }
 
-        [DataMember(Order = 4)]
-        public ParamIdentity DestFitting { get; set; }
-
-        [DataMember(Order = 5)]
-        public ParamIdentity DestRun { get; set; }
-
-        public ParamMappingRow() { SetDefaults(); }
+        public ParamMappingConfig() { SetDefaults(); }
 
         [OnDeserializing]
         private void OnDeserializing(StreamingContext context) { SetDefaults(); }
@@ -35,67 +34,84 @@ namespace ConduitRouteIQ.Core.ParamTransfer
 
         private void SetDefaults()
         {
-            SemanticKey = "Custom";
-            CustomLabel = null;
-            Source = ParamIdentity.None();
-            DestConduit = ParamIdentity.None();
-            DestFitting = ParamIdentity.None();
-            DestRun = ParamIdentity.None();
+            SchemaVersion = CurrentSchemaVersion;
+            Enabled = false;
+            OverwriteExisting = false;
+            Rows = null;
         }
 
-        // Normalize restored members; an older JSON blob that lacks a member (or supplies null) gets a safe default.
         private void Normalize()
         {
-            if (Source == null) Source = ParamIdentity.None();
-            if (DestConduit == null) DestConduit = ParamIdentity.None();
-            if (DestFitting == null) DestFitting = ParamIdentity.None();
-            if (DestRun == null) DestRun = ParamIdentity.None();
-            if (SemanticKey == null) SemanticKey = "Custom";
+            if (Rows == null) Rows = new List<ParamMappingRow>();
+
+            if (Rows.Count == 0)
+                foreach (SemanticField f in SemanticFields.BuiltIn)
+                    Rows.Add(ParamMappingRow.ForField(f));
+
+            EnsureBuiltIn(SemanticField.Circuit);
+            EnsureBuiltIn(SemanticField.From);
+            EnsureBuiltIn(SemanticField.To);
         }
 
-        // Resolved semantic field (None for "Custom" or an unknown key).
-        public SemanticField Field { get { return SemanticFields.FromKey(SemanticKey); } }
-
-        public bool IsCustom { get { return Field == SemanticField.None; } }
-
-        // The row's display label: the field's fixed label, else CustomLabel, else "Custom".
-        public string Label()
+        private void EnsureBuiltIn(SemanticField field)
         {
-            if (!IsCustom) return SemanticFields.LabelOf(Field);
-            if (!string.IsNullOrEmpty(CustomLabel)) return CustomLabel;
-            return "Custom";
+            for (int i = 0; i < Rows.Count; i++)
+                if (Rows[i] != null && Rows[i].Field == field) return;
+            Rows.Add(ParamMappingRow.ForField(field));
         }
 
-        // True when Source is None OR every Dest* slot is None.
-        public bool IsEffectivelyEmpty()
+        public static ParamMappingConfig CreateDefault()
         {
-            return (Source == null || Source.IsNone)
-                || ((DestConduit == null || DestConduit.IsNone)
-                    && (DestFitting == null || DestFitting.IsNone)
-                    && (DestRun == null || DestRun.IsNone));
+            ParamMappingConfig c = new ParamMappingConfig();
+            c.Normalize();
+            return c;
         }
 
-        public ParamMappingRow Clone()
+        public List<ParamMappingRow> ActiveRows()
         {
-            return new ParamMappingRow
+            List<ParamMappingRow> r = new List<ParamMappingRow>();
+            if (Rows == null) return r;
+            foreach (ParamMappingRow row in Rows)
+                if (row != null && !row.IsEffectivelyEmpty()) r.Add(row);
+            return r;
+        }
+
+        public ParamMappingConfig Clone()
+        {
+            ParamMappingConfig c = new ParamMappingConfig
             {
-                SemanticKey = SemanticKey,
-                CustomLabel = CustomLabel,
-                Source = Source != null ? Source.Clone() : ParamIdentity.None(),
-                DestConduit = DestConduit != null ? DestConduit.Clone() : ParamIdentity.None(),
-                DestFitting = DestFitting != null ? DestFitting.Clone() : ParamIdentity.None(),
-                DestRun = DestRun != null ? DestRun.Clone() : ParamIdentity.None(),
+                SchemaVersion = SchemaVersion,
+                Enabled = Enabled,
+                OverwriteExisting = OverwriteExisting,
+                Rows = new List<ParamMappingRow>()
             };
+            if (Rows != null)
+                foreach (ParamMappingRow r in Rows)
+                    if (r != null) c.Rows.Add(r.Clone());
+            c.Normalize();
+            return c;
         }
 
-        public static ParamMappingRow ForField(SemanticField field)
+        public string ToJson()
         {
-            return new ParamMappingRow { SemanticKey = SemanticFields.KeyOf(field) };
+            DataContractJsonSerializer s = new DataContractJsonSerializer(typeof(ParamMappingConfig));
+            using (MemoryStream ms = new MemoryStream())
+            {
+                s.WriteObject(ms, this);
+                return Encoding.UTF8.GetString(ms.ToArray());
+            }
         }
 
-        public static ParamMappingRow Custom(string label)
+        public static ParamMappingConfig FromJson(string json)
         {
-            return new ParamMappingRow { SemanticKey = "Custom", CustomLabel = label };
+            if (string.IsNullOrWhiteSpace(json)) return CreateDefault();
+            try
+            {
+                DataContractJsonSerializer s = new DataContractJsonSerializer(typeof(ParamMappingConfig));
+                using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(json)))
+                    return (s.ReadObject(ms) as ParamMappingConfig) ?? CreateDefault();
+            }
+            catch { return CreateDefault(); }
         }
     }
 }
