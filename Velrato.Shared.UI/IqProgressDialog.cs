@@ -48,10 +48,10 @@ namespace Velrato.Shared.UI
             ShowIcon = false; ShowInTaskbar = false;
 
             _stage = new Label { Text = "Preparing…", Font = IqTheme.Strong,
-                ForeColor = IqTheme.TextPrimary, Left = 14, Top = 14, Width = DialogWidth - 28, Height = 20, AutoEllipsis = true };
+                ForeColor = IqTheme.TextPrimary, Left = Pad, Top = Pad, Width = DialogWidth - 28, Height = 20, AutoEllipsis = true };
             _detail = new Label { Text = "", ForeColor = IqTheme.TextMuted,
-                Left = 14, Top = _stage.Bottom + 6, Width = DialogWidth - 28, Height = 18, AutoEllipsis = true };
-            _bar = new ProgressBar { Left = 14, Top = _detail.Bottom + 14, Width = DialogWidth - 28, Height = 22,
+                Left = Pad, Top = _stage.Bottom + StageGap, Width = DialogWidth - 28, Height = 18, AutoEllipsis = true };
+            _bar = new ProgressBar { Left = Pad, Top = _detail.Bottom + BarGapAbove, Width = DialogWidth - 28, Height = BarHeight,
                 Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30, Minimum = 0, Maximum = 100 };
 
             Controls.Add(_stage); Controls.Add(_detail); Controls.Add(_bar);
@@ -59,7 +59,7 @@ namespace Velrato.Shared.UI
             if (cancelable)
             {
                 // Cancel sits bottom-right, below the metric rows.
-                _cancel = new Button { Text = "Cancel", Width = 88, Height = 28 };
+                _cancel = new Button { Text = "Cancel", Width = IqTheme.ButtonW, Height = IqTheme.ButtonH };
                 _cancel.UseVisualStyleBackColor = true;
                 _cancel.Click += (s, e) =>
                 {
@@ -177,11 +177,11 @@ namespace Velrato.Shared.UI
             if (_cancelable && _cancel != null)
             {
                 top += 10;
-                _cancel.Left = DialogWidth - 14 - _cancel.Width;
+                _cancel.Left = DialogWidth - Pad - _cancel.Width;
                 _cancel.Top = top;
                 top = _cancel.Bottom;
             }
-            ClientSize = new System.Drawing.Size(DialogWidth, top + 14);
+            ClientSize = new System.Drawing.Size(DialogWidth, top + Pad);
         }
 
         /// <summary>Pump the message loop so the dialog paints and Cancel stays
