@@ -131,8 +131,7 @@ namespace Velrato.Shared.WindowState
                 {
                     DataContractJsonSerializer ser =
                         new DataContractJsonSerializer(typeof(WindowStateDocument));
-                    object obj = ser.ReadObject(fs);
-                    WindowStateDocument doc = obj as WindowStateDocument;
+                    WindowStateDocument doc = ser.ReadObject(fs) as WindowStateDocument;
                     if (doc == null)
                         return new WindowStateDocument();
                     if (doc.Schema > WindowStateDocument.CurrentSchema)

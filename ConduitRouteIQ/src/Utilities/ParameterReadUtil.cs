@@ -19,8 +19,7 @@ namespace ConduitRouteIQ.Utilities
         public static string GetStringByNames(Element element, IEnumerable<string> names)
         {
             if (element == null) return null;
-            Parameter p = FindFirstReadableParameter(element, names);
-            return GetStringValue(p);
+            return GetStringValue(FindFirstReadableParameter(element, names));
         }
 
         /// <summary>Same search order as <see cref="GetStringByNames"/> but returns the winning <see cref="Parameter"/>.</summary>

@@ -119,8 +119,7 @@ namespace ConduitRouteIQ.Core.ZoneRouting
                 var serializer = new DataContractJsonSerializer(typeof(ZoneCatalog));
                 using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                 {
-                    object obj = serializer.ReadObject(ms);
-                    return (obj as ZoneCatalog) ?? new ZoneCatalog();
+                    return serializer.ReadObject(ms) as ZoneCatalog ?? new ZoneCatalog();
                 }
             }
             catch
