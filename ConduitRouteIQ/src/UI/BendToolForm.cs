@@ -253,12 +253,12 @@ namespace ConduitRouteIQ.UI
             var cancel = new Button
             {
                 Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true,
-                Margin = new Padding(6, 0, 0, 0), MinimumSize = new Size(88, 0)
+                Margin = new Padding(6, 0, 0, 0), MinimumSize = new Size(IqTheme.ButtonW, 0)
             };
             _ok = new Button
             {
                 Text = "Create", DialogResult = DialogResult.OK, AutoSize = true,
-                MinimumSize = new Size(88, 0)
+                MinimumSize = new Size(IqTheme.ButtonW, 0)
             };
             buttonRow.Controls.Add(cancel);
             buttonRow.Controls.Add(_ok);
@@ -485,7 +485,7 @@ namespace ConduitRouteIQ.UI
             {
                 SetNud(_nudAny, s.AnyAngleDeg);
                 // The kick increment is a fixed 5°; the rolling increment is user-editable.
-                SetNud(_nudIncrement, _op == BendOperation.Kick90 ? 5.0 : s.IncrementDeg);
+                SetNud(_nudIncrement, _op == BendOperation.Kick90 ? BendOperationSettings.Kick90IncrementDeg : s.IncrementDeg);
                 PopulateSteps(s.MultipleDeg);
                 SelectNearestSpecific(s.SpecificAngleDeg);
 
@@ -507,7 +507,7 @@ namespace ConduitRouteIQ.UI
             s.ModeIndex = (int)CurrentMode();
             s.AnyAngleDeg = CurrentAnyValue();
             // The kick increment is fixed at 5 by user request (the box is hidden for Kick).
-            s.IncrementDeg = _op == BendOperation.Kick90 ? 5.0 : (double)_nudIncrement.Value;
+            s.IncrementDeg = _op == BendOperation.Kick90 ? BendOperationSettings.Kick90IncrementDeg : (double)_nudIncrement.Value;
             double step = SelectedValueOf(_cboStep);
             if (!double.IsNaN(step)) s.MultipleDeg = step;
             double spec = SelectedValueOf(_cboSpecific);
@@ -517,8 +517,8 @@ namespace ConduitRouteIQ.UI
         private void PopulateSteps(double targetMultiple)
         {
             // Kick divides by a fixed 5; rolling divides by the editable increment.
-            double divisor = _op == BendOperation.Kick90 ? 5.0 : (double)_nudIncrement.Value;
-            if (double.IsNaN(targetMultiple)) targetMultiple = 30.0;
+            double divisor = _op == BendOperation.Kick90 ? BendOperationSettings.Kick90IncrementDeg : (double)_nudIncrement.Value;
+            if (double.IsNaN(targetMultiple)) targetMultiple = BendOperationSettings.DefaultAngleDeg;
             List<double> mults = RollingOffsetAngle.Multiples(divisor);
             _cboStep.BeginUpdate();
             _cboStep.Items.Clear();
@@ -532,7 +532,7 @@ namespace ConduitRouteIQ.UI
         private void SelectNearestSpecific(double target)
         {
             if (_cboSpecific.Items.Count == 0) return;
-            if (double.IsNaN(target)) target = 30.0;
+            if (double.IsNaN(target)) target = BendOperationSettings.DefaultAngleDeg;
             _cboSpecific.SelectedIndex = NearestIndex(_specificAngles, target);
         }
 
@@ -556,9 +556,9 @@ namespace ConduitRouteIQ.UI
             bool ok = TryResolve(out resolved);
             // In Rolling Offset both elbows bend the resolved angle; in Kick 90 the angle
             // drives the kick elbow and the other is 90°.
-            string lonePart = rolling ? "   (both elbows)" : "   (other elbow 90°)";
+            string elbowSuffix = rolling ? "   (both elbows)" : "   (other elbow 90°)";
             string prefix = rolling ? "Selected bend angle: " : "Selected kick angle: ";
-            _lblResolved.Text = ok ? prefix + Format(resolved) + lonePart : prefix + "—";
+            _lblResolved.Text = ok ? prefix + Format(resolved) + elbowSuffix : prefix + "—";
             if (_ok != null) _ok.Enabled = ok;
         }
 
@@ -569,7 +569,7 @@ namespace ConduitRouteIQ.UI
             double step = SelectedValueOf(_cboStep);
             double spec = SelectedValueOf(_cboSpecific);
             // Kick's increment is fixed at 5.
-            double divisor = _op == BendOperation.Kick90 ? 5.0 : (double)_nudIncrement.Value;
+            double divisor = _op == BendOperation.Kick90 ? BendOperationSettings.Kick90IncrementDeg : (double)_nudIncrement.Value;
             string error;
             return RollingOffsetAngle.TryResolve(
                 CurrentMode(), CurrentAnyValue(), divisor, step, spec, out resolved, out error);
@@ -628,8 +628,7 @@ namespace ConduitRouteIQ.UI
 
         private static string Format(double deg)
         {
-            string text = deg.ToString("0.##", CultureInfo.InvariantCulture);
-            return text + "°";
+            return deg.ToString("0.##", CultureInfo.InvariantCulture) + "°";
         }
 
         private static bool TryParseAngle(string text, out double deg)

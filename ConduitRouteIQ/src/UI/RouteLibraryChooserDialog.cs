@@ -196,7 +196,7 @@ namespace ConduitRouteIQ.UI
                 Text = text,
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                MinimumSize = new Size(88, 28),
+                MinimumSize = new Size(Velrato.Shared.UI.IqTheme.ButtonW, Velrato.Shared.UI.IqTheme.ButtonH),
                 Margin = new Padding(4, 3, 4, 3),
                 Padding = new Padding(6, 0, 6, 0),
                 Anchor = side
@@ -549,8 +549,8 @@ namespace ConduitRouteIQ.UI
                     int plus = v.IndexOf('+');
                     return plus > 0 ? v.Substring(0, plus) : v;
                 }
-                Version asm = typeof(RouteLibraryChooserDialog).Assembly.GetName().Version;
-                return asm != null ? asm.ToString() : "unknown";
+                Version version = typeof(RouteLibraryChooserDialog).Assembly.GetName().Version;
+                return version != null ? version.ToString() : "unknown";
             }
             catch
             {

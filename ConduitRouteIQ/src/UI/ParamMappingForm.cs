@@ -154,8 +154,8 @@ namespace ConduitRouteIQ.UI
                 Dock = DockStyle.Fill,
                 Margin = new Padding(0, 6, 0, 0)
             };
-            Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true, Margin = new Padding(6, 0, 0, 0), MinimumSize = new Size(88, 0) };
-            Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true, MinimumSize = new Size(88, 0) };
+            Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true, Margin = new Padding(6, 0, 0, 0), MinimumSize = new Size(IqTheme.ButtonW, 0) };
+            Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true, MinimumSize = new Size(IqTheme.ButtonW, 0) };
             ok.Click += delegate { CaptureResult(); };
             buttons.Controls.Add(cancel);
             buttons.Controls.Add(ok);
@@ -220,12 +220,11 @@ namespace ConduitRouteIQ.UI
             if (model.IsCustom)
             {
                 ui.Remove = new Button { Text = "✕", AutoSize = true, Width = 28, Margin = new Padding(3) };
-                var self = this; var captured = ui;
                 ui.Remove.Click += delegate
                 {
-                    self._rows.Remove(captured);
-                    self.RebuildGrid();
-                    self.UpdateStatus();
+                    _rows.Remove(ui);
+                    RebuildGrid();
+                    UpdateStatus();
                 };
             }
             _rows.Add(ui);
@@ -252,8 +251,7 @@ namespace ConduitRouteIQ.UI
             }
             else if (verdict.Status == SlotStatus.Missing)
             {
-                var missingOpt = new ParamOption(selected, true);
-                cbo.Items.Add(missingOpt);
+                cbo.Items.Add(new ParamOption(selected, true));
                 idx = cbo.Items.Count - 1;
             }
             cbo.SelectedIndex = idx;
