@@ -296,13 +296,13 @@ namespace ConduitRouteIQ.Services
 
             // Record, for each ordered conduit, whether its connector #0 sits at its start node.
             var orderedConduits = new List<Conduit>();
-            var orderedFlip = new List<bool>();
+            var orderedForward = new List<bool>();
             for (int i = 0; i < order.OrderedEdges.Count; i++)
             {
                 Conduit c = compConduits[order.OrderedEdges[i]];
                 int startNode = order.OrderedNodes[i];
                 int[] nd = endNode[c.Id.Value];
-                orderedFlip.Add(nd[0] == startNode); // true = connector #0 is at the run start
+                orderedForward.Add(nd[0] == startNode); // true = connector #0 is at the run start
                 orderedConduits.Add(c);
             }
 
@@ -320,11 +320,11 @@ namespace ConduitRouteIQ.Services
             for (int i = 0; i < orderedConduits.Count; i++)
             {
                 Conduit c = orderedConduits[i];
-                bool flip = orderedFlip[i];
+                bool fwd = orderedForward[i];
                 XYZ[] ep = endPos[c.Id.Value];
                 // Start = whichever connector is nearer the run start node.
-                XYZ start = flip ? ep[0] : ep[1];
-                XYZ end = flip ? ep[1] : ep[0];
+                XYZ start = fwd ? ep[0] : ep[1];
+                XYZ end = fwd ? ep[1] : ep[0];
 
                 input.Segments.Add(new RecordedSegmentInput
                 {
@@ -360,18 +360,18 @@ namespace ConduitRouteIQ.Services
             // Record the end kind and connector direction at each end of the run.
             if (orderedConduits.Count > 0)
             {
-                bool startFlip = orderedFlip[0];
+                bool fwdFirst = orderedForward[0];
                 RunEndKind[] sk = endKind[orderedConduits[0].Id.Value];
                 XYZ[] sd = endDir[orderedConduits[0].Id.Value];
-                input.StartEndKind = startFlip ? sk[0] : sk[1];
-                input.StartConnectorDirWorld = ToHostDir(startFlip ? sd[0] : sd[1]);
+                input.StartEndKind = fwdFirst ? sk[0] : sk[1];
+                input.StartConnectorDirWorld = ToHostDir(fwdFirst ? sd[0] : sd[1]);
 
                 int last = orderedConduits.Count - 1;
-                bool endFlip = orderedFlip[last];
+                bool fwdLast = orderedForward[last];
                 RunEndKind[] ek = endKind[orderedConduits[last].Id.Value];
                 XYZ[] ed = endDir[orderedConduits[last].Id.Value];
-                input.EndEndKind = endFlip ? ek[1] : ek[0];
-                input.EndConnectorDirWorld = ToHostDir(endFlip ? ed[1] : ed[0]);
+                input.EndEndKind = fwdLast ? ek[1] : ek[0];
+                input.EndConnectorDirWorld = ToHostDir(fwdLast ? ed[1] : ed[0]);
             }
 
             run.Template = RunTemplateBuilder.Build(input);

@@ -130,7 +130,7 @@ namespace ConduitRouteIQ.Services
             }
 
             BuildGeometryResult bg = RunBuildGeometry.Compute(
-                planBuildStarts, planBuildEnds, couplings, 0.00256026);
+                planBuildStarts, planBuildEnds, couplings, RunTemplateTolerances.MinSegmentFeet);
             if (!bg.Ok)
             {
                 // Geometrically rejected: nothing has been written yet. Report
@@ -138,11 +138,11 @@ namespace ConduitRouteIQ.Services
                 int aff = bg.Index;
                 int joint = plan.Fittings.FindIndex(
                     f => f.AfterSegmentIndex == aff);
-                JointBuild aff0 = (bg.Joints != null && joint >= 0 && joint < bg.Joints.Length)
+                JointBuild failedJoint = (bg.Joints != null && joint >= 0 && joint < bg.Joints.Length)
                     ? bg.Joints[joint] : null;
 
                 WriteJointDiag(
-                    BuildDiag("DEGENERATE-REJECT", joint, aff, plan, aff0, plannedDir, null, null, null),
+                    BuildDiag("DEGENERATE-REJECT", joint, aff, plan, failedJoint, plannedDir, null, null, null),
                     bg.Message);
 
                 outcome.Failures.Add(RunDiagnostic.Error(
@@ -152,11 +152,11 @@ namespace ConduitRouteIQ.Services
 
             var failures = new RebuildFailureModel();
 
-            using (TransactionGroup carryForwardTransaction = new TransactionGroup(_doc, "Rebuild Conduit Run"))
+            using (TransactionGroup rebuildGroup = new TransactionGroup(_doc, "Rebuild Conduit Run"))
             {
                 try
                 {
-                    carryForwardTransaction.Start();
+                    rebuildGroup.Start();
 
                     // ----- conduit segments ----------------------------------
                     var conduits = new List<Conduit>();
@@ -176,7 +176,7 @@ namespace ConduitRouteIQ.Services
                                 outcome.Failures.Add(RunDiagnostic.Error("SEGMENT",
                                     "Failed to create conduit segment " + (i + 1) + ".", i));
                                 txSegments.RollBack();
-                                carryForwardTransaction.RollBack();
+                                rebuildGroup.RollBack();
                                 return outcome;
                             }
                             SetDiameter(conduit, seg.DiameterFeet);
@@ -187,14 +187,14 @@ namespace ConduitRouteIQ.Services
                         if (txSegments.Commit() != TransactionStatus.Committed || failures.RollbackRequired)
                         {
                             AddFailureDiagnostic(outcome, failures, "SEGMENT", "Segment creation failed.");
-                            carryForwardTransaction.RollBack();
+                            rebuildGroup.RollBack();
                             return outcome;
                         }
                     }
 
                     if (!VerifyBuildGeometry(conduits, bg, outcome))
                     {
-                        carryForwardTransaction.RollBack();
+                        rebuildGroup.RollBack();
                         return outcome;
                     }
 
@@ -230,7 +230,7 @@ namespace ConduitRouteIQ.Services
                                     + "'" + SafeSymbolName(runCouplingSymbol) + "' cannot be safely applied. "
                                     + "The rebuild will NOT substitute a different default coupling.");
                                 try { txRouting.RollBack(); } catch { }
-                                carryForwardTransaction.RollBack();
+                                rebuildGroup.RollBack();
                                 return outcome;
                             }
 
@@ -245,7 +245,7 @@ namespace ConduitRouteIQ.Services
                                     + "'" + SafeSymbolName(runCouplingSymbol) + "'. The rebuild will NOT substitute a "
                                     + "different default coupling.");
                                 try { txRouting.RollBack(); } catch { }
-                                carryForwardTransaction.RollBack();
+                                rebuildGroup.RollBack();
                                 return outcome;
                             }
 
@@ -253,7 +253,7 @@ namespace ConduitRouteIQ.Services
                             {
                                 AddFailureDiagnostic(outcome, failures, "ROUTING",
                                     "Could not set the conduit type's Union fitting.");
-                                carryForwardTransaction.RollBack();
+                                rebuildGroup.RollBack();
                                 return outcome;
                             }
 
@@ -298,7 +298,7 @@ namespace ConduitRouteIQ.Services
                                 outcome.Failures.Add(RunDiagnostic.Error("FITTING",
                                     "Could not unambiguously resolve connectors for fitting " + (i + 1) + ".", i));
                                 tx.RollBack();
-                                carryForwardTransaction.RollBack();
+                                rebuildGroup.RollBack();
                                 return outcome;
                             }
 
@@ -337,7 +337,7 @@ namespace ConduitRouteIQ.Services
                                             : "is not loaded in the host")
                                         + ". The tool will NOT substitute a different default coupling.", i));
                                     tx.RollBack();
-                                    carryForwardTransaction.RollBack();
+                                    rebuildGroup.RollBack();
                                     return outcome;
                                 }
                             }
@@ -372,7 +372,7 @@ namespace ConduitRouteIQ.Services
                                 outcome.Failures.Add(RunDiagnostic.Error("FITTING",
                                     "Fitting " + (i + 1) + " (" + pf.Kind + ") failed: " + fex.Message, i));
                                 try { tx.RollBack(); } catch { }
-                                carryForwardTransaction.RollBack();
+                                rebuildGroup.RollBack();
                                 return outcome;
                             }
 
@@ -382,14 +382,14 @@ namespace ConduitRouteIQ.Services
                                 WriteJointDiag(d, "rolled back at commit (Revit failure)");
                                 AddFailureDiagnostic(outcome, failures, "FITTING",
                                     "Fitting " + (i + 1) + " (" + pf.Kind + ") could not be created (rolled back).", i);
-                                carryForwardTransaction.RollBack();
+                                rebuildGroup.RollBack();
                                 return outcome;
                             }
                         }
 
                         if (isPhysicalCoupling && !VerifyCouplingFidelity(fittingElem, pf.Source, i, outcome))
                         {
-                            carryForwardTransaction.RollBack();
+                            rebuildGroup.RollBack();
                             return outcome;
                         }
 
@@ -420,7 +420,7 @@ namespace ConduitRouteIQ.Services
                                 {
                                     try { txRestore.RollBack(); } catch { }
                                 }
-                                carryForwardTransaction.RollBack();
+                                rebuildGroup.RollBack();
                                 return outcome;
                             }
                         }
@@ -428,7 +428,7 @@ namespace ConduitRouteIQ.Services
 
                     if (!VerifyNoReversal(conduits, bg, plannedDir, outcome))
                     {
-                        carryForwardTransaction.RollBack();
+                        rebuildGroup.RollBack();
                         return outcome;
                     }
 
@@ -462,7 +462,7 @@ namespace ConduitRouteIQ.Services
                         {
                             AddFailureDiagnostic(outcome, failures, "FINALIZE",
                                 "Finalize transaction did not commit.");
-                            carryForwardTransaction.RollBack();
+                            rebuildGroup.RollBack();
                             return outcome;
                         }
                     }
@@ -480,19 +480,19 @@ namespace ConduitRouteIQ.Services
                     if (!fittingsOk.Ok)
                     {
                         outcome.Failures.Add(RunDiagnostic.Error(fittingsOk.Code, fittingsOk.Message, fittingsOk.Index));
-                        carryForwardTransaction.RollBack();
+                        rebuildGroup.RollBack();
                         return outcome;
                     }
 
                     if (!VerifyConnectivity(conduits, fittingElements, jointDirect, plan, outcome))
                     {
-                        carryForwardTransaction.RollBack();
+                        rebuildGroup.RollBack();
                         return outcome;
                     }
 
                     if (!VerifyPostFittingGeometry(conduits, plan, bg, plannedDir, outcome))
                     {
-                        carryForwardTransaction.RollBack();
+                        rebuildGroup.RollBack();
                         return outcome;
                     }
 
@@ -516,7 +516,7 @@ namespace ConduitRouteIQ.Services
                             "REBUILT " + kindName + " run='" + _runLabel + "' joint " + (i + 1)));
                     }
 
-                    carryForwardTransaction.Assimilate();
+                    rebuildGroup.Assimilate();
 
                     outcome.Success = true;
                     return outcome;
@@ -526,8 +526,8 @@ namespace ConduitRouteIQ.Services
                     RunLogger.Error("ConduitRunRebuilder.Rebuild failed — rolling back", ex);
                     try
                     {
-                        if (carryForwardTransaction.GetStatus() == TransactionStatus.Started)
-                            carryForwardTransaction.RollBack();
+                        if (rebuildGroup.GetStatus() == TransactionStatus.Started)
+                            rebuildGroup.RollBack();
                     }
                     catch { }
                     outcome.Success = false;
@@ -1258,11 +1258,11 @@ namespace ConduitRouteIQ.Services
                 int aff = (joint >= 0 && joint < plan.Fittings.Count)
                     ? plan.Fittings[joint].AfterSegmentIndex
                     : Math.Max(0, takeoff.Index);
-                JointBuild aff0 = (bg != null && bg.Joints != null && joint >= 0 && joint < bg.Joints.Length)
+                JointBuild failedJoint = (bg != null && bg.Joints != null && joint >= 0 && joint < bg.Joints.Length)
                     ? bg.Joints[joint] : null;
 
                 WriteJointDiag(
-                    BuildDiag("VERIFY(" + takeoff.Code + ")", joint, aff, plan, aff0, plannedDir, conduits, null, null),
+                    BuildDiag("VERIFY(" + takeoff.Code + ")", joint, aff, plan, failedJoint, plannedDir, conduits, null, null),
                     takeoff.Message);
 
                 outcome.Failures.Add(RunDiagnostic.Error(
@@ -1367,11 +1367,10 @@ namespace ConduitRouteIQ.Services
                     .OfCategory(BuiltInCategory.OST_ConduitFitting)
                     .Cast<FamilySymbol>()
                     .ToList();
-                var hit = syms.FirstOrDefault(s =>
+                return syms.FirstOrDefault(s =>
                     string.Equals(s.Family != null ? s.Family.Name : null, family,
                                   StringComparison.CurrentCultureIgnoreCase) &&
-                    string.Equals(s.Name, type, StringComparison.CurrentCultureIgnoreCase));
-                return hit; // null if not loaded
+                    string.Equals(s.Name, type, StringComparison.CurrentCultureIgnoreCase)); // null if not loaded
             }
             catch (Exception ex)
             {
@@ -1482,7 +1481,7 @@ namespace ConduitRouteIQ.Services
                 + "' connectorOwners=" + FittingConnectorOwners(fitting));
 
             if (expectedSep >= 0 && actualSep >= 0
-                && !FittingFidelity.SeparationMatches(expectedSep, actualSep, 0.25 / 12.0))
+                && !FittingFidelity.SeparationMatches(expectedSep, actualSep, FittingFidelity.SeparationTolFeet))
             {
                 outcome.Failures.Add(RunDiagnostic.Error("VERIFY_COUPLING_SEP",
                     "Coupling " + (j + 1) + " connector separation " + FormatIn(actualSep)
@@ -1617,7 +1616,7 @@ namespace ConduitRouteIQ.Services
                     {
                         if (other == null || other.IsConnected) continue;
                         if (other.Owner != null && src.Owner != null && other.Owner.Id == src.Owner.Id) continue;
-                        if (other.Origin.DistanceTo(at) > 0.25 / 12.0) continue;
+                        if (other.Origin.DistanceTo(at) > RunTemplateTolerances.ConnectSearchFeet) continue;
                         if (!SameDomainShapeSize(src, other)) continue;
                         compatible.Add(other);
                     }

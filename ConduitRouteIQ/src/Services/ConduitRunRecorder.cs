@@ -516,9 +516,9 @@ namespace ConduitRouteIQ.Services
                     if (p == null || p.Definition == null) continue;
 
                     string biName = null;
-                    InternalDefinition id = p.Definition as InternalDefinition;
-                    if (id != null && id.BuiltInParameter != BuiltInParameter.INVALID)
-                        biName = id.BuiltInParameter.ToString();
+                    InternalDefinition internalDef = p.Definition as InternalDefinition;
+                    if (internalDef != null && internalDef.BuiltInParameter != BuiltInParameter.INVALID)
+                        biName = internalDef.BuiltInParameter.ToString();
 
                     var descriptor = new ParameterDescriptor
                     {

@@ -271,13 +271,12 @@ public static class ConduitScopeCollector
                 ClipZMax = Math.Max(cut, depth),
             };
             // Intersect with an existing section-box Z interval.
-            HostViewRegion merged = vr;
             if (baseRegion != null && baseRegion.HasClipZ)
             {
-                merged.ClipZMin = Math.Max(merged.ClipZMin, baseRegion.ClipZMin);
-                merged.ClipZMax = Math.Min(merged.ClipZMax, baseRegion.ClipZMax);
+                vr.ClipZMin = Math.Max(vr.ClipZMin, baseRegion.ClipZMin);
+                vr.ClipZMax = Math.Min(vr.ClipZMax, baseRegion.ClipZMax);
             }
-            return merged;
+            return vr;
         }
         catch (Exception ex)
         {

@@ -19,7 +19,7 @@ public static class ConduitTypeFittingReader
 
     /// <summary>Coupling assigned to the type (union family).</summary>
     private static readonly BuiltInParameter UnionFittingParam =
-        (BuiltInParameter)(-1114131);
+        BuiltInParameter.RBS_CURVETYPE_DEFAULT_UNION_PARAM;
 
     /// <summary>
     /// Reads the conduit-type fitting policy. Null on a null type (the caller

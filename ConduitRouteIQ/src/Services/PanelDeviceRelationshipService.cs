@@ -55,12 +55,12 @@ namespace ConduitRouteIQ.Services
 
         public List<RelationshipSource> ResolveSources(Document hostDoc, bool includeHost, bool includeLinks)
         {
-            var out_ = new List<RelationshipSource>();
-            if (hostDoc == null) return out_;
+            var sources = new List<RelationshipSource>();
+            if (hostDoc == null) return sources;
 
             if (includeHost)
             {
-                out_.Add(new RelationshipSource
+                sources.Add(new RelationshipSource
                 {
                     SourceDoc = hostDoc,
                     LinkToHost = Transform.Identity,
@@ -68,7 +68,7 @@ namespace ConduitRouteIQ.Services
                 });
             }
 
-            if (!includeLinks) return out_;
+            if (!includeLinks) return sources;
 
             var seenTitles = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
             try
@@ -90,7 +90,7 @@ namespace ConduitRouteIQ.Services
                         var title = SafeTitle(linkDoc) ?? SafeName(link);
                         if (!seenTitles.Add(title)) continue;
 
-                        out_.Add(new RelationshipSource
+                        sources.Add(new RelationshipSource
                         {
                             SourceDoc = linkDoc,
                             LinkToHost = SafeTransform(link),
@@ -108,7 +108,7 @@ namespace ConduitRouteIQ.Services
                 RunLogger.Warn("RelationshipService: link enumeration failed. " + ex.Message);
             }
 
-            return out_;
+            return sources;
         }
 
         public List<PanelRelation> GetPanels(RelationshipSource source)
@@ -271,12 +271,12 @@ namespace ConduitRouteIQ.Services
                     var c = o as Connector;
                     if (c == null) continue;
 
-                    XYZ o2 = null;
-                    try { o2 = c.Origin; } catch { o2 = null; }
-                    if (o2 == null) continue;
+                    XYZ origin = null;
+                    try { origin = c.Origin; } catch { origin = null; }
+                    if (origin == null) continue;
 
-                    var dx = o2.X - bbCenter.X;
-                    var dy = o2.Y - bbCenter.Y;
+                    var dx = origin.X - bbCenter.X;
+                    var dy = origin.Y - bbCenter.Y;
                     var dist = dx * dx + dy * dy;
                     if (dist < bestDist)
                     {

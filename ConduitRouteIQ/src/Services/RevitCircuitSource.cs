@@ -24,8 +24,6 @@ namespace ConduitRouteIQ.Services
         private const int Bip_ELEC_CIRCUIT_VOLTAGE = -1140002;
         private const int Bip_ELEC_NUMBER_OF_POLES = -1140001;
         private const int Bip_ELEC_LOAD_CLASSIFICATION = -1140014;
-        private const int Bip_ELEC_PANEL_NAME = -1140078;
-        private const int Bip_ELEM_DEMOLISHED_PHASE_PARAM = -1012101;
 
         private readonly Document _doc;
 
@@ -181,7 +179,7 @@ namespace ConduitRouteIQ.Services
         {
             try
             {
-                Parameter p = element.get_Parameter((BuiltInParameter)Bip_ELEM_DEMOLISHED_PHASE_PARAM);
+                Parameter p = element.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED);
                 if (p == null) return false;
                 ElementId phase = p.AsElementId();
                 return phase != null && phase != ElementId.InvalidElementId && ValueOf(phase) > 0;
@@ -199,7 +197,7 @@ namespace ConduitRouteIQ.Services
 
             try
             {
-                Parameter p = equipment.get_Parameter((BuiltInParameter)Bip_ELEC_PANEL_NAME);
+                Parameter p = equipment.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME);
                 if (p != null)
                 {
                     string name = p.AsString();

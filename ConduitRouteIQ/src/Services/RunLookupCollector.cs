@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ConduitRouteIQ.Core.RunLookup;
 using ConduitRouteIQ.Core.ParamTransfer;
-using Comp = ConduitRouteIQ.Core.ZoneRouting;
+using ZoneRouting = ConduitRouteIQ.Core.ZoneRouting;
 
 namespace ConduitRouteIQ.Services
 {
@@ -118,7 +118,7 @@ namespace ConduitRouteIQ.Services
 
             if (runIds.Count == 0) return;
 
-            var holder = new Dictionary<long, List<Conduit>>();
+            var conduitsByRun = new Dictionary<long, List<Conduit>>();
             foreach (var e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Conduit)
                          .WhereElementIsNotElementType())
             {
@@ -129,15 +129,15 @@ namespace ConduitRouteIQ.Services
 
                 AddMemberFor(doc, c, data, rid, pullIds);
                 List<Conduit> list;
-                if (!holder.TryGetValue(rid.Value, out list))
+                if (!conduitsByRun.TryGetValue(rid.Value, out list))
                 {
                     list = new List<Conduit>();
-                    holder[rid.Value] = list;
+                    conduitsByRun[rid.Value] = list;
                 }
                 list.Add(c);
             }
 
-            foreach (var kv in holder)
+            foreach (var kv in conduitsByRun)
             {
                 long rid = kv.Key;
                 foreach (var c in kv.Value)
@@ -305,7 +305,7 @@ namespace ConduitRouteIQ.Services
         {
             try
             {
-                var rid = ((CableTrayConduitBase)c).RunId;
+                var rid = c.RunId;
                 if (rid == null || rid == ElementId.InvalidElementId) return null;
                 long v = rid.Value;
                 return v > 0 ? (long?)v : null;
@@ -317,14 +317,14 @@ namespace ConduitRouteIQ.Services
         {
             try
             {
-                var p = ((Element)c).get_Parameter(BuiltInParameter.RBS_CURVE_LENGTH_PARAM);
+                var p = c.get_Parameter(BuiltInParameter.RBS_CURVE_LENGTH_PARAM);
                 if (p != null && p.HasValue)
                     return p.AsDouble();
             }
             catch { }
             try
             {
-                var lc = ((Element)c).Location as LocationCurve;
+                var lc = c.Location as LocationCurve;
                 if (lc != null && lc.Curve != null) return lc.Curve.Length;
             }
             catch { }
@@ -333,13 +333,13 @@ namespace ConduitRouteIQ.Services
 
         private static double NativeRunLength(ConduitRun run)
         {
-            try { return ((CableTrayConduitRunBase)run).Length; }
+            try { return run.Length; }
             catch { return 0; }
         }
 
         private static string FormatConduitSize(Units units, Conduit c)
         {
-            try { return LookupFormat.FormatSize(units, ((MEPCurve)c).Diameter); }
+            try { return LookupFormat.FormatSize(units, c.Diameter); }
             catch { return ""; }
         }
 
@@ -392,8 +392,8 @@ namespace ConduitRouteIQ.Services
                     if (dirs.Count > 2) return null;
                 }
                 if (dirs.Count != 2) return null;
-                var u = new Comp.Vec3(dirs[0].X, dirs[0].Y, dirs[0].Z);
-                var v = new Comp.Vec3(dirs[1].X, dirs[1].Y, dirs[1].Z);
+                var u = new ZoneRouting.Vec3(dirs[0].X, dirs[0].Y, dirs[0].Z);
+                var v = new ZoneRouting.Vec3(dirs[1].X, dirs[1].Y, dirs[1].Z);
                 return LookupMetrics.DeflectionFromConnectorDirections(u, v);
             }
             catch { return null; }

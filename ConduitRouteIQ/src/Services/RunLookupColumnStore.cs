@@ -131,8 +131,7 @@ namespace ConduitRouteIQ.Services
                 using (var t = new Transaction(doc, "ConduitRouteIQ — save Run Lookup columns"))
                 {
                     t.Start();
-                    bool ok = SaveConfig(doc, config);
-                    if (ok && t.Commit() == TransactionStatus.Committed) return true;
+                    if (SaveConfig(doc, config) && t.Commit() == TransactionStatus.Committed) return true;
                     try { if (t.GetStatus() == TransactionStatus.Started) t.RollBack(); }
                     catch { }
                     return false;

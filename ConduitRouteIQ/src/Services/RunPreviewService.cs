@@ -146,7 +146,7 @@ namespace ConduitRouteIQ.Services
                 foreach (Element e in new FilteredElementCollector(doc)
                                             .OfClass(typeof(DirectShape)))
                 {
-                    Parameter mark = ((DirectShape)e).get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+                    Parameter mark = e.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
                     if (mark != null && string.Equals(mark.AsString(), Tag, StringComparison.Ordinal))
                         return true;
                 }

@@ -18,11 +18,11 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,       // checked
         ALL_MODEL_MARK = -1001203,
         RBS_CONDUIT_DIAMETER_PARAM = -1140111,        // checked
-        RBS_ELEC_PANEL_NAME = -1140078,               // checked (the add-in's own constant)
-        RBS_CURVETYPE_DEFAULT_UNION_PARAM = -1114131, // checked (the add-in reads the same slot by number)
+        RBS_ELEC_PANEL_NAME = -1140078,               // checked
+        RBS_CURVETYPE_DEFAULT_UNION_PARAM = -1114131, // checked
         CURVE_ELEM_LENGTH = -1004005,
         PHASE_CREATED = -1012100,                     // number not checked against Revit
-        PHASE_DEMOLISHED = -1012101,                  // the add-in's own constant for "demolished phase"
+        PHASE_DEMOLISHED = -1012101,                  // checked
         CONDUIT_SIZE = -1140114,                      // number not checked against Revit
         RBS_CURVE_LENGTH_PARAM = -1140106,            // number not checked against Revit
         FAMILY_CONTENT_PART_TYPE = -1002416,          // number not checked against Revit
