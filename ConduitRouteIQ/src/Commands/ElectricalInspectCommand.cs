@@ -16,7 +16,7 @@ namespace ConduitRouteIQ.Commands
     ///
     /// Answers one question with evidence, with no writes to any element:
     ///   Does this Revit model actually contain ElectricalSystem objects, and how are devices and
-    ///   panels connected (or not) today (FORM-001 / FORM-002)?
+    ///   panels connected (or not) today?
     ///
     /// Method (all model calls are get-only):
     ///   1. Inspect one user-picked panelboard: assigned and member electrical systems,

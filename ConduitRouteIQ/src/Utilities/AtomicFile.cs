@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 namespace ConduitRouteIQ.Utilities
 {
     /// <summary>
-    /// Atomic text-file write (Gov-002 / STG-001): serialize to a sibling temp file, then replace
+    /// Atomic text-file write: serialize to a sibling temp file, then replace
     /// or move into place so readers never observe a half-written JSON.
     /// </summary>
     public static class AtomicFile

@@ -31,7 +31,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
         public long PanelElementIdValue;
         public long SystemElementIdValue;
         public string SourceLinkName;     // linked model the circuit resolved from, null for host
-        // D9: how the circuit was discovered.
+        // How the circuit was discovered.
         public string DiscoverySource;    // PanelLink | DeviceDriven
         public bool IsLikelyFeeder;
         public double StraightLineFt;     // panel->device over a straight line (no driving path)
@@ -57,15 +57,15 @@ namespace ConduitRouteIQ.Core.LengthReporting
         public long PanelElementIdValue;
         public long SystemElementIdValue;
         public string SourceLinkName;
-        // D7: 100 = clean, 0 = critical.
+        // 100 = clean, 0 = critical.
         public int HealthScore = 100;
-        // D12: route efficiency as a percentage.
+        // Route efficiency as a percentage.
         public double RouteEfficiencyPercent;
-        // D14: optional estimate outputs (null = not configured).
+        // Optional estimate outputs (null = not configured).
         public EstimateExtensions Estimate = new EstimateExtensions();
     }
 
-    /// <summary>Optional takeoff-estimate outputs (D14). All nullable/empty by default.</summary>
+    /// <summary>Optional takeoff-estimate outputs. All nullable/empty by default.</summary>
     public sealed class EstimateExtensions
     {
         public double? LaborHours;
@@ -74,7 +74,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
         public string CrewCode;
     }
 
-    /// <summary>Project health hero + dashboard block (D8).</summary>
+    /// <summary>Project health hero + dashboard block.</summary>
     public sealed class ProjectHealthSummary
     {
         public int CircuitsTotal;
@@ -90,7 +90,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
         public string MostLoadedPanel;       // panel with the most devices
         public int MostLoadedPanelDevices;
         public int QaIssueCount;             // distinct QA findings in the queue
-        public int ModelHealthScore = 100;   // D13: 0 = critical
+        public int ModelHealthScore = 100;   // 0 = critical
     }
 
     public sealed class TopListEntry
@@ -101,7 +101,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
         public double Value;
     }
 
-    /// <summary>Frozen report context (D2): model identity at generation time, so an
+    /// <summary>Frozen report context: model identity at generation time, so an
     /// exported snapshot stays traceable after the model changes.</summary>
     public sealed class ReportMetadata
     {
@@ -136,7 +136,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
     }
 
     /// <summary>Read-only instrumentation shared by the calculation pipeline and the
-    /// LengthIQ tab so the UI can explain "0 scanned" instead of guessing (D1).</summary>
+    /// LengthIQ tab so the UI can explain "0 scanned" instead of guessing.</summary>
     public sealed class LengthIQDiagnostics
     {
         public string DocumentTitle;
@@ -251,11 +251,11 @@ namespace ConduitRouteIQ.Core.LengthReporting
         public int CircuitsReported;
         public int ConduitElementsCounted;
         public int EstimatedOnlyCircuits;
-        // D8: collection/join diagnostics.
+        // Collection/join diagnostics.
         public int JoinMatchedCircuits;
         public int JoinUnmatchedCircuits;
         public int JoinNormalizedMatches;
-        // D8: fleet health + dashboard top lists.
+        // Fleet health + dashboard top lists.
         public ProjectHealthSummary ProjectHealth = new ProjectHealthSummary();
         public readonly List<TopListEntry> TopLongestCircuits = new List<TopListEntry>();
         public readonly List<TopListEntry> TopLongestRuns = new List<TopListEntry>();

@@ -8,7 +8,7 @@ using ConduitRouteIQ.Shared;
 namespace ConduitRouteIQ.Core.LengthReporting
 {
     /// <summary>
-    /// D1 — pulls raw conduit/fitting/fabrication data from the host model and, when the
+    /// Pulls raw conduit/fitting/fabrication data from the host model and, when the
     /// user opted in, from every loaded linked model.
     /// Collection-time filters (view mode, selection, demolished phases) live here so the
     /// downstream calculation/aggregation layers stay pure.
@@ -114,7 +114,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
                 string name = SafeName(link);
                 if (linkDoc == null)
                 {
-                    // Unloaded link -- conduit inside it cannot be read (D1). Flag, don't guess.
+                    // Unloaded link -- conduit inside it cannot be read. Flag, don't guess.
                     qaSink.Add(new QaFinding("Missing geometry", null, null, ValueOf(link.Id),
                         "Linked model \"" + name + "\" is unloaded; its conduit was skipped."));
                     continue;
@@ -228,7 +228,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
             }
         }
 
-        // D9: works on host AND link documents.
+        // Works on host AND link documents.
         private static bool IsInNonPrimaryDesignOption(Element e)
         {
             try

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace ConduitRouteIQ.Core.RunLookup
 {
-    // Spec §3.2 — decides which graph members each export group holds. Pure;
+    // Decides which graph members each export group holds. Pure;
     // no Revit dependency. The caller (entry command) seeds it with member ids
-    // whose SectionReason is Eligible (§3.2 zero-selection rule applied there).
+    // whose SectionReason is Eligible (zero-selection rule applied there).
     public static class RunLookupScope
     {
         public static List<LookupGroup> Resolve(
@@ -32,8 +32,8 @@ namespace ConduitRouteIQ.Core.RunLookup
             }
         }
 
-        // §3.2 Selected Elements — one single-member group per eligible element,
-        // in seed order (the row builder sorts later per §5.6).
+        // Selected Elements — one single-member group per eligible element,
+        // in seed order (the row builder sorts later).
         private static List<LookupGroup> ResolveSelected(
             LookupGraph graph, List<long> seeds)
         {
@@ -48,7 +48,7 @@ namespace ConduitRouteIQ.Core.RunLookup
             return groups;
         }
 
-        // §3.2 Entire Run(s) — seeds grouped by RunId; the whole run expanded from
+        // Entire Run(s) — seeds grouped by RunId; the whole run expanded from
         // the record file (members with that RunId). v1 choice for a seed with no
         // RunId (shouldn't occur for an Eligible run-member, but guard): a
         // single-member group keyed by the element.
@@ -74,7 +74,7 @@ namespace ConduitRouteIQ.Core.RunLookup
                         if (m.IsRunMember && m.RunId.HasValue && m.RunId.Value == runId.Value)
                             g.MemberIds.Add(m.ElementId);
                     }
-                    g.MemberIds.Sort();   // members of a run have no §5.6 order; id order is stable
+                    g.MemberIds.Sort();   // members of a run have no defined row order; id order is stable
                     groups.Add(g);
                 }
                 else
@@ -89,7 +89,7 @@ namespace ConduitRouteIQ.Core.RunLookup
             return groups;
         }
 
-        // §3.2 Entire All Connected — BFS from each seed over adjacency, never
+        // Entire All Connected — BFS from each seed over adjacency, never
         // through a boundary member. Groups keyed by component min(id).
         private static List<LookupGroup> ResolveAllConnected(
             LookupGraph graph, List<long> seeds)
@@ -125,8 +125,8 @@ namespace ConduitRouteIQ.Core.RunLookup
             return groups;
         }
 
-        // The component's RunId when all its run-members agree; else null (§4.1
-        // Run Name falls back to Component for a genuinely mixed component).
+        // The component's RunId when all its run-members agree; else null
+        // (Run Name falls back to Component for a genuinely mixed component).
         private static long? SingleRunIdOrNull(LookupGraph graph, List<long> ids)
         {
             long? single = null;

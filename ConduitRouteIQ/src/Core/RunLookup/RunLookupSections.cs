@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace ConduitRouteIQ.Core.RunLookup
 {
-    // Spec §3.3 — run Max Bend (degrees) for one export group. Pure; no Revit dependency.
+    // Run Max Bend (degrees) for one export group. Pure; no Revit dependency.
     //
-    // Process (§3.3): work on the member list passed in (already the export unit).
+    // Process: work on the member list passed in (already the export unit).
     //   1. Active members = the group's run-members (deduped).
     //   2. Build edges among the active set from graph.Neighbors.
     //   3. Evaluate topology:
@@ -18,7 +18,7 @@ namespace ConduitRouteIQ.Core.RunLookup
     //   5. A single-member group: one virtual section = the member's own ElbowAngleDeg.
     // MaxSectionKnownDeg is the max over sections — only meaningful when
     // SectionsVerified is true AND AnyIncomplete is false AND not Loop/Disconnected;
-    // otherwise the exporter leaves the Max Bend cell blank (§4.1).
+    // otherwise the exporter leaves the Max Bend cell blank.
     public static class RunLookupSections
     {
         public static SectionAnalysis Analyze(LookupGraph graph, LookupGroup group)

@@ -19,7 +19,7 @@ namespace ConduitRouteIQ.Core.RunLookup
 
         public RunLookupUiSettings()
         {
-            LastScope = 1;   // Entire Runs, default per §3.2
+            LastScope = 1;   // Entire Runs, the default
             OpenAfterExport = false;
             ColumnWidths = new Dictionary<string, int>();
             LengthThresholdFeet = 0.0;

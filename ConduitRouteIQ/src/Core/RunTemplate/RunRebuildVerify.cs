@@ -130,7 +130,7 @@ public static class RunRebuildVerify
         return GeomVerifyResult.Success;
     }
 
-    /// <summary>Pass 2: every joint that expects a fitting/coupling element has one; a joint
+    /// <summary>Every joint that expects a fitting/coupling element has one; a joint
     /// without one is a silent lossy reconstruction.</summary>
     public static GeomVerifyResult VerifyFittingsPresent(
         IList<bool> jointExpectsFitting, IList<bool> jointIsCoupling, IList<bool> jointHasFitting)
