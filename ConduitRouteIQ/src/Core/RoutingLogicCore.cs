@@ -6,7 +6,7 @@ namespace ConduitRouteIQ.Core
 {
     /// <summary>
     /// Pure routing math / parsing extracted from the reflection-I/O RouteIQ host so the regression
-    /// tests can exercise it without a Revit session. No <c>RevitApi</c> dependency.
+    /// tests can exercise it without a Revit session. No <c>RevitAPI</c> dependency.
     /// </summary>
     internal static class RoutingLogicCore
     {
@@ -72,13 +72,11 @@ namespace ConduitRouteIQ.Core
         internal static string NormalizeGroupedCircuitToken(string token)
         {
             if (string.IsNullOrWhiteSpace(token)) return string.Empty;
-            var normalized = token
+            return token
                 .Replace("[", string.Empty)
                 .Replace("]", string.Empty)
                 .Replace(" ", string.Empty)
                 .Trim();
-
-            return normalized;
         }
 
         /// <summary>Extracts the digit runs (circuit numbers) from a grouped token, in order; empty for blank input.</summary>
@@ -99,8 +97,8 @@ namespace ConduitRouteIQ.Core
             if (tokenNums.Count == 0) return false;
             var labelNums = ParseGroupNumbers(deviceLabel);
             if (labelNums.Count == 0) return false;
-            var labelSet = new HashSet<string>(tokenNums, System.StringComparer.Ordinal);
-            foreach (var n in labelNums) if (labelSet.Contains(n)) return true;
+            var tokenSet = new HashSet<string>(tokenNums, System.StringComparer.Ordinal);
+            foreach (var n in labelNums) if (tokenSet.Contains(n)) return true;
             return false;
         }
 

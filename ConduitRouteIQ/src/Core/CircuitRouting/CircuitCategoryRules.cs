@@ -15,7 +15,7 @@ namespace ConduitRouteIQ.Core.CircuitRouting
     // -----------------------------------------------------------------------------------------
 
     /// <summary>
-    /// One rule: raw Revit Electrical strings (as read off a PowerSystem) -> RoutingCategory token.
+    /// One rule: raw Revit Electrical strings (as read off an ElectricalSystem) -> RoutingCategory token.
     /// Either of the two raw-match fields may be empty/null. A null/empty field on a STORED rule
     /// is a wildcard.
     /// </summary>
@@ -66,7 +66,7 @@ namespace ConduitRouteIQ.Core.CircuitRouting
         {
             // Most-specific rules come FIRST: classification rows, then the SystemType-only
             // backstops.
-            var rules = new List<CircuitCategoryRule>
+            return new List<CircuitCategoryRule>
             {
                 // Lighting
                 new CircuitCategoryRule("", "LIGHTING", "OST_LightingDevices", false),
@@ -88,8 +88,6 @@ namespace ConduitRouteIQ.Core.CircuitRouting
                 new CircuitCategoryRule("POWER", "", "OST_ElectricalFixtures", false),
                 new CircuitCategoryRule("LIGHTING", "", "OST_LightingDevices", false),
             };
-
-            return rules;
         }
     }
 

@@ -286,7 +286,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
 
                     // Scope gate is host-only — linked rows carry ids in a different
                     // document space.
-                    bool panelInScope = scope != null && source.LinkName == null;
+                    bool applyScope = scope != null && source.LinkName == null;
 
                     // Group devices by their exact circuit value so one physical panel
                     // can produce one circuit row per CircuitNumber.
@@ -325,7 +325,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
                     foreach (KeyValuePair<string, List<PanelDeviceRelationshipService.DeviceRelation>> circuit in byCircuit)
                     {
                         CircuitInfo record = BuildRelationshipCircuit(panel, circuit.Key, circuit.Value, source.LinkName,
-                            panelInScope ? scope : null, diagnostics);
+                            applyScope ? scope : null, diagnostics);
                         if (record == null) { continue; }
 
                         // De-dup key

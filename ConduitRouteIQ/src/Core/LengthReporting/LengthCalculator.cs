@@ -368,7 +368,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
                 {
                     record.RouteEfficiencyPercent = HealthScoreEngine.RouteEfficiency(
                         circuit.StraightLineFt, record.PhysicalLengthFt);
-                    if (record.RouteEfficiencyPercent > 0 && record.RouteEfficiencyPercent < 40)
+                    if (record.RouteEfficiencyPercent > 0 && record.RouteEfficiencyPercent < HealthScoreEngine.InefficientRouteThresholdPercent)
                     {
                         AppendNote(record,
                             "Inefficient route (" + record.RouteEfficiencyPercent.ToString("0", CultureInfo.InvariantCulture)

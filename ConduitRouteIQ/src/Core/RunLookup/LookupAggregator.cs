@@ -26,7 +26,7 @@ namespace ConduitRouteIQ.Core.RunLookup
             IList<LookupColumn> columns,
             IReadOnlyDictionary<string, GroupHostData> hostData)
         {
-            return BuildRows(graph, groups, columns, hostData, 360d);
+            return BuildRows(graph, groups, columns, hostData, BendLimitReview.DefaultLimitDeg);
         }
 
         /// <summary>
@@ -108,15 +108,15 @@ namespace ConduitRouteIQ.Core.RunLookup
                         if (host != null)
                             host.NativeParamValues.TryGetValue(col.Key, out hostVal);
 
-                        var members0 = new List<CapturedValue>();
+                        var memberValues = new List<CapturedValue>();
                         foreach (LookupMember m in members)
                         {
                             CapturedValue mv;
                             if (m.ParamValues.TryGetValue(col.Key, out mv) && mv != null)
-                                members0.Add(mv);
+                                memberValues.Add(mv);
                         }
 
-                        row.Params[col.Key] = LookupParamReconciler.Reconcile(hostVal, members0);
+                        row.Params[col.Key] = LookupParamReconciler.Reconcile(hostVal, memberValues);
                     }
                 }
 
@@ -142,7 +142,7 @@ namespace ConduitRouteIQ.Core.RunLookup
             };
             if (checkedRows == null) return totals;
 
-            var countedSets = new HashSet<long>();
+            var countedIds = new HashSet<long>();
             double lengthSum = 0.0;
             bool anyLength = false;
             var bases = new HashSet<LengthBasis>();
@@ -155,10 +155,10 @@ namespace ConduitRouteIQ.Core.RunLookup
                 bool newSet = false;
                 foreach (long eid in row.ElementIds)
                 {
-                    if (!countedSets.Contains(eid)) { newSet = true; break; }
+                    if (!countedIds.Contains(eid)) { newSet = true; break; }
                 }
                 if (!newSet && row.ElementIds.Count > 0) continue;
-                foreach (long eid in row.ElementIds) countedSets.Add(eid);
+                foreach (long eid in row.ElementIds) countedIds.Add(eid);
 
                 totals.RowCount++;
                 totals.BendCount += row.BendCount;
@@ -176,7 +176,7 @@ namespace ConduitRouteIQ.Core.RunLookup
                 }
             }
 
-            totals.ElementCount = countedSets.Count;
+            totals.ElementCount = countedIds.Count;
 
             if (anyLength)
             {

@@ -77,7 +77,7 @@ namespace ConduitRouteIQ.Core.RunLookup
 
         public static ParamCell Reconcile(CapturedValue nativeRunValue, System.Collections.Generic.IList<CapturedValue> memberValues)
         {
-            return Reconcile(nativeRunValue, memberValues, 1e-9);
+            return Reconcile(nativeRunValue, memberValues, ValueResolver.DefaultDoubleEpsilon);
         }
 
         private static string PlainText(CapturedValue v)

@@ -40,7 +40,7 @@ namespace ConduitRouteIQ.Core.RunLookup
         {
             SchemaVersion = CurrentSchemaVersion;
             Columns = new List<RunLookupColumnDef>();
-            BendLimitDeg = 360.0;
+            BendLimitDeg = BendLimitReview.DefaultLimitDeg;
             PullPoints = new List<PullPointRule>();
         }
 
@@ -55,7 +55,7 @@ namespace ConduitRouteIQ.Core.RunLookup
         {
             if (Columns == null) Columns = new List<RunLookupColumnDef>();
             if (PullPoints == null) PullPoints = new List<PullPointRule>();
-            if (BendLimitDeg <= 0) BendLimitDeg = 360.0;
+            if (BendLimitDeg <= 0) BendLimitDeg = BendLimitReview.DefaultLimitDeg;
             EnsureSemantic(SemanticField.Circuit);
             EnsureSemantic(SemanticField.From);
             EnsureSemantic(SemanticField.To);
