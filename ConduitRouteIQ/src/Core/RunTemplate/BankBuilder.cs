@@ -149,7 +149,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
 
             // Consistent lateral per edge along the chain (initial reference from edge 0).
             Vec3[] lat = new Vec3[n];
-            Vec3 runRef = HorizontalPerp(edgeDir[0], new Vec3(1, 0, 0));
+            Vec3 runRef = HorizontalPerp(edgeDir[0], VecMath.UnitX);
             lat[0] = runRef;
             for (int i = 1; i < n; i++)
             {
@@ -217,7 +217,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             Vec3 verticalUp = new Vec3(0.0, 0.0, verticalDist);
             Vec3[] up = new Vec3[n];
             for (int i = 0; i < n; i++)
-                up[i] = VecMath.Cross(new Vec3(0, 0, 1), edgeDir[i]).IsAlmostZero(1e-7) ? VecMath.Cross(edgeDir[i], lat[i]).Normalized(1e-9) * verticalDist : verticalUp;
+                up[i] = VecMath.Cross(VecMath.UnitZ, edgeDir[i]).IsAlmostZero(1e-7) ? VecMath.Cross(edgeDir[i], lat[i]).Normalized(1e-9) * verticalDist : verticalUp;
 
             Vec3[] offsetCorners = new Vec3[n + 1];
             offsetCorners[0] = corners[0] + lat[0] * lateralDist + up[0];
@@ -281,13 +281,13 @@ namespace ConduitRouteIQ.Core.RunTemplate
         /// </summary>
         private static Vec3 HorizontalPerp(Vec3 dir, Vec3 fallback)
         {
-            Vec3 z = new Vec3(0, 0, 1);
+            Vec3 z = VecMath.UnitZ;
             Vec3 c = VecMath.Cross(z, dir);
             if (c.IsAlmostZero(1e-7))
             {
                 if (!fallback.IsAlmostZero(1e-9))
                     return fallback.Normalized(1e-9);
-                return new Vec3(1, 0, 0);
+                return VecMath.UnitX;
             }
             return c.Normalized(1e-9);
         }

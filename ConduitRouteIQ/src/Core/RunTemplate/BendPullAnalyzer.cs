@@ -82,7 +82,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             for (int k = 1; k < n; k++)
             {
                 double raw = VecMath.AngleDeg(dirs[k - 1], dirs[k]);
-                double ba = raw <= 1.0 ? 0.0
+                double ba = raw <= RunTemplateTolerances.StraightAngleDeg ? 0.0
                                        : RunTemplateTolerances.NormalizeBendToStandard(raw);
                 bendAt[k] = ba;
                 if (ba <= 0) continue;

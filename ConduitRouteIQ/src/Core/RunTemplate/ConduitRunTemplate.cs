@@ -83,7 +83,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
         [DataMember(Order = 11)] public string ConduitTypeName { get; set; }
         /// <summary>Recorded outer diameter, ACTUAL decimal feet (= inches x 1/12) — never a decoded trade string.</summary>
         [DataMember(Order = 12)] public double DiameterFeet { get; set; }
-        /// <summary>Raw DIAMETER_PARAM_AP value, diagnostic only. Do NOT decode as real trade feet.</summary>
+        /// <summary>Raw RBS_CONDUIT_DIAMETER_PARAM value string, diagnostic only. Do NOT decode as real trade feet.</summary>
         [DataMember(Order = 13)] public string TradeSizeText { get; set; }
         [DataMember(Order = 14)] public string LevelName { get; set; }
         [DataMember(Order = 15)] public double LevelElevationFeet { get; set; }
@@ -118,10 +118,10 @@ namespace ConduitRouteIQ.Core.RunTemplate
         /// <summary>One entry per distinct recorded configuration issue.</summary>
         [DataMember(Order = 31)] public List<string> UnsupportedNotes { get; set; }
 
-        /// <summary>v2: what kind of thing this is (conduit run vs mep-system link).</summary>
+        /// <summary>v2: what kind of thing this is (conduit run vs linked model).</summary>
         [DataMember(Order = 32)] public RunSourceKind SourceKind { get; set; }
 
-        /// <summary>v2: for a MEPSystemLink, the link's own source information.</summary>
+        /// <summary>v2: for a RevitLinkInstance, the link's own source information.</summary>
         [DataMember(Order = 33)] public RunLinkSource LinkSource { get; set; }
 
         /// <summary>v2: the run's anchor point in WORLD ABSOLUTE coordinates —

@@ -169,9 +169,9 @@ namespace ConduitRouteIQ.Core.RunTemplate
             var deltaByOrigIndex = new Dictionary<int, double>();
             for (int i = 0; i < positions.Count; i++) deltaByOrigIndex[o.OrigIndex[positions[i]]] = deltasArr[i];
 
-            bool anyAnchor = true;
-            foreach (var r in runs) if (r == null || !r.HasAnchorWorld) { anyAnchor = false; break; }
-            if (!anyAnchor && runs.Count > 1)
+            bool allAnchored = true;
+            foreach (var r in runs) if (r == null || !r.HasAnchorWorld) { allAnchored = false; break; }
+            if (!allAnchored && runs.Count > 1)
                 result.Diagnostics.Add(RunDiagnostic.Warning(CodeGroupNoAnchor,
                     "One or more runs lack a recorded anchor; group spacing falls back to a shared start point."));
 
@@ -188,7 +188,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
                     continue;
                 }
                 var oi = Oriented.Build(run, req.Mirror, req.Reverse);
-                var offset = anyAnchor ? (run.AnchorWorld - referenceAnchor) : Vec3.Zero;
+                var offset = allAnchored ? (run.AnchorWorld - referenceAnchor) : Vec3.Zero;
 
                 // mirror and rotate the offset into the transformed frame before placing
                 var offsetT = offset;
@@ -314,8 +314,8 @@ namespace ConduitRouteIQ.Core.RunTemplate
         // ---------------------------------------------------------------- builders
         private static void BuildReports(ConduitRunTemplate template, Oriented o, double[] deltaByPos, FitResult result)
         {
-            var origLen = new Dictionary<int, double>();
-            for (int i = 0; i < o.Count; i++) origLen[o.OrigIndex[i]] = o.Len[i] + deltaByPos[i];
+            var proposedLenByIndex = new Dictionary<int, double>();
+            for (int i = 0; i < o.Count; i++) proposedLenByIndex[o.OrigIndex[i]] = o.Len[i] + deltaByPos[i];
 
             var stretchedSet = new HashSet<int>();
             for (int i = 0; i < o.Count; i++)
@@ -325,7 +325,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             for (int i = 0; i < template.Segments.Count; i++)
             {
                 var s = template.Segments[i];
-                origLen.TryGetValue(s.Index, out double proposed);
+                proposedLenByIndex.TryGetValue(s.Index, out double proposed);
                 var rep = new FitSegmentReport
                 {
                     Index = s.Index,
@@ -399,8 +399,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             plan.WorldPoints = worldPts;
             plan.TotalLengthFeet = total;
 
-            var fit = PlannedFittingBuilder.Build(plan.Segments, template, plan.Diagnostics);
-            plan.Fittings.AddRange(fit);
+            plan.Fittings.AddRange(PlannedFittingBuilder.Build(plan.Segments, template, plan.Diagnostics));
 
             if (plan.ErrorCount > 0) plan.Feasibility = RunFeasibility.Unsupported;
             else if (plan.WarningCount > 0) plan.Feasibility = RunFeasibility.OkWithWarnings;
@@ -455,22 +454,22 @@ namespace ConduitRouteIQ.Core.RunTemplate
             {
                 int n = t.Segments.Count;
                 var origIdx = new int[n];
-                var hi = new Vec3[n];
-                var lo = new Vec3[n];
+                var starts = new Vec3[n];
+                var ends = new Vec3[n];
                 for (int i = 0; i < n; i++)
                 {
                     var s = t.Segments[i];
-                    var hs = s.StartDelta;
-                    var he = s.EndDelta;
-                    if (mirror) { hs = new Vec3(hs.X, -hs.Y, hs.Z); he = new Vec3(he.X, -he.Y, he.Z); }
-                    hi[i] = hs; lo[i] = he; origIdx[i] = s.Index;
+                    var start = s.StartDelta;
+                    var end = s.EndDelta;
+                    if (mirror) { start = new Vec3(start.X, -start.Y, start.Z); end = new Vec3(end.X, -end.Y, end.Z); }
+                    starts[i] = start; ends[i] = end; origIdx[i] = s.Index;
                 }
                 if (reverse)
                 {
-                    Array.Reverse(hi); Array.Reverse(lo); Array.Reverse(origIdx);
-                    for (int i = 0; i < n; i++) { var tmp = hi[i]; hi[i] = lo[i]; lo[i] = tmp; }
+                    Array.Reverse(starts); Array.Reverse(ends); Array.Reverse(origIdx);
+                    for (int i = 0; i < n; i++) { var tmp = starts[i]; starts[i] = ends[i]; ends[i] = tmp; }
                 }
-                var anchor = hi[0]; // first segment start = the fixed start point
+                var anchor = starts[0]; // first segment start = the fixed start point
                 var o = new Oriented
                 {
                     Count = n,
@@ -482,8 +481,8 @@ namespace ConduitRouteIQ.Core.RunTemplate
                 };
                 for (int i = 0; i < n; i++)
                 {
-                    o.RelStart[i] = hi[i] - anchor;
-                    o.RelEnd[i] = lo[i] - anchor;
+                    o.RelStart[i] = starts[i] - anchor;
+                    o.RelEnd[i] = ends[i] - anchor;
                     var v = o.RelEnd[i] - o.RelStart[i];
                     o.Len[i] = v.Length;
                     o.Dir[i] = v.Normalized(1e-9);

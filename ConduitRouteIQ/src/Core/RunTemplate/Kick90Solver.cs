@@ -13,7 +13,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
     /// </summary>
     public static class Kick90Solver
     {
-        private const double MinConduitLengthFeet = 0.00256026;
+        private const double MinConduitLengthFeet = RunTemplateTolerances.MinSegmentFeet;
         private const double MinConnectingLengthFeet = 1.0 / 24.0;
 
         /// <summary>Solve a kick + 90 for two straight conduits.</summary>
@@ -208,7 +208,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
         // stable against float noise.
         private static int LexCompare(Vec3 a, Vec3 b)
         {
-            double eps = 0.00025;
+            double eps = RunTemplateTolerances.PointFeet;
             if (Math.Abs(a.X - b.X) > eps) return a.X < b.X ? -1 : 1;
             if (Math.Abs(a.Y - b.Y) > eps) return a.Y < b.Y ? -1 : 1;
             if (Math.Abs(a.Z - b.Z) > eps) return a.Z < b.Z ? -1 : 1;

@@ -22,7 +22,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
                 TemplateFitting source = FindFittingBetween(template, segments[i].Source, segments[i + 1].Source);
 
                 FittingKind kind;
-                if (bend <= 1.0)
+                if (bend <= RunTemplateTolerances.StraightAngleDeg)
                 {
                     kind = FittingKind.Coupling;
                 }

@@ -25,7 +25,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
         /// <summary>Whether <paramref name="deg"/> is strictly inside the valid range.</summary>
         public static bool IsValid(double deg)
         {
-            return deg > 1e-9 && deg < 90.0 - 1e-9;
+            return deg > 1e-9 && deg < MaxExclusiveDeg - 1e-9;
         }
 
         /// <summary>The increment multiples below 90 for the given increment size.</summary>
@@ -44,7 +44,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             for (int i = 1; ; i++)
             {
                 double deg = Math.Round(incrementDeg * i, 6);
-                if (deg >= 90.0 - 1e-9)
+                if (deg >= MaxExclusiveDeg - 1e-9)
                     break;
 
                 list.Add(deg);

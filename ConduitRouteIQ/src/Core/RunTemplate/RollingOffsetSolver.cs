@@ -31,7 +31,7 @@ namespace ConduitRouteIQ.Core.RunTemplate;
 /// </summary>
 public static class RollingOffsetSolver
 {
-    private const double MinConduitLengthFeet = 0.00256026;
+    private const double MinConduitLengthFeet = RunTemplateTolerances.MinSegmentFeet;
     private const double HalfInchFeet = 0.5 / 12.0;
 
     /// <summary>
@@ -67,7 +67,7 @@ public static class RollingOffsetSolver
         }
 
         double angleDeg = input.BendAngleDeg;
-        if (!(angleDeg > 0.0) || !(angleDeg < 90.0))
+        if (!(angleDeg > RollingOffsetAngle.MinExclusiveDeg) || !(angleDeg < RollingOffsetAngle.MaxExclusiveDeg))
         {
             return RollingOffsetSolution.Fail(RollingOffsetStatus.AngleOutOfRange,
                 "The bend angle must be greater than 0° and less than 90° (got " + angleDeg.ToString("0.###") + "°).");

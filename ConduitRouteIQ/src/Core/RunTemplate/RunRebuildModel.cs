@@ -38,8 +38,8 @@ public sealed class PlannedSegment
     public Vec3 End;
     public double LengthFeet;
 
-    /// <summary>X, Y or Z when this segment is axis-aligned, otherwise
-    /// <see cref="SegmentOrientation.Diagonal"/>.</summary>
+    /// <summary>Horizontal, Vertical or <see cref="SegmentOrientation.Sloped"/>, as
+    /// <see cref="VecMath.Classify"/> classifies it.</summary>
     public SegmentOrientation Orientation;
 
     /// <summary><see cref="RunRebuildOptions.OverrideConduitTypeName"/> when set,
@@ -190,7 +190,7 @@ public static class RunRebuildPlanner
     public const string CodeLegacy = "REBUILD_LEGACY_INCOMPATIBLE";     // a legacy/incompatible recording that must be re-recorded
 
     private const double LengthTolFeet = 0.00025;
-    private const double MinBuildableFeet = 0.00256026;
+    private const double MinBuildableFeet = RunTemplateTolerances.MinSegmentFeet;
 
     public static RunRebuildPlan Plan(ConduitRunTemplate template, RunRebuildOptions options)
     {
@@ -276,16 +276,14 @@ public static class RunRebuildPlanner
         {
             var src = srcSegs[i];
 
-            var transformedStartLine = insertion + VecMath.RotateAboutZ(startDeltas[i] - origin, rotDeg);
-            var transformedEndLine = insertion + VecMath.RotateAboutZ(endDeltas[i] - origin, rotDeg);
-            double length = transformedStartLine.DistanceTo(transformedEndLine);
+            var start = insertion + VecMath.RotateAboutZ(startDeltas[i] - origin, rotDeg);
+            var end = insertion + VecMath.RotateAboutZ(endDeltas[i] - origin, rotDeg);
+            double length = start.DistanceTo(end);
             total += length;
 
-            points.Add(transformedStartLine);
-            points.Add(transformedEndLine);
+            points.Add(start);
+            points.Add(end);
 
-            var start = transformedStartLine;
-            var end = transformedEndLine;
             plan.Segments.Add(new PlannedSegment
             {
                 Index = i,

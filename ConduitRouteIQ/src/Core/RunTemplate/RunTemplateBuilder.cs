@@ -19,7 +19,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
         {
             var t = new ConduitRunTemplate
             {
-                SchemaVersion = 2,
+                SchemaVersion = ConduitRunTemplate.CurrentSchemaVersion,
                 TemplateId = input.TemplateId,
                 Name = input.Name,
                 Description = input.Description,

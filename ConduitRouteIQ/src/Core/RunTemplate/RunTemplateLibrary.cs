@@ -166,12 +166,12 @@ namespace ConduitRouteIQ.Core.RunTemplate
         /// </summary>
         public LibraryContents ListAll()
         {
-            var what = new LibraryContents();
+            var contents = new LibraryContents();
             var listing = List();
-            what.Routes = listing.Templates;
-            what.Errors.AddRange(listing.Errors);
-            what.Groups = ListGroups(what.Errors);
-            return what;
+            contents.Routes = listing.Templates;
+            contents.Errors.AddRange(listing.Errors);
+            contents.Groups = ListGroups(contents.Errors);
+            return contents;
         }
 
         // ── Route groups ──────────────────────────────────────────────────────

@@ -27,8 +27,8 @@ namespace ConduitRouteIQ.Core.RunTemplate
                     s.Parameters = new List<TemplateParameter>();
             }
 
-            if (t.SchemaVersion > 2)
-                t.SchemaVersion = 2;
+            if (t.SchemaVersion > ConduitRunTemplate.CurrentSchemaVersion)
+                t.SchemaVersion = ConduitRunTemplate.CurrentSchemaVersion;
         }
     }
 }

@@ -121,7 +121,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
             if (t == null) return null;
             bool mapT = UserTypeMap.Count > 0, mapL = UserLevelMap.Count > 0;
             if (!mapT && !mapL) return t; // no confirmation → exactly as saved, no clone
-            // Remap on a CLONE — RunItems[i].Template stays the raw loaded template, so dropping
+            // Remap on a CLONE — Items[i].Template stays the raw loaded template, so dropping
             // a confirmation can't leave a stale remap.
             ConduitRunTemplate r;
             try { r = ConduitRunTemplate.FromJson(t.ToJson()); } catch { return t; }
@@ -338,9 +338,9 @@ namespace ConduitRouteIQ.Core.RunTemplate
                 if (!members.Any(m => m.Selected)) continue; // group irrelevant to this Run
                 // Not-selected loaded members are never silently left out: an all-or-nothing
                 // run that omits a member would leave a hole in the group.
-                List<RunBatchItem> not = members.Where(m => !m.Selected).ToList();
+                List<RunBatchItem> unselected = members.Where(m => !m.Selected).ToList();
                 List<RunBatchItem> blockers = GroupBlockers(gid);
-                if (not.Count == 0 && blockers.Count == 0) continue;
+                if (unselected.Count == 0 && blockers.Count == 0) continue;
                 var infos = new List<GroupBlockerInfo>();
                 foreach (RunBatchItem b in blockers)
                     infos.Add(new GroupBlockerInfo
@@ -349,7 +349,7 @@ namespace ConduitRouteIQ.Core.RunTemplate
                         Category = RunReviewReason.Category(b, ConflictBehavior),
                         Reason = RunReviewReason.Describe(b, ConflictBehavior)
                     });
-                foreach (RunBatchItem o in not)
+                foreach (RunBatchItem o in unselected)
                     infos.Add(new GroupBlockerInfo
                     {
                         Member = o.Name ?? "(unnamed)",

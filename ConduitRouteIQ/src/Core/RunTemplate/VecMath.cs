@@ -41,11 +41,11 @@ namespace ConduitRouteIQ.Core.RunTemplate
             Vec3 u = dir.Normalized();
             if (u.IsAlmostZero()) return SegmentOrientation.Horizontal;
             double angToUp = AngleDeg(u, UnitZ);
-            if (angToUp <= 1d || angToUp >= 179d) return SegmentOrientation.Vertical;
-            if (Math.Abs(90d - angToUp) <= 1d) return SegmentOrientation.Horizontal;
+            if (angToUp <= RunTemplateTolerances.OrientationAngleDeg || angToUp >= 180d - RunTemplateTolerances.OrientationAngleDeg) return SegmentOrientation.Vertical;
+            if (Math.Abs(90d - angToUp) <= RunTemplateTolerances.OrientationAngleDeg) return SegmentOrientation.Horizontal;
             return SegmentOrientation.Sloped;
         }
 
-        public static bool AlmostEqual(Vec3 a, Vec3 b) => a.DistanceTo(b) <= 0.00025;
+        public static bool AlmostEqual(Vec3 a, Vec3 b) => a.DistanceTo(b) <= RunTemplateTolerances.PointFeet;
     }
 }
