@@ -73,8 +73,8 @@ namespace ConduitRouteIQ.Commands
             if (repeatPairs)
                 return RunBatch(uidoc, doc, pickedOp, pickedAngle, pickedAllowFallback, transfer);
 
-            if (!ResolveTwoConduits(uidoc, doc, pickedOp, out var c1, out var c2, out var preset))
-                return preset;
+            if (!ResolveTwoConduits(uidoc, doc, pickedOp, out var c1, out var c2, out var resolveResult))
+                return resolveResult;
 
             return pickedOp == BendOperation.Kick90
                 ? Kick90Command.RunCore(doc, c1, c2, pickedAngle, pickedAllowFallback, null, transfer)
@@ -86,8 +86,7 @@ namespace ConduitRouteIQ.Commands
         private static ParamTransferContext BuildTransfer(ParamMappingConfig cfg, bool repeat)
         {
             if (cfg == null || !cfg.Enabled || cfg.ActiveRows().Count == 0) return null;
-            Func<ConflictRequest, ConflictChoice> resolver = ResolveConflict;
-            return new ParamTransferContext(cfg, resolver, repeat);
+            return new ParamTransferContext(cfg, ResolveConflict, repeat);
         }
 
         private static ConflictChoice ResolveConflict(ConflictRequest req)

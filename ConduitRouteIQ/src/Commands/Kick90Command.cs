@@ -81,7 +81,7 @@ namespace ConduitRouteIQ.Commands
                 XYZ anchorFarA = far1.Origin, anchorFarB = far2.Origin;
 
                 var candidateAngles = allowFallback
-                    ? Kick90Solver.FallbackOrder(angleDeg, 5.0)
+                    ? Kick90Solver.FallbackOrder(angleDeg, BendOperationSettings.Kick90IncrementDeg)
                     : new List<double> { angleDeg };
                 RunLogger.Info(string.Format(
                     "[Kick90] requested {0:0.##}° ({1}); {2} candidate angle(s)",

@@ -422,8 +422,8 @@ namespace ConduitRouteIQ.Commands
         [Conditional("DEBUG")]
         private static void ShowDebugDiagnostics(LengthIQDiagnostics diagnostics, Iq.LengthIQStatusCounts counts, UIDocument uidoc)
         {
-            var sb = FormatDiagnostics(diagnostics, counts, true) + "\n" + BuildSelectionProbe(uidoc);
-            TaskDialog.Show("LengthIQ — DEBUG Diagnostics", sb);
+            var text = FormatDiagnostics(diagnostics, counts, true) + "\n" + BuildSelectionProbe(uidoc);
+            TaskDialog.Show("LengthIQ — DEBUG Diagnostics", text);
         }
 
         private static string BuildSelectionProbe(UIDocument uidoc)

@@ -54,8 +54,7 @@ internal sealed class PairHighlighter
                 _original[id] = _view!.GetElementOverrides(id);
             }
 
-            var settings = BuildOverride(color);
-            _view!.SetElementOverrides(id, settings);
+            _view!.SetElementOverrides(id, BuildOverride(color));
             tx.Commit();
         }
         catch (Exception ex)

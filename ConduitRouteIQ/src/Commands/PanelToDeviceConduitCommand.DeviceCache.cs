@@ -169,13 +169,12 @@ namespace ConduitRouteIQ.Commands
             form.SetLiveStatus("Scanning panels…");
             var panelElements = CollectPanels(sourceDocForRefresh, mapping, form);
             _lastScopePanelCount = panelElements.Count;
-            var panelDictRefresh = BuildPanelNameMap(panelElements, mapping);
-            form.SetPanelNames(panelDictRefresh.Keys);
+            form.SetPanelNames(BuildPanelNameMap(panelElements, mapping).Keys);
             RefreshForProfile(form, sourceDocForRefresh, mapping, rebuildCache: true, updateCircuitList: true, refreshTimer);
         }
 
         // "Update Counts": re-filter against the cache without rebuilding the circuit list.
-        private static void RefreshPad(UIDocument uidoc, Document hostDoc, PanelToDeviceRoutingForm form)
+        private static void UpdateCounts(UIDocument uidoc, Document hostDoc, PanelToDeviceRoutingForm form)
         {
             var sourceDoc = ResolveSourceDocument(hostDoc, form);
             RefreshForProfile(form, sourceDoc, CreateMapper(form), rebuildCache: false, updateCircuitList: false, Stopwatch.StartNew());

@@ -23,13 +23,13 @@ namespace ConduitRouteIQ.Commands
             var remaining = new List<DevPt>(devPts);
             var chained = new List<DevPt>();
             int nearestIdx = -1;
-            double nearestDist2 = double.MaxValue;
+            double nearestDist = double.MaxValue;
             for (int i = 0; i < remaining.Count; i++)
             {
                 double d = startHostPt.DistanceTo(remaining[i].HostPt);
-                if (d < nearestDist2)
+                if (d < nearestDist)
                 {
-                    nearestDist2 = d;
+                    nearestDist = d;
                     nearestIdx = i;
                 }
             }
@@ -41,13 +41,13 @@ namespace ConduitRouteIQ.Commands
             while (remaining.Count > 0)
             {
                 nearestIdx = -1;
-                nearestDist2 = double.MaxValue;
+                nearestDist = double.MaxValue;
                 for (int i = 0; i < remaining.Count; i++)
                 {
                     double d = last.HostPt.DistanceTo(remaining[i].HostPt);
-                    if (d < nearestDist2)
+                    if (d < nearestDist)
                     {
-                        nearestDist2 = d;
+                        nearestDist = d;
                         nearestIdx = i;
                     }
                 }
@@ -315,8 +315,7 @@ namespace ConduitRouteIQ.Commands
 
                 if (bestConn == null || bestConn.Origin == null) return fallback;
 
-                var p = bestConn.Origin;
-                return new XYZ(fallback.X, fallback.Y, p.Z);
+                return new XYZ(fallback.X, fallback.Y, bestConn.Origin.Z);
             }
             catch { return fallback; }
         }

@@ -50,7 +50,7 @@ public partial class PanelToDeviceConduitCommand : IExternalCommand
             form.SetDeviceCategoryDetection(ToDeviceCategoryView(new DeviceCategoryResult(), autoEnabled: false));
         }
         var analysisDeviceCategory = ResolveEffectiveCategory(form);
-        bool deviceCacheHit = false;
+        bool deviceCacheMissed = false;
         bool newDeviceCache = rebuildCache;
         if (rebuildCache)
         {
@@ -59,7 +59,7 @@ public partial class PanelToDeviceConduitCommand : IExternalCommand
         else if (!IsDeviceCacheValid(sourceDoc, analysisDeviceCategory, form.UseNativeParams, form.UseCompanySharedParams))
         {
             BuildDeviceCache(sourceDoc, analysisDeviceCategory, mapping, form.UseNativeParams, form.UseCompanySharedParams, "validity stamp mismatch", form.SetLiveStatus);
-            deviceCacheHit = true;
+            deviceCacheMissed = true;
             newDeviceCache = true;
         }
 
@@ -77,8 +77,8 @@ public partial class PanelToDeviceConduitCommand : IExternalCommand
 
         if (!rebuildCache)
         {
-            int hits = deviceCacheHit ? 0 : panelNames.Count;
-            int misses = deviceCacheHit ? panelNames.Count : 0;
+            int hits = deviceCacheMissed ? 0 : panelNames.Count;
+            int misses = deviceCacheMissed ? panelNames.Count : 0;
             RunLogger.Info($"Device cache: {hits} panel hit(s), {misses} panel miss(es).");
         }
 
@@ -114,7 +114,7 @@ public partial class PanelToDeviceConduitCommand : IExternalCommand
         var skippedByCircuitFilter = chosenCircuitTokens.Count > 0
             ? Math.Max(0, matchCountBeforeCircuitFilter - allMatching.Count)
             : 0;
-        var skippedNoPanelValue = Math.Max(0, _deviceCacheDeviceCount - allMatching.Count);
+        var skippedTotal = Math.Max(0, _deviceCacheDeviceCount - allMatching.Count);
         var skippedReasonCounts = new List<KeyValuePair<string, int>>();
         if (_deviceCacheNoPanelValue > 0) skippedReasonCounts.Add(new KeyValuePair<string, int>("No panel/supply value", _deviceCacheNoPanelValue));
         if (skippedAssignedElsewhere > 0) skippedReasonCounts.Add(new KeyValuePair<string, int>("Assigned to non-selected panels", skippedAssignedElsewhere));
@@ -134,7 +134,7 @@ public partial class PanelToDeviceConduitCommand : IExternalCommand
             RefreshDuration = refreshTimer?.Elapsed,
             NativeParameterDeviceCount = _deviceCacheNativeParamCount,
             SharedParameterDeviceCount = _deviceCacheSharedParamCount,
-            SkippedDevices = skippedNoPanelValue,
+            SkippedDevices = skippedTotal,
             CategoryMatchCounts = new List<KeyValuePair<string, int>> { new(CategoryDisplayName(analysisDeviceCategory), allMatching.Count) },
             SkippedReasonCounts = skippedReasonCounts
         });

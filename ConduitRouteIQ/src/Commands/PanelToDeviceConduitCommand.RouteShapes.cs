@@ -213,8 +213,8 @@ namespace ConduitRouteIQ.Commands
             Element targetDevice,
             HashSet<string> createdSegmentKeys)
         {
-            var src = _zoneRouteOrderedZones;
-            if (src == null || src.Count == 0)
+            var zones = _zoneRouteOrderedZones;
+            if (zones == null || zones.Count == 0)
             {
                 RunLogger.Issue("Route Through Zones: no zones resolved — run skipped.", null);
                 return false;
@@ -224,9 +224,9 @@ namespace ConduitRouteIQ.Commands
             {
                 Source = ZoneGeometryAdapter.ToVec3(start),
                 Dest = ZoneGeometryAdapter.ToVec3(end),
-                Zones = src.Select(z => new ZoneWaypoint(z, ZoneWaypointMode.Required)).ToList(),
+                Zones = zones.Select(z => new ZoneWaypoint(z, ZoneWaypointMode.Required)).ToList(),
                 Constraints = BuildZoneConstraints(),
-                Source_Kind = (ZoneSource)_lastZoneSourceIndex,
+                SourceKind = (ZoneSource)_lastZoneSourceIndex,
             });
 
             if (result.Status == RouteStatus.NoRoute)
@@ -252,7 +252,7 @@ namespace ConduitRouteIQ.Commands
             {
                 // Record the zones and source this run was routed through.
                 var prov = RouteProvenance.ForZoneRoute(
-                    (ZoneSource)_lastZoneSourceIndex, src, fromValue, DescribeElementIdentity(targetDevice));
+                    (ZoneSource)_lastZoneSourceIndex, zones, fromValue, DescribeElementIdentity(targetDevice));
 
                 _pendingZoneRouteRecords.Add(new RouteRecord
                 {

@@ -179,12 +179,12 @@ namespace ConduitRouteIQ.Commands
                 return XYZ.BasisX;
 
             horiz = horiz.Normalize();
-            XYZ accross = new XYZ(-horiz.Y, horiz.X, 0);
+            XYZ across = new XYZ(-horiz.Y, horiz.X, 0);
 
-            if (accross.GetLength() < 1e-9)
+            if (across.GetLength() < 1e-9)
                 return XYZ.BasisX;
 
-            return accross.Normalize();
+            return across.Normalize();
         }
 
         private static bool CreateParallelConduitRunsStraight90(
@@ -630,8 +630,7 @@ namespace ConduitRouteIQ.Commands
                         SetStringParam(c, mapping, ParameterSemantic.Circuit, circuitsValue);
                     }
 
-                    string devVal = GetDeviceValue(targetDevice);
-                    SetConduitToParam(c, devVal);
+                    SetConduitToParam(c, GetDeviceValue(targetDevice));
 
                     if (applyColor && view != null)
                     {

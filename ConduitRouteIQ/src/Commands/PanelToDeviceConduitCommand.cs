@@ -210,7 +210,7 @@ namespace ConduitRouteIQ.Commands
                     form.CircuitsSelectionChanged += (s, e) =>
                     {
                         if (refreshing) return;
-                        RefreshPad(uidoc, hostDoc, form);
+                        UpdateCounts(uidoc, hostDoc, form);
                     };
 
                     if (form.ShowDialog() != DialogResult.OK)
@@ -393,7 +393,7 @@ namespace ConduitRouteIQ.Commands
                     string runCategoryName = ResolveEffectiveCategory(form).ToString();
 
                     var panelsByName = BuildPanelNameMap(CollectPanels(doc, mapping, form), mapping);
-                    var nearbyLevels = new FilteredElementCollector(hostDoc)
+                    var allLevels = new FilteredElementCollector(hostDoc)
                         .OfClass(typeof(Level))
                         .Cast<Level>()
                         .ToList();
@@ -417,7 +417,7 @@ namespace ConduitRouteIQ.Commands
                             continue;
                         }
 
-                        var baseLevel = GetNearestLevel(nearbyLevels, panelPoint);
+                        var baseLevel = GetNearestLevel(allLevels, panelPoint);
                         if (baseLevel == null)
                         {
                             skippedPreparationCount++;
@@ -464,8 +464,8 @@ namespace ConduitRouteIQ.Commands
                     int failedCount = 0;
 
                     bool cancelled = false;
-                    var allJunctionDetails = new HashSet<string>();
-                    var junctionRunCountByPanel = new Dictionary<string, int>(StringComparer.Ordinal);
+                    var createdSegmentKeys = new HashSet<string>();
+                    var duplicateRunTracker = new Dictionary<string, int>(StringComparer.Ordinal);
                     var revitWin = new RevitWindow(data.Application.MainWindowHandle);
                     var swTotal = System.Diagnostics.Stopwatch.StartNew();
                     using (var progress = new ProgressForm("Placing conduit runs…", plannedSegmentsTotal, revitWin))
@@ -500,8 +500,8 @@ namespace ConduitRouteIQ.Commands
 
                                     // Snapshot cross-panel state so a panel that fails (or isn't
                                     // applied) can be cleanly reverted without affecting others.
-                                    var detailSnapshot = new HashSet<string>(allJunctionDetails, StringComparer.Ordinal);
-                                    var runCountSnapshot = new Dictionary<string, int>(junctionRunCountByPanel, StringComparer.Ordinal);
+                                    var segmentKeysSnapshot = new HashSet<string>(createdSegmentKeys, StringComparer.Ordinal);
+                                    var runCountSnapshot = new Dictionary<string, int>(duplicateRunTracker, StringComparer.Ordinal);
                                     int zoneRouteRecordsBeforePanel = _pendingZoneRouteRecords.Count;
                                     int createdRunsBeforePanel = createdRuns;
 
@@ -522,8 +522,8 @@ namespace ConduitRouteIQ.Commands
                                             panelWorkItems.Count,
                                             ref createdRuns,
                                             plannedSegmentsTotal,
-                                            junctionRunCountByPanel,
-                                            allJunctionDetails);
+                                            duplicateRunTracker,
+                                            createdSegmentKeys);
 
                                         if (outcome == PanelRunOutcome.Succeeded)
                                         {
@@ -537,11 +537,11 @@ namespace ConduitRouteIQ.Commands
                                             panelSub.RollBack();
                                             createdRuns = createdRunsBeforePanel;
 
-                                            allJunctionDetails.Clear();
-                                            foreach (var d in detailSnapshot) allJunctionDetails.Add(d);
+                                            createdSegmentKeys.Clear();
+                                            foreach (var d in segmentKeysSnapshot) createdSegmentKeys.Add(d);
 
-                                            junctionRunCountByPanel.Clear();
-                                            foreach (var kv in runCountSnapshot) junctionRunCountByPanel[kv.Key] = kv.Value;
+                                            duplicateRunTracker.Clear();
+                                            foreach (var kv in runCountSnapshot) duplicateRunTracker[kv.Key] = kv.Value;
 
                                             if (_pendingZoneRouteRecords.Count > zoneRouteRecordsBeforePanel)
                                                 _pendingZoneRouteRecords.RemoveRange(zoneRouteRecordsBeforePanel,

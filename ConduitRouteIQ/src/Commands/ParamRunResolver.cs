@@ -62,7 +62,7 @@ internal static class ParamRunResolver
     {
         if (e == null || e.Category == null) return false;
         // Category id of conduit runs.
-        return e.Category.Id.Value == -2008149L;
+        return e.Category.Id.Value == (long)BuiltInCategory.OST_ConduitRun;
     }
 }
 

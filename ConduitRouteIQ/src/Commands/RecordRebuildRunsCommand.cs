@@ -489,7 +489,7 @@ namespace ConduitRouteIQ.Commands
             try
             {
                 Document source = host;
-                Transform base_ = Transform.Identity;      // linked-frame → HOST frame
+                Transform sourceToHost = Transform.Identity;      // linked-frame → HOST frame
                 RunLinkSource linkInfo = null;
                 string sourceLabel = "Host model";
 
@@ -499,9 +499,9 @@ namespace ConduitRouteIQ.Commands
                     var ld = li != null ? SafeLinkDoc(li) : null;
                     if (li == null || ld == null) { TaskDialog.Show("Scan", "The selected link is unloaded or missing."); return; }
                     source = ld;
-                    base_ = li.GetTotalTransform();
+                    sourceToHost = li.GetTotalTransform();
                     sourceLabel = SafeLinkName(li);
-                    linkInfo = BuildLinkSource(li, ld, base_);
+                    linkInfo = BuildLinkSource(li, ld, sourceToHost);
                 }
 
                 // Gather candidate conduits.
@@ -545,7 +545,7 @@ namespace ConduitRouteIQ.Commands
                 if (s.SourceKind == RunSourceKind.Link && !ConfirmLinkedCount(conduits.Count, sourceLabel, s.Scope)) return;
 
                 bool visibleScope = s.Scope == RunScope.ActiveView;
-                var discovery = new ConduitRunDiscovery(source, base_, sourceLabel, linkInfo, revitVersion);
+                var discovery = new ConduitRunDiscovery(source, sourceToHost, sourceLabel, linkInfo, revitVersion);
                 var dlg = IqProgressDialog.Show(ConduitRouteIQ.UI.IqUiContext.Current, "Scanning conduit runs", true);
                 List<DiscoveredRun> discovered;
                 try
@@ -762,10 +762,10 @@ namespace ConduitRouteIQ.Commands
             foreach (var run in r.Runs)
             {
                 if (run == null || run.Built || run.Skipped) continue;
-                var plan = run.Outcome != null ? run.Outcome.Failures : null;
-                if (plan != null && plan.Count > 0)
+                var failures = run.Outcome != null ? run.Outcome.Failures : null;
+                if (failures != null && failures.Count > 0)
                 {
-                    foreach (var d in plan)
+                    foreach (var d in failures)
                         if (d != null && d.Severity == RunDiagnosticSeverity.Error)
                             list.Add(new RunFailure(run.Name, d.Code, d.Message));
                 }
@@ -974,13 +974,12 @@ namespace ConduitRouteIQ.Commands
                 long linkId = req.Template != null && req.Template.LinkSource != null ? req.Template.LinkSource.LinkInstanceId : 0;
 
                 // Coupling availability: a matching host union type, or a loaded source link.
-                var couplingLink = new Dictionary<FittingTypeKey, bool>();
+                var couplingResolvable = new Dictionary<FittingTypeKey, bool>();
                 foreach (var k in needs.RequiredCouplings)
                 {
-                    bool ok = hostUnionKeys.Contains(k) || (linkId != 0 && IsLinkLoaded(doc, linkId, linkLoadCache));
-                    couplingLink[k] = ok;
+                    couplingResolvable[k] = hostUnionKeys.Contains(k) || (linkId != 0 && IsLinkLoaded(doc, linkId, linkLoadCache));
                 }
-                var result = PreflightClassifier.Classify(needs, destCfg, couplingLink, recorded);
+                var result = PreflightClassifier.Classify(needs, destCfg, couplingResolvable, recorded);
                 if (result.Severity == PreflightSeverity.Blocking) blockingRuns++;
                 else if (result.Severity == PreflightSeverity.Warning) warningRuns++;
                 else readyRuns++;
@@ -1029,8 +1028,8 @@ namespace ConduitRouteIQ.Commands
                 long id = req.Plan != null ? req.Plan.HostTypeElementId : 0;
                 if (id == 0)
                 {
-                    var tpl = req.Template != null ? req.Template.ConduitTypeName : null;
-                    var m = HostConduitTypes.Resolve(0, tpl, hostTypes);
+                    var typeName = req.Template != null ? req.Template.ConduitTypeName : null;
+                    var m = HostConduitTypes.Resolve(0, typeName, hostTypes);
                     if (m != null) id = m.ElementId;
                 }
                 if (id == 0) return null;

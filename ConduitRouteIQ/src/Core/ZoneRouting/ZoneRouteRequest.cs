@@ -36,7 +36,7 @@ namespace ConduitRouteIQ.Core.ZoneRouting
         /// <summary>Obstacles in the chosen model space, or <c>null</c> if unknown.</summary>
         public IReadOnlyList<AxisAlignedBox> Obstacles;
 
-        public ZoneSource Source_Kind;
+        public ZoneSource SourceKind;
 
         public ZoneRouteConstraints Constraints = ZoneRouteConstraints.Default();
     }

@@ -1,3 +1,0 @@
-namespace ConduitRouteIQ.Commands;
-
-public enum Cmd18SortMode { ByDistance, ByRoomThenMark, ByParameter }

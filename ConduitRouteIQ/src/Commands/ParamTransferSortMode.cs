@@ -1,0 +1,3 @@
+namespace ConduitRouteIQ.Commands;
+
+public enum ParamTransferSortMode { ByDistance, ByRoomThenMark, ByParameter }
