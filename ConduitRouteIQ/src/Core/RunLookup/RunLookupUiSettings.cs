@@ -11,7 +11,7 @@ namespace ConduitRouteIQ.Core.RunLookup
     [DataContract]
     public sealed class RunLookupUiSettings
     {
-        [DataMember(Order = 0)] public int LastScope { get; set; }   // RunLookupScope numeric
+        [DataMember(Order = 0)] public int LastScope { get; set; }   // LookupScope numeric
         [DataMember(Order = 1)] public bool OpenAfterExport { get; set; }
         [DataMember(Order = 2)] public Dictionary<string, int> ColumnWidths { get; set; }
         [DataMember(Order = 3)] public double LengthThresholdFeet { get; set; }
@@ -19,7 +19,7 @@ namespace ConduitRouteIQ.Core.RunLookup
 
         public RunLookupUiSettings()
         {
-            LastScope = 1;   // Entire Runs, the default
+            LastScope = (int)LookupScope.EntireRuns;   // the default
             OpenAfterExport = false;
             ColumnWidths = new Dictionary<string, int>();
             LengthThresholdFeet = 0.0;
@@ -40,8 +40,8 @@ namespace ConduitRouteIQ.Core.RunLookup
             {
                 switch (LastScope)
                 {
-                    case 0: return LookupScope.SelectedElements;
-                    case 2: return LookupScope.AllConnected;
+                    case (int)LookupScope.SelectedElements: return LookupScope.SelectedElements;
+                    case (int)LookupScope.AllConnected: return LookupScope.AllConnected;
                     default: return LookupScope.EntireRuns;
                 }
             }
