@@ -96,7 +96,7 @@ namespace ConduitRouteIQ.UI
         public LengthReportOptions ToOptions()
         {
             var checkedPanels = _panels.CheckedItems.Cast<string>().ToList();
-            var checkedCircuits = _circuits.CheckedItems.Cast<CircuitItem>().Select(c => c.Circuit)
+            var checkedCircuits = _circuits.CheckedItems.Cast<CircuitItem>().Select(c => c.Panel + " / " + c.Circuit)
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             return new LengthReportOptions
             {

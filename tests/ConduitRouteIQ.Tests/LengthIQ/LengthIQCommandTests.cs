@@ -92,6 +92,26 @@ namespace ConduitRouteIQ.Tests.LengthIQ
         }
 
         [Fact]
+        public void ACircuitUntickedOnOnePanelStaysOutThoughAnotherPanelHasItsNumberTicked()
+        {
+            // LP-B's circuit renumbered 1, as LP-A's first circuit
+            var model = Path.Combine(_dir, "shared-number.json");
+            File.WriteAllText(model, File.ReadAllText(ModelPath).Replace("\"value\": \"2\"", "\"value\": \"1\"")
+                .Replace("\"circuitNumber\": \"2\"", "\"circuitNumber\": \"1\""));
+            var path = Path.Combine(_dir, "report.xlsx");
+            Run(form =>
+            {
+                Combo(form, "Scope").SelectedIndex = 0;
+                ((CheckedListBox)form.Controls.Find("Circuits", true)[0]).SetItemChecked(0, false);   // LP-A : 1
+                form.Controls.Find("OutputPath", true)[0].Text = path;
+            }, model);
+
+            var summary = Workbook.ReadSheet(path, "Circuit Summary");
+            Assert.DoesNotContain(summary, r => r[0] == "LP-A" && r[1] == "1");
+            Assert.Contains(summary, r => r[0] == "LP-B" && r[1] == "1");
+        }
+
+        [Fact]
         public void CurrentSelectionWithNothingSelectedEndsWithoutAFile()
         {
             var path = Path.Combine(_dir, "never.xlsx");
@@ -107,9 +127,9 @@ namespace ConduitRouteIQ.Tests.LengthIQ
         }
 
         /// <summary>Runs the command; when its dialog opens, <paramref name="answer"/> sets it and Export is pressed.</summary>
-        private static Result Run(Action<LengthIQForm> answer)
+        private static Result Run(Action<LengthIQForm> answer, string model = null)
         {
-            var doc = Document.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models", "lengthiq-model.json"));
+            var doc = Document.Load(model ?? ModelPath);
             var app = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
             using (var timer = new Timer { Interval = 50 })
             {
@@ -126,6 +146,8 @@ namespace ConduitRouteIQ.Tests.LengthIQ
                 return new LengthIQCommand().Execute(new ExternalCommandData(app), ref message, new ElementSet());
             }
         }
+
+        private static string ModelPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Models", "lengthiq-model.json");
 
         private static ComboBox Combo(Form form, string name) => (ComboBox)form.Controls.Find(name, true)[0];
 

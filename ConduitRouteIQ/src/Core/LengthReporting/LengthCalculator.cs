@@ -296,7 +296,8 @@ namespace ConduitRouteIQ.Core.LengthReporting
                     continue;
                 if (!PanelMatchesFilter(circuit.PanelName, options.PanelNames))
                     continue;
-                if (!CircuitMatchesFilter(circuit.CircuitNumber, circuitFilter))
+                if (!CircuitMatchesFilter(circuit.CircuitNumber, circuitFilter)
+                    && !circuitFilter.Contains(circuit.PanelName?.Trim() + " / " + circuit.CircuitNumber?.Trim()))
                     continue;
 
                 CircuitLengthRecord record = new CircuitLengthRecord

@@ -15,7 +15,7 @@ namespace ConduitRouteIQ.Core.LengthReporting
         public string CircuitFilterText;
 
         /// <summary>
-        /// Explicit circuit selection (circuit numbers as strings). Null or empty = no
+        /// Explicit circuit selection (circuit numbers, or "panel / circuit" for one panel's circuit). Null or empty = no
         /// explicit selection (report every circuit, subject to the text filter).
         /// Entries are added to the filter by <see cref="LengthCalculator.BuildCircuitFilter"/>.
         /// </summary>
