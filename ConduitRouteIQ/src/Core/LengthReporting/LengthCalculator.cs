@@ -297,7 +297,8 @@ namespace ConduitRouteIQ.Core.LengthReporting
                 if (!PanelMatchesFilter(circuit.PanelName, options.PanelNames))
                     continue;
                 if (!CircuitMatchesFilter(circuit.CircuitNumber, circuitFilter)
-                    && !circuitFilter.Contains(circuit.PanelName?.Trim() + " / " + circuit.CircuitNumber?.Trim()))
+                    && !circuitFilter.Contains((circuit.PanelName ?? string.Empty).Trim() + " / "
+                        + (circuit.CircuitNumber ?? string.Empty).Trim()))
                     continue;
 
                 CircuitLengthRecord record = new CircuitLengthRecord
